@@ -1,0 +1,10 @@
+namespace WeltaVio.Core.IPC.Messages.Requests;
+
+public enum SearchScope
+{
+    /// <summary>
+    /// Zero is the narrower scope, so a default request searches names only.
+    /// </summary>
+    NamesOnly = 0,
+    NamesAndContent = 1
+}

@@ -1,0 +1,35 @@
+using System.Threading;
+using System.Threading.Tasks;
+using WeltaVio.Core.Models;
+using WeltaVio.Devices.Contracts.Models;
+namespace WeltaVio.Core.Interfaces;
+
+public interface IExtractionProgressReporter
+{
+
+    /// <summary>
+    /// Counts are longs, so item totals above int range are allowed.
+    /// </summary>
+    Task ReportProgressAsync(Device device,
+        DeviceState state,
+        long itemsProcessed,
+        long totalItems,
+        string? currentItem = null,
+        CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Overload that also names the sub-phase within the extraction state.
+    /// </summary>
+    Task ReportProgressAsync(Device device,
+        DeviceState state,
+        ExtractionSubPhase subPhase,
+        long itemsProcessed,
+        long totalItems,
+        string? currentItem = null,
+        CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Resets per-device tracking state. Called when a device's extraction is (re)started.
+    /// </summary>
+    void ResetForDevice(Device device);
+}

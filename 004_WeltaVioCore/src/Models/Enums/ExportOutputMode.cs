@@ -1,0 +1,13 @@
+#nullable enable
+
+namespace WeltaVio.Core.Models.Enums;
+
+public enum ExportOutputMode
+{
+    /// <summary>
+    /// Form of the export written to disk: one file, a zip bundle, or a loose folder.
+    /// </summary>
+    SingleFile,
+    BundleZip,
+    LooseFolder
+}

@@ -1,0 +1,12 @@
+#nullable enable
+
+namespace WeltaVio.Core.Models.Enums;
+
+public enum LayoutColumns
+{
+    /// <summary>
+    /// Number of text columns per page.
+    /// </summary>
+    Single,
+    Two
+}

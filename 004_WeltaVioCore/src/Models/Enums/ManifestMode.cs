@@ -1,0 +1,13 @@
+#nullable enable
+
+namespace WeltaVio.Core.Models.Enums;
+
+/// <summary>
+/// ManifestWithHashes adds file hashes, which needs the ComputingHash export phase.
+/// </summary>
+public enum ManifestMode
+{
+    None,
+    Manifest,
+    ManifestWithHashes
+}

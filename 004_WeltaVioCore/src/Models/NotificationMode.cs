@@ -1,0 +1,11 @@
+namespace WeltaVio.Core.Models;
+
+/// <summary>
+/// Disabled turns alerts off; Toast and Reminder are the two delivery styles.
+/// </summary>
+public enum NotificationMode
+{
+    Disabled,
+    Toast,
+    Reminder
+}

@@ -1,0 +1,102 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Extensions.Logging;
+using WeltaVio.Core.Interfaces;
+using WeltaVio.Core.Models;
+using WeltaVio.Devices.Contracts.Models;
+using WeltaVio.Service.Interfaces;
+
+namespace WeltaVio.Service.Orchestration.StateHandlers;
+
+/// <summary>
+/// Handles the Denormalization state of the extraction workflow.
+/// </summary>
+public sealed class ExtractingDenormalizationStateHandler : StateHandlerBase
+{
+    /// <summary>
+    /// Number of chats processed per batch when building the enhanced chat list.
+    /// </summary>
+    private const int EnhancedChatListBatchSize = 100;
+
+    private readonly IDevicePathResolver _pathResolver;
+    private readonly IExtractionProgressReporter _progressReporter;
+    private readonly IMessageRepository _messageRepository;
+    private readonly IChatDenormalizer _chatDenormalizer;
+
+    public ExtractingDenormalizationStateHandler(
+        ILogger<ExtractingDenormalizationStateHandler> logger,
+        IDevicePathResolver pathResolver,
+        IExtractionProgressReporter progressReporter,
+        IMessageRepository messageRepository,
+        IChatDenormalizer chatDenormalizer)
+        : base(logger, "Denormalization")
+    {
+        _pathResolver = pathResolver ?? throw new ArgumentNullException(nameof(pathResolver));
+        _progressReporter = progressReporter ?? throw new ArgumentNullException(nameof(progressReporter));
+        _messageRepository = messageRepository ?? throw new ArgumentNullException(nameof(messageRepository));
+        _chatDenormalizer = chatDenormalizer ?? throw new ArgumentNullException(nameof(chatDenormalizer));
+    }
+
+    /// <summary>
+    /// Records the start of a sub-phase and reports it at zero progress.
+    /// </summary>
+    private async Task ReportPhaseStartAsync(DeviceContext context, ExtractionSubPhase phase, CancellationToken cancellationToken)
+    {
+        // The timing entry is recorded before the progress call, so a failed report never loses
+        // the sub-phase start time.
+        Device device = context.Device;
+        context.StateTimings.OnSubPhaseEntered(phase.Name, DateTime.UtcNow);
+        try
+        {
+            // Progress is reported as 0 of 1; the phase's own range decides how this maps onto the
+            // overall percentage.
+            await _progressReporter.ReportProgressAsync(device, DeviceState.Denormalizing, phase, 0, 1, null, cancellationToken);
+        }
+        catch (Exception exc)
+        {
+            // A failed progress report is logged and swallowed so that reporting can never abort
+            // denormalization.
+            LogWarning(device, "Failed to report progress: {Error}", exc.Message);
+        }
+    }
+
+    /// <summary>
+    /// Reports a sub-phase as complete.
+    /// </summary>
+    private async Task ReportPhaseCompleteAsync(Device device, ExtractionSubPhase phase, CancellationToken cancellationToken)
+    {
+        // Reported as 1 of 1, which places progress at the top of the phase's range, for example
+        // 20 for attachment counts.
+        try
+        {
+            await _progressReporter.ReportProgressAsync(device, DeviceState.Denormalizing, phase, 1, 1, null, cancellationToken);
+        }
+        catch (Exception exc)
+        {
+            LogWarning(device, "Failed to report progress: {Error}", exc.Message);
+        }
+    }
+
+    // SubPhase progress ranges for this extractor (see ExtractionSubPhase).
+    private static readonly ExtractionSubPhase PhaseIndividualNames = new("Naming your conversations", 0, 1);
+    /// <summary>
+    /// The ranges run back to back from 0 to 100 in execution order, so each phase's start must
+    /// equal the previous phase's end.
+    /// </summary>
+    private static readonly ExtractionSubPhase PhaseGroupNames = new("Naming your group chats", 1, 2);
+    private static readonly ExtractionSubPhase PhaseHasContact = new("Matching your contacts", 2, 3);
+    /// <summary>
+    /// The wider ranges, such as 17 points here against 1 for naming, give more of the bar to the
+    /// phases that do more work.
+    /// </summary>
+    private static readonly ExtractionSubPhase PhaseAttachmentCounts = new("Counting photos and files", 3, 20);
+    private static readonly ExtractionSubPhase PhaseAttachmentPreviews = new("Preparing photo previews", 20, 40);
+    private static readonly ExtractionSubPhase PhaseReactions = new("Collecting reactions", 40, 60);
+    private static readonly ExtractionSubPhase PhaseServiceTypes = new("Sorting iMessage and SMS", 60, 70);
+    private static readonly ExtractionSubPhase PhaseReplyPreviews = new("Linking replies to messages", 70, 88);
+    private static readonly ExtractionSubPhase PhasePolls = new("Collecting poll results", 88, 90);
+    private static readonly ExtractionSubPhase PhaseChatList = new("Building your conversation list", 90, 96);
+    private static readonly ExtractionSubPhase PhaseLegacyDenorm = new("Summarizing conversations", 96, 98);
+    private static readonly ExtractionSubPhase PhaseFtsRebuild = new("Building the search index", 98, 100);
+}

@@ -1,0 +1,12 @@
+namespace WeltaVio.Service.Thumbnails;
+
+public enum ThumbnailStatus
+{
+    Ready,
+    Unavailable,
+    /// <summary>
+    /// Separate from Unavailable so a source that cannot be decoded is reported apart from a
+    /// missing one.
+    /// </summary>
+    DecodeFailed
+}

@@ -1,0 +1,4 @@
+namespace WeltaVio.Service.Trust;
+
+/// <summary>Payload carried by <see cref="TrustRefreshSignal.StaleEscrowDetected"/>.</summary>
+public sealed record StaleEscrowDetectedArgs(string Udid, bool IsUsbAlreadyPresent);
