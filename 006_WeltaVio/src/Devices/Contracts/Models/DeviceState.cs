@@ -28,5 +28,9 @@ public enum DeviceState
     Extracting_Validation,
     Extracting_Denormalization,
     Extracting_DatabaseOptimization,
-    Extracting_Complete
+    Extracting_Complete,
+
+    // Range bounds of the extraction block (DeviceActivity.IsBusy)
+    Extracting_Initializing = Extracting_Contacts,
+    Extracting_Finalizing = Extracting_Complete
 }
