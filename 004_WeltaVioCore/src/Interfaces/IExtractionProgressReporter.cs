@@ -29,6 +29,12 @@ public interface IExtractionProgressReporter
         CancellationToken cancellationToken = default);
 
     /// <summary>
+    /// Sets the percent of the device's latest progress snapshot to an aggregate within the named
+    /// sub-phase, between two reports.
+    /// </summary>
+    void UpdateSnapshotAggregate(string deviceUdid, DeviceState state, double aggregatePercent, string? subPhase = null);
+
+    /// <summary>
     /// Resets per-device tracking state. Called when a device's extraction is (re)started.
     /// </summary>
     void ResetForDevice(Device device);

@@ -31,8 +31,8 @@ namespace WeltaVio.Core.Licensing
         private static readonly LicenseEntitlement FreeFallback = new(
             Tier: LicenseTier.Free,
             ExpiresAt: DateTime.MaxValue,
-            Source: "",
-            Product: "",
+            CustomerId: "",
+            Licensee: "",
             Lep: false,
             LepExpiresAt: null,
             BillingCadence.Annual);

@@ -106,6 +106,11 @@ public class ExtractionState
 public readonly record struct ExtractionSubPhase(string Name, double StartPercent, double EndPercent)
 {
     /// <summary>
+    /// The overall percent at <paramref name="fraction"/> (0 to 1) of the way through the band.
+    /// </summary>
+    public double AggregateAt(double fraction) => StartPercent + (fraction * (EndPercent - StartPercent));
+
+    /// <summary>
     /// Validates the percent-band ranges.
     ///
     /// Precondition: <c>0 ≤ StartPercent &lt; EndPercent ≤ 100</c>.

@@ -58,13 +58,13 @@ public static class PollSessionResolver
 
                 result[row.MessageId] = new PollEvent(
                     Kind: kind,
-                    SenderDisplayName: row.SenderDisplayName,
+                    ActorName: row.SenderDisplayName,
                     NewOptions: newOptions,
-                    SelectedNames: Array.Empty<string>(),
+                    VotedOptionIds: Array.Empty<string>(),
                     Tally: tally,
-                    IsFirstInRun: true,
                     IsLastInRun: false,
-                    HasDecodedTally: true);
+                    TallyIsIosAuthored: false,
+                    TallyDisagreesWithIosSnapshot: false);
                 // A payload that decodes as a creation is never also tried as a vote.
                 continue;
             }
@@ -100,13 +100,13 @@ public static class PollSessionResolver
 
                 result[row.MessageId] = new PollEvent(
                     Kind: PollEventKind.Vote,
-                    SenderDisplayName: voterName,
+                    ActorName: voterName,
                     NewOptions: Array.Empty<PollPayloadDecoder.PollOption>(),
-                    SelectedNames: selectedNames,
+                    VotedOptionIds: selectedNames,
                     Tally: tally,
-                    IsFirstInRun: false,
                     IsLastInRun: false,
-                    HasDecodedTally: true);
+                    TallyIsIosAuthored: false,
+                    TallyDisagreesWithIosSnapshot: false);
             }
         }
 

@@ -107,7 +107,7 @@ internal static class BubbleBuilder
                 thumb,
                 Width: 36, Height: 36,
                 null,
-                ImageScaling.FitArea, BorderEnabled: false,
+                ImageScaling.FitArea, CircleCrop: false,
                 null, 4f);
         }
         else
@@ -127,7 +127,7 @@ internal static class BubbleBuilder
                                    "#AEAEB2"),
             new Edges(0, 0, 0, 10f));
 
-        return new Aligned(new VStack(new[] { messageStack, connector }, new Spacing(0)), HAlign.Start);
+        return new Aligned(new VStack(new ITemplateNode[] { messageStack, connector }, new Spacing(0)), HAlign.Start);
     }
 
     private static ITemplateNode QuotedTextNode(MessageRenderContext ctx, float replyFontSize)
@@ -156,9 +156,9 @@ internal static class BubbleBuilder
                 null,
                 20f, 20f,
                 QuotedInitials(ctx.ReplyToSenderName),
-                ImageScaling.FitArea, BorderEnabled: true,
-                BackgroundColor: "#C7C7CC",
-                TextColor: "#8E8E93"));
+                ImageScaling.FitArea, CircleCrop: true,
+                PlaceholderBackgroundColor: "#C7C7CC",
+                PlaceholderForegroundColor: "#8E8E93"));
     }
 
     /// <summary>
@@ -182,9 +182,9 @@ internal static class BubbleBuilder
             ctx.AvatarPhotoData,
             28f, 28f,
             ctx.AvatarInitials,
-            ImageScaling.FitArea, BorderEnabled: true,
-            BackgroundColor: bg,
-            TextColor: ctx.AvatarTextColorOverride);
+            ImageScaling.FitArea, CircleCrop: true,
+            PlaceholderBackgroundColor: bg,
+            PlaceholderForegroundColor: ctx.AvatarTextColorOverride);
 
         return new Box(avatar, default, bg, 14f);
     }
@@ -320,7 +320,7 @@ internal static class BubbleBuilder
             }
 
             var redactedText = content[clampedStart..clampedEnd];
-            spans.Add(new StyledSpan(redactedText, bodyFont, Redacted: true));
+            spans.Add(new StyledSpan(redactedText, bodyFont, IsRedacted: true));
             lastEnd = clampedEnd;
         }
 
@@ -710,7 +710,7 @@ internal static class BubbleBuilder
             accessories.Metadata,
             hints.Count > 0 ? hints : null,
             accessories.ReactionParagraphs,
-            SuppressBubbleSkin: !hasMeaningfulBody);
+            BubbleContentIsMetadataOnly: !hasMeaningfulBody);
     }
 
     private static ITemplateNode AlignAndWrap(

@@ -148,7 +148,7 @@ internal static class InlineMediaBuilder
                 new TextBlock(new[] { new StyledSpan(detailLabel, MetaFont(ctx, "#FFFFFF")) }, HAlign.Start),
             }, new Spacing(4f)),
             new Edges(6f * fontSizeScale, 10f * fontSizeScale, 6f * fontSizeScale, 10f * fontSizeScale),
-            RenderConstants.GetBubbleColor(ctx), cornerRadius: 18f);
+            RenderConstants.GetBubbleColor(ctx), CornerRadius: 18f);
     }
 
     /// <summary>Available attachment: image thumbnail, optional video buttons/labels.</summary>
@@ -171,7 +171,7 @@ internal static class InlineMediaBuilder
                 false,
                 m.HyperlinkTarget,
                 18f,
-                thumbnailStatus: m.ThumbnailStatus);
+                ThumbnailStatus: m.ThumbnailStatus);
         }
 
         if (m.IsVideo)
@@ -185,7 +185,7 @@ internal static class InlineMediaBuilder
                 false,
                 m.HyperlinkTarget,
                 18f,
-                thumbnailStatus: m.ThumbnailStatus);
+                ThumbnailStatus: m.ThumbnailStatus);
 
             // With a link target the centered play button links to the video; without one a corner
             // badge shows only the kind and duration.
@@ -201,7 +201,7 @@ internal static class InlineMediaBuilder
         }
 
         // Image.
-        return new ImageNode(thumbnailBytes, boxWidth, boxHeight, null, ImageScaling.FitArea, false, m.HyperlinkTarget, 18f, thumbnailStatus: m.ThumbnailStatus);
+        return new ImageNode(thumbnailBytes, boxWidth, boxHeight, null, ImageScaling.FitArea, false, m.HyperlinkTarget, 18f, ThumbnailStatus: m.ThumbnailStatus);
     }
 
     private static ITemplateNode BuildCornerVideoBadge(MediaAttachmentContext m, MessageRenderContext ctx)
@@ -210,7 +210,7 @@ internal static class InlineMediaBuilder
             new TextBlock(new[] { new StyledSpan(JoinParts("VIDEO", m.FormattedDuration), MetaFont(ctx, "#FFFFFF")) }, HAlign.Start),
             new Edges(3f, 6f, 3f, 6f),
             "#000000",
-            cornerRadius: 4f);
+            CornerRadius: 4f);
     }
 
     private static FontSpec MetaFont(MessageRenderContext ctx, string color) =>

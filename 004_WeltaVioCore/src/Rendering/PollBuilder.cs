@@ -44,7 +44,7 @@ internal static class PollBuilder
             nodes.Add(new TextBlock(
                 [new StyledSpan("Poll", new FontSpec("Segoe UI", bodyFontSize * 1.35f, textColor), Bold: true)],
                 HAlign.Start,
-                LineSpacing: 1.2f));
+                LineHeight: 1.2f));
 
             if (root.TryGetProperty("title", out var titleEl))
             {
@@ -54,7 +54,7 @@ internal static class PollBuilder
                     nodes.Add(new TextBlock(
                         [new StyledSpan(t, new FontSpec("Segoe UI", bodyFontSize, textColor), Bold: true)],
                         HAlign.Start,
-                        LineSpacing: 1.2f));
+                        LineHeight: 1.2f));
                 }
             }
 
@@ -162,7 +162,7 @@ internal static class PollBuilder
                     [new StyledSpan("Tally (reconstructed — differs from iOS snapshot):",
                         new FontSpec("Segoe UI", 11f, "#8E8E93"), Italic: true)],
                     HAlign.Start,
-                    LineSpacing: 1.2f));
+                    LineHeight: 1.2f));
             }
 
             foreach (var option in ev.Tally)
@@ -214,7 +214,7 @@ internal static class PollBuilder
         return new TextBlock(
             [new StyledSpan(line, new FontSpec("Segoe UI", 11f, "#8E8E93"))],
             HAlign.Center,
-            LineSpacing: 1.2f);
+            LineHeight: 1.2f);
     }
 
     private static string ResolvePollActorName(MessageRenderContext ctx, PollEvent ev)

@@ -42,16 +42,16 @@ internal static class ReactionParagraphBuilder
             if (reactorsByKey != null && reactorsByKey.TryGetValue(r.Emoji, out var bucket))
                 hover = bucket;
             return new ReactionPillNode(
-                EmojiKey: r.Emoji,
+                Emoji: r.Emoji,
                 Count: r.Count,
-                Label: label,
+                DisplayLabel: label,
                 BackgroundColor: backgroundColor,
-                LabelFont: new FontSpec("Segoe UI", metaFontSize, foregroundColor),
-                MinHeightPt: detailLevel == ReactionDetailLevel.Minimal ? metaFontSize + 4f : null,
-                EmojiThumbnailPng: thumbnail,
-                EmojiGlyphWidthPt: 0f,
-                EmojiGlyphHeightPt: 0f,
-                OutlineColor: borderColor,
+                Font: new FontSpec("Segoe UI", metaFontSize, foregroundColor),
+                FixedSize: detailLevel == ReactionDetailLevel.Minimal ? metaFontSize + 4f : null,
+                ThumbnailData: thumbnail,
+                ThumbnailWidth: 0f,
+                ThumbnailHeight: 0f,
+                BorderColor: borderColor,
                 Reactors: hover,
                 OwnerSentCount: Math.Clamp(r.OwnerSentCount, 0, r.Count));
         }).ToList();

@@ -70,7 +70,7 @@ public static class UrlSpanSplitter
                     baseBold, baseItalic, baseStrikethrough, baseUnderline));
 
             output.Add(new StyledSpan(cleanUrl, linkFont,
-                baseBold, baseItalic, baseStrikethrough, underline: true, cleanUrl));
+                baseBold, baseItalic, baseStrikethrough, Underline: true, cleanUrl));
 
             cursor = end;
         }

@@ -7,4 +7,4 @@ namespace WeltaVio.Core.Utilities.AttributedBody;
 public readonly record struct DecodeResult(
     string? Text,
     DecodeFormat Format,
-    string? FailureReason);
+    string? FailureReason = null);
