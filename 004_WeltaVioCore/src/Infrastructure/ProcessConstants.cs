@@ -1,7 +1,7 @@
 namespace WeltaVio.Core.Infrastructure;
 
 /// <summary>
-/// Process-level constants shared by the launchers; none is defined yet.
+/// Process-level constants, imported statically by the updater launcher; it reads none yet.
 /// </summary>
 public static class ProcessConstants
 {
