@@ -1,0 +1,54 @@
+using System.Text;
+using WeltaVio.Core.Infrastructure;
+using WeltaVio.Core.Licensing;
+
+namespace WeltaVio.Core.Tests;
+
+public class CoreInfrastructureTests
+{
+    [Fact]
+    public void Storage_root_override_places_data_files_beneath_it()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "weltavio-root-" + Guid.NewGuid().ToString("N"));
+        var before = Environment.GetEnvironmentVariable("WeltaVio_STORAGE_ROOT");
+        Environment.SetEnvironmentVariable("WeltaVio_STORAGE_ROOT", root);
+        try
+        {
+            Assert.Equal(root, StorageRoot.Resolve());
+            Assert.StartsWith(root, WeltaVioPaths.DataFile("Databases"));
+            Assert.EndsWith(Path.Combine("Databases"), WeltaVioPaths.DataFile("Databases"));
+            Assert.DoesNotContain(root, WeltaVioPaths.SharedFile("service.config.json"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("WeltaVio_STORAGE_ROOT", before);
+        }
+    }
+
+    [Fact]
+    public async Task Atomic_write_replaces_the_whole_file_and_leaves_no_temporary()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "weltavio-atomic-" + Guid.NewGuid().ToString("N"));
+        var path = Path.Combine(dir, "nested", "settings.json");
+        var writer = new AtomicFileWriter();
+
+        await writer.WriteAllTextAsync(path, "{\"first\":true, \"padding\":\"xxxxxxxxxxxxxxxx\"}");
+        await writer.WriteAllTextAsync(path, "{}");
+
+        Assert.Equal("{}", await File.ReadAllTextAsync(path));
+        Assert.Single(Directory.GetFiles(Path.GetDirectoryName(path)!));
+        Directory.Delete(dir, recursive: true);
+    }
+
+    [Fact]
+    public void Licence_verification_refuses_a_blob_that_is_not_signed_by_the_product_key()
+    {
+        var licence = "{\"tier\":\"Pro\",\"expiresAt\":\"2099-01-01T00:00:00Z\",\"licensee\":\"Someone\"}";
+        var key = Convert.FromBase64String(LicensePublicKeys.Resolve());
+
+        var verifier = new LicenseVerifier();
+
+        Assert.Throws<InvalidOperationException>(() => verifier.Verify(licence, new byte[64], key));
+        Assert.ThrowsAny<Exception>(() => verifier.Verify(licence, Encoding.UTF8.GetBytes("unsigned"), new byte[5]));
+    }
+}
