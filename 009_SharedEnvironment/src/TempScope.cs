@@ -8,4 +8,5 @@ public enum TempScope
 
     /// <summary>Machine-scoped data directly under <c>WeltaVio</c>.</summary>
     Machine,
+    Service = Machine
 }

@@ -73,4 +73,5 @@ public enum ClientLogLevel
     Information,
     Warning,
     Error,
+    Info = Information, Warn = Warning
 }

@@ -42,4 +42,5 @@ public enum SubscriptionTier
 {
     None = 0,
     Complete = 1,
+    Free = None
 }

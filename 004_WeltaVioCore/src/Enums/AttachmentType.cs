@@ -13,5 +13,6 @@ public enum AttachmentType : int
     Sticker = 4,
     VCard = 5,
     Location = 6,
-    Document = 7
+    Document = 7,
+    Unknown = Generic, File = Generic, Contact = VCard
 }

@@ -10,5 +10,8 @@ public enum MessageType : int
     Reaction = 2,
     Sticker = 3,
     Poll = 4,
-    PollVote = 5
+    PollVote = 5,
+    TypingIndicator = 6,
+    ThreadOriginator = 7,
+    Regular = Normal, System = SystemEvent, Reactions = Reaction, PollCreation = Poll
 }

@@ -10,7 +10,7 @@ namespace WeltaVio.Core.IPC;
 /// <summary>
 /// Values start at 1, so a default of zero matches neither channel.
 /// </summary>
-public enum UpdateChannel { Direct = 1, Store = 2 }
+public enum UpdateChannel { Direct = 1, Store = 2, LocalInstall = 3, Stable = Store, Prerelease = Direct }
 
 /// <summary>
 /// Client-side callbacks the service invokes on connected clients; each method carries one event

@@ -16,6 +16,8 @@ public enum CollisionOutcome
 
     /// <summary>The record names a peer that is verifiably alive; this instance must exit.</summary>
     Fatal,
+    WaitedForOtherParty,
+    FailedRatherThanWait
 }
 
 /// <summary>

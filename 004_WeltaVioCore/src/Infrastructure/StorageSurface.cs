@@ -11,5 +11,6 @@ public enum StorageSurface
     Reports = 2,
     Logs = 3,
     Attachments = 4,
-    Thumbnails = 5
+    Thumbnails = 5,
+    Support = Reports
 }

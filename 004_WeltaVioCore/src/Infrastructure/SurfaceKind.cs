@@ -9,5 +9,6 @@ public enum SurfaceKind
     /// Isolated is zero, so an unset kind is treated as isolated.
     /// </summary>
     Isolated = 0,
-    Shared = 1
+    Shared = 1,
+    Database = Shared
 }

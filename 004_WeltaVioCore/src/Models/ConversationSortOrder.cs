@@ -6,5 +6,6 @@ namespace WeltaVio.Core.Models;
 public enum ConversationSortOrder
 {
     MostRecent,
-    Alphabetic
+    Alphabetic,
+    Recent = MostRecent, ActiveFirst = MostRecent, Alphabetical = Alphabetic, DisplayName = Alphabetic
 }

@@ -11,5 +11,6 @@ public enum DiskSpaceLevel
     Normal,
     Warning,
     Critical,
-    Block
+    Block,
+    Ok = Normal
 }

@@ -6,5 +6,6 @@ namespace WeltaVio.Core.Models;
 public enum EtrDisplayMode
 {
     Remaining,
-    CompletionTime
+    CompletionTime,
+    EstimatedTimeRemaining = Remaining, Estimated = Remaining, Captured = CompletionTime
 }

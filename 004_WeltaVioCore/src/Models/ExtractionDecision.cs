@@ -21,5 +21,6 @@ public enum ExtractionDecision
     /// extraction.db chats already contain rich bodies (continued backup + powerloss resume). Disk
     /// is restored from the manifest so file:// thumbnail and album-folder caches are not nuked.
     /// </summary>
-    Resume
+    Resume,
+    StoreOnly = Skip
 }

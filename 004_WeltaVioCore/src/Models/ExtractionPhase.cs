@@ -15,5 +15,6 @@ public enum ExtractionPhase
     DeletionDetection,
     IndexUpdate,
     Complete,
-    Failed
+    Failed,
+    Conversations = ConversationExtraction, Attachments = AttachmentExtraction, Completed = Complete
 }

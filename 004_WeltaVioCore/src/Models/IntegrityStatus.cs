@@ -11,5 +11,8 @@ public enum IntegrityStatus
     Pass,
     Info,
     Warn,
-    Fail
+    Fail,
+    Unknown,
+    Passed = Pass, Complete = Pass, WarningWithIgnored = Info, Warning = Warn,
+    Failed = Fail, Critical = Fail, FailedReconciliation = Fail
 }

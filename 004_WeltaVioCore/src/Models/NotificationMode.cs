@@ -6,6 +6,11 @@ namespace WeltaVio.Core.Models;
 public enum NotificationMode
 {
     Disabled,
+    Off = Disabled, None = Disabled,
     Toast,
-    Reminder
+    Banner = Toast, Minor = Toast, Prompt = Toast, Windows = Toast, WeltaVio = Toast,
+    AllPriority = Toast, Errors = Toast,
+    Reminder,
+    Persist = Reminder, Audible = Reminder, ToastAndSound = Reminder, Persistent = Reminder,
+    Action = Reminder, Critical = Reminder
 }

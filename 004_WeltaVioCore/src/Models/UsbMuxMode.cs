@@ -11,5 +11,6 @@ public enum UsbMuxMode
     /// </summary>
     Auto,
     Apple,
-    Direct
+    Direct,
+    Automatic = Auto, AppleDevices = Apple, Native = Apple, BuiltIn = Direct
 }

@@ -8,5 +8,6 @@ public enum PollEventKind
     /// <summary>New options added after the current creation epoch.</summary>
     OptionsAdded,
     /// <summary>Vote, or unvote (<see cref="PollEvent.Count"/> = 0).</summary>
-    Vote
+    Vote,
+    Create = Creation, UpdateCreate = OptionsAdded
 }

@@ -12,5 +12,6 @@ public enum BubbleSequencePosition
     /// <summary>Inner row joined to both neighbors on each side.</summary>
     Middle,
     /// <summary>Final row of a sequence.</summary>
-    Last
+    Last,
+    Single = Only
 }

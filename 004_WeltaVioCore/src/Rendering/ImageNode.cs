@@ -19,6 +19,9 @@ public enum ThumbnailStatus
     /// Placeholder pairs with PlaceholderText and the placeholder colors on ImageNode.
     /// </summary>
     Placeholder = 2,
+    Ready,
+    Pending,
+    Failed
 }
 
 /// <summary>

@@ -25,4 +25,5 @@ public enum BalloonRenderDecodeStatus
     /// (e.g. Digital Touch variant not yet supported for image render).
     /// </summary>
     DecodedNotRenderable,
+    Rendered = DecodedRenderable, NoVisibleRenderPath = DecodedNotRenderable
 }

@@ -34,6 +34,23 @@ public enum DeviceTrigger
     ExtractionFailed,
     StorageOptimizationStarted,
     StorageOptimizationCompleted,
+    PasscodeTimeout,
+
+    // Names the service fires or configures for the triggers above
+    AttemptBackup = StartBackup, RestartBackup = RetryAfterTransientFailure,
+    WaitForPasscode = PasscodeRequired, BackupProgress = UserTrustedDevice,
+    BackupStatus = BackupProgressing, BackupComplete = BackupCompleted, Cancel = OperationCancelled,
+    Pause = OperationCancelled, Error = ErrorOccurred, DeviceError = ErrorOccurred,
+    Reset = ReturnToIdle, TransitionToIdle = ReturnToIdle, LocalBackupDetected = ExtractionStarted,
+    StartExtraction = ExtractionStarted, TransitionToExtraction = ExtractionStarted,
+    ExtractionStageComplete = ExtractionPhaseCompleted,
+    ContactsCompleted = ExtractionPhaseCompleted, ChatsCompleted = ExtractionPhaseCompleted,
+    TransitionToComplete = ExtractionPhaseCompleted, PhaseComplete = ExtractionPhaseCompleted,
+    Complete = ExtractionPhaseCompleted, OptimizationCompleted = ExtractionPhaseCompleted,
+    NormalizationComplete = ExtractionPhaseCompleted, TransitionToError = ExtractionFailed,
+    DeletionDetectionFailed = ExtractionFailed, Failure = ExtractionFailed,
+    OperationFailed = ExtractionFailed, Failed = ExtractionFailed,
+    OptimizeStorage = StorageOptimizationStarted, StartOptimization = StorageOptimizationStarted
 }
 
 /// <summary>

@@ -12,5 +12,6 @@ public enum BatchOutputMode
     /// folder.
     /// </summary>
     CombinedPdf,
-    SeparatePdfs
+    SeparatePdfs,
+    Combined = CombinedPdf, Separate = SeparatePdfs
 }

@@ -9,5 +9,6 @@ public enum BatesSeparator
 {
     None,
     Hyphen,
-    Underscore
+    Underscore,
+    Dash = Hyphen, Nothing = None
 }

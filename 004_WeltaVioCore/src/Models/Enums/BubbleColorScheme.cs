@@ -14,5 +14,6 @@ public enum BubbleColorScheme
     /// Kept so stored settings still deserialize; the renderer maps it to InkSaving.
     /// </summary>
     [Obsolete("Use InkSaving. Monochrome is treated as InkSaving at render time.")]
-    Monochrome
+    Monochrome,
+    BlueGray = Authentic, Standard = Authentic, FullColor = Authentic
 }

@@ -12,5 +12,6 @@ public enum BubbleStyle
     /// </summary>
     Styled,
     Plain,
-    Compact
+    Compact,
+    Classic = Styled, RoundedBubbles = Styled, FlatRows = Plain, Legal = Plain, Transcript = Compact
 }

@@ -12,5 +12,6 @@ public enum DateHeaderStyle
     /// </summary>
     Centered,
     LeftAligned,
-    Hidden
+    Hidden,
+    Subtle = Centered, Left = LeftAligned, None = Hidden
 }

@@ -9,5 +9,8 @@ public enum ExportOutputMode
     /// </summary>
     SingleFile,
     BundleZip,
-    LooseFolder
+    LooseFolder,
+    SinglePdf = SingleFile,
+    Zip = BundleZip, BundledZip = BundleZip, ArchiveDownload = BundleZip, ChatBundle = BundleZip,
+    Folder = LooseFolder, SeparateFiles = LooseFolder
 }

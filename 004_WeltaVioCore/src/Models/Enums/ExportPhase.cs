@@ -10,5 +10,9 @@ public enum ExportPhase
     Rendering,
     ComputingHash,
     WritingManifest,
-    PackagingArchive
+    PackagingArchive,
+    Complete,
+    DataLoad = Rendering, Hashing = ComputingHash, Executing = ComputingHash,
+    Manifest = WritingManifest, Finalizing = WritingManifest,
+    Packaging = PackagingArchive, Clone = PackagingArchive
 }

@@ -8,5 +8,6 @@ public enum LayoutColumns
     /// Number of text columns per page.
     /// </summary>
     Single,
-    Two
+    Two,
+    SingleColumn = Single, TwoColumn = Two, Dual = Two
 }

@@ -9,5 +9,6 @@ public enum ManifestMode
 {
     None,
     Manifest,
-    ManifestWithHashes
+    ManifestWithHashes,
+    NoManifest = None, ManifestOnly = Manifest, Sha256 = ManifestWithHashes, Sidecar = ManifestWithHashes
 }

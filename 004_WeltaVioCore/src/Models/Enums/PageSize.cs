@@ -10,5 +10,6 @@ public enum PageSize
     Letter,
     A4,
     Legal,
-    A3
+    A3,
+    Tabloid = A3
 }

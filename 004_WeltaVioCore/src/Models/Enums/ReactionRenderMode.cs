@@ -9,5 +9,7 @@ public enum ReactionRenderMode
     /// </summary>
     Pill,
     PillAndFootnote,
-    FootnoteOnly
+    FootnoteOnly,
+    FullyHidden,
+    InlineDetail = PillAndFootnote, TextOnly = FootnoteOnly
 }

@@ -12,5 +12,6 @@ public enum AutoRedactMatchSource
     /// Values are persisted as integers; new sources must take new numbers at the end.
     /// </summary>
     Body = 0,
-    ReplyQuote = 1
+    ReplyQuote = 1,
+    BodyText = Body
 }

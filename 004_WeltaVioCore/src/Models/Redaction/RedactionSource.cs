@@ -14,5 +14,7 @@ public enum RedactionSource
     /// </summary>
     Rule = 0,
     ManualSpan = 1,
-    AutoRedact = 2
+    AutoRedact = 2,
+    Trust = 3,
+    Manual = ManualSpan
 }

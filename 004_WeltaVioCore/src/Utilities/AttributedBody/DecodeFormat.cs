@@ -7,5 +7,6 @@ public enum DecodeFormat
     /// </summary>
     Unknown,
     Typedstream,
-    Bplist
+    Bplist,
+    NotTypedstream = Unknown
 }

@@ -11,4 +11,6 @@ public enum ApplyUpdateOutcome
 
     /// <summary>Nothing is staged for this channel and install method.</summary>
     NotAvailable = 2,
+    ApplyFailed = 3,
+    InProgress = Launched, NothingAvailable = NotAvailable, VerificationFailed = NotAvailable
 }

@@ -8,5 +8,6 @@ public enum StoragePathKind
     /// </summary>
     Directory = 0,
     ConfigurationFile = 1,
-    LogFile = 2
+    LogFile = 2,
+    Folder = Directory, Configuration = ConfigurationFile, Log = LogFile
 }

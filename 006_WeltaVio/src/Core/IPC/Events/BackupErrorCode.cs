@@ -38,4 +38,5 @@ public enum BackupErrorCode
     /// <summary>Probe found <c>WillEncrypt=true</c> and no
     /// passcode was supplied.</summary>
     EncryptionEnabled = 5,
+    Encrypted = EncryptionEnabled
 }

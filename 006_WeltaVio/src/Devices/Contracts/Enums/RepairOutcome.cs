@@ -33,4 +33,7 @@ public enum RepairOutcome
     /// in a bad state from another angle.
     /// </summary>
     StackWedged,
+    NoElevationAvailable,
+    RepairedRequiresReboot,
+    CompletedButServicesStillWedged = StackWedged
 }

@@ -44,4 +44,6 @@ public enum UsbmuxdHealthState
     /// component enabled.
     /// </summary>
     DriverMissing,
+    Healthy = Available, ServiceUnavailable = Unavailable, Failed = NotInstalled,
+    DeviceErrorState = DriverMissing
 }

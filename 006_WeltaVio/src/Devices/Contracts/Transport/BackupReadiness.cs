@@ -29,6 +29,7 @@ public enum BackupReadiness
     /// device has to be connected by USB first.
     /// </summary>
     WaitUsb,
+    NotReachable = WaitUsb, Disconnected = WaitUsb,
 
     /// <summary>
     /// USB-connected and trust state <c>Trusted</c>. Backup
@@ -38,6 +39,7 @@ public enum BackupReadiness
     /// state.
     /// </summary>
     Usb,
+    Ready = Usb, UsbReady = Usb, Connected = Usb,
 
     /// <summary>
     /// No USB cable, but trust state <c>Trusted</c> AND
@@ -49,6 +51,7 @@ public enum BackupReadiness
     /// no public internet.
     /// </summary>
     Wifi,
+    Attemptable = Wifi, TransportReady = Wifi, Degraded = Wifi,
 
     /// <summary>
     /// Trust either failed or hasn't been attempted this session,
@@ -58,4 +61,10 @@ public enum BackupReadiness
     /// Start, and the device card carries a passive hint.
     /// </summary>
     TrustNeeded,
+    PairedNeedsTrust = TrustNeeded, NeedsTrust = TrustNeeded, Blocked = TrustNeeded,
+    /// <summary>Not evaluated yet.</summary>
+    Transient,
+    RecentlyBackedUp,
+    /// <summary>Reachable without a cable, trust unknown: the attempt proceeds and pairs.</summary>
+    PendingPair,
 }

@@ -14,4 +14,7 @@ public enum DeviceConnectivity
     Both,
     /// <summary>No active connectivity on any transport.</summary>
     None,
+    Connected,
+    WifiHeld,
+    Network = WiFi, Disconnected = None, Offline = None
 }

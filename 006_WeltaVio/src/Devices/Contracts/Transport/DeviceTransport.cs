@@ -14,4 +14,5 @@ public enum DeviceTransport
     /// </summary>
     Usb,
     WiFi,
+    USB = Usb, UsbCable = Usb, Wifi = WiFi, Network = WiFi
 }

@@ -16,4 +16,5 @@ public enum ForgetOutcome
     Forgotten,
     /// <summary>Device rejected the forget request or did not acknowledge it.</summary>
     Failed,
+    Success = Forgotten, Error = Failed
 }

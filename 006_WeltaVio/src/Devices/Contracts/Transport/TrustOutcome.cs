@@ -45,4 +45,5 @@ public enum TrustOutcome
     /// pass; the device may come back.
     /// </summary>
     Failed,
+    Success = Trusted, NotUnlocked = NeedsUnlock, Declined = UserDenied, Error = Failed
 }

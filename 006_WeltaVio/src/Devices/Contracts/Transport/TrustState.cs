@@ -12,4 +12,5 @@ public enum TrustState
     Unknown,
     Untrusted,
     Trusted,
+    Paired = Trusted, Declined = Untrusted
 }

@@ -30,4 +30,6 @@ public enum UntrustOutcome
     Unreachable,
     /// <summary>Device rejected the untrust request.</summary>
     Failed,
+    Success = Untrusted, Released = Untrusted, NotConnected = Unreachable, NoHandleHeld = Unreachable,
+    Error = Failed
 }

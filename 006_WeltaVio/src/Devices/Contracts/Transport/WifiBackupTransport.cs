@@ -29,4 +29,5 @@ public enum WifiBackupTransport
     /// snapshot bytes stream through the bridge's relay.
     /// </summary>
     UsbmuxRelay,
+    Usbmux = UsbmuxRelay, Wifi = TcpDirect
 }

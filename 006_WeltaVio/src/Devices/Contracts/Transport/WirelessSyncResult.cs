@@ -28,4 +28,5 @@ public enum WirelessSyncResult
     /// of truth is the device's own next read.
     /// </summary>
     PreconditionUnknownProceed,
+    AlreadyEnabled = Enabled
 }

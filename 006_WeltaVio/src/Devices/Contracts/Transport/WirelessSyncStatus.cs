@@ -14,4 +14,6 @@ public enum WirelessSyncStatus
     Unknown,
     Disabled,
     Enabled,
+    Wanted,
+    Ready = Enabled, WirelessEnabled = Enabled, WirelessDisabled = Disabled
 }
