@@ -5,15 +5,6 @@ using WeltaVio.Service.Orchestration;
 
 namespace WeltaVio.Service.Components;
 
-/// <summary>Why an update install is paused.</summary>
-public enum UpdateRefusalCause
-{
-    BackupInFlight,
-    ExtractionInFlight,
-    ExportInFlight,
-    ShellTooYoung,
-}
-
 /// <summary>Typed reason an install must wait: a cause for branching plus operator copy the shell can log or surface verbatim.</summary>
 public record UpdateRefusal(UpdateRefusalCause Cause, string Message);
 
