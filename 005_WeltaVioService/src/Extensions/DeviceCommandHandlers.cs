@@ -17,8 +17,9 @@ using WeltaVio.Service.Infrastructure;
 using WeltaVio.Service.Interfaces.Orchestration;
 using WeltaVio.Service.Orchestration;
 using Serilog;
+using WeltaVio.Service.Extensions;
 
-namespace WeltaVio.Service.Extensions;
+namespace WeltaVio.Service.IPC.Handlers;
 
 internal static class DeviceCommandHandlers
 {

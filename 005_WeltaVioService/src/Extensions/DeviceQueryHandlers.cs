@@ -16,8 +16,9 @@ using WeltaVio.Service.Infrastructure;
 using WeltaVio.Service.Interfaces;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
+using WeltaVio.Service.Extensions;
 
-namespace WeltaVio.Service.Extensions;
+namespace WeltaVio.Service.IPC.Handlers;
 
 /// <summary>
 /// Query handlers for device status and backup history.

@@ -3,8 +3,9 @@ using WeltaVio.Core.Interfaces;
 using WeltaVio.Core.IPC.Messages.Requests;
 using WeltaVio.Core.Utilities;
 using WeltaVio.Service.Infrastructure;
+using WeltaVio.Service.Extensions;
 
-namespace WeltaVio.Service.Extensions;
+namespace WeltaVio.Service.IPC.Handlers;
 
 internal static class InfrastructureHandlers
 {

@@ -7,8 +7,9 @@ using WeltaVio.Core.Models;
 using WeltaVio.Core.Utilities.AttributedBody;
 using WeltaVio.Service.Infrastructure;
 using WeltaVio.Service.Interfaces;
+using WeltaVio.Service.Extensions;
 
-namespace WeltaVio.Service.Extensions;
+namespace WeltaVio.Service.IPC.Handlers;
 
 internal static class IntegrityQueryHandlers
 {

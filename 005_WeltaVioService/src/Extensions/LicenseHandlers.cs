@@ -3,8 +3,9 @@ using WeltaVio.Core.IPC.Messages.Requests;
 using WeltaVio.Core.Models;
 using WeltaVio.Service.Infrastructure;
 using WeltaVio.Service.Licensing;
+using WeltaVio.Service.Extensions;
 
-namespace WeltaVio.Service.Extensions;
+namespace WeltaVio.Service.IPC.Handlers;
 
 /// <summary>
 /// Handler endpoints for the GUI's license-redemption flow.

@@ -9,8 +9,9 @@ using WeltaVio.Service.Interfaces;
 using WeltaVio.Service.Models;
 using WeltaVio.Service.Services;
 using WeltaVio.Service.Thumbnails;
+using WeltaVio.Service.Extensions;
 
-namespace WeltaVio.Service.Extensions;
+namespace WeltaVio.Service.IPC.Handlers;
 
 /// <summary>
 /// Request handlers for the message query endpoints: chats / messages / search / attachments.

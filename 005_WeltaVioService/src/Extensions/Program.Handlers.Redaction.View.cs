@@ -4,8 +4,9 @@ using WeltaVio.Core.Interfaces.Redaction;
 using WeltaVio.Core.Models.Dtos.Redaction;
 using WeltaVio.Core.Models.Redaction;
 using WeltaVio.Service.Infrastructure;
+using WeltaVio.Service.Extensions;
 
-namespace WeltaVio.Service.Extensions;
+namespace WeltaVio.Service.IPC.Handlers;
 
 /// <summary>
 /// Request handlers for the redaction-view + rule + resolution surface

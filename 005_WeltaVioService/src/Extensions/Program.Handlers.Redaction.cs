@@ -2,8 +2,9 @@ using Microsoft.AspNetCore.Http;
 using WeltaVio.Core.IPC.Messages.Requests.Redaction;
 using WeltaVio.Core.Interfaces.Redaction;
 using WeltaVio.Service.Infrastructure;
+using WeltaVio.Service.Extensions;
 
-namespace WeltaVio.Service.Extensions;
+namespace WeltaVio.Service.IPC.Handlers;
 
 /// <summary>
 /// Request handlers for the auto-redact feature (<c>AutoRedactString</c>

@@ -6,8 +6,9 @@ using WeltaVio.Core.IPC.Messages.Requests;
 using WeltaVio.Core.Models;
 using WeltaVio.Service.Infrastructure;
 using WeltaVio.Service.Interfaces.Orchestration;
+using WeltaVio.Service.Extensions;
 
-namespace WeltaVio.Service.Extensions;
+namespace WeltaVio.Service.IPC.Handlers;
 
 /// <summary>
 /// Settings read and write handlers for the UI. Update validates and moves storage before
