@@ -39,3 +39,23 @@ public sealed class LogExceptionAttribute : Attribute
         ParameterNames = parameterNames ?? Array.Empty<string>();
     }
 }
+
+/// <summary>
+/// The same as <see cref="LogExceptionAttribute"/>, naming <typeparamref name="T"/> as the logging category.
+/// </summary>
+[AttributeUsage(AttributeTargets.Method, Inherited = false, AllowMultiple = false)]
+public sealed class LogExceptionAttribute<T> : Attribute
+{
+    public string[] ParameterNames { get; }
+
+    public string? CustomOperationName { get; set; }
+
+    public string? SuccessMessage { get; set; }
+
+    public LogLevel SuccessLogLevel { get; set; } = LogLevel.Debug;
+
+    public LogExceptionAttribute(params string[] parameterNames)
+    {
+        ParameterNames = parameterNames ?? Array.Empty<string>();
+    }
+}

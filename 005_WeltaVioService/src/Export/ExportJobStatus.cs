@@ -11,5 +11,8 @@ public enum ExportJobStatus
     Running,
     Complete,
     Failed,
-    Cancelled
+    Cancelled,
+
+    /// <summary>The name the job registry uses for a job not started yet.</summary>
+    Queued = Pending
 }

@@ -202,10 +202,10 @@ public sealed class ExportRequestHydrator
             : ExportPageSize;
         var messages = await _messageRepository.GetMessagesByConversationAsync(
             chatId: chatId,
-            cursorSentUtc: null,
-            count: fetchCount,
-            fromUtc: filterFrom,
-            toUtc: filterTo,
+            beforeDate: null,
+            pageSize: fetchCount,
+            filterFrom: filterFrom,
+            filterTo: filterTo,
             includeDeleted: template.IncludeDeletedMessages,
             includeUnsent: template.IncludeUnsentMessages).ConfigureAwait(false);
         // Turns the newest-first page into oldest-first order in place. The reaction, attachment,

@@ -25,7 +25,7 @@ public sealed record PreviewCacheEntry(
         = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 }
 
-public interface IPreviewRenderCache
+public interface IPreviewRenderCache : ICache<string, PreviewCacheEntry>
 {
     /// <summary>Stores <c>pdfBytes</c> and returns the new preview's opaque id.</summary>
     string Store(

@@ -96,7 +96,7 @@ public class AttachmentExtractor : ComponentBase, IAttachmentExtractor
         _progressReporter = progressReporter;
 
         var exePath = AppDomain.CurrentDomain.BaseDirectory;
-        var ffmpegPath = Path.Combine(exePath, "FFmpeg", "bin");
+        var ffmpegPath = Path.Combine(exePath, "ffmpeg", "bin");
 
         // This sets the process-wide FFMpegCore options, and every construction reapplies it.
         // FFProbe calls anywhere in the process then resolve binaries from this folder.

@@ -331,9 +331,9 @@ public sealed class ContentResolver
         }
 
         BalloonRenderDiagnostic diagnostic = default;
-        // The renderer fills the diagnostic through ref; it is read only when the payload is
+        // The renderer fills the diagnostic through out; it is read only when the payload is
         // declined.
-        if (_balloonImageRenderer.Classify(balloonBundleId, payloadData, ref diagnostic))
+        if (_balloonImageRenderer.Classify(balloonBundleId, payloadData, out diagnostic))
         {
             return (true, null);
         }

@@ -109,9 +109,9 @@ public sealed class IntegrityReAuditor : ComponentBase, IIntegrityReAuditor
             healedMessageIds.Count, unresolved.Count, affectedChatIds.Count, stillUnresolved);
 
         return new IntegrityReAuditResult(
-            ScannedRows: unresolved.Count,
-            HealedRows: healedMessageIds.Count,
-            StillUnresolvedRows: stillUnresolved,
+            ScannedCount: unresolved.Count,
+            HealedCount: healedMessageIds.Count,
+            RemainingUnresolvedCount: stillUnresolved,
             AffectedChatIds: affectedChatIds);
     }
 

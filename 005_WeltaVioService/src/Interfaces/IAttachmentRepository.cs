@@ -19,19 +19,19 @@ public interface IAttachmentRepository
     /// <summary>
     /// Returns the five dimension columns for one attachment, or <c>null</c> if no row matches.
     /// </summary>
-    Task<(int? width, int? height, int? pixelWidth, int? pixelHeight, int? durationMs)?>
+    Task<(int? Width, int? Height, int? RotatedWidth, int? RotatedHeight, int? Rotation)?>
         GetExistingDimensionsAsync(string udid, string attachmentId);
 
     /// <summary>
     /// Bulk hydration read: returns the five dimension columns for every attachment row in a single query, keyed by attachmentId.
     /// </summary>
-    Task<Dictionary<string, (int? width, int? height, int? pixelWidth, int? pixelHeight, int? durationMs)>>
+    Task<Dictionary<string, (int? Width, int? Height, int? RotatedWidth, int? RotatedHeight, int? Rotation)>>
         GetAllExistingDimensionsAsync(string udid);
 
     /// <summary>
-    /// Returns the content id and Live Photo markers of every stored attachment, keyed by attachmentId.
+    /// Returns the local file path and Live Photo markers of every stored attachment, keyed by attachmentId.
     /// </summary>
-    Task<Dictionary<string, (string contentId, Service.Extraction.LivePhotoClassifier.LivePhotoMarkers markers)>>
+    Task<Dictionary<string, (string? localFilePath, Service.Extraction.LivePhotoClassifier.LivePhotoMarkers markers)>>
         GetAllExistingLivePhotoMarkersAsync(string udid);
 
     /// <summary>

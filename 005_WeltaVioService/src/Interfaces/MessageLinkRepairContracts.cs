@@ -5,7 +5,7 @@ namespace WeltaVio.Service.Interfaces;
 /// </summary>
 public readonly record struct AttachmentLinkResult(
     AttachmentLinkStatus Status,
-    string? LocalPath)
+    string? LocalPath = null)
 {
     /// <summary>
     /// True only when the attachment is linked to a local file.

@@ -55,7 +55,7 @@ internal sealed class AutoRedactApplier
         // Makes sure a default view exists, so a chat with no views still gets the rule in at
         // least one view.
         await _viewService.EnsureDefaultViewAsync(chatId, cancellationToken).ConfigureAwait(false);
-        IReadOnlyList<RedactionView> views = await _viewService.ListViewsAsync(chatId, includeDeleted: false, cancellationToken).ConfigureAwait(false);
+        IReadOnlyList<RedactionView> views = await _viewService.ListViewsAsync(chatId, includeArchived: false, cancellationToken).ConfigureAwait(false);
 
         // A single timestamp shared by every rule, so all rules from one apply carry the same
         // CreatedAt and updated time.
@@ -70,7 +70,7 @@ internal sealed class AutoRedactApplier
                 Pattern: plaintext,
                 WholeWord: row.WholeWord,
                 CaseInsensitive: row.CaseInsensitive,
-                IsAutoRedact: true,
+                Enabled: true,
                 CreatedAt: now,
                 now);
 

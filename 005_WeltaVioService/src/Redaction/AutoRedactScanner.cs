@@ -60,7 +60,7 @@ internal sealed class AutoRedactScanner
         foreach (Match match in regex.Matches(text))
         {
             output.Add(new AutoRedactMatch(
-                AutoRedactStringId: stringId,
+                StringId: stringId,
                 MessageId: messageId,
                 Start: match.Index,
                 End: match.Index + match.Length,

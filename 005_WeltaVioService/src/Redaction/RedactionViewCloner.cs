@@ -52,7 +52,7 @@ internal static class RedactionViewCloner
 				CaseInsensitive: sourceRule.CaseInsensitive,
 				Enabled: sourceRule.Enabled,
 				CreatedAt: now,
-				ModifiedAt: now);
+				UpdatedAt: now);
 			// Inserts run one by one with no transaction in this method, so a failure or
 			// cancellation partway leaves the new view partially filled.
 			await repository.InsertRuleAsync(cloneRule, cancellationToken).ConfigureAwait(false);
@@ -91,7 +91,7 @@ internal static class RedactionViewCloner
 				MessageId: sourceSpan.MessageId,
 				SpanStart: sourceSpan.SpanStart,
 				SpanEnd: sourceSpan.SpanEnd,
-				MarkedAt: now);
+				CreatedAt: now);
 			await repository.InsertManualSpanAsync(cloneSpan, cancellationToken).ConfigureAwait(false);
 		}
 
@@ -103,7 +103,7 @@ internal static class RedactionViewCloner
 				WholeId: Guid.NewGuid().ToString(),
 				ViewId: newViewId,
 				MessageId: sourceWhole.MessageId,
-				MarkedAt: now);
+				CreatedAt: now);
 			await repository.InsertWholeMessageAsync(cloneWhole, cancellationToken).ConfigureAwait(false);
 		}
 

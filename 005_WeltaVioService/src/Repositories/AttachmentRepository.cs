@@ -2,7 +2,7 @@ using Microsoft.Data.Sqlite;
 using WeltaVio.Core.Attributes;
 using WeltaVio.Core.Enums;
 using WeltaVio.Service.Extensions;
-using WeltaVio.Service.Extraction.LivePhotoClassifier;
+using static WeltaVio.Service.Extraction.LivePhotoClassifier;
 using WeltaVio.Service.Interfaces;
 using WeltaVio.Service.Models;
 
@@ -217,7 +217,7 @@ namespace WeltaVio.Service.Repositories
         /// Maps AttachmentId to FilePath and live-photo flags for rows not marked deleted. The
         /// stored int is cast straight to LivePhotoVariation.
         /// </summary>
-        public async Task<Dictionary<string, (string? FilePath, LivePhotoMarkers Markers)>> GetAllExistingLivePhotoMarkersAsync(string udid)
+        public async Task<Dictionary<string, (string? localFilePath, LivePhotoMarkers markers)>> GetAllExistingLivePhotoMarkersAsync(string udid)
         {
             if (string.IsNullOrWhiteSpace(udid))
             {
@@ -247,7 +247,7 @@ namespace WeltaVio.Service.Repositories
                 )
             );
 
-            var dictionary = new Dictionary<string, (string? FilePath, LivePhotoMarkers Markers)>();
+            var dictionary = new Dictionary<string, (string? localFilePath, LivePhotoMarkers markers)>();
             foreach (var result in results)
             {
                 dictionary[result.AttachmentId] = (result.FilePath, result.Markers);

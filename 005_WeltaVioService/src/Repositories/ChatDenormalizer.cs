@@ -42,7 +42,7 @@ public sealed class ChatDenormalizer : Repository, IChatDenormalizer
               AND EXISTS (
                 SELECT 1 FROM Chat_Contact cc
                 WHERE cc.ChatId = Chats.ChatId
-              )", cancellationToken, timeoutSeconds: 120);
+              )", cancellationToken, commandTimeout: 120);
     }
 
     /// <summary>
@@ -74,7 +74,7 @@ public sealed class ChatDenormalizer : Repository, IChatDenormalizer
               AND EXISTS (
                 SELECT 1 FROM Messages
                 WHERE ChatId = Chats.ChatId AND IsDeleted = 0
-              )", cancellationToken, timeoutSeconds: 120);
+              )", cancellationToken, commandTimeout: 120);
     }
 
     /// <summary>
@@ -105,7 +105,7 @@ public sealed class ChatDenormalizer : Repository, IChatDenormalizer
             )
             WHERE IsGroup = 1
               AND HasCustomName = 0
-              AND EXISTS (SELECT 1 FROM Chat_Contact WHERE ChatId = Chats.ChatId)", cancellationToken, timeoutSeconds: 120);
+              AND EXISTS (SELECT 1 FROM Chat_Contact WHERE ChatId = Chats.ChatId)", cancellationToken, commandTimeout: 120);
     }
 
     /// <summary>
@@ -164,7 +164,7 @@ public sealed class ChatDenormalizer : Repository, IChatDenormalizer
                             m.ServiceType,
                             m.MessageDate,
                             CASE WHEN m.AttachmentCount > 0 THEN 1 ELSE 0 END AS HasAttachment,
-                            {AttachmentPreviewSql.PreviewCaseExpression("m", withContentColumn: true, roleWord: "[No content]")} AS ContentPreview,
+                            {AttachmentPreviewSql.PreviewCaseExpression("m", includeGroupEventBranch: true, fallback: "[No content]")} AS ContentPreview,
                             ROW_NUMBER() OVER (PARTITION BY m.ChatId ORDER BY m.MessageDate DESC) AS rn
                         FROM Messages m
                         WHERE m.IsDeleted = 0
@@ -254,7 +254,7 @@ public sealed class ChatDenormalizer : Repository, IChatDenormalizer
             ) THEN 1
             ELSE 0
         END;
-    ", cancellationToken, timeoutSeconds: 60);
+    ", cancellationToken, commandTimeout: 60);
     }
 
     /// <summary>

@@ -1,3 +1,9 @@
+using Microsoft.Data.Sqlite;
+using WeltaVio.Core.Attributes;
+using WeltaVio.Core.Infrastructure;
+using WeltaVio.Service.Interfaces;
+using WeltaVio.Service.Models;
+
 namespace WeltaVio.Service.Repositories;
 
 /// <summary>

@@ -1,3 +1,7 @@
+using Microsoft.Data.Sqlite;
+using WeltaVio.Core.Infrastructure;
+using WeltaVio.Service.Models;
+
 namespace WeltaVio.Service.Repositories;
 
 /// <summary>

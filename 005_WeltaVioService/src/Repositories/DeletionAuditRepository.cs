@@ -2,6 +2,7 @@ using Microsoft.Data.Sqlite;
 using WeltaVio.Core.Attributes;
 using WeltaVio.Service.Interfaces;
 using WeltaVio.Service.Models;
+using WeltaVio.Service.Extensions;
 
 namespace WeltaVio.Service.Repositories;
 

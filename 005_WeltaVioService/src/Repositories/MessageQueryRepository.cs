@@ -13,6 +13,7 @@ using WeltaVio.Service.Caching;
 using WeltaVio.Service.Infrastructure;
 using WeltaVio.Service.Interfaces;
 using WeltaVio.Service.Models;
+using WeltaVio.Service.Repositories.Queries;
 
 namespace WeltaVio.Service.Repositories;
 

@@ -750,7 +750,7 @@ public class MessageRepository : Repository, IMessageRepository
     /// <param name="cancellationToken">Cancellation token</param>
     /// <returns>Tuple of (classic reactions updated, iOS 18 reactions updated)</returns>
     [LogException]
-    public async Task<(int classicCount, int ios18Count)> AggregateReactionsAsync(string udid, CancellationToken cancellationToken)
+    public async Task<(int reactionRows, int stickerRows)> AggregateReactionsAsync(string udid, CancellationToken cancellationToken)
     {
         return await WithConnectionAsync(async connection =>
         {
@@ -1303,7 +1303,7 @@ public class MessageRepository : Repository, IMessageRepository
     }
 
     /// <inheritdoc />
-    public async Task<List<(string MessageId, string Content)>> GetMessagesNeedingLinkPreviewImageAsync(
+    public async Task<List<(string MessageId, string PayloadPath)>> GetMessagesNeedingLinkPreviewImageAsync(
         CancellationToken cancellationToken)
     {
         await using var _ = await AcquireConnectionLockAsync(cancellationToken);

@@ -279,7 +279,7 @@ public class Repository : ComponentBase, IDisposable
         return results;
     }
 
-    protected async Task<List<T>> ExecuteReaderAsync<T>(SqliteCommand command, string queryName, Func<SqliteDataReader, T> map, CancellationToken cancellationToken)
+    protected async Task<List<T>> ExecuteReaderAsync<T>(SqliteCommand command, string queryName, Func<SqliteDataReader, T> map, CancellationToken cancellationToken = default)
     {
         var started = LogQueryStarting(command, queryName);
         var results = new List<T>();
@@ -305,7 +305,7 @@ public class Repository : ComponentBase, IDisposable
         }
     }
 
-    protected async Task<T?> ExecuteSingleAsync<T>(SqliteCommand command, string queryName, Func<SqliteDataReader, T> map, CancellationToken cancellationToken)
+    protected async Task<T?> ExecuteSingleAsync<T>(SqliteCommand command, string queryName, Func<SqliteDataReader, T> map, CancellationToken cancellationToken = default)
     {
         var started = LogQueryStarting(command, queryName);
         var reader = await command.ExecuteReaderAsync(cancellationToken);
@@ -324,7 +324,7 @@ public class Repository : ComponentBase, IDisposable
         }
     }
 
-    protected async Task<int> ExecuteNonQueryAsync(SqliteCommand command, string queryName, CancellationToken cancellationToken)
+    protected async Task<int> ExecuteNonQueryAsync(SqliteCommand command, string queryName, CancellationToken cancellationToken = default)
     {
         var started = LogQueryStarting(command, queryName);
         int rowsAffectedCount = await command.ExecuteNonQueryAsync(cancellationToken);
@@ -332,7 +332,7 @@ public class Repository : ComponentBase, IDisposable
         return rowsAffectedCount;
     }
 
-    protected async Task<object> ExecuteScalarAsync(SqliteCommand command, string queryName, CancellationToken cancellationToken)
+    protected async Task<object> ExecuteScalarAsync(SqliteCommand command, string queryName, CancellationToken cancellationToken = default)
     {
         var started = LogQueryStarting(command, queryName);
         object result = await command.ExecuteScalarAsync(cancellationToken);

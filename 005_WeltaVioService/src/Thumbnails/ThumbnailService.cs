@@ -383,7 +383,7 @@ public sealed class ThumbnailService : IThumbnailService
         var pathResolver = scope.ServiceProvider.GetRequiredService<IDevicePathResolver>();
         accessor.Current = new DeviceContext
         {
-            Device = new Devices.Contracts.Models.Device
+            Device = new global::WeltaVio.Devices.Contracts.Models.Device
             {
                 Udid = udid,
                 DatabasePath = pathResolver.GetDatabasePath(udid),

@@ -8,5 +8,9 @@ public enum ThumbnailStatus
     /// Separate from Unavailable so a source that cannot be decoded is reported apart from a
     /// missing one.
     /// </summary>
-    DecodeFailed
+    DecodeFailed,
+
+    /// <summary>Names callers use for <see cref="Ready"/>.</summary>
+    Ok = Ready,
+    OK = Ready
 }
