@@ -224,7 +224,7 @@ public sealed class UsbTrustRefreshCoordinator : ComponentBase, IHostedService, 
                 if (showConnectedToast)
                 {
                     await _notifications.SendInfoNotificationAsync(
-                        "Trust re-established", "Wi-Fi backups can resume for this device.").ConfigureAwait(false);
+                        "Trust re-established", "Wi-Fi backups can resume for this device.", NotificationMode.Toast).ConfigureAwait(false);
                 }
             }
             else

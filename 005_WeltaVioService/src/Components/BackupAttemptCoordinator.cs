@@ -153,10 +153,10 @@ internal sealed class BackupAttemptCoordinator
     /// completed-result builder comes from <see cref="BackupOutcomeAssembler"/>.
     /// </summary>
     private BackupResumeReentry BuildResumeReentry() =>
-        new(AttemptResume: RunBackupWithDeviceLockResumeAsync,
+        new(RunResumeAsync: RunBackupWithDeviceLockResumeAsync,
             ClearWifiVersionExchangePin: _wifiResumeHandler.ClearWifiVersionExchangePin,
             MarkWifiVersionExchangeCapable: _wifiResumeHandler.MarkWifiVersionExchangeCapable,
-            MakeCompleted: _outcomeAssembler.BuildCompletedAfterFinishedTailResult);
+            BuildCompletedAfterFinishedTail: _outcomeAssembler.BuildCompletedAfterFinishedTailResult);
 
     /// <summary>
     /// Success-race-then-resume: await the success indicator; if it lands in the window resolve Completed,

@@ -32,4 +32,5 @@ internal enum BackupTransport
     /// </summary>
     Usb,
     WiFi,
+    Wireless = WiFi,
 }

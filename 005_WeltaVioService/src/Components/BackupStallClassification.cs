@@ -11,20 +11,3 @@ internal interface IBackupStallClassifier
     /// </summary>
     StallVerdict Classify(in StallInputs inputs, in StallThresholds thresholds, bool budgetExhausted);
 }
-
-internal enum StallKind
-{
-    None,
-    InterMessageStall,
-    InProgressStall,
-}
-
-internal enum StallRecoveryAction
-{
-    None,
-    /// <summary>
-    /// The session is reconnected and then resumed rather than restarted.
-    /// </summary>
-    ReconnectAndResume,
-    BudgetExhausted,
-}

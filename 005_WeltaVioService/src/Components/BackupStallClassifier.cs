@@ -24,14 +24,6 @@ namespace WeltaVio.Service.Components
     // gate cleared, before a stall is reported.
     internal readonly record struct StallThresholds(TimeSpan InactivityTimeout);
 
-    // Transport the backup runs over.
-    internal enum BackupTransport
-    {
-        WiFi = 0,
-        USB = 1,
-        Unknown = 2,
-    }
-
     // What the classifier decided about the attempt's activity. None = no stall
     // (gate closed, bytes moving, or silence below the threshold); ComponentEvent =
     // component-event absence stall; SnapshotFinished = the same absence after the

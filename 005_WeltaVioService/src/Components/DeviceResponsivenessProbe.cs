@@ -43,7 +43,7 @@ internal sealed class DeviceResponsivenessProbe : ComponentBase, IDeviceResponsi
             return DeviceResponsivenessVerdict.Gone;
 
         var responsive = await _lockdownResponsive(udid, cancellationToken).ConfigureAwait(false);
-        return responsive ? DeviceResponsivenessVerdict.Responsive : DeviceResponsivenessVerdict.Wedged;
+        return responsive ? DeviceResponsivenessVerdict.Ready : DeviceResponsivenessVerdict.LockdownWedged;
     }
 
     private static async Task<bool> IsLockdownResponsiveAsync(

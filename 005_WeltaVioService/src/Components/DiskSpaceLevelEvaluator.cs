@@ -205,9 +205,9 @@ public sealed class DiskSpaceLevelEvaluator : ComponentBase, IDiskSpaceLevelEval
 
         await _notifications.SendInfoNotificationAsync(
             title: title,
-            body: body,
-            notificationMode: mode,
-            notificationTag: NotificationTag,
+            message: body,
+            mode: mode,
+            tag: NotificationTag,
             cancellationToken: cancellationToken).ConfigureAwait(false);
     }
 

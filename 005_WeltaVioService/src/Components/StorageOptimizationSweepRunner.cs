@@ -209,7 +209,7 @@ internal sealed class StorageOptimizationSweepRunner
                 context.Progress.Report(new BackupProgress
                 {
                     Device = context.Device,
-                    State = Devices.Contracts.Models.DeviceState.OptimizingStorage,
+                    State = global::WeltaVio.Devices.Contracts.Models.DeviceState.OptimizingStorage,
                     PercentComplete = (int)(rowsProcessed * 100 / totalRows),
                     CurrentFile = $"{domain}/{relativePath}",
                     IsOverallProgress = true

@@ -94,12 +94,12 @@ public class StorageOptimizationSweeper : ComponentBase, IStorageOptimizationSwe
             // The sweep tallies DISCOVERED savings, so its figures go into the
             // Sweep* fields; the applied totals start at zero here.
             var summary = new StorageOptimizationSummary(
-                BytesSaved: 0,
-                FilesStubbed: 0,
+                MidBackupBytesSaved: 0,
+                MidBackupFilesStubbed: 0,
                 SweepBytesSaved: sweepResult.SweepBytesSaved,
                 SweepFilesStubbed: sweepResult.SweepFilesStubbed,
-                UnoptimizedBytes: sweepResult.UnoptimizedBytes,
-                ActualBytes: sweepResult.ActualBytes,
+                UnoptimizedSizeBytes: sweepResult.UnoptimizedBytes,
+                ActualSizeBytes: sweepResult.ActualBytes,
                 DomainBreakdown: sweepResult.DomainBreakdown
             );
 

@@ -5,7 +5,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Hosting;
 using WeltaVio.Devices.Contracts.Models;
 using WeltaVio.Core.Models;
-using WeltaVio.Core.Environment;
 using WeltaVio.Core.Infrastructure;
 using WeltaVio.Core.Interfaces;
 using WeltaVio.Core.Interfaces.Orchestration;
@@ -193,7 +192,7 @@ public sealed class BackupOrchestrator : ComponentBase, IBackupOrchestrator
 
             // Touch once right before the fire.
             _repository.UpdateLastAccess(stateKey);
-            await stateMachineAccess.Value.StateMachine.FireAsync(DeviceTrigger.StartBackup);
+            await stateMachineAccess.Value.stateMachine.FireAsync(DeviceTrigger.StartBackup);
 
             LogInfo(device, "Backup started, waiting for completion");
 
@@ -251,7 +250,7 @@ public sealed class BackupOrchestrator : ComponentBase, IBackupOrchestrator
 
             // Touch once right before the fire.
             _repository.UpdateLastAccess(stateKey);
-            await stateMachineAccess.Value.StateMachine.FireAsync(DeviceTrigger.Cancel);
+            await stateMachineAccess.Value.stateMachine.FireAsync(DeviceTrigger.Cancel);
 
             LogInfo(device, "Backup cancellation requested");
         }

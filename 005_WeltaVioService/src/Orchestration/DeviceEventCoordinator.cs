@@ -440,8 +440,9 @@ public sealed class DeviceEventCoordinator : ComponentBase, IDeviceEventCoordina
         try
         {
             // Get current user SID - handle disposal of WindowsIdentity
-            using var identity = WindowsIdentity.GetCurrent();
-            string? userSid = identity.User?.Value;
+            // Same identity BearerTokenAuthHandler gives callers: the SID on Windows, the user name elsewhere.
+            using var identity = OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent() : null;
+            string? userSid = identity is null ? Environment.UserName : identity.User?.Value;
 
             if (string.IsNullOrEmpty(userSid))
             {
@@ -491,7 +492,7 @@ public sealed class DeviceEventCoordinator : ComponentBase, IDeviceEventCoordina
     {
         // A Wi-Fi attach leaves SerialNumber empty, so only a USB device with a serial counts as
         // enriched.
-        return device.Transport == Devices.Contracts.Transport.DeviceTransport.Usb &&
+        return device.Transport == global::WeltaVio.Devices.Contracts.Transport.DeviceTransport.Usb &&
                !string.IsNullOrWhiteSpace(device.SerialNumber);
     }
 
@@ -528,13 +529,13 @@ public sealed class DeviceEventCoordinator : ComponentBase, IDeviceEventCoordina
             // promise is disabled. When experimental.network_backup_enabled is false, suppress the
             // whole Wi-Fi auto-backup dispatch (pin check first, then the flag case). USB-arrival
             // auto-dispatch is unaffected — USB is the supported trunk. Mirrors the settled-Wi-Fi gate.
-            if (device.Transport != Devices.Contracts.Transport.DeviceTransport.Usb && _wifiPinGate.IsWifiAutoDispatchPinned(device.Udid))
+            if (device.Transport != global::WeltaVio.Devices.Contracts.Transport.DeviceTransport.Usb && _wifiPinGate.IsWifiAutoDispatchPinned(device.Udid))
             {
                 LogInfo(device, "Auto-backup suppressed — device is pinned to USB for Wi-Fi backups (#2066/#2083); USB and explicit Wi-Fi backups still proceed");
                 return;
             }
 
-            if (device.Transport != Devices.Contracts.Transport.DeviceTransport.Usb
+            if (device.Transport != global::WeltaVio.Devices.Contracts.Transport.DeviceTransport.Usb
                 && !config.Experimental.NetworkBackupEnabled)
             {
                 LogInfo(device, "Auto-backup suppressed — network (Wi-Fi) backup is experimental and disabled; raising enable-in-Settings toast (#2432)");
@@ -676,7 +677,7 @@ public sealed class DeviceEventCoordinator : ComponentBase, IDeviceEventCoordina
 
         // Only the edge from any non-Ready value to Ready continues; a repeated Ready snapshot
         // returns here.
-        if (currentReadiness != BackupReadiness.Ready || previousReadiness == BackupReadiness.Ready)
+        if (currentReadiness != BackupReadiness.Wifi || previousReadiness == BackupReadiness.Wifi)
         {
             return;
         }

@@ -242,6 +242,27 @@ public sealed class ExtractionProgressReporter : ComponentBase, IExtractionProgr
     }
 
     /// <inheritdoc />
+    public void UpdateSnapshotAggregate(string deviceUdid, DeviceState state, double aggregatePercent, string? subPhase = null)
+    {
+        // Only the heartbeat's snapshot of the same state moves; nothing is sent here.
+        if (!_lastBroadcast.TryGetValue(deviceUdid, out var last) || last.progress.State != state)
+            return;
+
+        _lastBroadcast[deviceUdid] = (last.device, new ExtractionProgress
+        {
+            DeviceUdid = last.progress.DeviceUdid,
+            State = state,
+            PercentComplete = Math.Min(aggregatePercent, COMPLETION_PERCENT),
+            OperationType = last.progress.OperationType,
+            CurrentItem = subPhase ?? last.progress.CurrentItem,
+            ItemsProcessed = last.progress.ItemsProcessed,
+            TotalItems = last.progress.TotalItems,
+            ElapsedTime = last.progress.ElapsedTime,
+            EstimatedTimeRemaining = last.progress.EstimatedTimeRemaining
+        });
+    }
+
+    /// <inheritdoc />
     public void ResetForDevice(Device device)
     {
         ArgumentNullException.ThrowIfNull(device);

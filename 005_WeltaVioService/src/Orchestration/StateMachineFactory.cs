@@ -30,7 +30,12 @@ public class StateMachineFactory : ComponentBase
     private static readonly IReadOnlySet<DeviceState> UnconfiguredStateAllowlist = new HashSet<DeviceState>
     {
         // `Paused` has no handler and no transition in this file targets it.
-        DeviceState.Paused
+        DeviceState.Paused,
+        // No stage extracts link-preview images (attachments cover them); the others are states
+        // other parts show, which no machine state means.
+        DeviceState.Extracting_LinkPreviewImages, DeviceState.Unknown, DeviceState.DataUsedUp,
+        DeviceState.RestoreRequired, DeviceState.BackupCancelling, DeviceState.Unauthorized,
+        DeviceState.Exporting, DeviceState.Exported
     };
     public StateMachineFactory(
         IServiceScopeFactory serviceScopeFactory,
@@ -191,6 +196,8 @@ public class StateMachineFactory : ComponentBase
     {
         machine.Configure(DeviceState.ExtractingContacts)
             .OnEntryAsync(async () => await HandleStateAsync<ExtractingContactsStateHandler>(device.Udid, deviceContext))
+            // The handler reports failures through FireErrorTriggerAsync (DeviceError).
+            .Permit(DeviceTrigger.Error, DeviceState.Error)
             .Permit(DeviceTrigger.ExtractionStageComplete, DeviceState.ExtractingChats)
             .Permit(DeviceTrigger.ExtractionFailed, DeviceState.Error)
             .Permit(DeviceTrigger.Cancel, DeviceState.Cancelled);
@@ -198,6 +205,8 @@ public class StateMachineFactory : ComponentBase
 
         machine.Configure(DeviceState.ExtractingChats)
             .OnEntryAsync(async () => await HandleStateAsync<ExtractingChatsStateHandler>(device.Udid, deviceContext))
+            // The handler reports failures through FireErrorTriggerAsync (DeviceError).
+            .Permit(DeviceTrigger.Error, DeviceState.Error)
             .Permit(DeviceTrigger.ExtractionStageComplete, DeviceState.ExtractingMessages)
             .Permit(DeviceTrigger.ExtractionFailed, DeviceState.Error)
             .Permit(DeviceTrigger.Cancel, DeviceState.Cancelled);
@@ -247,6 +256,8 @@ public class StateMachineFactory : ComponentBase
 
         machine.Configure(DeviceState.ExtractingDatabaseOptimization)
             .OnEntryAsync(async () => await HandleStateAsync<ExtractingDatabaseOptimizationStateHandler>(device.Udid, deviceContext))
+            // The handler reports failures through FireErrorTriggerAsync (DeviceError).
+            .Permit(DeviceTrigger.Error, DeviceState.Error)
             .Permit(DeviceTrigger.ExtractionStageComplete, DeviceState.ExtractionComplete)
             .Permit(DeviceTrigger.ExtractionFailed, DeviceState.Error)
             .Permit(DeviceTrigger.Cancel, DeviceState.Cancelled);

@@ -68,7 +68,7 @@ public sealed class StateMachineRepository : ComponentBase, IStateMachineReposit
         LogDebug("Stored state machine for device {DeviceUdid}", udid);
     }
 
-    public (StateMachine<DeviceState, DeviceTrigger> Machine, DateTime LastUpdated)? GetStateMachine(string udid)
+    public (StateMachine<DeviceState, DeviceTrigger> stateMachine, DateTime lastAccess)? GetStateMachine(string udid)
     {
         if (string.IsNullOrWhiteSpace(udid))
             throw new ArgumentException("UDID cannot be null or empty", nameof(udid));

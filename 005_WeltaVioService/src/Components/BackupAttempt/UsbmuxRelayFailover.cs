@@ -105,8 +105,8 @@ internal sealed class UsbmuxRelayFailover : ComponentBase, IUsbmuxRelayFailover
             // Runs exactly one resume; the catch below restores the transport instead of retrying.
             await reentry.RunResumeAsync(
                 ctx, state, relayResumeCts, relayReconnectListenerCts, cancellationToken,
-                allowLockdownFreshMode: true,
-                repoliceRecordUdids: false).ConfigureAwait(false);
+                true,
+                false).ConfigureAwait(false);
             _log.LogInfo(device,
                 "usbmux Network-relay Wi-Fi backup SUCCEEDED — the device works over Wi-Fi via the relay; NOT pinning to USB and keeping the relay as its Wi-Fi transport (#2070)");
             // The relay proved the device Wi-Fi-capable: clear the pin and mark it capable.

@@ -174,7 +174,7 @@ internal sealed class WifiTransportResumeHandler : ComponentBase, IWifiTransport
                     // Post-completion verification is skipped on this in-place retry path. A
                     // normal return from the resume is the only route to a successful result here.
                     await reentry.RunResumeAsync(ctx, state, retryAttemptCts, retryCombinedCts,
-                        cancellationToken, skipPostCompletionVerify: true).ConfigureAwait(false);
+                        cancellationToken, true, false).ConfigureAwait(false);
                     _log.LogInfo(device, "Wi-Fi backup recovered after empty-reply-FIN retry {Retry}", retry);
                     // The pin is cleared first, resetting the FIN streak and the unsupported
                     // timestamp. The capability bit is then set separately, because clearing the
@@ -533,7 +533,7 @@ internal sealed class WifiTransportResumeHandler : ComponentBase, IWifiTransport
             try
             {
                 await reentry.RunResumeAsync(ctx, state, retryAttemptCts, retryCombinedCts,
-                    cancellationToken, skipPostCompletionVerify: true).ConfigureAwait(false);
+                    cancellationToken, true, false).ConfigureAwait(false);
                 var retryDuration = DateTime.UtcNow - startTime;
                 _log.LogInfo(device, "Wi-Fi backup recovered + resumed after transient transport-drop retry {Retry}", retry);
                 state.RecordedOutcome = BackupOutcomeReason.Completed;

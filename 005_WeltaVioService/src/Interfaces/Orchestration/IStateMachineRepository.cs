@@ -14,7 +14,7 @@ public interface IStateMachineRepository : IDisposable
     /// Stores machine, device and context together so later lookups by UDID stay consistent.
     /// </summary>
     void Store(string udid, StateMachine<DeviceState, DeviceTrigger> machine, Device device, DeviceContext context);
-    (StateMachine<DeviceState, DeviceTrigger> machine, DateTime lastAccess)? GetStateMachine(string udid);
+    (StateMachine<DeviceState, DeviceTrigger> stateMachine, DateTime lastAccess)? GetStateMachine(string udid);
     Device? GetDevice(string udid);
     DeviceContext? GetContext(string udid);
     void UpdateLastAccess(string udid);

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using WeltaVio.Core.Interfaces.Orchestration;
 using WeltaVio.Devices.Contracts.Models;
-using WeltaVio.Service.Orchestration.StateHandlers.States;
 
 namespace WeltaVio.Service.Orchestration.StateHandlers;
 

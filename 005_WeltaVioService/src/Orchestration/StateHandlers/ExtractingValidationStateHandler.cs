@@ -109,7 +109,7 @@ public sealed class ExtractingValidationStateHandler : StateHandlerBase
                     DeviceState.Extracting_Validation,
                     TOTAL_VALIDATION_STEPS,
                     TOTAL_VALIDATION_STEPS,
-                    phaseDescription: null, // Clear description when complete
+                    currentItem: null, // Clear description when complete
                     cancellationToken);
             }
             catch (Exception progressEx)

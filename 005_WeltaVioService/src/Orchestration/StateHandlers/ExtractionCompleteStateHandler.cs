@@ -342,7 +342,7 @@ public sealed class ExtractionCompleteStateHandler : StateHandlerBase
                 historyEntry.UnoptimizedSizeBytes,
                 historyEntry.ActualSizeBytes,
                 historyEntry.DomainBreakdown,
-                optimization: null,
+                optimizationSummary: null,
                 historyEntry.HighWaterMarkBytes,
                 historyEntry.ExtractionDbSizeBytes,
                 historyEntry.RestingFootprintBytes,
@@ -350,7 +350,7 @@ public sealed class ExtractionCompleteStateHandler : StateHandlerBase
                 (int)historyEntry.Type,
                 historyEntry.ErrorMessage,
                 true,
-                ct: cancellationToken);
+                cancellationToken: cancellationToken);
         }
         catch (Exception ex)
         {

@@ -78,7 +78,7 @@ public sealed class ExtractionReportWriter : ComponentBase, IExtractionReportWri
     /// represent orphaned messages (<c>ChatId LIKE 'orphaned_%'</c>) and placeholder
     /// conversations (<c>Chats.DisplayName = 'Unknown Chat'</c>).</summary>
     private async Task<(int Orphaned, int Placeholder)> QueryOrphanedAndPlaceholderCountsAsync(
-        Devices.Contracts.Models.Device device,
+        global::WeltaVio.Devices.Contracts.Models.Device device,
         CancellationToken cancellationToken)
     {
         int orphanedCount = 0;

@@ -203,16 +203,13 @@ public sealed class StorageOptimizingStateHandler : StateHandlerBase
                     summary?.UnoptimizedSizeBytes ?? 0,
                     summary?.ActualSizeBytes ?? 0,
                     summary?.DomainBreakdown.ToDictionary(kvp => kvp.Key, kvp => kvp.Value),
-                    summaryData: null,
-                    tempDiskPeakBytes: context.DiskUsageTracker?.PeakBytes ?? 0,
-                    tempDiskOverageBytes: 0,
-                    tempDiskReserveActualBytes: 0,
+                    optimizationSummary: null,
+                    highWaterMarkBytes: context.DiskUsageTracker?.PeakBytes ?? 0,
                     filesBackedUp: result.FilesBackedUp,
                     backupType: (int)BackupStatusPlist.TypeOf(result.BackupPath, device.Udid, context.Options),
                     errorMessage: result.Success ? null : result.Message,
-                    orphanedSessionRecovered: false,
                     errorCode: result.Success ? null : result.ErrorCode,
-                    ct: cancellationToken);
+                    cancellationToken: cancellationToken);
             }
         }
         catch (Exception ex)
