@@ -528,7 +528,7 @@ public sealed class UpdateNotifier : BackgroundService
                         title: "WeltaVio update available",
                         message: $"Version {projection.DisplayVersion} is available to install.",
                         mode: NotificationMode.Windows,
-                        eventType: tag,
+                        tag: tag,
                         cancellationToken: cancellationToken)
                         .ConfigureAwait(false);
                 }

@@ -5,6 +5,7 @@ using System.Linq;
 using WeltaVio.Core.Models;
 using WeltaVio.Core.Infrastructure;
 using WeltaVio.Core.IPC.Messages.Requests;
+using WeltaVio.Service.Infrastructure;
 
 namespace WeltaVio.Service.Diagnostics
 {

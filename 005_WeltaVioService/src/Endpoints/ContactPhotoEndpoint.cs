@@ -74,7 +74,7 @@ internal static class ContactPhotoEndpoint
         }
 
         ApplyAvatarCacheHeaders(ctx, result.FilePath);
-        return MediaStreamingEndpoints.ServeFile(ctx, result.FilePath, contentType: "image/jpeg");
+        return MediaStreamingEndpoints.ServeFile(ctx, result.FilePath, "image/jpeg", null);
     }
 
     /// <summary>
@@ -112,7 +112,7 @@ internal static class ContactPhotoEndpoint
         }
 
         ApplyAvatarCacheHeaders(ctx, result.FilePath);
-        return MediaStreamingEndpoints.ServeFile(ctx, result.FilePath, contentType: "image/jpeg");
+        return MediaStreamingEndpoints.ServeFile(ctx, result.FilePath, "image/jpeg", null);
     }
 
     /// <summary>

@@ -10,6 +10,7 @@ using WeltaVio.Export;
 using WeltaVio.Service.Export;
 using WeltaVio.Service.Extensions;
 using WeltaVio.Service.Infrastructure;
+using WeltaVio.Service.Interfaces;
 using ExportProgress = WeltaVio.Core.Models.Export.ExportProgress;
 
 namespace WeltaVio.Service.Endpoints;
@@ -88,9 +89,8 @@ internal static class ExportBatchEndpoints
             var primary = results.Count > 0
                 ? results[0]
                 : new ExportResult(jobDir, Array.Empty<RenderFailure>(), 0);
-            // Only the first result's path is recorded; for folder output, download zips whatever
-            // sits at that path.
-            registry.SetComplete(exportId, primary.OutputPath, primary);
+            // The whole job folder is recorded: download zips every file the batch wrote.
+            registry.SetComplete(exportId, jobDir, primary);
 
             // Recorded only after the artifact is written, under CancellationToken.None so a
             // late cancellation cannot undo the record for a completed artifact.

@@ -233,7 +233,7 @@ public static class ExportEndpoints
     {
         // Validation runs before RunAsync, so a rejected request never resolves a template or
         // creates a job directory.
-        var validation = WeltaVio.Service.Export.ExportRequestValidator.ValidateStart(request, deviceContext);
+        var validation = ExportRequestValidator.ValidateStart(request, deviceContext);
         return HandlerInvoker.RunAsync(logger, nameof(StartExport), validation, async () =>
         {
             var template = await ResolveTemplateAsync(templates, request.TemplateId, cancellationToken).ConfigureAwait(false);
@@ -307,7 +307,7 @@ public static class ExportEndpoints
             if (gates.IncludesLegalArtifacts)
                 await recorder.RecordAsync(DateTime.UtcNow, CancellationToken.None).ConfigureAwait(false);
 
-            return new WeltaVio.Service.Models.ExportStartResponse
+            return new ExportStartResponse
             {
                 Success = true,
                 ExportId = exportId,
@@ -325,7 +325,7 @@ public static class ExportEndpoints
     /// an unknown <c>ExportId</c> is a 404.
     /// </summary>
     public static Task<IResult> GetResult(
-        WeltaVio.Service.Models.ExportJobIdRequest request,
+        ExportJobIdRequest request,
         WeltaVio.Service.Export.ExportJobRegistry registry,
         ILogger<Program> logger,
         CancellationToken cancellationToken = default)
@@ -343,7 +343,7 @@ public static class ExportEndpoints
             // not an HTTP error.
             if (job.Status != WeltaVio.Service.Export.ExportJobStatus.Complete || job.Result is null)
             {
-                return Task.FromResult<WeltaVio.Service.Models.ExportResultResponse>(new WeltaVio.Service.Models.ExportResultResponse
+                return Task.FromResult<ExportResultResponse>(new ExportResultResponse
                 {
                     Success = false,
                     Status = job.Status.ToString(),
@@ -352,7 +352,7 @@ public static class ExportEndpoints
                 });
             }
 
-            return Task.FromResult<WeltaVio.Service.Models.ExportResultResponse>(new WeltaVio.Service.Models.ExportResultResponse
+            return Task.FromResult<ExportResultResponse>(new ExportResultResponse
             {
                 Success = true,
                 Status = job.Status.ToString(),
@@ -366,7 +366,7 @@ public static class ExportEndpoints
     /// <c>POST /api/export/cancel</c> — requests cancellation of a running export.
     /// </summary>
     public static Task<IResult> CancelExport(
-        WeltaVio.Service.Models.ExportJobIdRequest request,
+        ExportJobIdRequest request,
         WeltaVio.Service.Export.ExportJobRegistry registry,
         ILogger<Program> logger,
         CancellationToken cancellationToken = default)
@@ -379,7 +379,7 @@ public static class ExportEndpoints
             // The response is always Success true. It does not say whether a job with this id
             // existed or was still running.
             registry.RequestCancel(request.ExportId);
-            return Task.FromResult<WeltaVio.Service.Models.ExportCancelResponse>(new WeltaVio.Service.Models.ExportCancelResponse { Success = true });
+            return Task.FromResult<ExportCancelResponse>(new ExportCancelResponse { Success = true });
         }, cancellationToken);
     }
 

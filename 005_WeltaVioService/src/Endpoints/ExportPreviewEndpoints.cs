@@ -94,9 +94,8 @@ internal static class ExportPreviewEndpoints
             // Render the PDF into a MemoryStream so we have the bytes we cache.
             var renderTimer = Stopwatch.StartNew();
             using var buffer = new MemoryStream();
-            // Attachments are embedded so that link annotations exist for the hotspot route to
-            // read.
-            var info = await engine.RenderToStreamAsync(exportRequest, buffer, embedAttachments: true, cancellationToken)
+            // A preview render: pages carry the PREVIEW stamp and placeholder digests.
+            var info = await engine.RenderToStreamAsync(exportRequest, buffer, isPreview: true, cancellationToken)
                 .ConfigureAwait(false);
             renderTimer.Stop();
 

@@ -428,8 +428,8 @@ internal static class DeviceRosterDemoFilter
     /// </summary>
     /// <param name="devices">The candidate list; never mutated.</param>
     /// <returns>A new list of the servable devices.</returns>
-    public static List<Devices.Contracts.Models.Dtos.DeviceInfo> Servable(
-        List<Devices.Contracts.Models.Dtos.DeviceInfo> devices) =>
+    public static List<global::WeltaVio.Devices.Contracts.Models.Dtos.DeviceInfo> Servable(
+        List<global::WeltaVio.Devices.Contracts.Models.Dtos.DeviceInfo> devices) =>
         devices.Where(d => IsServable(d.Udid)).ToList();
 
     /// <summary>

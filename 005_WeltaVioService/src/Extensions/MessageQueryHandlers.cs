@@ -578,7 +578,7 @@ internal static class MessageQueryHandlers
                 : new ThumbnailKey.Attachment(request.AttachmentId);
 
             var thumbReq = new ThumbnailRequest(
-                DeviceUdid: deviceUdid,
+                Udid: deviceUdid,
                 Key: key,
                 Format: ThumbnailFormat.Jpeg,
                 Size: new ThumbnailSize(MaxWidth: 400, MaxHeight: 400));

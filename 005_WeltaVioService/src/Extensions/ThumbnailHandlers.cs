@@ -121,7 +121,7 @@ internal static class ThumbnailHandlers
                 MaxHeight: request.MaxHeight);
 
             var prewarmReq = new PrewarmRequest(
-                DeviceUdid: deviceUdid,
+                Udid: deviceUdid,
                 ChatId: request.ChatId,
                 Format: format,
                 Size: size,

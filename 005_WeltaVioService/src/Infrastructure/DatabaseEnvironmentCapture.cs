@@ -114,24 +114,23 @@ public sealed class DatabaseEnvironmentCapture
             WriteVirtualization = virtualizationProbe.Probe(
                 storageRoot,
                 packageIdentity,
-                Environment.GetEnvironmentVariable("APPDATA"),
-                origin: "root"
+                location: "root"
             ),
             KnownRootProbes = virtualizationProbe.ProbeKnownRoots(packageIdentity),
+            Pragmas = await ReadPragmasAsync(connection, cancellationToken),
+            Transactions = ExtractionTransactions,
+            // Returns an empty list unless Debug logging is enabled, so a snapshot without plans means
+            // logging was not verbose, not that the explain failed.
+            QueryPlans = await CaptureQueryPlansAsync(connection, cancellationToken),
+            ProcessorCount = Environment.ProcessorCount,
+            // Yields 0 when the GC memory info cannot be read, so consumers must treat 0 as unknown
+            // rather than as no memory.
+            TotalMemoryMb = ReadTotalMemoryMb(),
+            StorageMedia = ReadStorageMedia(storageRoot),
+            // A blank root is reported as not redirected and as "unknown" media, so those two fields
+            // cannot tell a blank root from a real local folder.
+            StorageRootIsRedirected = IsRedirected(storageRoot),
         };
-        snapshot.Pragmas = await ReadPragmasAsync(connection, cancellationToken);
-        snapshot.Transactions = ExtractionTransactions;
-        // Returns an empty list unless Debug logging is enabled, so a snapshot without plans means
-        // logging was not verbose, not that the explain failed.
-        snapshot.QueryPlans = await CaptureQueryPlansAsync(connection, cancellationToken);
-        snapshot.ProcessorCount = Environment.ProcessorCount;
-        // Yields 0 when the GC memory info cannot be read, so consumers must treat 0 as unknown
-        // rather than as no memory.
-        snapshot.TotalMemoryMb = ReadTotalMemoryMb();
-        snapshot.StorageMedia = ReadStorageMedia(storageRoot);
-        // A blank root is reported as not redirected and as "unknown" media, so those two fields
-        // cannot tell a blank root from a real local folder.
-        snapshot.StorageRootIsRedirected = IsRedirected(storageRoot);
         return snapshot;
     }
 

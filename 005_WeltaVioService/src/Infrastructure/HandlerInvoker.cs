@@ -22,14 +22,14 @@ public sealed class PreBuiltResultException(IResult result) : Exception("The han
 /// </summary>
 public static class HandlerInvoker
 {
-    public static Task<IResult> RunAsync<T>(ILogger logger, string operationName, Func<Task<T>> body, CancellationToken cancellationToken)
-        => RunAsync(logger, operationName, null, body, cancellationToken);
+    public static Task<IResult> RunAsync<T>(ILogger logger, string operationName, Func<Task<T>> work, CancellationToken cancellationToken)
+        => RunAsync(logger, operationName, null, work, cancellationToken);
 
     public static async Task<IResult> RunAsync<T>(
         ILogger logger,
         string operationName,
         IResult? validation,
-        Func<Task<T>> body,
+        Func<Task<T>> work,
         CancellationToken cancellationToken)
     {
         if (validation is not null)
@@ -40,7 +40,7 @@ public static class HandlerInvoker
 
         try
         {
-            var response = await body().ConfigureAwait(false);
+            var response = await work().ConfigureAwait(false);
             if (response is IResult result)
             {
                 logger.LogDebug("[{Operation}] SUCCESS", operationName);

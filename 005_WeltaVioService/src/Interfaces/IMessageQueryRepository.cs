@@ -76,7 +76,7 @@ public interface IMessageQueryRepository
     /// <summary>
     /// Message content (MessageID, MessageContent) for one chat.
     /// </summary>
-    Task<IReadOnlyList<(string MessageId, string Content)>> GetMessageContentForChatAsync(
+    Task<IReadOnlyList<(string MessageId, string BodyText)>> GetMessageContentForChatAsync(
         string deviceUdid,
         string chatId,
         CancellationToken cancellationToken = default);

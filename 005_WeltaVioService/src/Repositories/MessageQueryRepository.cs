@@ -67,7 +67,7 @@ public class MessageQueryRepository : Repository, IMessageQueryRepository
     /// device database opened read-only on its own connection.
     /// </summary>
     [LogException]
-    public async Task<IReadOnlyList<(string MessageId, string Content)>> GetMessageContentForChatAsync(
+    public async Task<IReadOnlyList<(string MessageId, string BodyText)>> GetMessageContentForChatAsync(
         string deviceUdid,
         string chatId,
         CancellationToken cancellationToken = default)
@@ -106,7 +106,7 @@ public class MessageQueryRepository : Repository, IMessageQueryRepository
             WHERE ChatId = @chatId AND IsDeleted = 0
             """;
         cmd.Parameters.AddWithValue("@chatId", chatId);
-        var results = new List<(string MessageId, string Content)>();
+        var results = new List<(string MessageId, string BodyText)>();
 
         await using var reader = await cmd.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
         while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))

@@ -32,7 +32,7 @@ internal static class CheckForUpdatesHandler
             {
                 // bypassFrequencyCap forces a real poll even when one ran recently, because the
                 // user asked explicitly.
-                var result = await updateNotifier.PollNowAsync(bypassFrequencyCap: true, cancellationToken).ConfigureAwait(false);
+                var result = await updateNotifier.PollNowAsync(force: true, cancellationToken).ConfigureAwait(false);
 
                 // The poll is expected to stamp LastCheckUtc; the current time is used only when
                 // no check was ever recorded.
