@@ -203,10 +203,10 @@ public class Program
             // can use Log.
             Log.Information("WeltaVio Service is starting (v{Version})", "1.1.41+1be2faee0b");
 
-            // Configure FFMpegCore to use bundled binaries
-            var ffmpegFolder = Path.Combine(AppContext.BaseDirectory, "ffmpeg", "bin");
-            var ffmpegPath = Path.Combine(ffmpegFolder, "ffmpeg.exe");
-            var ffprobePath = Path.Combine(ffmpegFolder, "ffprobe.exe");
+            // Configure FFMpegCore to use bundled binaries, else the ones on the PATH
+            var ffmpegFolder = FFmpegLocator.BinaryFolder();
+            var ffmpegPath = Path.Combine(ffmpegFolder, FFmpegLocator.ExecutableName("ffmpeg"));
+            var ffprobePath = Path.Combine(ffmpegFolder, FFmpegLocator.ExecutableName("ffprobe"));
 
             // Only the folder is configured; the two paths are computed just for the log line, and
             // their existence is not checked.
@@ -216,6 +216,9 @@ public class Program
             });
 
             Log.Information("FFMpegCore configured: ffmpeg={FFmpegPath}, ffprobe={FFprobePath}", ffmpegPath, ffprobePath);
+
+            // QuestPDF refuses to render until a licence type is chosen; WeltaVio is a commercial product.
+            QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Professional;
 
             var builder = WebApplication.CreateBuilder(args);
 

@@ -95,8 +95,7 @@ public class AttachmentExtractor : ComponentBase, IAttachmentExtractor
         _pathResolver = pathResolver ?? throw new ArgumentNullException(nameof(pathResolver));
         _progressReporter = progressReporter;
 
-        var exePath = AppDomain.CurrentDomain.BaseDirectory;
-        var ffmpegPath = Path.Combine(exePath, "ffmpeg", "bin");
+        var ffmpegPath = WeltaVio.Service.Infrastructure.FFmpegLocator.BinaryFolder();
 
         // This sets the process-wide FFMpegCore options, and every construction reapplies it.
         // FFProbe calls anywhere in the process then resolve binaries from this folder.
