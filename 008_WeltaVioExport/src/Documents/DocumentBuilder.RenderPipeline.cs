@@ -10,8 +10,6 @@ using WeltaVio.Core.Models.Emoji;
 using WeltaVio.Core.Models.Export;
 using WeltaVio.Core.Models.TelegramData;
 using WeltaVio.Core.Rendering;
-using WeltaVio.Export.Caching;
-using WeltaVio.Export.Rendering.Emoji;
 
 namespace WeltaVio.Export.Documents;
 

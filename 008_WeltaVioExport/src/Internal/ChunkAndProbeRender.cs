@@ -115,7 +115,7 @@ internal static class ChunkAndProbeRender
             isPreview: isPreview,
             logger: logger,
             chunkIndex: chunkIndex,
-            totalChunks: chunkCount,
+            chunkCount: chunkCount,
             applyFreeWatermark: applyFreeWatermark,
             licenseeName: licenseeName);
 
@@ -151,9 +151,9 @@ internal static class ChunkAndProbeRender
                 chunkRequest,
                 isPreview: isPreview,
                 logger: logger,
-                exception: dle,
+                originalException: dle,
                 chunkIndex: chunkIndex,
-                totalChunks: chunkCount,
+                chunkCount: chunkCount,
                 applyFreeWatermark: applyFreeWatermark,
                 licenseeName: licenseeName);
         }

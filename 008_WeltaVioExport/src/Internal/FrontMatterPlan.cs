@@ -1,3 +1,4 @@
+using WeltaVio.Core.Models.Enums;
 using WeltaVio.Core.Models.Export;
 
 namespace WeltaVio.Export.Internal;
@@ -31,7 +32,7 @@ internal readonly record struct FrontMatterPlan(bool IncludeAffidavit, bool Incl
     {
         // Both front-matter pages depend on the same condition, so the page count is always 0 or
         // 2.
-        bool enabled = request.Template.ManifestMode != ExportManifestMode.Off
+        bool enabled = request.Template.ManifestMode != ManifestMode.None
                        && request.Template.IncludeAffidavitCoverPage;
         return new FrontMatterPlan(IncludeAffidavit: enabled, IncludeCertification: enabled);
     }

@@ -48,7 +48,7 @@ internal static class ManifestAttachmentHasher
             var derivativeNameByPath = localFileMappings
                 .Where(p => p.DerivativeArchiveName is not null)
                 .ToDictionary(
-                    p => p.SourcePath,
+                    p => p.LocalFilePath,
                     p => p.DerivativeArchiveName!,
                     StringComparer.OrdinalIgnoreCase);
             // In preview mode every sha256 holds a placeholder text instead of null.
@@ -168,7 +168,7 @@ internal static class ManifestAttachmentHasher
         {
             // A mapping whose source path has no collected attachment is skipped rather than
             // producing an empty entry.
-            if (byPath.TryGetValue(mapping.SourcePath, out var att))
+            if (byPath.TryGetValue(mapping.LocalFilePath, out var att))
                 result.Add(att);
         }
         return result;

@@ -7,7 +7,6 @@ using WeltaVio.Core.Interfaces.Redaction;
 using WeltaVio.Core.Models.Enums;
 using WeltaVio.Core.Models.Export;
 using WeltaVio.Core.Models.Intelligence;
-using WeltaVio.Export.Diagnostics;
 using WeltaVio.Export.Documents;
 using WeltaVio.Export.Manifest;
 using WeltaVio.Export.RenderPlan;

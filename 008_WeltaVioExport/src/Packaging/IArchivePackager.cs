@@ -6,7 +6,6 @@ using Microsoft.Extensions.Logging;
 using WeltaVio.Core;
 using WeltaVio.Core.Logging;
 using WeltaVio.Core.Models.Export;
-using WeltaVio.Export.Rendering.Emoji;
 
 namespace WeltaVio.Export.Packaging;
 

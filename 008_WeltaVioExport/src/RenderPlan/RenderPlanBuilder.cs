@@ -48,7 +48,7 @@ public static class RenderPlanBuilder
         var attachmentList = BuildAttachmentList(request);
 
         return new Models.RenderPlan(pageSetup, headerFooter, summaryPage, dateHeaders,
-            batchDivider: null, attachmentList, pageSetupResult.MarginClamp);
+            BatchDivider: null, attachmentList, pageSetupResult.MarginClamp);
     }
 
     private static AttachmentListPlan? BuildAttachmentList(ExportRequest request)

@@ -1,4 +1,3 @@
-using QuestPDF.Infrastructure;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats;
 using SixLabors.ImageSharp.Formats.Jpeg;
@@ -15,15 +14,10 @@ internal static class ImageProcessingHelpers
     private const int MaxDerivativeSourceBytes = 200 * 1024 * 1024;
 
     /// <summary>
-    /// Image decoder with HEIF/HEIC/AVIF support registered.
-    /// Callers fall back to standard decode for formats ImageSharp handles natively.
+    /// Image decoder configuration (ImageSharp 2.x). No HEIF/HEIC/AVIF module is served for it, so
+    /// those formats fail to decode and callers treat them as undecodable (no derivative).
     /// </summary>
-    internal static readonly DecoderOptions HeicAwareDecoderOptions = new()
-    {
-        Configuration = new Configuration(
-            new HeyRed.ImageSharp.Heif.Formats.Heif.HeifConfigurationModule(),
-            new HeyRed.ImageSharp.Heif.Formats.Avif.AvifConfigurationModule())
-    };
+    internal static readonly Configuration HeicAwareDecoderOptions = Configuration.Default;
 
     internal static byte[]? CircleCropToPng(byte[] data, int displaySize)
     {

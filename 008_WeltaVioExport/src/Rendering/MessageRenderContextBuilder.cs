@@ -83,12 +83,12 @@ public static class MessageRenderContextBuilder
             : Array.Empty<ExportAttachmentInfo>();
         var fileInfos = attachments.Count > 0
             ? MediaFileNamer.ComputeWithDerivatives(attachments)
-            : new List<(string attId, string ext, string finalName)>();
+            : new List<(string LocalFilePath, string ArchiveName, string? DerivativeArchiveName)>();
 
-        // Link keys compare case-insensitively. The target is "media/" plus the final name, or the
-        // extension when no final name exists.
+        // Link keys compare case-insensitively. The target is "media/" plus the primary archive name,
+        // which every export writes (a HEIC's PNG derivative exists only when it could be decoded).
         var hyperlinksByPath = request.Template.IncludeFullResAttachments
-            ? fileInfos.ToDictionary(p => p.attId, p => "media/" + (p.finalName ?? p.ext), StringComparer.OrdinalIgnoreCase)
+            ? fileInfos.ToDictionary(p => p.LocalFilePath, p => "media/" + p.ArchiveName, StringComparer.OrdinalIgnoreCase)
             : new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         var locatorsByPath = request.Template.ShowAttachmentLocators
@@ -174,13 +174,9 @@ public static class MessageRenderContextBuilder
                 isSent: message.IsSent,
                 isIMessage: message.IsIMessage,
                 showAvatar: showAvatar,
-                includeReactions: request.Template.IncludeReactions,
-                showTimestamps: request.Template.ShowTimestamps,
-                bubbleColorOverride: null,
-                sentBubbleTextColorOverride: null,
-                sentBubbleDefaultColor: "transparent",
-                sentBubbleDefaultTextColor: "#1C1C1E",
-                sentBubbleTimestampColor: "#8E8E93",
+                showReactions: request.Template.IncludeReactions,
+                showDateTime: request.Template.ShowTimestamps,
+                receivedBubbleColorOverride: null,
                 receivedBubbleTextColorOverride: null);
 
             var ctx = new MessageRenderContext
@@ -504,12 +500,12 @@ public static class MessageRenderContextBuilder
             }
 
             cards.Add(new ContactCardContext(
-                DisplayName: data.FullName,
+                FullName: data.FullName,
                 StructuredName: data.StructuredName,
                 Phones: data.Phones.Select(p => new ContactCardPhone(p.Number, p.Label)).ToList(),
                 Emails: data.Emails.Select(e => new ContactCardEmail(e.Address, e.Label)).ToList(),
                 PhotoData: data.Photo,
-                FileName: fileName,
+                FallbackFileName: fileName,
                 Organization: data.Organization,
                 PostalAddress: data.PostalAddress));
         }
@@ -674,25 +670,21 @@ public static class MessageRenderContextBuilder
             }
 
             list.Add(new MediaAttachmentContext(
-                ThumbnailPath: thumb,
-                Status: status,
-                MaxPointWidth: maxW,
-                MaxPointHeight: maxH,
+                ThumbnailFilePath: thumb,
+                ThumbnailStatus: status,
+                DisplayWidth: maxW,
+                DisplayHeight: maxH,
                 IsVideo: isVideo,
                 IsGif: isGif,
                 FilePath: attachment.LocalFilePath,
-                AttachmentRenderableOnDevice: attachmentRenderableOnDevice,
+                IsAvailable: attachmentRenderableOnDevice,
                 FormattedDuration: isVideo ? FormatDuration(attachment.DurationSeconds) : null,
-                PlaybackFrame: 0.0,
+                VideoRotation: 0.0,
                 FileName: attachment.FileName,
                 FileSize: attachment.FileSize,
                 HyperlinkTarget: hyperlinkTarget,
-                FileLocator: locator,
-                IsCloudOnly: false,
-                IsUnavailable: false,
-                IsRetrying: false,
-                RetryCount: 0,
-                UseGenericIconFallback: !template.EmbedImageThumbnails));
+                Locator: locator,
+                ThumbnailSuppressed: !template.EmbedImageThumbnails));
         }
 
         return list.AsReadOnly();
@@ -798,8 +790,8 @@ public static class MessageRenderContextBuilder
                 Url: bodyForPreview,
                 Title: message.LinkPreviewTitle ?? string.Empty,
                 SiteName: message.LinkPreviewSiteName,
-                LocalImagePath: localSourcePath,
-                ThumbnailPending: false,
+                ThumbnailFilePath: localSourcePath,
+                IsLoading: false,
                 ThumbnailStatus: status,
                 Description: message.LinkPreviewDescription)
         };
@@ -825,8 +817,9 @@ public static class MessageRenderContextBuilder
                     return dict.Select(kvp => new ReactionContext(
                         kvp.Key,
                         kvp.Value,
-                        OwnerReacted: ownerSent.TryGetValue(kvp.Key, out var owned) && owned > 0,
-                        OwnerReactedCount: ownerSent.TryGetValue(kvp.Key, out var ownedCount) ? Math.Clamp(ownedCount, 0, kvp.Value) : 0)).ToList().AsReadOnly();
+                        DisplayLabel: null,
+                        IsFromCurrentUser: ownerSent.TryGetValue(kvp.Key, out var owned) && owned > 0,
+                        OwnerSentCount: ownerSent.TryGetValue(kvp.Key, out var ownedCount) ? Math.Clamp(ownedCount, 0, kvp.Value) : 0)).ToList().AsReadOnly();
                 }
             }
             catch
@@ -942,8 +935,8 @@ public static class MessageRenderContextBuilder
 
             var thumbnailData = PdfTemplateRenderer.BuildStickerThumbnailData(
                 sourceBytes,
-                claimedPixelWidth: decodedWidth,
-                claimedPixelHeight: decodedHeight);
+                originalWidth: decodedWidth,
+                originalHeight: decodedHeight);
             // A sticker that produced no raster gives null, so that reaction falls back to its
             // non-sticker presentation.
             if (thumbnailData.RasterBytes is not { Length: > 0 })
@@ -963,12 +956,12 @@ public static class MessageRenderContextBuilder
             }
 
             return new ReactionStickerRenderData(
-                RenderPath: renderPath,
-                ContentHash: thumbnailData.Sha256Hex,
-                ThumbnailPixelWidth: thumbnailData.ThumbnailWidth,
-                MaxPoints: 24f,
-                SourcePixelWidth: decodedWidth,
-                SourcePixelHeight: decodedHeight,
+                ThumbnailFilePath: renderPath,
+                Sha256Hex: thumbnailData.Sha256Hex,
+                ThumbnailWidth: thumbnailData.ThumbnailWidth,
+                ThumbnailHeight: 24f,
+                OriginalWidth: decodedWidth,
+                OriginalHeight: decodedHeight,
                 FileName: attachment.FileName ?? string.Empty);
         }
         catch

@@ -340,7 +340,7 @@ internal sealed class PdfRichContentRenderer
                 layers.Layer().Svg(size => PdfTemplateRenderer.BuildRoundedRectSvg(
                     size.Width, size.Height,
                     cornerRadius: 12f,
-                    fill: node.BackgroundColor,
+                    bgColor: node.BackgroundColor,
                     borderWidth: 1f,
                     borderColor: node.BorderColor));
                 cardInner = layers.PrimaryLayer();
@@ -534,7 +534,7 @@ internal sealed class PdfRichContentRenderer
                 layers.Layer().Svg(size => PdfTemplateRenderer.BuildRoundedRectSvg(
                     size.Width, size.Height,
                     cornerRadius: PlaceholderCornerRadius,
-                    fill: PlaceholderBackground,
+                    bgColor: PlaceholderBackground,
                     borderWidth: 1f,
                     borderColor: PlaceholderBorder));
                 cardInner = layers.PrimaryLayer();

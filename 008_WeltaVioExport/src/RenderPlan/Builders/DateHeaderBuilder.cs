@@ -60,13 +60,13 @@ public static class DateHeaderBuilder
         var headerFont = new PlanFont("default", (float)template.FontSizeSmall, DateHeaderGray);
 
         return new DateHeaderPlan(
-            FormattedDate: formattedDate,
-            InsertBeforeIndex: insertBeforeIndex,
-            HeaderFont: headerFont,
-            IsCollapsed: false,
-            DividerBorderColor: DividerGray,
-            PaddingVertical: PaddingVertical,
-            PaddingTop: PaddingVertical);
+            Date: formattedDate,
+            InsertBeforeMessageIndex: insertBeforeIndex,
+            Font: headerFont,
+            ShowDividerLine: false,
+            DividerColor: DividerGray,
+            PaddingAbove: PaddingVertical,
+            PaddingBelow: PaddingVertical);
     }
 
     private static bool ShouldRenderDateHeader(

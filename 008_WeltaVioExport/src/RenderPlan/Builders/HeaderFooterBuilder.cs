@@ -53,14 +53,14 @@ public static class HeaderFooterBuilder
         var provenanceFooter = BuildProvenanceFooter(request);
 
         return new HeaderFooterPlan(
-            HeaderCells: headerCells,
-            FooterCells: footerCells,
-            HeaderHasDivider: template.ShowHeader && template.ShowHeaderDivider,
-            FooterHasDivider: template.ShowFooter && template.ShowFooterDivider,
-            HeaderFooterFont: headerFooterFont,
+            HeaderRow: headerCells,
+            FooterRow: footerCells,
+            ShowHeaderDivider: template.ShowHeader && template.ShowHeaderDivider,
+            ShowFooterDivider: template.ShowFooter && template.ShowFooterDivider,
+            Font: headerFooterFont,
             ProvenanceFooter: provenanceFooter,
-            Bates: batesStamp,
-            AttributionText: template.ShowFooter ? AttributionText : null,
+            BatesStamp: batesStamp,
+            AttributionLine: template.ShowFooter ? AttributionText : null,
             ExhibitDesignation: new ExhibitNumberFormatter(template).Designation);
     }
 
@@ -95,9 +95,9 @@ public static class HeaderFooterBuilder
         return new BatesStampPlan(
             Prefix: batesPrefix,
             Separator: batesSeparator,
-            PadWidth: batesPadWidth,
+            Digits: batesPadWidth,
             Placement: template.BatesPlacement,
-            Start: batesStart);
+            StartNumber: batesStart);
     }
 
     private static ProvenanceFooterPlan? BuildProvenanceFooter(ExportRequest request)
@@ -119,7 +119,7 @@ public static class HeaderFooterBuilder
         return new ProvenanceFooterPlan(
             DeviceName: provenance.DeviceName,
             Udid: provenance.Udid,
-            BackupDateText: provenance.BackupDate?.ToString("yyyy-MM-dd") ?? string.Empty,
-            WeltaVioVersion: provenance.WeltaVioVersion);
+            BackupDate: provenance.BackupDate?.ToString("yyyy-MM-dd") ?? string.Empty,
+            AppVersion: provenance.WeltaVioVersion);
     }
 }

@@ -92,7 +92,7 @@ public static class PageSetupBuilder
             MarginBottom: marginBottom,
             MarginLeft: clampedLeft,
             MarginRight: clampedRight,
-            PageOrientation: pageOrientation,
+            Orientation: pageOrientation,
             ColumnLayout: columnLayout,
             ColumnGutterWidth: columnGutterWidth);
 
@@ -133,13 +133,13 @@ public static class PageSetupBuilder
         float scaledRight = clampedReadingWidth * rightFraction;
 
         var diagnostics = new MarginClampDiagnostics(
-            RequestedLeft: marginLeft,
-            RequestedRight: marginRight,
-            ClampedLeft: scaledLeft,
-            ClampedRight: scaledRight,
-            RemainingBubbleWidth: BubbleColumnGeometry.RawBubbleColumnWidthForContent(
+            RequestedMarginLeftPt: marginLeft,
+            RequestedMarginRightPt: marginRight,
+            AppliedMarginLeftPt: scaledLeft,
+            AppliedMarginRightPt: scaledRight,
+            RequestedBubbleColumnWidthPt: BubbleColumnGeometry.RawBubbleColumnWidthForContent(
                 pageWidth - requestedTotal, columnCount, gutterWidth),
-            MinimumBubbleColumnWidth: BubbleColumnGeometry.MinBubbleColumnWidthPt,
+            MinBubbleColumnWidthPt: BubbleColumnGeometry.MinBubbleColumnWidthPt,
             ColumnCount: columnCount);
 
         return (scaledLeft, scaledRight, diagnostics);
