@@ -44,6 +44,7 @@ internal static class MessageRangeWindow
             BatesRange = source.BatesRange,
             EffectiveRedactions = source.EffectiveRedactions,
             RenderGates = source.RenderGates,
+            SuppressPreviewWatermark = source.SuppressPreviewWatermark,
         };
     }
 }
