@@ -2,9 +2,11 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 using WeltaVio.Core.Interfaces.Export;
+using WeltaVio.Core.Licensing;
 using WeltaVio.Core.Models;
 using WeltaVio.Core.Models.Enums;
 using WeltaVio.Core.Models.Export;
+using WeltaVio.Core.Models.Redaction;
 using static WeltaVio.Export.Tests.Exports;
 
 namespace WeltaVio.Export.Tests;
@@ -66,10 +68,11 @@ public class ExportEngineTests
     }
 
     [Fact]
-    public async Task Bundle_export_publishes_one_zip_holding_pdf_media_and_manifest()
+    public async Task Bundle_export_publishes_one_zip_holding_pdf_media_and_manifest_without_redacted_text()
     {
         var dir = TempDir();
-        var request = Conversation(dir, LegalTemplate(), packageInArchive: true);
+        var request = Conversation(dir, LegalTemplate(), packageInArchive: true,
+            new Dictionary<string, EffectiveRedactionSet> { ["m2"] = new("m2", WholeMessageRedacted: true, []) });
 
         var result = await Engine().ExportAsync(request);
 
@@ -82,7 +85,10 @@ public class ExportEngineTests
         {
             using (var entry = zip.GetEntry("Alice.pdf")!.Open()) await entry.CopyToAsync(pdf);
             pdf.Position = 0;
-            Assert.Contains("Third goodbye", PageTexts(pdf)[0]);
+            var text = string.Join(" ", PageTexts(pdf));
+            Assert.Contains("Third goodbye", text);
+            Assert.DoesNotContain("Second reply", text);
+            Assert.Contains("nnnn", text);
         }
         using var manifest = JsonDocument.Parse(zip.GetEntry("manifest.json")!.Open());
         Assert.Equal("Alice.pdf", manifest.RootElement.GetProperty("pdfFileName").GetString());
@@ -150,6 +156,24 @@ public class ExportEngineTests
         await Engine().RenderToStreamAsync(suppressed, clean, isPreview: true);
         clean.Position = 0;
         Assert.DoesNotContain(PageTexts(clean), p => p.Contains("PREVIEW"));
+    }
+
+    [Fact]
+    public async Task A_honoured_licence_names_the_licensee_instead_of_the_free_notice()
+    {
+        var dir = TempDir();
+        var licensed = await Engine(licence: new LicenseEntitlement(LicenseTier.Complete, DateTime.UtcNow.AddDays(30), "c-1", "Acme LLP"))
+            .ExportAsync(Conversation(dir, new ExportTemplate()));
+        var text = PageTexts(licensed.OutputPath)[0];
+        Assert.Contains("Licensed to Acme LLP", text);
+        Assert.DoesNotContain("WeltaVio Free", text);
+
+        // Past its grace period the licence no longer counts.
+        var lapsed = await Engine(licence: new LicenseEntitlement(LicenseTier.Complete, DateTime.UtcNow.AddDays(-60), "c-1", "Acme LLP"))
+            .ExportAsync(Conversation(TempDir(), new ExportTemplate()));
+        text = PageTexts(lapsed.OutputPath)[0];
+        Assert.DoesNotContain("Acme LLP", text);
+        Assert.Contains("WeltaVio Free", text);
     }
 
     private sealed class DenyingEntitlement : IExportEntitlement

@@ -7,6 +7,7 @@ using WeltaVio.Core.Interfaces.Redaction;
 using WeltaVio.Core.Licensing;
 using WeltaVio.Core.Models;
 using WeltaVio.Core.Models.Export;
+using WeltaVio.Core.Models.Redaction;
 using WeltaVio.Export.Packaging;
 
 namespace WeltaVio.Export.Tests;
@@ -27,10 +28,16 @@ internal static class Exports
         return dir;
     }
 
-    /// <summary>No licence source: the free tier, as on a machine without a licence.</summary>
-    internal static PdfExportEngine Engine(IRedactionSnapshotWriter? snapshots = null, IExportEntitlement? entitlement = null)
+    /// <summary>Without a licence source the tier is Free, as on a machine without a licence.</summary>
+    internal static PdfExportEngine Engine(IRedactionSnapshotWriter? snapshots = null, IExportEntitlement? entitlement = null,
+        LicenseEntitlement? licence = null)
         => new(NullLogger<PdfExportEngine>.Instance, new ArchivePackager(), entitlement, snapshots,
-            new LicenseAggregator(Array.Empty<ILicenseSource>(), NullLogger<LicenseAggregator>.Instance), null);
+            new LicenseAggregator(licence is null ? [] : [new FixedLicenseSource(licence)], NullLogger<LicenseAggregator>.Instance), null);
+
+    private sealed class FixedLicenseSource(LicenseEntitlement entitlement) : ILicenseSource
+    {
+        public LicenseEntitlement? TryGetEntitlement() => entitlement;
+    }
 
     internal static Message Msg(string id, int day, string text, string chatId = "chat-1") => new()
     {
@@ -38,7 +45,8 @@ internal static class Exports
     };
 
     /// <summary>Three messages; m1 carries a PNG, m3 a text file.</summary>
-    internal static ExportRequest Conversation(string dir, ExportTemplate template, bool packageInArchive = false, string name = "Alice")
+    internal static ExportRequest Conversation(string dir, ExportTemplate template, bool packageInArchive = false,
+        IReadOnlyDictionary<string, EffectiveRedactionSet>? redactions = null)
     {
         var png = Path.Combine(dir, "IMG_0001.png");
         using (var image = new Image<Rgba32>(8, 8, Color.Red)) image.SaveAsPng(png);
@@ -47,7 +55,7 @@ internal static class Exports
         return new ExportRequest
         {
             Template = template,
-            Chat = new Chat { ChatId = "chat-1", DisplayName = name },
+            Chat = new Chat { ChatId = "chat-1", DisplayName = "Alice" },
             Messages = [Msg("m1", 1, "First hello"), Msg("m2", 2, "Second reply"), Msg("m3", 3, "Third goodbye")],
             Attachments =
             [
@@ -59,6 +67,7 @@ internal static class Exports
             PackageInArchive = packageInArchive,
             ViewId = "view-1",
             ExportId = "export-1",
+            EffectiveRedactions = redactions,
         };
     }
 
