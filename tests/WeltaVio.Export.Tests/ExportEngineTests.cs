@@ -146,11 +146,10 @@ public class ExportEngineTests
         Assert.DoesNotContain(pages, p => p.Contains("WeltaVio Free"));
         Assert.False(Directory.Exists(Path.GetDirectoryName(request.OutputPath)));
 
-        var suppressed = Conversation(dir, template);
-        suppressed = new ExportRequest
+        var suppressed = new ExportRequest
         {
-            Template = template, Chat = suppressed.Chat, Messages = suppressed.Messages, Attachments = suppressed.Attachments,
-            ContactsById = suppressed.ContactsById, OutputPath = suppressed.OutputPath, SuppressPreviewWatermark = true,
+            Template = template, Chat = request.Chat, Messages = request.Messages, Attachments = request.Attachments,
+            ContactsById = request.ContactsById, OutputPath = request.OutputPath, SuppressPreviewWatermark = true,
         };
         using var clean = new MemoryStream();
         await Engine().RenderToStreamAsync(suppressed, clean, isPreview: true);
