@@ -7,7 +7,7 @@ namespace WeltaVio.Devices.HostInterop;
 public class UsbmuxSocketProbe : IUsbmuxSocketProbe
 {
     /// <inheritdoc />
-    public async Task<(bool Reachable, int DeviceCount, string? Error)> ProbeAsync(
+    public async Task<(bool Connected, int ListDevicesCount, string? FailureReason)> ProbeAsync(
         CancellationToken cancellationToken = default)
     {
         // Every failure becomes a result tuple instead of an exception, so callers can report an

@@ -150,7 +150,7 @@ public sealed class AppleMuxDirectHost : BackgroundService, IDirectMuxStatus
             queryMuxReady = new EventWaitHandle(false, EventResetMode.ManualReset, _queryMuxReadyEvent);
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException
-            or WaitHandleCannotBeOpenedException or IOException)
+            or WaitHandleCannotBeOpenedException or IOException or PlatformNotSupportedException)
         {
             _logger.LogWarning(ex, "Direct Apple mux standing down: cannot create {Event}", _queryMuxReadyEvent);
             return null;

@@ -14,4 +14,6 @@ public enum BackupProbeOutcome
     VersionExchangeFin = 2,
     ConnectionFailed = 3,
     Faulted = 4,
+    /// <summary>The backup returned without reaching the passcode prompt or a transfer.</summary>
+    UnexpectedResult = 5,
 }

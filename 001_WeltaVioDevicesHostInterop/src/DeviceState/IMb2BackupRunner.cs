@@ -16,7 +16,7 @@ internal interface IMb2BackupRunner
         LockdownServiceProvider lockdown,
         string backupDirectory,
         ILogger logger,
-        Action onPasscodeRequired,
-        Action onFirstFileReceiving,
+        Action onPasscodePromptReached,
+        Action onRealTransferStarted,
         CancellationToken cancellationToken);
 }

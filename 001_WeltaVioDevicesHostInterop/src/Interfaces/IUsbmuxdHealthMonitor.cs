@@ -11,9 +11,9 @@ public interface IUsbmuxdHealthMonitor : IDisposable
 
     /// <summary>
     ///     Most-recent detection-counter snapshot, or null if none has been observed.
-    ///     Tuple is <c>(wsaemsgsizeCount, otherWsaecconnresetCount)</c>.
+    ///     Tuple is <c>(appleUsbDeviceCount, muxDeviceCount)</c>.
     /// </summary>
-    (int WsaemsgsizeCount, int? OtherWsaecconnresetCount)? DetectionCounts { get; }
+    (int AppleUsbDeviceCount, int? MuxDeviceCount)? DetectionCounts { get; }
 
     /// <summary>
     ///     Raised on every state transition.

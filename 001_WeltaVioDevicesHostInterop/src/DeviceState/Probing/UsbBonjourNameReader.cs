@@ -29,6 +29,7 @@ internal static class UsbBonjourNameReader
         NeedsTrust,
         Unreadable,
         Failed,
+        Success = Ok,
     }
 
     /// <summary>
