@@ -1,0 +1,90 @@
+using Microsoft.Extensions.DependencyInjection;
+using WeltaVio.Core.Interfaces.Devices;
+using WeltaVio.Devices.Contracts.Transport;
+using WeltaVio.Devices.HostInterop.DeviceState;
+using WeltaVio.Devices.HostInterop.DeviceState.Probing;
+
+namespace WeltaVio.Devices.Tests;
+
+/// <summary>The device jobs through 001's own classes as AddDeviceState joins them.</summary>
+public class DeviceJobsTests
+{
+    [Fact]
+    public async Task ListDevices_ShowsAnAttachedDeviceReadyOverUsb()
+    {
+        var udid = StandIn.NewDevice(paired: true);
+        await using var services = StandIn.Services();
+        await services.GetRequiredService<IDeviceStateHost>().StartAsync(CancellationToken.None);
+
+        var device = services.GetRequiredService<IDeviceStateView>().TryGetDevice(udid);
+
+        Assert.NotNull(device);
+        Assert.Equal([DeviceTransport.Usb], device.Transports);
+        Assert.Equal(BackupReadiness.Ready, device.Readiness.Readiness);
+    }
+
+    [Fact]
+    public async Task Trust_PairsTheDeviceAndRecordsItTrusted()
+    {
+        var udid = StandIn.NewDevice(paired: false);
+        await using var services = StandIn.Services();
+
+        var result = await services.GetRequiredService<IDeviceTrustOperations>().TrustAsync(udid, CancellationToken.None);
+
+        Assert.True(result.Succeeded);
+        Assert.True((bool)StandIn.Description(udid)["Paired"]!);
+        Assert.Equal(TrustState.Trusted, services.GetRequiredService<IDeviceRecordStore>().TryGet(udid)!.Trust);
+    }
+
+    [Fact]
+    public async Task Untrust_UnpairsOverUsbAndKeepsTheRecordDeclined()
+    {
+        var udid = StandIn.NewDevice(paired: true);
+        await using var services = StandIn.Services();
+
+        var result = await services.GetRequiredService<IDeviceTrustOperations>().UntrustAsync(udid, CancellationToken.None);
+
+        Assert.Equal(UntrustOutcome.Success, result.Outcome);
+        Assert.False((bool)StandIn.Description(udid)["Paired"]!);
+        Assert.Equal(TrustState.Declined, services.GetRequiredService<IDeviceRecordStore>().TryGet(udid)!.Trust);
+    }
+
+    [Fact]
+    public async Task Forget_UnpairsAndRemovesTheRecord()
+    {
+        var udid = StandIn.NewDevice(paired: true);
+        await using var services = StandIn.Services();
+        var trust = services.GetRequiredService<IDeviceTrustOperations>();
+        await trust.TrustAsync(udid, CancellationToken.None);
+
+        var result = await trust.ForgetAsync(udid, CancellationToken.None);
+
+        Assert.Equal(ForgetOutcome.Success, result.Outcome);
+        Assert.Null(result.Message);
+        Assert.False((bool)StandIn.Description(udid)["Paired"]!);
+        Assert.Null(services.GetRequiredService<IDeviceRecordStore>().TryGet(udid));
+    }
+
+    [Fact]
+    public async Task EnableWifiSync_SetsTheFlagOnAPairedDeviceOnly()
+    {
+        var paired = StandIn.NewDevice(paired: true);
+        var unpaired = StandIn.NewDevice(paired: false);
+
+        Assert.True(await UsbWifiSyncEnabler.EnableAsync(paired, CancellationToken.None));
+        Assert.True((bool)StandIn.Description(paired)["Lockdown"]!["com.apple.mobile.wireless_lockdown"]!["EnableWifiConnections"]!);
+        Assert.False(await UsbWifiSyncEnabler.EnableAsync(unpaired, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task BackupProbe_StopsAtTheFirstTransferredFile()
+    {
+        var udid = StandIn.NewDevice(paired: true, passcode: true, ("HomeDomain/Library/SMS/sms.db", "sms"));
+        await using var services = StandIn.Services();
+
+        var result = await services.GetRequiredService<IBackupProbe>()
+            .RunBackupToThresholdAsync(udid, BackupProbeTransport.Usb, CancellationToken.None);
+
+        Assert.Equal(BackupProbeOutcome.RealTransferStarted, result.Outcome);
+    }
+}
