@@ -12,6 +12,7 @@ using WeltaVio.Devices.Contracts.Models;
 using WeltaVio.Service.Interfaces;
 using WeltaVio.Service.Backup;
 using WeltaVio.Service.Components.BackupAttempt;
+using WeltaVio.Service.Devices;
 using WeltaVio.Service.Orchestration;
 using WeltaVio.Service.Trust;
 
@@ -143,6 +144,145 @@ internal sealed class BackupAttemptCoordinator
         _outcomeAssembler = outcomeAssembler
             ?? new BackupOutcomeAssembler(
                 logger, _reconnectSignal, _watchdogCoordinator, _wifiResumeHandler, _diagnostics, _rulesEngine);
+    }
+
+    /// <summary>
+    /// Runs one backup attempt end to end and turns every way it can end into a
+    /// <see cref="BackupResult"/>: success (also after a finished snapshot's trailing FIN), the USB
+    /// and Wi-Fi transient-drop resumes, a stall reconnect, cancellation, and the typed refusals
+    /// (passcode declined, encryption on, invalid snapshot, full disk). Only the caller's own
+    /// cancellation is reported as cancelled; a reconnect signal is a transport drop.
+    /// </summary>
+    public async Task<BackupResult> ExecuteBackupAsync(BackupAttemptContext ctx, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(ctx);
+        var device = ctx.Device;
+        var backupPath = ctx.BackupPath;
+        var attempt = ctx.AttemptNumber;
+        var startTime = DateTime.UtcNow;
+        var state = new BackupAttemptState(startTime, attempt, ctx.Run);
+        var isWifiBackup = !IsUsbPresent(device.Udid);
+        var reentry = BuildResumeReentry();
+        var retryStrategy = new BackupTransientRetryStrategy(
+            _reconnectSignal, _stateView, _config.Backup.ReconnectWindowSeconds, _logger);
+
+        using var heartbeatCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        // A stall or reconnect signal cancels this source only, so it reads as a drop, not a cancel.
+        using var backupRunCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        using var sleepBlock = _sleepBlocker.Block("backup of " + device.Udid);
+        _reconnectSignal.RegisterListener(device.Udid, backupRunCts);
+        _backupActivitySignal.NotifyBackupStarted(device.Udid);
+        _log.LogInfo(device, "[RETRY] BackupAttemptStarted Attempt={Attempt} Transport={Transport} Full={Full}",
+            attempt, isWifiBackup ? "WiFi" : "USB", ctx.Options.FullBackup);
+
+        try
+        {
+            if (_historyManager.GetLastSuccessfulPreparingDuration(device) is { } lastPreparing)
+            {
+                _log.LogInfo(device, "Last successful backup spent {Seconds:F0}s preparing", lastPreparing);
+            }
+            _snapshotResumeGuard.ValidateDiskSpace(backupPath, device);
+            await RunBackupWithDeviceLockResumeAsync(ctx, state, heartbeatCts, backupRunCts, cancellationToken)
+                .ConfigureAwait(false);
+            _npsSemaphoreGuard.RecoverIfStuck(device);
+            return _outcomeAssembler.BuildMainSuccessResult(
+                device, state, attempt, backupPath, isWifiBackup, DateTime.UtcNow - startTime);
+        }
+        catch (OperationCanceledException ex) when (
+            !cancellationToken.IsCancellationRequested && _reconnectSignal.ConsumeSignalledFlag(device.Udid))
+        {
+            _log.LogWarning(device, "[RETRY] Reconnect signalled mid-backup (stall or transport change) — resuming");
+            var drop = new IOException("Backup transport reconnect signalled", ex);
+            return isWifiBackup
+                ? await _wifiResumeHandler.HandleWifiTransientTransportDropAsync(
+                      ctx, state, startTime, attempt, backupPath, drop, retryStrategy, reentry, cancellationToken)
+                      .ConfigureAwait(false) ?? TerminalFailure(device, state, startTime, attempt, backupPath, "stall", drop.Message)
+                : await UsbSuccessRaceThenResumeAsync(ctx, state, startTime, attempt, backupPath, ex, reentry,
+                      "USB backup completed during the reconnect window ({Duration})", cancellationToken).ConfigureAwait(false)
+                  ?? TerminalFailure(device, state, startTime, attempt, backupPath, "stall", drop.Message);
+        }
+        catch (OperationCanceledException)
+        {
+            state.RecordedOutcome = BackupOutcomeReason.Cancelled;
+            return TerminalFailure(device, state, startTime, attempt, backupPath, "cancelled",
+                "Backup cancelled by user", Core.IPC.Events.BackupErrorCode.Cancelled);
+        }
+        catch (BackupPasscodeDeclinedException ex)
+        {
+            state.RecordedOutcome = BackupOutcomeReason.PasscodeDeclined;
+            return TerminalFailure(device, state, startTime, attempt, backupPath, "passcode-declined",
+                ex.Message, Core.IPC.Events.BackupErrorCode.PasscodeDeclined);
+        }
+        catch (TimeoutException ex) when (!state.PasscodeAccepted && state.PasscodeRequiredFired)
+        {
+            // The library gave up waiting for the passcode (PasscodeWaitMax).
+            state.RecordedOutcome = BackupOutcomeReason.PasscodeWaitTimeout;
+            LogBackupException(ex, device, "Passcode was not entered in time");
+            return TerminalFailure(device, state, startTime, attempt, backupPath, "passcode-timeout",
+                "The passcode wasn't entered in time — start the backup again and enter it on the device.",
+                Core.IPC.Events.BackupErrorCode.PasscodeDeclined);
+        }
+        catch (BackupEncryptionEnabledException ex)
+        {
+            state.RecordedOutcome = BackupOutcomeReason.EncryptionEnabled;
+            return TerminalFailure(device, state, startTime, attempt, backupPath, "encryption-enabled",
+                ex.Message, Core.IPC.Events.BackupErrorCode.EncryptionEnabled);
+        }
+        catch (BackupSnapshotInvalidException ex)
+        {
+            state.RecordedOutcome = BackupOutcomeReason.SnapshotInvalid;
+            return TerminalFailure(device, state, startTime, attempt, backupPath, "snapshot-invalid",
+                ex.Message, Core.IPC.Events.BackupErrorCode.SnapshotInvalid);
+        }
+        catch (IOException ex) when (_snapshotResumeGuard.IsDiskFull(ex))
+        {
+            state.RecordedOutcome = BackupOutcomeReason.DiskFull;
+            _snapshotResumeGuard.FireDiskSpaceEvaluation(backupPath);
+            return TerminalFailure(device, state, startTime, attempt, backupPath, "disk-full",
+                _snapshotResumeGuard.TryGetFreeSpaceMessage(backupPath) ?? "The backup drive is full.",
+                Core.IPC.Events.BackupErrorCode.DiskFull);
+        }
+        catch (IOException ex) when (BackupTransientRetryStrategy.IsTransientTransportDrop(ex))
+        {
+            return isWifiBackup
+                ? await _wifiResumeHandler.HandleWifiTransientTransportDropAsync(
+                      ctx, state, startTime, attempt, backupPath, ex, retryStrategy, reentry, cancellationToken)
+                      .ConfigureAwait(false) ?? TerminalFailure(device, state, startTime, attempt, backupPath, "transient", ex.Message)
+                : await UsbSuccessRaceThenResumeAsync(ctx, state, startTime, attempt, backupPath, ex, reentry,
+                      "USB backup completed despite the transport drop ({Duration})", cancellationToken).ConfigureAwait(false)
+                  ?? TerminalFailure(device, state, startTime, attempt, backupPath, "transient", ex.Message);
+        }
+        catch (DeviceLinkException ex) when (
+            BackupConnectionPolicy.ShouldTreatAsCompletedAfterFinishedTail(state.SnapshotReachedFinished, ex))
+        {
+            return _outcomeAssembler.BuildCompletedAfterFinishedTailResult(
+                device, state, startTime, attempt, backupPath, isWifiBackup, ex);
+        }
+        catch (DeviceLinkException ex) when (isWifiBackup && BackupConnectionPolicy.IsEmptyReplyFin(ex))
+        {
+            return await _wifiResumeHandler.HandleWifiEmptyReplyFinAsync(
+                       ctx, state, startTime, attempt, backupPath, retryStrategy, reentry, cancellationToken)
+                       .ConfigureAwait(false)
+                   ?? TerminalFailure(device, state, startTime, attempt, backupPath, "fin", ex.Message);
+        }
+        catch (WiFiDeviceNotReachableException ex)
+        {
+            state.RecordedOutcome = BackupOutcomeReason.TransientNotReachable;
+            var result = TerminalFailure(device, state, startTime, attempt, backupPath, "transient-not-reachable", ex.Message);
+            result.IsTransientRetry = true;
+            return result;
+        }
+        catch (Exception ex)
+        {
+            state.RecordedOutcome = BackupOutcomeReason.Fatal;
+            LogBackupException(ex, device, "Backup attempt failed");
+            return TerminalFailure(device, state, startTime, attempt, backupPath, "fatal", $"Backup failed: {ex.Message}");
+        }
+        finally
+        {
+            _backupActivitySignal.NotifyBackupEnded(device.Udid);
+            await _outcomeAssembler.FinalizeAndReportAsync(device, state, heartbeatCts).ConfigureAwait(false);
+        }
     }
 
     private bool IsUsbPresent(string udid) => _usbResumeHandler.IsUsbPresent(udid);

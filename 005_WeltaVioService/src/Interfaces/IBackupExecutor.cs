@@ -11,5 +11,5 @@ public interface IBackupExecutor
     /// <summary>
     /// Runs a single backup attempt; recording the attempt in history is left to the caller.
     /// </summary>
-    Task<BackupResult> ExecuteBackupAsync(Orchestration.BackupAttemptContext context, CancellationToken cancellationToken = default);
+    Task<BackupResult> ExecuteBackupAsync(WeltaVio.Service.Orchestration.BackupAttemptContext context, CancellationToken cancellationToken = default);
 }

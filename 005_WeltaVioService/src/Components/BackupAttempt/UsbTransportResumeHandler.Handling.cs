@@ -22,7 +22,7 @@ namespace WeltaVio.Service.Components.BackupAttempt;
 /// USB presence checks, bounded responsiveness re-probing, usbmuxd re-add
 /// polling and the terminal result for an unrecovered drop.
 /// </summary>
-internal sealed class UsbTransportResumeHandler : ComponentBase, IUsbTransportResumeHandler
+internal sealed partial class UsbTransportResumeHandler : ComponentBase, IUsbTransportResumeHandler
 {
     /// <summary>
     /// A 3 s pause between transient USB resume attempts.

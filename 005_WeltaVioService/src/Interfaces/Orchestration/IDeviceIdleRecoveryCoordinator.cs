@@ -16,6 +16,9 @@ public enum IdleRecoveryOutcome
     /// state rather than treating the conflict as a hard backup failure.
     /// </summary>
     Busy = 3,
+
+    // Names IdleRecoveryResult.CanProceed reads: Idle after recovery, Idle without a machine yet
+    DeviceReady = Recovered, DeviceNotPresentYet = AlreadyIdle,
 }
 
 public interface IDeviceIdleRecoveryCoordinator
