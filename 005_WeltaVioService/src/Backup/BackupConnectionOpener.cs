@@ -252,7 +252,7 @@ public sealed class BackupConnectionOpener : ComponentBase, IBackupConnectionOpe
         try
         {
             var value = lockdown
-                .GetValue("com.apple.mobile.backup")
+                .GetValue("com.apple.mobile.backup", null)
                 ?.AsDictionaryNode();
             // Property may be absent or not a boolean → default to unencrypted.
             if (value is not null &&
