@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using WeltaVio.Core.Interfaces;
+using WeltaVio.Core.Interfaces.Orchestration;
 using WeltaVio.Core.Models;
 using WeltaVio.Devices.Contracts.Models;
 using WeltaVio.Service.Interfaces;
@@ -36,6 +37,88 @@ public sealed class ExtractingDenormalizationStateHandler : StateHandlerBase
         _progressReporter = progressReporter ?? throw new ArgumentNullException(nameof(progressReporter));
         _messageRepository = messageRepository ?? throw new ArgumentNullException(nameof(messageRepository));
         _chatDenormalizer = chatDenormalizer ?? throw new ArgumentNullException(nameof(chatDenormalizer));
+    }
+
+    /// <inheritdoc />
+    /// <remarks>
+    /// Precomputes what the chat list and message views read without joins: chat names, the
+    /// has-contact flag, attachment counts and previews, reactions, service types, reply previews,
+    /// polls, each chat's last-message columns, then compacts the search index. The sub-phases run
+    /// in the order of their progress ranges.
+    /// </remarks>
+    public override async Task HandleAsync(DeviceContext context, IDeviceStateManager stateManager, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(context);
+        var device = context.Device;
+        var udid = device.Udid;
+        LogInfo(device, "Entering Denormalization state");
+        context.DiskUsageTracker?.SampleExtractionDbSizeFromPath(device.DatabasePath);
+
+        try
+        {
+            await RunPhaseAsync(context, PhaseIndividualNames, async () =>
+                await _chatDenormalizer.DenormalizeIndividualChatNamesAsync(udid, cancellationToken)
+                + await _chatDenormalizer.DenormalizeOrphanedChatNamesAsync(udid, cancellationToken), cancellationToken);
+            await RunPhaseAsync(context, PhaseGroupNames, () => _chatDenormalizer.DenormalizeGroupChatNamesAsync(udid, cancellationToken), cancellationToken);
+            await RunPhaseAsync(context, PhaseHasContact, () => _chatDenormalizer.BackfillHasContactAsync(udid, cancellationToken), cancellationToken);
+            await RunPhaseAsync(context, PhaseAttachmentCounts, () => _messageRepository.PopulateAttachmentCountAsync(udid, cancellationToken), cancellationToken);
+            await RunPhaseAsync(context, PhaseAttachmentPreviews, () => _messageRepository.PopulateAttachmentPreviewAsync(udid, cancellationToken), cancellationToken);
+            await RunPhaseAsync(context, PhaseReactions, async () =>
+            {
+                var (reactionRows, stickerRows) = await _messageRepository.AggregateReactionsAsync(udid, cancellationToken);
+                return reactionRows + stickerRows;
+            }, cancellationToken);
+            await RunPhaseAsync(context, PhaseServiceTypes, () => _messageRepository.PopulateServiceTypeAsync(udid, cancellationToken), cancellationToken);
+            await RunPhaseAsync(context, PhaseReplyPreviews, () => _messageRepository.PopulateReplyPreviewAsync(udid, cancellationToken), cancellationToken);
+            await RunPhaseAsync(context, PhasePolls, () => _messageRepository.AggregatePollsAsync(udid, cancellationToken), cancellationToken);
+            await RunPhaseAsync(context, PhaseChatList, () => _chatDenormalizer.PopulateEnhancedChatListAsync(udid, EnhancedChatListBatchSize,
+                (done, total) => _progressReporter.ReportProgressAsync(device, DeviceState.Denormalizing, PhaseChatList, done, total, null, cancellationToken),
+                cancellationToken), cancellationToken);
+            await RunPhaseAsync(context, PhaseLegacyDenorm, () => _chatDenormalizer.ExecuteBackfillDenormalizationAsync(cancellationToken), cancellationToken);
+            await RunPhaseAsync(context, PhaseFtsRebuild, () => OptimizeSearchIndexAsync(udid, cancellationToken), cancellationToken);
+            await _chatDenormalizer.CloseConnectionAsync();
+
+            LogInfo(device, "Denormalization complete");
+            await stateManager.FireTriggerAsync(device, DeviceTrigger.NormalizationComplete, cancellationToken);
+        }
+        catch (OperationCanceledException)
+        {
+            LogInfo(device, "Denormalization cancelled");
+            await CancellationTriggerDispatcher.FireCancelledAsync(context, stateManager,
+                ex => LogException(ex, device, "Could not fire OperationCancelled after cancelled denormalization"));
+        }
+        catch (Exception ex)
+        {
+            LogException(ex, device, "Denormalization failed");
+            context.LastError = ex.Message;
+            await stateManager.FireTriggerAsync(device, DeviceTrigger.ExtractionFailed, CancellationToken.None);
+        }
+        finally
+        {
+            context.StateTimings.CloseSubPhases(DateTime.UtcNow);
+        }
+    }
+
+    private async Task RunPhaseAsync(DeviceContext context, ExtractionSubPhase phase, Func<Task<int>> work, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        await ReportPhaseStartAsync(context, phase, cancellationToken);
+        var rows = await work();
+        context.StateTimings.RecordSubPhaseRows(phase.Name, rows);
+        LogDebug(context.Device, "{Phase}: {Rows} rows", phase.Name, rows);
+        await ReportPhaseCompleteAsync(context.Device, phase, cancellationToken);
+    }
+
+    /// <summary>Merges the full-text index's segments after the bulk writes of extraction.</summary>
+    private async Task<int> OptimizeSearchIndexAsync(string udid, CancellationToken cancellationToken)
+    {
+        await using var connection = new Microsoft.Data.Sqlite.SqliteConnection(
+            $"Data Source={_pathResolver.GetDatabasePath(udid)};Mode=ReadWrite;Pooling=False");
+        await connection.OpenAsync(cancellationToken);
+        await using var command = connection.CreateCommand();
+        command.CommandText = "INSERT INTO Messages_fts(Messages_fts) VALUES('optimize')";
+        await command.ExecuteNonQueryAsync(cancellationToken);
+        return 0;
     }
 
     /// <summary>
