@@ -268,8 +268,8 @@ public static class ExportEndpoints
                 request.DeviceUdid, request.ChatId, template, request.ViewId,
                 request.FilterFrom, request.FilterTo, outputPath, exportId,
                 gates, request.OutputMode == WeltaVio.Core.Models.Enums.ExportOutputMode.ChatBundle,
-                job.CancellationSource.Token, maxAttachmentBytes: null,
-                messageWindowCutoff: WeltaVio.Service.Entitlements.MessageWindowPolicy.ResolveExportCutoff(entitlements, DateTime.UtcNow)).ConfigureAwait(false);
+                job.CancellationSource.Token,
+                entitlementCutoff: WeltaVio.Service.Entitlements.MessageWindowPolicy.ResolveExportCutoff(entitlements, DateTime.UtcNow)).ConfigureAwait(false);
 
             WeltaVio.Core.Diagnostics.ExportResult result;
             try

@@ -85,9 +85,9 @@ internal static class ExportPreviewEndpoints
             var exportRequest = await hydrator.HydrateAsync(request.DeviceUdid, request.ChatId, template,
                 request.ViewId, request.FilterFrom, request.FilterTo,
                 string.Empty, Guid.NewGuid().ToString(), gates,
-                includeDeleted: false, cancellationToken: cancellationToken,
-                maxMessages: 500,
-                cutoffUtc: MessageWindowPolicy.ResolveExportCutoff(entitlements, DateTime.UtcNow))
+                packageInArchive: false, cancellationToken: cancellationToken,
+                messageLimit: 500,
+                entitlementCutoff: MessageWindowPolicy.ResolveExportCutoff(entitlements, DateTime.UtcNow))
                 .ConfigureAwait(false);
             hydrateTimer.Stop();
 
