@@ -674,8 +674,8 @@ public static class ServiceCollectionExtensions
                 provider.GetRequiredService<ILogger<PdfExportEngine>>(),
                 provider.GetRequiredService<IArchivePackager>(),
                 null,
-                null,
-                null,
+                new ScopedRedactionSnapshotWriter(provider.GetRequiredService<IServiceScopeFactory>()),
+                provider.GetRequiredService<ILicenseAggregator>(),
                 null));
 
         // MC-1016.44.A.3: export-request pagination hydration (single call site in
