@@ -8,13 +8,10 @@ using Microsoft.Extensions.Logging;
 using WeltaVio.Core.Interfaces;
 using WeltaVio.Core.Interfaces.Orchestration;
 using WeltaVio.Devices.Contracts.Models;
-using WeltaVio.Service.Instrumentation;
 using WeltaVio.Service.Interfaces;
 using WeltaVio.Service.Models;
 using WeltaVio.Core.Models;
-using ContactModel = WeltaVio.Service.Models.Contact;
 using ConversationModel = WeltaVio.Service.Models.Conversation;
-using WeltaVio.Core.Models.Orchestration;
 
 namespace WeltaVio.Service.Orchestration.StateHandlers
 {
@@ -45,7 +42,7 @@ namespace WeltaVio.Service.Orchestration.StateHandlers
         private readonly ICheckpointManager _checkpointManager;
         private readonly IPlaceholderContactService _placeholderContactService;
         private readonly IExtractionProgressReporter _progressReporter;
-
+        private readonly IContactRepository _contactRepository;
 
         public ExtractingChatsStateHandler(
             ILogger<ExtractingChatsStateHandler> logger,
@@ -54,7 +51,8 @@ namespace WeltaVio.Service.Orchestration.StateHandlers
             IChatContactRepository chatContactRepository,
             ICheckpointManager checkpointManager,
             IPlaceholderContactService placeholderContactService,
-            IExtractionProgressReporter progressReporter)
+            IExtractionProgressReporter progressReporter,
+            IContactRepository contactRepository)
             : base(logger, "Extracting Chats")
         {
             _chatExtractor = chatExtractor ?? throw new ArgumentNullException(nameof(chatExtractor));
@@ -63,12 +61,14 @@ namespace WeltaVio.Service.Orchestration.StateHandlers
             _checkpointManager = checkpointManager ?? throw new ArgumentNullException(nameof(checkpointManager));
             _placeholderContactService = placeholderContactService ?? throw new ArgumentNullException(nameof(placeholderContactService));
             _progressReporter = progressReporter ?? throw new ArgumentNullException(nameof(progressReporter));
+            _contactRepository = contactRepository ?? throw new ArgumentNullException(nameof(contactRepository));
         }
 
         /// <summary>
-        /// Reads every chat first, then inserts it in batches and adds placeholder contacts for
-        /// unknown participants. A failed batch is counted and skipped, not treated as fatal, and a
-        /// checkpoint is written before ChatsCompleted fires.
+        /// Reads every chat first, then inserts it in batches with its participant links, adding
+        /// placeholder contacts for participants with no contact row. A failed batch is counted and
+        /// skipped, not treated as fatal, and a checkpoint is written before ChatsCompleted fires.
+        /// The iOS chat → ChatId map is handed on to the messages state.
         /// </summary>
         public override async Task HandleAsync(
             DeviceContext context,
@@ -76,11 +76,10 @@ namespace WeltaVio.Service.Orchestration.StateHandlers
             CancellationToken cancellationToken)
         {
             var device = context.Device;
-
-            await EntryGateAsync(context, stateManager, "ExtractingChats", cancellationToken);
+            LogInfo(device, "Entering Extracting_Chats state");
 
             var backupPath = context.BackupPath;
-            var databasePath = context.DatabasePath;
+            var databasePath = device.DatabasePath;
 
             // Both paths are required; a missing one goes to the error trigger without starting
             // timing or progress.
@@ -95,9 +94,10 @@ namespace WeltaVio.Service.Orchestration.StateHandlers
             try
             {
                 LogInfo(device, "Starting chat extraction");
-                Timings.Begin(context, TimingScope);
+                EnterSubPhase(context, TimingScope, InsertingSubPhase.Name);
 
-                var contactLookup = context.ContactLookup;
+                // Set by the contacts state; rebuilt here when extraction resumes at this state.
+                var handleContacts = context.HandleContacts ??= await _contactRepository.EnsureHandleContactsExistAsync();
 
                 // Report initial progress
                 try
@@ -119,32 +119,32 @@ namespace WeltaVio.Service.Orchestration.StateHandlers
                 var totalExtracted = 0L;
                 var failedCount = 0L;
                 var batchNumber = 0;
-                var extractionStopwatch = System.Diagnostics.Stopwatch.StartNew();
 
-                // groupId → Chats.ChatRowId cache, populated as chats persist.
-                var persistedChatRowIds = new Dictionary<string, long>(StringComparer.Ordinal);
+                // Placeholders carry the handle's identifier when the participant is a known handle.
+                var identifiersByContactId = handleContacts.Values
+                    .Where(c => !string.IsNullOrEmpty(c.Identifier))
+                    .GroupBy(c => c.ContactId, StringComparer.Ordinal)
+                    .ToDictionary(g => g.Key, g => g.First().Identifier!, StringComparer.Ordinal);
+
+                await using var WeltaVioDb = new SqliteConnection($"Data Source={databasePath};Mode=ReadWrite;Pooling=False");
+                await WeltaVioDb.OpenAsync(cancellationToken);
 
                 // Load all chats before the persist loop so the source read is closed before writing.
-                var allChats = await _chatExtractor.ExtractGroupsAsync(databasePath, contactLookup, cancellationToken);
+                var allChats = await _chatExtractor.ExtractChatsAsync(WeltaVioDb, handleContacts, null, cancellationToken);
                 // The list is materialized once so that Count, used by the progress fraction, does
                 // not enumerate the source again.
                 var chatList = allChats as IReadOnlyList<ChatMetadata> ?? allChats.ToList();
+                context.ChatIdMap = chatList
+                    .GroupBy(chat => chat.ChatRowId)
+                    .ToDictionary(g => g.Key, g => g.First().ChatId);
 
-                foreach (var batch in Chunk(chatList, CHAT_BATCH_SIZE))
+                foreach (var batch in chatList.Chunk(CHAT_BATCH_SIZE))
                 {
                     batchNumber++;
                     // Cancellation is checked at batch boundaries, and the
                     // OperationCanceledException reaches the outer handler because the per-batch
                     // catch only wraps the work below.
                     cancellationToken.ThrowIfCancellationRequested();
-
-                    // A pause stops the loop but still falls through to the checkpoint and
-                    // ChatsCompleted, so later states run on a partial set of chats.
-                    if (context.IsPaused)
-                    {
-                        LogInfo(device, "Extraction paused, stopping chat extraction");
-                        break;
-                    }
 
                     try
                     {
@@ -156,6 +156,7 @@ namespace WeltaVio.Service.Orchestration.StateHandlers
                             ChatId = chat.ChatId,
                             IsGroup = chat.IsGroup,
                             DisplayName = chat.DisplayName,
+                            ParticipantCount = chat.ParticipantIds.Count,
                             HasCustomName = chat.HasCustomName,
                             NameRemoved = chat.NameRemoved,
                             CreatedAt = DateTime.UtcNow,
@@ -165,94 +166,35 @@ namespace WeltaVio.Service.Orchestration.StateHandlers
 
                         if (conversations.Count > 0)
                         {
-                            // Find participants for all chats, but don't create placeholders yet
-                            var conversationContacts = await _chatContactRepository.FindChatContactsAsync(
-                                databasePath, batchChats, cancellationToken);
+                            var conversationContacts = batchChats
+                                .SelectMany(chat => chat.ParticipantIds.Distinct(StringComparer.Ordinal)
+                                    .Select(contactId => new ChatContact { ChatId = chat.ChatId, ContactId = contactId }))
+                                .ToList();
 
-                            // Identify which contacts are missing
-                            var existingContactIds = conversationContacts.Select(cc => cc.ContactId).ToHashSet(StringComparer.OrdinalIgnoreCase);
-                            // Case-insensitive to match existingContactIds; otherwise an
-                            // identifier differing only in case would get a duplicate placeholder.
-                            var requiredChatIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                            foreach (var chat in batchChats)
+                            // Every linked participant needs a contact row (foreign key).
+                            var participantIds = conversationContacts.Select(cc => cc.ContactId).Distinct(StringComparer.Ordinal).ToList();
+                            if (participantIds.Count > 0)
                             {
-                                if (!string.IsNullOrEmpty(chat.ChatId))
-                                    requiredChatIds.Add(chat.ChatId);
-
-                                if (chat.ParticipantHandles != null)
+                                var placeholderResult = await _placeholderContactService.CreateMissingPlaceholdersAsync(
+                                    WeltaVioDb, participantIds, "(Unknown)", "placeholder:", identifiersByContactId, cancellationToken);
+                                if (placeholderResult.Created > 0)
                                 {
-                                    foreach (var handle in chat.ParticipantHandles)
-                                    {
-                                        // Handles that the helper cannot normalize fall back to
-                                        // the raw handle, so every participant still ends up with
-                                        // an ID.
-                                        var normalized = WeltaVio.Service.Utilities.PhoneNumberHelper.NormalizePhoneNumber(handle) ?? handle;
-                                        requiredChatIds.Add(normalized);
-                                    }
+                                    LogInfo(device, "Batch {BatchNum}: created {Count} placeholder contacts for missing participants.",
+                                        batchNumber, placeholderResult.Created);
                                 }
-                            }
-
-                            // Chat IDs are included here as well as participant handles, so a chat
-                            // whose ID has no contact row also gets a placeholder.
-                            var missingChatIds = requiredChatIds.Where(id => !existingContactIds.Contains(id)).ToList();
-
-                            if (missingChatIds.Count > 0)
-                            {
-                                LogInfo(device, "Batch {BatchNum}: creating {Count} placeholder contacts for missing participants. Device can continue locked.",
-                                    batchNumber, missingChatIds.Count);
-
-                                var contactsToCreate = missingChatIds.Select(id => new ContactModel
-                                {
-                                    ContactId = id,
-                                    FirstName = "(Unknown)",
-                                    LastName = "(Unknown)"
-                                });
-                                var placeholderResult = await _placeholderContactService.CreatePlaceholdersIfMissingAsync(
-                                    contactsToCreate,
-                                    cancellationToken);
-
-                                // Links are queried again only on success, so they include the new
-                                // placeholders; on failure the first, smaller result is used and
-                                // the batch still inserts.
-                                if (placeholderResult.Success)
-                                {
-                                    conversationContacts = await _chatContactRepository.FindChatContactsAsync(
-                                        databasePath, batchChats, cancellationToken);
-                                    LogInfo(device, "Batch {BatchNum}: placeholders created, {Count} conversation contacts restored",
-                                        batchNumber, conversationContacts.Count());
-                                }
-                                else
-                                {
-                                    LogWarning(device, "Batch {BatchNum}: failed to create placeholders: {Error}, continuing with conversations only",
-                                        batchNumber, placeholderResult.Message);
-                                }
-                            }
-
-                            LogInfo(device, "Batch {BatchNum}: enumerating {Count} conversation-contact pairs and populating ContactId lookup",
-                                batchNumber, conversationContacts.Count());
-
-                            var ccList = conversationContacts as IReadOnlyList<ChatContact> ?? conversationContacts.ToList();
-                            // Row count for timing is conversations plus links; for example 500
-                            // chats with 1,200 links records 1,700 rows.
-                            Timings.AddRows(context, TimingScope, InsertingSubPhase.Name, conversations.Count + ccList.Count, extractionStopwatch);
-                            
-                            // Maintain legacy ContactLookup population for Messages state handler
-                            foreach (var cc in ccList)
-                            {
-                                // The value 0 only marks the ID as known, and the indexer means
-                                // repeated IDs across batches overwrite instead of throwing.
-                                context.ContactLookup[cc.ContactId] = 0L;
                             }
 
                             LogInfo(device, "Batch {BatchNum}: starting InsertConversationsAsync with {ConvCount} chats to DB [INSERT_SUB_PHASE_START]",
                                 batchNumber, conversations.Count);
 
                             var insertStopwatch = System.Diagnostics.Stopwatch.StartNew();
-                            // Insert conversations and fill the groupId→Chats.ChatRowId cache.
-                            await _chatRepository.InsertConversationsAsync(
-                                conversations, device.Udid, persistedChatRowIds, cancellationToken);
+                            await _chatRepository.BulkInsertAsync(device.Udid, conversations);
+                            await _chatContactRepository.BulkInsertAsync(device.Udid, conversationContacts);
                             insertStopwatch.Stop();
 
+                            // Row count for timing is conversations plus links; for example 500
+                            // chats with 1,200 links records 1,700 rows.
+                            RecordSubPhaseRows(context, TimingScope, InsertingSubPhase.Name, conversations.Count + conversationContacts.Count);
                             LogInfo(device, "Batch {BatchNum}: InsertConversationsAsync completed in {ElapsedMs}ms",
                                 batchNumber, insertStopwatch.ElapsedMilliseconds);
                             if (insertStopwatch.ElapsedMilliseconds > 200)
@@ -275,11 +217,11 @@ namespace WeltaVio.Service.Orchestration.StateHandlers
                             var extractedCount = Math.Min(batchNumber * CHAT_BATCH_SIZE, chatList.Count);
                             // An empty chat list yields 0 rather than dividing by zero.
                             var fraction = chatList.Count == 0 ? 0d : (double)extractedCount / chatList.Count;
-                            var aggregate = InsertingSubPhase.Start + (fraction * (InsertingSubPhase.End - InsertingSubPhase.Start));
-                            _progressReporter.UpdateSnapshotAggregate(device.Udid, (DeviceState)context.CurrentState, aggregate, InsertingSubPhase.Name);
+                            var aggregate = InsertingSubPhase.AggregateAt(fraction);
+                            _progressReporter.UpdateSnapshotAggregate(device.Udid, DeviceState.Extracting_Chats, aggregate, InsertingSubPhase.Name);
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (ex is not OperationCanceledException)
                     {
                         LogError(device, "Failed to persist chat batch {BatchNumber} to database: {Error}",
                             batchNumber, ex.Message);
@@ -290,8 +232,8 @@ namespace WeltaVio.Service.Orchestration.StateHandlers
                 // Linking is the second sub-phase of the band (90→100%).
                 try
                 {
-                    // The Linking band is reported directly at 90 after the loop; no separate
-                    // linking work runs in this state.
+                    // The Linking band is reported directly at 90 after the loop; the links were
+                    // written with each batch.
                     await _progressReporter.ReportProgressAsync(
                         device,
                         DeviceState.Extracting_Chats,
@@ -322,24 +264,21 @@ namespace WeltaVio.Service.Orchestration.StateHandlers
                 }
 
                 context.DiskUsageTracker?.SampleExtractionDbSizeFromPath(device.DatabasePath);
-                // The checkpoint is saved even when some batches failed or extraction was paused,
-                // marking the Conversations phase as reached.
+                // The checkpoint is saved even when some batches failed, marking the Conversations
+                // phase as reached.
                 var checkpointState = new ExtractionState
                 {
                     CheckpointId = Guid.NewGuid().ToString("N"),
                     DeviceUdid = device.Udid,
-                    BackupPath = context.BackupPath,
-                    DatabasePath = context.DatabasePath,
+                    BackupPath = backupPath,
                     CreatedAt = DateTime.UtcNow,
                     Phase = ExtractionPhase.Conversations,  // Conversations checkpoint (chats extracted)
-                    StateCursor = device.StateCursor,
-                    ValidatedPaths = new List<string>()
+                    TotalConversations = chatList.Count,
+                    ProcessedConversations = totalExtracted
                 };
 
                 await _checkpointManager.CreateCheckpointAsync(checkpointState, cancellationToken);
                 LogInfo(device, "Chats checkpoint created");
-
-                Timings.End(context, TimingScope);
 
                 LogInfo(device, "Chat extraction complete: {Total} conversations extracted, {Failed} failed",
                     totalExtracted, failedCount);
@@ -359,9 +298,14 @@ namespace WeltaVio.Service.Orchestration.StateHandlers
             catch (Exception ex)
             {
                 LogException(ex, device, "Error during chat extraction");
+                context.LastError = ex.Message;
                 await stateManager.FireErrorTriggerAsync(device,
                     $"Chat extraction failed: {ex.Message}", cancellationToken);
                 return;
+            }
+            finally
+            {
+                context.StateTimings.CloseSubPhases(DateTime.UtcNow);
             }
         }
     }

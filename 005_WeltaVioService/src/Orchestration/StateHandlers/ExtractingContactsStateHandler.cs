@@ -9,13 +9,9 @@ using WeltaVio.Core.Interfaces;
 using WeltaVio.Core.Interfaces.Orchestration;
 using WeltaVio.Devices.Contracts.Models;
 using WeltaVio.Service.Extensions;
-using WeltaVio.Service.Instrumentation;
 using WeltaVio.Service.Interfaces;
 using WeltaVio.Service.Models;
-using WeltaVio.Service.Utilities;
-using WeltaVio.Services.Database.Extensions;
 using WeltaVio.Core.Models;
-using WeltaVio.Core.Models.Orchestration;
 using ContactModel = WeltaVio.Service.Models.Contact;
 
 namespace WeltaVio.Service.Orchestration.StateHandlers;
@@ -57,9 +53,10 @@ public sealed class ExtractingContactsStateHandler : StateHandlerBase
     }
 
     /// <summary>
-    /// Upserts contacts in batches, buffering every contact read, and then sets
-    /// PlatformUniqueIdentifier for all of them in one reused command. Any exception other than
-    /// cancellation is fatal to this state.
+    /// Reads the address-book contacts out of the ios_* tables of the device database, inserts
+    /// them with their identifiers in batches, then makes sure every message handle has a contact
+    /// and hands that handle → contact map on to the chats state. A failed batch is logged and
+    /// skipped; any other exception but cancellation is fatal to this state.
     /// </summary>
     public override async Task HandleAsync(
         DeviceContext context,
@@ -67,10 +64,10 @@ public sealed class ExtractingContactsStateHandler : StateHandlerBase
         CancellationToken cancellationToken)
     {
         var device = context.Device;
+        LogInfo(device, "Entering Extracting_Contacts state");
+        context.DiskUsageTracker?.SampleExtractionDbSizeFromPath(device.DatabasePath);
 
-        await EntryGateAsync(context, stateManager, "Extracting_Contacts", cancellationToken);
-
-        var databasePath = context.DatabasePath;
+        var databasePath = device.DatabasePath;
 
         if (string.IsNullOrEmpty(databasePath))
         {
@@ -83,7 +80,7 @@ public sealed class ExtractingContactsStateHandler : StateHandlerBase
         try
         {
             LogInfo(device, "Starting contacts extraction");
-            Timings.Begin(context, TimingScope);
+            EnterSubPhase(context, TimingScope, InsertingSubPhase.Name);
 
             // Report initial progress
             try
@@ -101,168 +98,98 @@ public sealed class ExtractingContactsStateHandler : StateHandlerBase
                 LogWarning(device, "Failed to report initial progress: {Error}", ex.Message);
             }
 
-            // Query max attempts from database settings
-            int maxRetries;
-            try
-            {
-                // The retry count comes from the MaxAttempts setting and falls back to 3 if it
-                // cannot be read, so a settings failure does not stop extraction.
-                var dbManager = new WeltaVio.Services.Database.PostgresDatabaseManager(
-                    _logger,
-                    new WeltaVio.Services.Database.ConnectionResolver());
-                maxRetries = await dbManager.GetSettingAsync<int>("MaxAttempts", 3);
-            }
-            catch (Exception ex)
-            {
-                _logger.LogWarning(ex, "Failed to load MaxAttempts setting, using default: 3");
-                maxRetries = 3;
-            }
-
             var totalExtracted = 0L;
             var batchNumber = 0;
-            var extractionStopwatch = System.Diagnostics.Stopwatch.StartNew();
             var hasLoggedFirstRecord = false;
 
-            var contactBuffer = new List<ContactModel>();
-            var allContacts = await _contactExtractor.ExtractAllAsync(databasePath, cancellationToken);
+            // Pooling is off so the file handle is released when the reading connection is disposed.
+            ContactExtractionResult extraction;
+            await using (var WeltaVioDb = new SqliteConnection($"Data Source={databasePath};Mode=ReadWrite;Pooling=False"))
+            {
+                await WeltaVioDb.OpenAsync(cancellationToken);
+                extraction = await _contactExtractor.ExtractContactsAsync(WeltaVioDb, null, cancellationToken);
+            }
 
-            foreach (var batch in Chunk(allContacts, CONTACT_BATCH_SIZE))
+            var contactBuffer = extraction.Contacts.ToList();
+
+            foreach (var batch in contactBuffer.Chunk(CONTACT_BATCH_SIZE))
             {
                 batchNumber++;
                 cancellationToken.ThrowIfCancellationRequested();
 
-                if (context.IsPaused)
-                {
-                    LogInfo(device, "Extraction paused, stopping contact extraction");
-                    break;
-                }
+                var contactList = batch.ToList();
+                LogInfo(device, "Processing contact batch {BatchNumber} with {Count} contacts. [INSERT_SUB_PHASE_START]", batchNumber, contactList.Count);
 
+                var insertStopwatch = System.Diagnostics.Stopwatch.StartNew();
                 try
                 {
-                    var contactList = batch.ToList();
-                    // The buffer gets each batch before its insert, so contacts from failed
-                    // batches are still included in the resolution pass.
-                    contactBuffer.AddRange(contactList);
-                    LogInfo(device, "Processing contact batch {BatchNumber} with {Count} contacts. [INSERT_SUB_PHASE_START]", batchNumber, contactList.Count);
+                    var insertedCount = await _contactRepository.BulkInsertAsync(contactList);
 
-                    var insertStopwatch = System.Diagnostics.Stopwatch.StartNew();
+                    insertStopwatch.Stop();
+                    totalExtracted += contactList.Count;
+                    RecordSubPhaseRows(context, TimingScope, InsertingSubPhase.Name, contactList.Count);
 
-                    // Upsert this batch into the database
-                    if (contactList.Count > 0)
+                    LogInfo(device, "Batch {BatchNum}: InsertContactsAsync completed in {ElapsedMs}ms with {Count} rows inserted/updated",
+                        batchNumber, insertStopwatch.ElapsedMilliseconds, insertedCount);
+
+                    // Logs the first record once, only for a batch that was quick; the
+                    // slow check below is separate.
+                    if (insertStopwatch.ElapsedMilliseconds < 200 && !hasLoggedFirstRecord && contactList.Count > 0)
                     {
-                        Timings.AddRows(context, TimingScope, InsertingSubPhase.Name, contactList.Count, extractionStopwatch);
-                        try
-                        {
-                            var insertedCount = await _contactRepository.InsertContactsAsync(
-                                contactList,
-                                device,
-                                maxRetries,
-                                cancellationToken);
+                        var firstContact = contactList.FirstOrDefault();
+                        LogWarning(device, "Batch {BatchNum}: First successful record fast insert Diagnostic: {ElapsedMs}ms for {Count} records, FirstRecord: {@Record} [INSERT_SUB_PHASE_SLOW]",
+                            batchNumber, insertStopwatch.ElapsedMilliseconds, contactList.Count, firstContact?.ContactId);
+                        hasLoggedFirstRecord = true;
+                    }
+                    if (insertStopwatch.ElapsedMilliseconds > 200)
+                    {
+                        LogWarning(device, "Batch {BatchNum}: InsertContactsAsync took {ElapsedMs}ms (>200ms threshold) [INSERT_SUB_PHASE_SLOW]",
+                            batchNumber, insertStopwatch.ElapsedMilliseconds);
+                    }
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    LogError(device, "Failed to persist batch {BatchNumber} to database: {Error}",
+                        batchNumber, ex.Message);
 
-                            insertStopwatch.Stop();
-                            totalExtracted += contactList.Count;
-
-                            LogInfo(device, "Batch {BatchNum}: InsertContactsAsync completed in {ElapsedMs}ms with {Count} rows inserted/updated",
-                                batchNumber, insertStopwatch.ElapsedMilliseconds, insertedCount);
-
-                            // Logs the first record once, only for a batch that was quick; the
-                            // slow check below is separate.
-                            if (insertStopwatch.ElapsedMilliseconds < 200 && !hasLoggedFirstRecord && contactList.Count > 0)
-                            {
-                                var firstContact = contactList.FirstOrDefault();
-                                LogWarning(device, "Batch {BatchNum}: First successful record fast insert Diagnostic: {ElapsedMs}ms for {Count} records, FirstRecord: {@Record} [INSERT_SUB_PHASE_SLOW]",
-                                    batchNumber, insertStopwatch.ElapsedMilliseconds, contactList.Count, firstContact);
-                                hasLoggedFirstRecord = true;
-                            }
-                            if (insertStopwatch.ElapsedMilliseconds > 200)
-                            {
-                                LogWarning(device, "Batch {BatchNum}: InsertContactsAsync took {ElapsedMs}ms (>200ms threshold) [INSERT_SUB_PHASE_SLOW]",
-                                    batchNumber, insertStopwatch.ElapsedMilliseconds);
-                            }
-                        }
-                        catch (Exception ex)
-                        {
-                            LogError(device, "Failed to persist batch {BatchNumber} to database: {Error}",
-                                batchNumber, ex.Message);
-
-                            // Log first few contacts in the failed batch for debugging
-                            for (int i = 0; i < Math.Min(3, contactList.Count); i++)
-                            {
-                                LogError(device, "  Failed contact {Index}: {ContactId} - Identifiers: {IdentifierCount}, First: {First}, Last: {Last}, Org: {Org}",
-                                    i,
-                                    contactList[i].ContactId,
-                                    contactList[i].Identifiers?.Count ?? 0,
-                                    contactList[i].FirstName ?? "",
-                                    contactList[i].LastName ?? "",
-                                    contactList[i].Organization ?? "");
-                            }
-
-                            // Log database connection error details
-                            LogError(device, "Database operation failed - check connection and schema");
-                            LogError(device, "Continuing extraction to gather all contacts first");
-
-                            // Continue processing remaining batches instead of failing
-                        }
+                    // Log first few contacts in the failed batch for debugging
+                    for (int i = 0; i < Math.Min(3, contactList.Count); i++)
+                    {
+                        LogError(device, "  Failed contact {Index}: {ContactId} - Identifier: {Identifier}, Name: {Name}",
+                            i,
+                            contactList[i].ContactId,
+                            contactList[i].Identifier ?? "",
+                            contactList[i].DisplayName ?? "");
                     }
 
-                    // Aggregate batch-insert progress within the Inserting sub-phase.
-                    var insertingFraction = contactBuffer.Count > 0
-                        ? Math.Min((double)totalExtracted / contactBuffer.Count, 1.0)
-                        : 0.0;
-                    var insertingAggregate = InsertingSubPhase.AggregateAt(insertingFraction);
-                    _progressReporter.UpdateSnapshotAggregate(device.Udid, (DeviceState)context.CurrentState, insertingAggregate, subPhase: InsertingSubPhase.Name);
+                    LogError(device, "Continuing extraction to gather all contacts first");
                 }
-                catch (Exception ex)
-                {
-                    LogError(device, "Error persisting batch {BatchNumber}: {Error}",
-                        batchNumber, ex.Message);
-                }
+
+                // Aggregate batch-insert progress within the Inserting sub-phase.
+                var insertingFraction = contactBuffer.Count > 0
+                    ? Math.Min((double)totalExtracted / contactBuffer.Count, 1.0)
+                    : 0.0;
+                var insertingAggregate = InsertingSubPhase.AggregateAt(insertingFraction);
+                _progressReporter.UpdateSnapshotAggregate(device.Udid, DeviceState.Extracting_Contacts, insertingAggregate, subPhase: InsertingSubPhase.Name);
             }
 
-            // Release the insert connection's SQLite handles before the handle-resolution pass.
-            ClearConnectionPool();
-            LogInfo(device, "[CONNECTION_POOL] Cleared after extraction stream - releasing all pooled connections");
+            await _contactRepository.BulkInsertContactIdentifiersAsync(extraction.ContactIdentifiers);
 
-            // Resolve PlatformUniqueIdentifier per contact with one prepared command re-executed for every row.
+            // Every iOS handle gets a contact (a placeholder where the address book has none); the
+            // map is what the chats state resolves participants with.
             {
                 LogInfo(device,
-                    "[RESOLVE_HANDLES_START] Resolving PlatformUniqueIdentifier for {Count} contacts in one bulk execute",
+                    "[RESOLVE_HANDLES_START] Resolving handle contacts after {Count} address-book contacts",
                     contactBuffer.Count);
+                EnterSubPhase(context, TimingScope, ResolvingSubPhase.Name);
                 var resolveSw = System.Diagnostics.Stopwatch.StartNew();
 
-                // One statement runs per buffered contact; a contact with no matching identifier
-                // of that kind gets NULL, since the subquery returns no row.
-                await databasePath.ExecuteReusedCommandAsync(
-                    $@"UPDATE {GeneratedMessageTable.ContactsTable}
-                    SET {GeneratedMessageTable.Columns.PLATFORM_UNIQUE_IDENTIFIER} = (
-                        SELECT Identifier
-                        FROM ContactIdentifiers
-                        WHERE ContactId = @ContactId
-                        AND IdentifierKind = @IdentifierKind
-                        AND DeviceUdid = @DeviceUdid
-                        LIMIT 1
-                    )
-                    WHERE {GeneratedMessageTable.Columns.CONTACT_ID} = @ContactId
-                    AND {GeneratedMessageTable.Columns.DEVICE_UDID} = @DeviceUdid;",
-                    contactBuffer.Select(c =>
-                    {
-                        // IdentifierKind: 'wa' for WhatsApp contacts, 'sha1' for SMS/email
-                        bool isWhatsApp = WhatsAppIdentifierNormalizer.IsWhatsAppContact(c.ContactId);
-                        // The identifier kind is chosen from the contact ID alone; each tuple
-                        // supplies the three named parameters in the SQL.
-                        return (ContactId: c.ContactId,
-                                IdentifierKind: isWhatsApp
-                                    ? GeneratedMessageTable.Values.IDENTIFIER_KIND_WHATSAPP
-                                    : GeneratedMessageTable.Values.IDENTIFIER_KIND_SHA1,
-                                DeviceUdid: device.Udid);
-                    }),
-                    cancellationToken);
+                context.HandleContacts = await _contactRepository.EnsureHandleContactsExistAsync();
 
-                var resolveElapsedMs = resolveSw.ElapsedMilliseconds;
-                Timings.AddRows(context, TimingScope, ResolvingSubPhase.Name, contactBuffer.Count, resolveSw);
+                RecordSubPhaseRows(context, TimingScope, ResolvingSubPhase.Name, context.HandleContacts.Count);
                 LogInfo(device,
-                    "[RESOLVE_HANDLES_END] PlatformUniqueIdentifier resolution complete for {Count} rows ElapsedMs:{Ms}",
-                    contactBuffer.Count, resolveElapsedMs);
+                    "[RESOLVE_HANDLES_END] Handle contacts resolved for {Count} handles ElapsedMs:{Ms}",
+                    context.HandleContacts.Count, resolveSw.ElapsedMilliseconds);
 
                 // After the resolution loop:
                 try
@@ -286,8 +213,6 @@ public sealed class ExtractingContactsStateHandler : StateHandlerBase
             LogInfo(device, "Contact extraction complete: {Total} contacts extracted",
                 totalExtracted);
 
-            Timings.End(context, TimingScope);
-
             // Fire trigger to proceed to next state
             await stateManager.FireTriggerAsync(device, DeviceTrigger.ContactsCompleted, cancellationToken);
         }
@@ -308,6 +233,10 @@ public sealed class ExtractingContactsStateHandler : StateHandlerBase
                 $"Contacts extraction failed: {ex.Message}",
                 cancellationToken);
             return;
+        }
+        finally
+        {
+            context.StateTimings.CloseSubPhases(DateTime.UtcNow);
         }
     }
 

@@ -8,7 +8,6 @@ using WeltaVio.Core.Interfaces;
 using WeltaVio.Core.Interfaces.Orchestration;
 using WeltaVio.Core.Models;
 using WeltaVio.Devices.Contracts.Models;
-using WeltaVio.Service.Instrumentation;
 using WeltaVio.Service.Models;
 
 namespace WeltaVio.Service.Orchestration.StateHandlers
