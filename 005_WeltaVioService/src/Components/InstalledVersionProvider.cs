@@ -8,6 +8,10 @@ public sealed class InstalledVersionProvider : IInstalledVersionProvider
     {
         try
         {
+            // Package identity is WinRT; off Windows the process is unpackaged (and touching WinRT
+            // there leaves a module whose finalizer ends the process).
+            if (!OperatingSystem.IsWindows())
+                throw new PlatformNotSupportedException();
             // Package.Current throws when the process has no package identity, which sends control
             // to the fallback string.
             var v = Package.Current.Id.Version;

@@ -195,7 +195,10 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<WeltaVio.Service.Components.IUpdaterLauncher, WeltaVio.Service.Components.UpdaterLauncher>();
         services.AddSingleton<WeltaVio.Service.Components.RestartRegistrationHandshake>();
         services.AddSingleton<WeltaVio.Service.Components.UpdateApplyCoordinator>();
-        // WIDXW11-05 Wirecutter: EA-AUTOSCHED. Constructor injects UpdateNotifier + IInstalledVersionProvider only.
+        // WIDXW11-05 Wirecutter: EA-AUTOSCHED. The scheduler reaches the coordinator through a factory,
+        // because the coordinator itself depends on the UpdateNotifier that owns the scheduler.
+        services.AddSingleton<Func<WeltaVio.Service.Components.UpdateApplyCoordinator>>(sp =>
+            () => sp.GetRequiredService<WeltaVio.Service.Components.UpdateApplyCoordinator>());
         services.AddSingleton<WeltaVio.Service.Components.UpdateAutoApplyScheduler>(sp =>
             ActivatorUtilities.CreateInstance<WeltaVio.Service.Components.UpdateAutoApplyScheduler>(sp));
 

@@ -59,6 +59,10 @@ public sealed class ChannelDetector : ComponentBase, IChannelDetector
     /// </summary>
     private static PackageSignatureKind? ReadPackageSignatureKind()
     {
+        // Package identity is WinRT: off Windows the process is unpackaged, and touching WinRT there
+        // leaves a module whose finalizer ends the process.
+        if (!OperatingSystem.IsWindows())
+            return null;
         try
         {
             // Package.Current throws when the process has no package identity, which is the normal

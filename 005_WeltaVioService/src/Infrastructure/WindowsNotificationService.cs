@@ -58,6 +58,8 @@ public class WindowsNotificationService : ComponentBase, INotificationService
 	// MSIX shell app AUMID: PackageFamilyName + "!ShellApp"
 	private static string? ReadPackageAumid()
 	{
+		if (!OperatingSystem.IsWindows())
+			return null;
 		try
 		{
 			// Package.Current throws in a process without package identity; the catch turns that
@@ -70,6 +72,12 @@ public class WindowsNotificationService : ComponentBase, INotificationService
 			return null;
 		}
 	}
+
+	/// <summary>
+	/// Toasts exist only in an interactive Windows session. Elsewhere no WinRT type is touched: a WinRT
+	/// call off Windows leaves a module whose finalizer ends the process.
+	/// </summary>
+	private static bool IsToastSession => OperatingSystem.IsWindows() && Environment.UserInteractive;
 
 	public WindowsNotificationService(
 		ILogger<WindowsNotificationService> logger,
@@ -100,7 +108,7 @@ public class WindowsNotificationService : ComponentBase, INotificationService
 			msixAumid == null ? "unpackaged" : "package identity");
 
 		// Register AUMID in registry for toast notifications to work when unpackaged
-		if (Environment.UserInteractive && msixAumid == null)
+		if (IsToastSession && msixAumid == null)
 		{
 			try
 			{
@@ -115,7 +123,7 @@ public class WindowsNotificationService : ComponentBase, INotificationService
 		}
 
 		// Clear toast notification history on startup in interactive session
-		if (Environment.UserInteractive)
+		if (IsToastSession)
 		{
 			try
 			{
@@ -190,7 +198,7 @@ public class WindowsNotificationService : ComponentBase, INotificationService
 	/// </summary>
 	public void DismissNotification(string tag)
 	{
-		if (!Environment.UserInteractive)
+		if (!IsToastSession)
 			return;
 
 		try
@@ -230,7 +238,7 @@ public class WindowsNotificationService : ComponentBase, INotificationService
 	/// </summary>
 	public bool IsNotificationVisible(string tag)
 	{
-		if (!Environment.UserInteractive)
+		if (!IsToastSession)
 			return false;
 		try
 		{
@@ -310,7 +318,7 @@ public class WindowsNotificationService : ComponentBase, INotificationService
 	{
 		// Outside an interactive session nothing can be shown, so the probe reports success
 		// instead of warning.
-		if (!Environment.UserInteractive)
+		if (!IsToastSession)
 			return true;
 		// Five probes 40 ms apart, plus one final check, is at most about 200 ms of sleep on the
 		// Task.Run thread.
@@ -359,7 +367,7 @@ public class WindowsNotificationService : ComponentBase, INotificationService
 		{
 			// Check if running in interactive session (Session 1)
 			// Session 0 (service session) cannot display user notifications
-			if (!Environment.UserInteractive)
+			if (!IsToastSession)
 			{
 				LogInfo(device, "Running in non-interactive session (Session 0), skipping toast display (mode={Mode})", mode);
 				return;
