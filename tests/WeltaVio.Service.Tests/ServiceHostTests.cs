@@ -1,0 +1,167 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Hosting;
+using WeltaVio.Core.Models;
+
+namespace WeltaVio.Service.Tests;
+
+/// <summary>
+/// The real service host (Program.Main, its own DI) in environment Test, with configuration and every
+/// storage root under a temporary folder; the container validates every registration when it is built.
+/// </summary>
+public sealed class ServiceHostFactory : WebApplicationFactory<Program>
+{
+    public const string TestToken = "test-token-for-integration-tests";
+
+    public string Root { get; } = Directory.CreateTempSubdirectory("weltavio-host-").FullName;
+
+    public ServiceHostFactory()
+    {
+        Environment.SetEnvironmentVariable("LOCALAPPDATA", Path.Combine(Root, "local"));
+        Environment.SetEnvironmentVariable("WeltaVio_STORAGE_ROOT", Path.Combine(Root, "storage"));
+    }
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        builder.UseEnvironment("Test");
+        builder.UseDefaultServiceProvider(options =>
+        {
+            options.ValidateOnBuild = true;
+            options.ValidateScopes = true;
+        });
+    }
+
+    public HttpClient CreateClient(string? token)
+    {
+        var client = CreateClient();
+        if (token is not null)
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return client;
+    }
+
+    public override async ValueTask DisposeAsync()
+    {
+        await base.DisposeAsync();
+        try { Directory.Delete(Root, recursive: true); } catch (IOException) { }
+    }
+}
+
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class ServiceHostCollection : ICollectionFixture<ServiceHostFactory>
+{
+    /// <summary>Tests that start the host or change the process environment it reads run one at a time.</summary>
+    public const string Name = "service host";
+}
+
+[Collection(ServiceHostCollection.Name)]
+public sealed class ServiceHostTests(ServiceHostFactory host)
+{
+    [Fact]
+    public async Task Host_StartsWithItsOwnServices_AndAnswersHealthPingAndStatusWithTheToken()
+    {
+        using var client = host.CreateClient(ServiceHostFactory.TestToken);
+
+        var health = await client.GetAsync("/health");
+        Assert.Equal(HttpStatusCode.OK, health.StatusCode);
+        Assert.Equal("Healthy", await health.Content.ReadAsStringAsync());
+
+        foreach (var path in new[] { "/api/ping", "/api/status" })
+        {
+            var response = await client.PostAsJsonAsync(path, new { });
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            using var body = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+            Assert.True(body.RootElement.GetProperty("success").GetBoolean(), path);
+        }
+    }
+
+    [Fact]
+    public async Task Requests_WithoutTheToken_OrWithAnotherToken_AreRefused()
+    {
+        using var anonymous = host.CreateClient(token: null);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("/health")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PostAsJsonAsync("/api/status", new { })).StatusCode);
+
+        using var wrong = host.CreateClient("not-the-token");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await wrong.GetAsync("/health")).StatusCode);
+    }
+
+    [Fact]
+    public async Task WebToken_IsRefusedOutsideItsScope_AndServedInside()
+    {
+        using var anonymous = host.CreateClient(token: null);
+        var session = await anonymous.PostAsync("/api/session", content: null);
+        Assert.Equal(HttpStatusCode.OK, session.StatusCode);
+        using var sessionBody = JsonDocument.Parse(await session.Content.ReadAsStringAsync());
+        var webToken = sessionBody.RootElement.GetProperty("token").GetString();
+
+        using var web = host.CreateClient(webToken);
+        var outside = await web.GetAsync("/health");
+        Assert.Equal(HttpStatusCode.Forbidden, outside.StatusCode);
+        Assert.Contains("ACCESS_DENIED", await outside.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.OK, (await web.PostAsJsonAsync("/api/ping", new { })).StatusCode);
+    }
+}
+
+[Collection(ServiceHostCollection.Name)]
+public sealed class ConfigurationRuleTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("weltavio-config-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    [Fact]
+    public void MissingOrBrokenFile_GivesTheStartupDefaults_WithStorageUnderTheRoot()
+    {
+        var broken = Path.Combine(_dir, "broken.json");
+        File.WriteAllText(broken, "{ \"Port\": ");
+        foreach (var path in new[] { Path.Combine(_dir, "absent.json"), broken })
+        {
+            var config = Program.LoadConfigurationFromPath(path);
+            Assert.True(config.EnableAutoBackup);
+            Assert.Equal(TimeSpan.FromSeconds(5), config.AutoBackupDelay);
+            Assert.Null(config.Port);
+            Assert.False(string.IsNullOrWhiteSpace(config.Storage.Backups));
+            Assert.StartsWith(config.Storage.Default!, config.Storage.Databases!);
+        }
+    }
+
+    [Fact]
+    public void File_IsLoaded_WithStringEnumsAndComments_AndItsStorageDerivedFromItsRoot()
+    {
+        var root = Path.Combine(_dir, "root");
+        var path = Path.Combine(_dir, "service.config.json");
+        File.WriteAllText(path, $$"""
+            // this machine
+            { "Port": 5299, "MinimumLogLevel": "Warning", "Updates": { "Enabled": false },
+              "Storage": { "Default": {{JsonSerializer.Serialize(root)}} }, }
+            """);
+
+        var config = Program.LoadConfigurationFromPath(path);
+
+        Assert.Equal(5299, config.Port);
+        Assert.Equal(Microsoft.Extensions.Logging.LogLevel.Warning, config.MinimumLogLevel);
+        Assert.False(config.Updates.Enabled);
+        Assert.Equal(Path.Combine(root, "Backups"), config.Storage.Backups);
+    }
+
+    [Fact]
+    public void Port_AnUnparsableEnvironmentValueIsIgnored()
+    {
+        var config = new ServiceConfiguration { Port = 5299 };
+        try
+        {
+            Environment.SetEnvironmentVariable("WeltaVio_PORT", "abc");
+            Assert.Equal(5299, Program.ResolveConfiguredPort(config));
+            Environment.SetEnvironmentVariable("WeltaVio_PORT", "5301");
+            Assert.Equal(5301, Program.ResolveConfiguredPort(config));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("WeltaVio_PORT", null);
+        }
+    }
+}
