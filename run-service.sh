@@ -31,7 +31,7 @@ JSON
   echo "Wrote $config"
 fi
 
-dotnet build "$here/005_WeltaVioService/WeltaVio.Service.csproj" -c Release -o "$out" -nologo -v quiet
+dotnet build "$here/005_WeltaVioService/WeltaVio.Service.csproj" -c Release -o "$out" -nologo -v quiet -clp:ErrorsOnly
 
 # The web client, served from webapp/ beside the service.
 client_out="$here/.run/client"
