@@ -265,3 +265,23 @@ public class UsbmuxdServerTests
         public void Dispose() { }
     }
 }
+
+public class AppleMuxDirectHostTests
+{
+    [Fact]
+    public async Task AutoMode_WhereTheNamedEventCannotBeMade_StandsDownWithoutStoppingTheHost()
+    {
+        if (OperatingSystem.IsWindows())
+            return; // Windows creates the named event and serves.
+        using var host = new AppleMuxDirectHost(WeltaVio.Core.Models.UsbMuxMode.Auto, null!, null!, _ => false, () => [],
+            _ => throw new IOException(), new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0),
+            AppleMuxDirectHost.QueryMuxReadyEvent, Directory.CreateTempSubdirectory().FullName, TimeSpan.FromMilliseconds(50),
+            NullLogger.Instance);
+
+        await host.StartAsync(CancellationToken.None);
+        await host.ExecuteTask!.WaitAsync(TimeSpan.FromSeconds(5));
+
+        Assert.True(host.ExecuteTask.IsCompletedSuccessfully);
+        Assert.False(host.IsServing);
+    }
+}
