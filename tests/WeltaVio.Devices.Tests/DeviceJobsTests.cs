@@ -21,6 +21,9 @@ public class DeviceJobsTests
         Assert.NotNull(device);
         Assert.Equal([DeviceTransport.Usb], device.Transports);
         Assert.Equal(BackupReadiness.Ready, device.Readiness.Readiness);
+        // A device that disconnects later is listed with this as its last-seen time.
+        Assert.Equal(device.LastPresentUtc, services.GetRequiredService<IDeviceRecordStore>().TryGet(udid)!.LastPresentUtc);
+        Assert.NotNull(device.LastPresentUtc);
     }
 
     [Fact]

@@ -15,6 +15,7 @@ internal sealed class DeviceSnapshotBuilder
     private readonly BackupReadinessEvaluator _readiness;
     private readonly IBackupActivitySignal _backupActivity;
     private readonly Func<DateTime> _utcNow;
+    private static readonly TimeSpan PresenceResolution = TimeSpan.FromMinutes(1);
 
     public DeviceSnapshotBuilder(
         IDeviceRecordStore store,
@@ -38,7 +39,7 @@ internal sealed class DeviceSnapshotBuilder
         var result = new Dictionary<string, DeviceStateSnapshot>(StringComparer.OrdinalIgnoreCase);
         foreach (var device in devices)
         {
-            var record = _store.TryGet(device.Udid);
+            var record = MarkPresent(device.Udid, now);
             outcomes.TryGetValue(device.Udid, out var reach);
             var usb = device.Transports.Contains(DeviceTransport.Usb);
             var wifi = device.Transports.Contains(DeviceTransport.WiFi);
@@ -49,25 +50,40 @@ internal sealed class DeviceSnapshotBuilder
             result[device.Udid] = new DeviceStateSnapshot
             {
                 Udid = device.Udid,
-                BonjourName = record?.BonjourName,
-                DeviceName = record?.DeviceName,
-                DeviceModel = record?.DeviceModel,
-                ProductVersion = record?.ProductVersion,
+                BonjourName = record.BonjourName,
+                DeviceName = record.DeviceName,
+                DeviceModel = record.DeviceModel,
+                ProductVersion = record.ProductVersion,
                 Transports = device.Transports,
                 Connectivity = usb && wifi ? DeviceConnectivity.Both
                     : usb ? DeviceConnectivity.Usb
                     : held ? DeviceConnectivity.WifiHeld
                     : DeviceConnectivity.WiFi,
-                Ip = reach?.Ip ?? device.Ip ?? record?.LastIp,
+                Ip = reach?.Ip ?? device.Ip ?? record.LastIp,
                 IsReachableNow = reachable,
                 IsWifiPresenceHeld = held,
-                LastPresentUtc = now,
+                LastPresentUtc = record.LastPresentUtc,
                 Trust = trust,
                 Readiness = _readiness.Track(device.Udid, device.Transports, reachable, trust),
-                WifiBackupUnsupported = record?.WifiVersionExchangeUnsupportedSinceUtc is not null,
+                WifiBackupUnsupported = record.WifiVersionExchangeUnsupportedSinceUtc is not null,
             };
         }
         return result;
+    }
+
+    /// <summary>
+    /// Keeps on the device record when the device was last present (what a disconnected device
+    /// shows as last seen), written at most once a minute so a steady device does not churn the
+    /// store or its snapshot.
+    /// </summary>
+    private DeviceRecord MarkPresent(string udid, DateTime now)
+    {
+        var record = _store.TryGet(udid) ?? new DeviceRecord { Udid = udid };
+        if (record.LastPresentUtc is { } last && now - last < PresenceResolution)
+            return record;
+        record = record with { LastPresentUtc = now };
+        _store.UpsertSilent(record);
+        return record;
     }
 
     /// <summary>Verification never outlives connectedness: a departed device starts over.</summary>
