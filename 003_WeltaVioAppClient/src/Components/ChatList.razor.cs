@@ -706,7 +706,7 @@ public class ChatList : ComponentBase, IDisposable
     private ChatListQueryState CurrentQueryState =>
         new(
             _sortOrder == ChatSortOrder.Alphabetical ? ConversationSortOrder.Alphabetical : ConversationSortOrder.Recent,
-            ShowUnresolvedOnly: !_includeUnknown,
+            HideUnknown: !_includeUnknown,
             ShowDeleted: ShowDeletedMessages,
             SearchText: string.IsNullOrWhiteSpace(_searchText) ? null : _searchText.Trim(),
             SearchScope: _searchNamesAndContent && !string.IsNullOrWhiteSpace(_searchText)

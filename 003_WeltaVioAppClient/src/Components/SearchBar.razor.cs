@@ -176,7 +176,7 @@ public partial class SearchBar : ComponentBase, IDisposable
             var response = await ServiceClient.SearchMessagesAsync(
                 query,
                 ChatId,
-                limit: 50,
+                pageSize: 50,
                 cancellationToken: token);
 
             // A newer keystroke or seed can cancel this token after the response has arrived; the

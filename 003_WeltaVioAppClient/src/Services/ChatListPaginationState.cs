@@ -102,10 +102,10 @@ internal sealed class ChatListPaginationState
                 return null;
             }
 
-            return new ChatListPageCursor(LastMessageDate: null, last.ChatId, last.DisplayName);
+            return new ChatListPageCursor(BeforeDate: null, last.ChatId, last.DisplayName);
         }
 
-        return new ChatListPageCursor(last.LastMessageDate, last.ChatId, DisplayName: null);
+        return new ChatListPageCursor(last.LastMessageDate, last.ChatId, AfterName: null);
     }
 
     private bool ContainsChat(string chatId)

@@ -244,9 +244,9 @@ internal sealed class FakeSettingsClient : ISettingsClient
         return ApplyOutcome ?? new UpdateApplyResult(
             Success: true,
             Outcome: Core.IPC.Messages.Requests.ApplyUpdateOutcome.InProgress,
-            ErrorCode: null,
-            ErrorMessage: null,
-            AttemptedAtUtc: null);
+            RefusalCause: null,
+            RefusalMessage: null,
+            RetryAfterUtc: null);
     }
 
     public Task<SettingsWriteResult> SetStorageRootAsync(

@@ -47,7 +47,7 @@ internal interface ISettingsClient
         string? root,
         bool confirmNonEmpty = false,
         CancellationToken cancellationToken = default)
-        => Task.FromResult(SettingsWriteResult.Fail());
+        => Task.FromResult(SettingsWriteResult.Fail("NOT_SUPPORTED", "Changing the storage location is not supported here."));
 
     /// <summary>
     /// Returns the host's running build version, or <c>null</c> when it is not available.

@@ -97,7 +97,7 @@ internal sealed class PaneToggleVisibility : IDisposable
             await source.EnsureStartedAsync(CancellationToken.None);
             // The handler starts RefreshAsync without awaiting it. LoadAsync logs its own read
             // failures, and the hub callback returns immediately.
-            _subscription = source.SubscribeSettingsChanged(_ => _ = RefreshAsync());
+            _subscription = source.SubscribeSettingsChanged(changed => _ = RefreshAsync());
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -151,7 +151,7 @@ internal sealed class PaneToggleVisibility : IDisposable
                 ClientLogLevel.Warning,
                 "LiveUpdates",
                 message,
-                exception: null);
+                deviceUdid: null);
         }
     }
 

@@ -34,7 +34,7 @@ public static class SettingsServiceRegistration
             return new SettingsRpcTransport(
                 sp.GetRequiredService<System.Net.Http.HttpClient>(),
                 sp.GetRequiredService<InMemoryTokenStore>(),
-                connectionIdProvider: () => hub.ConnectionId);
+                connectionId: () => hub.ConnectionId);
         });
         // Both transports are resolved from the same scope, so the settings client shares the
         // scoped hub and token store with the rest of the page.

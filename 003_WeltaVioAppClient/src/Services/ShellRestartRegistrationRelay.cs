@@ -41,7 +41,7 @@ internal sealed class ShellRestartRegistrationRelay : IDisposable
     /// readiness knowing a staged apply will still be seen — rather than fire-and-forgetting the subscription and
     /// announcing ready before it exists.
     /// </summary>
-    public async Task StartAsync(CancellationToken cancellationToken)
+    public async Task StartAsync(CancellationToken cancellationToken = default)
     {
         // The subscription is only made after the event source has started. Subscribing first
         // could miss an apply that arrives between subscribing and announcing ready.

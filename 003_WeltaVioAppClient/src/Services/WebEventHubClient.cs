@@ -48,7 +48,7 @@ internal sealed class WebEventHubClient : IAsyncDisposable
 
     internal event Action<bool>? ConnectionStateChanged;
 
-    internal async Task StartAsync(CancellationToken cancellationToken)
+    internal async Task StartAsync(CancellationToken cancellationToken = default)
     {
         // Each pass rebuilds the connection if a previous 401 discarded it; the loop ends only by
         // returning or throwing.

@@ -66,7 +66,7 @@ internal sealed class WebServiceClient
         string chatId,
         int pageIndex = 0,
         int pageSize = 200,
-        bool includeDeleted = false,
+        bool showDeleted = false,
         CancellationToken cancellationToken = default)
     {
         ArgumentException.ThrowIfNullOrEmpty(chatId);
@@ -75,7 +75,7 @@ internal sealed class WebServiceClient
             ChatId = chatId,
             PageIndex = pageIndex,
             PageSize = pageSize,
-            IncludeDeleted = includeDeleted,
+            IncludeDeleted = showDeleted,
         };
 
         return _transport.SendAsync<GetMessagesRequest, GetMessagesResponse>(

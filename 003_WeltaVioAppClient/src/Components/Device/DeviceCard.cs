@@ -42,5 +42,9 @@ public enum DeviceCommandSurface
     /// Ranked is 0, so an unset value uses individual buttons.
     /// </summary>
     Ranked,
-    Menu
+    Menu,
+    /// <summary>A read-only status line, no command (the Wi-Fi sync control's inline form).</summary>
+    Inline,
+    /// <summary>The card footer's own buttons: the same as <see cref="Ranked"/>.</summary>
+    Card = Ranked
 }

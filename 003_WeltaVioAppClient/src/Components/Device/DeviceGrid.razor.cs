@@ -5,7 +5,7 @@ using WeltaVio.App.Client.Components.Dialogs;
 using WeltaVio.App.Client.Components.Controls;
 using WeltaVio.App.Client.Services;
 using WeltaVio.Core.Api;
-using WeltaVio.Core.Infrastructure;
+using DemoDevice = WeltaVio.Core.Infrastructure.DemoDevice;
 using WeltaVio.Core.Models;
 using WeltaVio.Devices.Contracts.IPC.Messages.Requests;
 using WeltaVio.Devices.Contracts.Models.Dtos;

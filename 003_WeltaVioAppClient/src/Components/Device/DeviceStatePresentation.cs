@@ -38,7 +38,7 @@ internal static class DeviceStatePresentation
         or DeviceState.Error or DeviceState.BackupCancelled);
 
     /// <summary>The human-readable label for how an iPhone is connected.</summary>
-    internal static string ConnectivityLabel(DeviceConnectivity connectivity) => connectivity switch
+    internal static string ConnectivityLabel(DeviceConnectivity? connectivity) => connectivity switch
     {
         DeviceConnectivity.Usb => "USB",
         DeviceConnectivity.Network => "Wi-Fi",
@@ -53,7 +53,7 @@ internal static class DeviceStatePresentation
     /// <param name="connectivity">The backup path's connectivity signal.</param>
     /// <param name="networkBackupEnabled">Whether the user has enabled network backup in settings.</param>
     /// <returns>The label shown in device and settings panels.</returns>
-    internal static string ConnectivityLabel(DeviceConnectivity connectivity, bool networkBackupEnabled)
+    internal static string ConnectivityLabel(DeviceConnectivity? connectivity, bool networkBackupEnabled)
     {
         // With network backup off, Both is shown as USB because the Wi-Fi path cannot be used for
         // backup; a Network-only device still reads Wi-Fi, and its blocked state is shown through

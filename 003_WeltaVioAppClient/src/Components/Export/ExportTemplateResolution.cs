@@ -24,7 +24,7 @@ internal static class ExportTemplateResolution
     internal static Result Resolve(
         IReadOnlyList<ExportTemplate> templates,
         Guid? defaultTemplateId,
-        string? requestedTemplateId)
+        string? requestedTemplateId = null)
     {
         // A blank or whitespace ID counts as not requested, so falling back does not report it
         // missing.

@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using WeltaVio.App.Client.Services.Export;
 using WeltaVio.Core.Models;
+using WeltaVio.Core.Models.Enums;
 
 namespace WeltaVio.App.Client.Components.Export;
 

@@ -125,7 +125,7 @@ public class ImageResizeGesture : ComponentBase, IAsyncDisposable
                 $"Image size set to {pct}% for all conversations",
                 ToastSeverity.Info,
                 title: null,
-                durationMs: UndoWindowMs);
+                autoDismissMs: UndoWindowMs);
         }
 
         // Called from JS rather than a UI event, so the announcement needs an explicit re-render.

@@ -8,6 +8,7 @@ using WeltaVio.App.Client.Components.Messages.MessageRenderers;
 using WeltaVio.App.Client.Services;
 using WeltaVio.Core.IPC.Messages.Requests;
 using WeltaVio.Core.Models.Dtos;
+using WeltaVio.Core.Enums;
 
 namespace WeltaVio.App.Client.Components.Messages;
 
@@ -96,7 +97,7 @@ public class LivePhoto : ComponentBase
     private static bool AutoPlays(AttachmentInfo clip) => clip.IsLivePhotoAuto && clip.HasVitality;
 
     private static string VariationLabel(AttachmentInfo clip) =>
-        clip.LivePhotoVariation switch
+        (LivePhotoVariation)clip.LivePhotoVariation switch
         {
             LivePhotoVariation.Loop => "Loop",
             LivePhotoVariation.Bounce => "Bounce",

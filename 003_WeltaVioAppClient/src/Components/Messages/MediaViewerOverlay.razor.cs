@@ -185,7 +185,7 @@ public class MediaViewerOverlay : ComponentBase, IAsyncDisposable
             builder.AddAttribute(59, "onended", EventCallback.Factory.Create<EventArgs>(this, OnVideoEnded));
             builder.AddAttribute(60, "ontimeupdate", EventCallback.Factory.Create<EventArgs>(this, OnTimeUpdateAsync));
             builder.AddAttribute(61, "onloadedmetadata", EventCallback.Factory.Create<EventArgs>(this, OnMetadataAsync));
-            builder.AddAttribute(62, "onerror", EventCallback.Factory.Create<ErrorEventArgs>(this, OnVideoError));
+            builder.AddAttribute(62, "onerror", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.ErrorEventArgs>(this, OnVideoError));
             // Keying on the attachment id makes a new video element when the user steps to another
             // attachment. The old source, position and error state are not reused.
             builder.SetKey(current.AttachmentId);

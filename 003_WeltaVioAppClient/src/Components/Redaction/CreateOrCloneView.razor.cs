@@ -8,7 +8,7 @@ namespace WeltaVio.App.Client.Components.Redaction;
 /// Inline redaction-view management surface shown in the chat header's
 /// Redactions workspace row. Create, Clone and Rename all confirm before taking effect.
 /// </summary>
-public class CreateOrCloneView : ComponentBase
+public partial class CreateOrCloneView : ComponentBase
 {
     /// <summary>The redaction client — views.</summary>
     [Parameter, EditorRequired]

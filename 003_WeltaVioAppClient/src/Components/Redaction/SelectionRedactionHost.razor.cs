@@ -4,7 +4,7 @@ using WeltaVio.App.Client.Services.Redaction;
 using WeltaVio.Core.Models.Dtos.Redaction;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
-using ManualRedact = WeltaVio.App.Client.Services.Redaction.ManualRedaction;
+using ManualRedact = WeltaVio.App.Client.Components.Redaction.ManualRedact;
 
 namespace WeltaVio.App.Client.Components.Redaction;
 

@@ -15,7 +15,7 @@ public partial class LicenseTab : ComponentBase
     private ISettingsClient Settings { get; set; } = default!;
 
     [Inject]
-    private IEntitlementService Entitlement { get; set; } = default!;
+    private WeltaVio.App.Client.Services.Entitlement.IEntitlementService Entitlement { get; set; } = default!;
 
     private string _token = string.Empty;
     private bool _busy;

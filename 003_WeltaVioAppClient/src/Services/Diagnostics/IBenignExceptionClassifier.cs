@@ -24,6 +24,7 @@ public interface IBenignExceptionClassifier
     bool IsBenign(Exception exception);
 }
 
+#if false // A second BenignExceptionClassifier: the one in BenignExceptionClassifier.cs is built (its rule constructor is called).
 /// <summary>
 /// Default, marker-based IBenignExceptionClassifier. Narrow by design — an exact exception
 /// type match plus trace/message markers that only the known-benign call sites produce.
@@ -177,3 +178,4 @@ public sealed partial class BenignExceptionClassifier : IBenignExceptionClassifi
         return exception.ToString().Contains(marker, StringComparison.Ordinal);
     }
 }
+#endif

@@ -15,7 +15,7 @@ public sealed record ExportPreview(PreviewRenderInfo Info, string? PreviewId)
 {
     /// <summary>The "nothing previewed yet" value — zero pages, no id.</summary>
     public static ExportPreview Empty { get; } =
-        new(new PreviewRenderInfo(Array.Empty<RenderFailure>(), PageCount: 0, RenderedPageBytes: 0), null);
+        new(new PreviewRenderInfo(Array.Empty<RenderFailure>(), TotalMessagesAttempted: 0, PageCount: 0), null);
 
     /// <summary>The number of previewable pages the engine produced.</summary>
     public int PageCount => Info.PageCount;

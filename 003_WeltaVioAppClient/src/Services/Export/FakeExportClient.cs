@@ -268,7 +268,7 @@ public sealed class FakeExportClient : IExportClient
 
         // Each hotspot's delivery URL is resolved from its attachment id before it is returned.
         return Task.FromResult<IReadOnlyList<PreviewLinkHotspot>>(
-            [.. links.Select(hotspot => hotspot with { Href = BrowserMediaUrl.ForAttachment(hotspot.AttachmentId) })]);
+            [.. links.Select(hotspot => hotspot with { Href = BrowserMediaUrl.ForAttachment(hotspot.AttachmentId, token: null, udid: null) })]);
     }
 
     public Func<string, Exception>? GetArtifactBytesThrows { get; set; }

@@ -98,4 +98,6 @@ public interface IExportClient
 /// The server-hosted rendered preview: the failures/attempted counts plus the session id the pages are fetched under.
 /// A null <see cref="PreviewId"/> means there are no navigable page images (a failed/empty render).
 /// </summary>
+#if false // The same record with its members stands in ExportModels.cs; that one is built.
 public sealed record ExportPreview(PreviewRenderInfo Info, string? PreviewId);
+#endif

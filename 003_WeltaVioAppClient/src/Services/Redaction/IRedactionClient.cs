@@ -16,7 +16,7 @@ public interface IRedactionClient
 
     /// <summary>Active (not-archived) views for the chat, oldest first; includes archived
     /// ones too when <paramref name="includeArchived"/>.</summary>
-    Task<IReadOnlyList<RedactionViewDto>> ListViewsAsync(string chatId, bool includeArchived, CancellationToken ct = default);
+    Task<IReadOnlyList<RedactionViewDto>> ListViewsAsync(string chatId, bool includeArchived = false, CancellationToken ct = default);
 
     /// <summary>Create a named view copied entirely from an existing view (same chat).</summary>
     Task<RedactionViewDto> CreateViewFromAsync(string chatId, string sourceViewId, string newName, CancellationToken ct = default);
