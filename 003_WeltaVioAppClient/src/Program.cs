@@ -76,6 +76,12 @@ builder.Services.AddScoped<IBenignExceptionClassifier>(_ => new BenignExceptionC
 builder.Services.AddScoped<IClientErrorLog>(sp => new HttpClientErrorLog(
     sp.GetRequiredService<WebRpcTransport>()));
 
+// Session restore (theme preference, active device) from browser storage.
+builder.Services.AddScoped<IWebSessionPersistence>(sp => new WebSessionPersistence(
+    sp.GetRequiredService<IJSRuntime>(),
+    sp.GetRequiredService<IThemeToggleService>(),
+    sp.GetRequiredService<IActiveDeviceProvider>()));
+
 builder.Services.AddWebAppMessageRendering();
 builder.Services.AddNavigationServices();
 // Merged capability fragments, loaded once.

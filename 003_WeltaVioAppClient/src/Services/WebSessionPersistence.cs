@@ -16,9 +16,9 @@ internal sealed class WebSessionPersistence : IWebSessionPersistence, IDisposabl
 
     private readonly IJSRuntime _js;
     private readonly IThemeToggleService _theme;
-    private readonly ActiveDeviceProvider _activeDevice;
+    private readonly IActiveDeviceProvider _activeDevice;
 
-    internal WebSessionPersistence(IJSRuntime js, IThemeToggleService theme, ActiveDeviceProvider activeDevice)
+    internal WebSessionPersistence(IJSRuntime js, IThemeToggleService theme, IActiveDeviceProvider activeDevice)
     {
         _js = js ?? throw new ArgumentNullException(nameof(js));
         _theme = theme ?? throw new ArgumentNullException(nameof(theme));
@@ -38,9 +38,9 @@ internal sealed class WebSessionPersistence : IWebSessionPersistence, IDisposabl
         };
         ThemePreference = await applier.ApplyAsync(stored, CancellationToken.None);
 
-        if (await ReadAsync("sessionStorage", SessionDeviceKey) is { } udid)
+        if (_activeDevice is ActiveDeviceProvider provider && await ReadAsync("sessionStorage", SessionDeviceKey) is { } udid)
         {
-            _activeDevice.Restore(udid);
+            provider.Restore(udid);
         }
     }
 
