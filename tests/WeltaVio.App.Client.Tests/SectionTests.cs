@@ -1,0 +1,64 @@
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
+using WeltaVio.App.Client.Pages;
+using WeltaVio.Core.IPC.Messages.Requests;
+using WeltaVio.Core.Models.Dtos;
+using WeltaVio.Devices.Contracts.IPC.Messages.Requests;
+using WeltaVio.Devices.Contracts.Models.Dtos;
+
+namespace WeltaVio.App.Client.Tests;
+
+/// <summary>The Browse page from the program's own registrations: the rail switches the four sections, each reading its endpoints.</summary>
+public sealed class SectionTests : BunitContext, IAsyncLifetime
+{
+    private readonly ServiceStub _service = new ServiceStub()
+        .Answer("/api/chats", new GetChatsResponse
+        {
+            Success = true,
+            Chats = [new ChatDto { ChatId = "chat-1", DisplayName = "Ada Lovelace", LastMessageDate = DateTime.UtcNow, HasContact = true }],
+        })
+        .Answer("/api/devices", new GetDevicesResponse
+        {
+            Success = true,
+            Devices = [new DeviceInfo { Udid = "00008030-0011223344556677", DeviceName = "Ada's iPhone", DeviceModel = "iPhone15,2", IsConnected = true }],
+        })
+        .Answer("/api/settings/get", new GetServiceSettingsResponse { Success = true, StorageRoot = "/data/weltavio" })
+        .Answer("/api/status", new GetStatusResponse { Success = true, ServiceVersion = "1.2.3", Status = "Running" })
+        .Answer("/api/updates/status", new GetUpdateStatusResponse { Success = true });
+
+    public SectionTests()
+    {
+        DefaultWaitTimeout = TimeSpan.FromSeconds(10);
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        Services.AddClient(_service);
+    }
+
+    Task IAsyncLifetime.InitializeAsync() => Task.CompletedTask;
+
+    // Hub subscribers dispose asynchronously only.
+    Task IAsyncLifetime.DisposeAsync() => base.DisposeAsync().AsTask();
+
+    [Fact]
+    public void The_rail_switches_the_sections_and_each_reads_its_endpoints()
+    {
+        var page = Render<Browse>();
+
+        page.WaitForAssertion(() => Assert.Contains("Ada Lovelace", page.Find("[data-testid='browse']").TextContent));
+        Assert.NotNull(page.Find("[data-testid='nav-rail-messages'][aria-current='page']"));
+        Assert.Contains("/api/chats", _service.Requests);
+
+        page.Find("[data-testid='nav-rail-devices']").Click();
+        page.WaitForAssertion(() => Assert.Contains("Ada's iPhone", page.Find("[data-testid='section-devices']").TextContent));
+        Assert.Contains("iPhone 14 Pro", page.Find("[data-testid='section-devices']").TextContent);
+
+        var before = _service.Requests.Count;
+        page.Find("[data-testid='nav-rail-settings']").Click();
+        page.WaitForAssertion(() => Assert.Contains("/api/settings/get", _service.Requests.Skip(before)));
+        Assert.Contains("Appearance", page.Find("[data-testid='section-settings']").TextContent);
+
+        page.Find("[data-testid='nav-rail-support']").Click();
+        page.WaitForAssertion(() => Assert.Contains("/api/status", _service.Requests));
+        Assert.NotNull(page.Find("[data-testid='section-support']"));
+        Assert.Empty(page.FindAll("[data-testid='section-devices']"));
+    }
+}
