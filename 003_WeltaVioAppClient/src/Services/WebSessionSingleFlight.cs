@@ -17,22 +17,24 @@ internal static class WebSessionSingleFlight
         {
             // The shared request is not tied to any one caller's token, so one caller giving up
             // does not cancel it for the others.
-            if (_inFlight is null)
-            {
-                var started = PostAsync(httpClient);
-                _inFlight = started;
-                // Once it settles the next caller starts a fresh request.
-                _ = started.ContinueWith(
-                    done => { lock (Gate) { if (ReferenceEquals(_inFlight, done)) _inFlight = null; } },
-                    CancellationToken.None,
-                    TaskContinuationOptions.ExecuteSynchronously,
-                    TaskScheduler.Default);
-            }
-
-            shared = _inFlight;
+            shared = _inFlight ?? Start(httpClient);
         }
 
         return shared.WaitAsync(cancellationToken);
+    }
+
+    // Called under the gate.
+    private static Task<string> Start(HttpClient httpClient)
+    {
+        var started = PostAsync(httpClient);
+        _inFlight = started;
+        // Once it settles the next caller starts a fresh request.
+        _ = started.ContinueWith(
+            done => { lock (Gate) { if (ReferenceEquals(_inFlight, done)) _inFlight = null; } },
+            CancellationToken.None,
+            TaskContinuationOptions.ExecuteSynchronously,
+            TaskScheduler.Default);
+        return started;
     }
 
     private static async Task<string> PostAsync(HttpClient httpClient)
