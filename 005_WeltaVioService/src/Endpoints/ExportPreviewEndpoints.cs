@@ -85,18 +85,17 @@ internal static class ExportPreviewEndpoints
             var exportRequest = await hydrator.HydrateAsync(request.DeviceUdid, request.ChatId, template,
                 request.ViewId, request.FilterFrom, request.FilterTo,
                 string.Empty, Guid.NewGuid().ToString(), gates,
-                includeDeleted: false, cancellationToken: cancellationToken,
-                maxMessages: 500,
-                cutoffUtc: MessageWindowPolicy.ResolveExportCutoff(entitlements, DateTime.UtcNow))
+                packageInArchive: false, cancellationToken: cancellationToken,
+                messageLimit: 500,
+                entitlementCutoff: MessageWindowPolicy.ResolveExportCutoff(entitlements, DateTime.UtcNow))
                 .ConfigureAwait(false);
             hydrateTimer.Stop();
 
             // Render the PDF into a MemoryStream so we have the bytes we cache.
             var renderTimer = Stopwatch.StartNew();
             using var buffer = new MemoryStream();
-            // Attachments are embedded so that link annotations exist for the hotspot route to
-            // read.
-            var info = await engine.RenderToStreamAsync(exportRequest, buffer, embedAttachments: true, cancellationToken)
+            // A preview render: pages carry the PREVIEW stamp and placeholder digests.
+            var info = await engine.RenderToStreamAsync(exportRequest, buffer, isPreview: true, cancellationToken)
                 .ConfigureAwait(false);
             renderTimer.Stop();
 
