@@ -11,3 +11,22 @@ internal interface IBackupStallClassifier
     /// </summary>
     StallVerdict Classify(in StallInputs inputs, in StallThresholds thresholds, bool budgetExhausted);
 }
+
+#if false // Duplicates of the enums in BackupStallClassifier.cs, which are the ones built.
+internal enum StallKind
+{
+    None,
+    InterMessageStall,
+    InProgressStall,
+}
+
+internal enum StallRecoveryAction
+{
+    None,
+    /// <summary>
+    /// The session is reconnected and then resumed rather than restarted.
+    /// </summary>
+    ReconnectAndResume,
+    BudgetExhausted,
+}
+#endif

@@ -24,6 +24,16 @@ namespace WeltaVio.Service.Components
     // gate cleared, before a stall is reported.
     internal readonly record struct StallThresholds(TimeSpan InactivityTimeout);
 
+#if false // Duplicate of BackupAttemptManager.cs's BackupTransport, which is the one built.
+    // Transport the backup runs over.
+    internal enum BackupTransport
+    {
+        WiFi = 0,
+        USB = 1,
+        Unknown = 2,
+    }
+#endif
+
     // What the classifier decided about the attempt's activity. None = no stall
     // (gate closed, bytes moving, or silence below the threshold); ComponentEvent =
     // component-event absence stall; SnapshotFinished = the same absence after the
