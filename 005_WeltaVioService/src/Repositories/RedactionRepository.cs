@@ -1,4 +1,5 @@
 using Microsoft.Data.Sqlite;
+using WeltaVio.Core.Infrastructure;
 using WeltaVio.Core.Interfaces.Redaction;
 using WeltaVio.Core.Models.Redaction;
 using WeltaVio.Service.Data;
@@ -8,13 +9,28 @@ using static WeltaVio.Service.Data.RedactionDatabaseConstants;
 namespace WeltaVio.Service.Repositories;
 
 /// <summary>
-/// Redaction views, rules, marks, export snapshots and auto-redact strings in the device's
-/// redactions.db (<see cref="RedactionDatabase"/>), through the statements in
-/// <see cref="RedactionDatabaseConstants"/>. A lookup by id returns null when no row has that id.
+/// Redaction views, rules, marks and export snapshots in the device's redactions.db
+/// (<see cref="RedactionDatabase"/>), through the statements in <see cref="RedactionDatabaseConstants"/>.
+/// Auto-redact strings, with the chats they were applied to or dismissed for, belong to no device
+/// (they work before any extraction, and their routes carry no device): they live in the service's
+/// own redactions.db, <c>WeltaVioPaths.DataFile("redactions.db")</c>, which the service clears at
+/// every start. A lookup by id returns null when no row has that id.
 /// </summary>
-public sealed class RedactionRepository(RedactionDatabase database, ILogger<RedactionRepository> logger) : IRedactionRepository
+public sealed class RedactionRepository(RedactionDatabase database, ILogger<RedactionRepository> logger) : IRedactionRepository, IDisposable
 {
+    private readonly Lazy<RedactionDatabase> _autoRedactDatabase = new(() => new RedactionDatabase(WeltaVioPaths.DataFile("redactions.db")));
+
     private SqliteConnection Connection => database.Connection;
+
+    private SqliteConnection AutoRedactConnection => _autoRedactDatabase.Value.Connection;
+
+    public void Dispose()
+    {
+        if (_autoRedactDatabase.IsValueCreated)
+        {
+            _autoRedactDatabase.Value.Dispose();
+        }
+    }
 
     public Task InitializeAsync(CancellationToken cancellationToken = default) => database.InitializeAsync(cancellationToken);
 
@@ -174,40 +190,40 @@ public sealed class RedactionRepository(RedactionDatabase database, ILogger<Reda
     // ---- auto-redact strings, applications and dismissals ----
 
     public Task<IReadOnlyList<AutoRedactStringRow>> ListAutoRedactsAsync(CancellationToken cancellationToken = default)
-        => QueryAsync(SelectAutoRedactsSql, r => new AutoRedactStringRow(
+        => QueryAsync(AutoRedactConnection, SelectAutoRedactsSql, r => new AutoRedactStringRow(
             r.GetRequired<string>("StringId"), (byte[])r["EncryptedPattern"], r.GetRequired<bool>("WholeWord"),
             r.GetRequired<bool>("CaseInsensitive"), r.GetRequired<DateTime>("CreatedAt")), cancellationToken);
 
     public Task InsertAutoRedactAsync(AutoRedactStringRow row, CancellationToken cancellationToken = default)
-        => ExecuteAsync(InsertAutoRedactSql, cancellationToken, ("@StringId", row.StringId), ("@EncryptedPattern", row.EncryptedPattern),
+        => ExecuteAsync(AutoRedactConnection, InsertAutoRedactSql, cancellationToken, ("@StringId", row.StringId), ("@EncryptedPattern", row.EncryptedPattern),
             ("@WholeWord", Flag(row.WholeWord)), ("@CaseInsensitive", Flag(row.CaseInsensitive)), ("@CreatedAt", Date(row.CreatedAt)));
 
     public Task UpdateAutoRedactAsync(AutoRedactStringRow row, CancellationToken cancellationToken = default)
-        => ExecuteAsync(UpdateAutoRedactSql, cancellationToken, ("@StringId", row.StringId), ("@EncryptedPattern", row.EncryptedPattern),
+        => ExecuteAsync(AutoRedactConnection, UpdateAutoRedactSql, cancellationToken, ("@StringId", row.StringId), ("@EncryptedPattern", row.EncryptedPattern),
             ("@WholeWord", Flag(row.WholeWord)), ("@CaseInsensitive", Flag(row.CaseInsensitive)));
 
     public Task DeleteAutoRedactAsync(string stringId, CancellationToken cancellationToken = default)
-        => ExecuteAsync(DeleteAutoRedactSql, cancellationToken, ("@StringId", stringId));
+        => ExecuteAsync(AutoRedactConnection, DeleteAutoRedactSql, cancellationToken, ("@StringId", stringId));
 
     public Task DeleteAllAutoRedactsAsync(CancellationToken cancellationToken = default)
-        => ExecuteAsync(DeleteAllAutoRedactsSql, cancellationToken);
+        => ExecuteAsync(AutoRedactConnection, DeleteAllAutoRedactsSql, cancellationToken);
 
     public Task InsertAutoRedactAppliedAsync(string chatId, string stringId, DateTime appliedAt, CancellationToken cancellationToken = default)
-        => ExecuteAsync(InsertAutoRedactAppliedSql, cancellationToken, ("@ChatId", chatId), ("@StringId", stringId), ("@AppliedAt", Date(appliedAt)));
+        => ExecuteAsync(AutoRedactConnection, InsertAutoRedactAppliedSql, cancellationToken, ("@ChatId", chatId), ("@StringId", stringId), ("@AppliedAt", Date(appliedAt)));
 
     public Task<IReadOnlyList<AutoRedactAppliedRecord>> ListAutoRedactAppliedForChatAsync(string chatId, CancellationToken cancellationToken = default)
-        => QueryAsync(SelectAutoRedactAppliedForChatSql, r => new AutoRedactAppliedRecord(
+        => QueryAsync(AutoRedactConnection, SelectAutoRedactAppliedForChatSql, r => new AutoRedactAppliedRecord(
             r.GetRequired<string>("ChatId"), r.GetRequired<string>("StringId"), r.GetRequired<DateTime>("AppliedAt")),
             cancellationToken, ("@ChatId", chatId));
 
     public Task DeleteAutoRedactAppliedAsync(string chatId, string stringId, CancellationToken cancellationToken = default)
-        => ExecuteAsync(DeleteAutoRedactAppliedSql, cancellationToken, ("@ChatId", chatId), ("@StringId", stringId));
+        => ExecuteAsync(AutoRedactConnection, DeleteAutoRedactAppliedSql, cancellationToken, ("@ChatId", chatId), ("@StringId", stringId));
 
     public Task InsertChatDismissalAsync(string chatId, string stringId, DateTime dismissedAt, CancellationToken cancellationToken = default)
-        => ExecuteAsync(InsertAutoRedactDismissalSql, cancellationToken, ("@ChatId", chatId), ("@StringId", stringId), ("@DismissedAt", Date(dismissedAt)));
+        => ExecuteAsync(AutoRedactConnection, InsertAutoRedactDismissalSql, cancellationToken, ("@ChatId", chatId), ("@StringId", stringId), ("@DismissedAt", Date(dismissedAt)));
 
     public Task<IReadOnlyList<AutoRedactDismissalRecord>> ListAutoRedactDismissalsForChatAsync(string chatId, CancellationToken cancellationToken = default)
-        => QueryAsync(SelectAutoRedactDismissalsForChatSql, r => new AutoRedactDismissalRecord(
+        => QueryAsync(AutoRedactConnection, SelectAutoRedactDismissalsForChatSql, r => new AutoRedactDismissalRecord(
             r.GetRequired<string>("ChatId"), r.GetRequired<string>("StringId"), r.GetRequired<DateTime>("DismissedAt")),
             cancellationToken, ("@ChatId", chatId));
 
@@ -215,10 +231,10 @@ public sealed class RedactionRepository(RedactionDatabase database, ILogger<Reda
         => (await ListAutoRedactDismissalsForChatAsync(chatId, cancellationToken)).Select(d => d.StringId).ToHashSet(StringComparer.Ordinal);
 
     public Task DeleteChatDismissalAsync(string chatId, string stringId, CancellationToken cancellationToken = default)
-        => ExecuteAsync(DeleteAutoRedactDismissalSql, cancellationToken, ("@ChatId", chatId), ("@StringId", stringId));
+        => ExecuteAsync(AutoRedactConnection, DeleteAutoRedactDismissalSql, cancellationToken, ("@ChatId", chatId), ("@StringId", stringId));
 
     public Task<int> DeleteDismissalsByStringIdAsync(string stringId, CancellationToken cancellationToken = default)
-        => ExecuteAsync("DELETE FROM redaction_auto_redact_dismissals WHERE string_id = @StringId", cancellationToken, ("@StringId", stringId));
+        => ExecuteAsync(AutoRedactConnection, "DELETE FROM redaction_auto_redact_dismissals WHERE string_id = @StringId", cancellationToken, ("@StringId", stringId));
 
     // ---- plumbing ----
 
@@ -272,11 +288,11 @@ public sealed class RedactionRepository(RedactionDatabase database, ILogger<Reda
         }
     }
 
-    private SqliteCommand Command(string sql, (string Name, object? Value)[] parameters)
+    private SqliteCommand Command(SqliteConnection connection, string sql, (string Name, object? Value)[] parameters)
     {
-        var command = Connection.CreateCommand();
+        var command = connection.CreateCommand();
         command.CommandText = sql;
-        command.Transaction = _transaction;
+        command.Transaction = _transaction?.Connection == connection ? _transaction : null;
         foreach (var (name, value) in parameters)
         {
             command.Parameters.AddWithValue(name, value ?? DBNull.Value);
@@ -285,16 +301,23 @@ public sealed class RedactionRepository(RedactionDatabase database, ILogger<Reda
         return command;
     }
 
-    private async Task<int> ExecuteAsync(string sql, CancellationToken cancellationToken, params (string Name, object? Value)[] parameters)
+    private Task<int> ExecuteAsync(string sql, CancellationToken cancellationToken, params (string Name, object? Value)[] parameters)
+        => ExecuteAsync(Connection, sql, cancellationToken, parameters);
+
+    private async Task<int> ExecuteAsync(SqliteConnection connection, string sql, CancellationToken cancellationToken, params (string Name, object? Value)[] parameters)
     {
-        await using var command = Command(sql, parameters);
+        await using var command = Command(connection, sql, parameters);
         return await command.ExecuteNonQueryAsync(cancellationToken);
     }
 
-    private async Task<IReadOnlyList<T>> QueryAsync<T>(string sql, Func<SqliteDataReader, T> map, CancellationToken cancellationToken,
+    private Task<IReadOnlyList<T>> QueryAsync<T>(string sql, Func<SqliteDataReader, T> map, CancellationToken cancellationToken,
         params (string Name, object? Value)[] parameters)
+        => QueryAsync(Connection, sql, map, cancellationToken, parameters);
+
+    private async Task<IReadOnlyList<T>> QueryAsync<T>(SqliteConnection connection, string sql, Func<SqliteDataReader, T> map,
+        CancellationToken cancellationToken, params (string Name, object? Value)[] parameters)
     {
-        await using var command = Command(sql, parameters);
+        await using var command = Command(connection, sql, parameters);
         await using var reader = await command.ExecuteReaderAsync(cancellationToken);
         var rows = new List<T>();
         while (await reader.ReadAsync(cancellationToken))
