@@ -37,9 +37,17 @@ public static class BackupFixture
         ("M7", 2, 0, "Edited message final text"),
         ("M8", 3, 1, "Group hello from Alice"),
         ("M9", 3, 2, "Group reply from Bob with a drawing"),
+        ("M10", 1, 1, "An old note from last year"),  // dated OldMessageAgeDays back: outside the free tier's window
     };
 
-    public static readonly DateTime FirstMessageUtc = new(2024, 3, 1, 9, 0, 0, DateTimeKind.Utc);
+    public const int OldMessageAgeDays = 200;
+
+    /// <summary>Recent dates (three days ago), so the free tier's 90-day window shows every message but the old one.</summary>
+    public static readonly DateTime FirstMessageUtc = DateTime.UtcNow.Date.AddDays(-3).AddHours(9);
+
+    public static DateTime MessageDateUtc(int index) => Messages[index].Guid == "M10"
+        ? FirstMessageUtc.AddDays(-OldMessageAgeDays)
+        : FirstMessageUtc.AddMinutes(index * 7);
 
     public static IReadOnlyList<BackupFile> Files() => new[]
     {
@@ -96,7 +104,7 @@ public static class BackupFixture
         for (var i = 0; i < Messages.Length; i++)
         {
             var (guid, chat, handle, text) = Messages[i];
-            var date = AppleNanoseconds(FirstMessageUtc.AddMinutes(i * 7));
+            var date = AppleNanoseconds(MessageDateUtc(i));
             var attributed = guid == "M3" ? Typedstream.AttributedString(AttributedOnlyText)
                 : text is null ? null : Typedstream.AttributedString(text);
             var replyTo = guid == "M4" ? "M3" : null;
