@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using Claunia.PropertyList;
 using Microsoft.Data.Sqlite;
 using SkiaSharp;
 
@@ -22,6 +23,8 @@ public static class BackupFixture
     public const string Udid = "00008110-0011223344556677";
     public const string DeviceName = "Test iPhone";
     public const string AttributedOnlyText = "Typedstream only body";
+    /// <summary>The first version of the edited message M7 (its message_summary_info edit chain holds both versions).</summary>
+    public const string EditedOriginalText = "Edited message first text";
     public const string JpegRelativePath = "Library/SMS/Attachments/0a/10/1111-AAAA/IMG_0001.jpg";
     public const string PngRelativePath = "Library/SMS/Attachments/0b/11/2222-BBBB/drawing.png";
 
@@ -49,20 +52,22 @@ public static class BackupFixture
         ? FirstMessageUtc.AddDays(-OldMessageAgeDays)
         : FirstMessageUtc.AddMinutes(index * 7);
 
-    public static IReadOnlyList<BackupFile> Files() => new[]
+    /// <param name="smsEdits">Statements run on sms.db after its rows are written (parameters $a, $b, ... as in the rows
+    /// here), for a test that needs a variant of this backup: another message, a missing row.</param>
+    public static IReadOnlyList<BackupFile> Files(IEnumerable<(string Sql, object?[] Values)>? smsEdits = null) => new[]
     {
-        new BackupFile("HomeDomain", "Library/SMS/sms.db", SmsDb()),
+        new BackupFile("HomeDomain", "Library/SMS/sms.db", SmsDb(smsEdits)),
         new BackupFile("HomeDomain", "Library/AddressBook/AddressBook.sqlitedb", AddressBookDb()),
         new BackupFile("MediaDomain", JpegRelativePath, Image(SKEncodedImageFormat.Jpeg, SKColors.SteelBlue)),
         new BackupFile("MediaDomain", PngRelativePath, Image(SKEncodedImageFormat.Png, SKColors.OrangeRed)),
     };
 
     /// <summary>Writes the backup into <c>backupsRoot/udid</c> (hashed files and Manifest.db) and returns that folder.</summary>
-    public static string WriteBackupFolder(string backupsRoot, string udid = Udid)
+    public static string WriteBackupFolder(string backupsRoot, string udid = Udid, IEnumerable<(string Sql, object?[] Values)>? smsEdits = null)
     {
         var folder = Path.Combine(backupsRoot, udid);
         Directory.CreateDirectory(folder);
-        var files = Files();
+        var files = Files(smsEdits);
         foreach (var file in files)
         {
             var path = Path.Combine(folder, file.FileId[..2], file.FileId);
@@ -90,7 +95,7 @@ public static class BackupFixture
 
     public static long AppleNanoseconds(DateTime utc) => (utc - new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc)).Ticks * 100;
 
-    private static byte[] SmsDb()
+    private static byte[] SmsDb(IEnumerable<(string Sql, object?[] Values)>? edits)
     {
         var rows = new List<(string, object?[])>
         {
@@ -112,10 +117,10 @@ public static class BackupFixture
             long edited = guid == "M7" ? date + 60_000_000_000 : 0;
             rows.Add(("INSERT INTO message (ROWID, guid, text, handle_id, service, date, is_from_me, is_read, date_read, thread_originator_guid, " +
                       "thread_originator_part, is_audio_message, item_type, associated_message_type, expressive_send_style_id, balloon_bundle_id, " +
-                      "date_edited, attributedBody, reply_to_guid, associated_message_guid, schedule_type, schedule_state) VALUES " +
-                      "($a, $b, $c, $d, 'iMessage', $e, $f, 1, $e, $g, $h, 0, 0, $i, NULL, NULL, $j, $k, $g, $l, 0, 0)",
+                      "date_edited, attributedBody, reply_to_guid, associated_message_guid, schedule_type, schedule_state, message_summary_info) VALUES " +
+                      "($a, $b, $c, $d, 'iMessage', $e, $f, 1, $e, $g, $h, 0, 0, $i, NULL, NULL, $j, $k, $g, $l, 0, 0, $m)",
                 new object?[] { i + 1, guid, text, handle, date, handle == 0 ? 1 : 0, replyTo, replyTo is null ? null : "0:0:28",
-                                assocType, edited, attributed, assocGuid }));
+                                assocType, edited, attributed, assocGuid, guid == "M7" ? EditChain(date, EditedOriginalText, text!) : null }));
             rows.Add(("INSERT INTO chat_message_join VALUES ($a, $b)", new object?[] { i + 1, chat }));
         }
         rows.Add(("INSERT INTO attachment VALUES (1, 'AT-1111-AAAA', $a, 'IMG_0001.jpg', 'public.jpeg', 'image/jpeg', 0, 0, 5, NULL)",
@@ -123,6 +128,7 @@ public static class BackupFixture
         rows.Add(("INSERT INTO attachment VALUES (2, 'AT-2222-BBBB', $a, 'drawing.png', 'public.png', 'image/png', 0, 0, 5, NULL)",
                   new object?[] { "~/" + PngRelativePath }));
         rows.Add(("INSERT INTO message_attachment_join VALUES (1, 6), (2, 9)", Array.Empty<object?>()));
+        rows.AddRange(edits ?? []);
         return BuildDb(
             "CREATE TABLE chat (ROWID INTEGER PRIMARY KEY, guid TEXT, chat_identifier TEXT, display_name TEXT, group_id TEXT, style INTEGER, service_name TEXT, last_read_message_timestamp INTEGER);" +
             "CREATE TABLE handle (ROWID INTEGER PRIMARY KEY, id TEXT, country TEXT, service TEXT, uncanonicalized_id TEXT, person_centric_id TEXT);" +
@@ -137,6 +143,17 @@ public static class BackupFixture
             "CREATE TABLE message_attachment_join (attachment_id INTEGER, message_id INTEGER);",
             rows);
     }
+
+    /// <summary>message_summary_info of an edited message: part 0's versions (typedstream text, seconds since 2001), oldest first.</summary>
+    private static byte[] EditChain(long dateNs, string original, string final) => BinaryPropertyListWriter.WriteToArray(new NSDictionary
+    {
+        ["ec"] = new NSDictionary
+        {
+            ["0"] = new NSArray(
+                new NSDictionary { ["t"] = new NSData(Typedstream.AttributedString(original)), ["d"] = new NSNumber(dateNs / 1e9) },
+                new NSDictionary { ["t"] = new NSData(Typedstream.AttributedString(final)), ["d"] = new NSNumber(dateNs / 1e9 + 60) }),
+        },
+    });
 
     private static byte[] AddressBookDb() => BuildDb(
         "CREATE TABLE ABPerson (ROWID INTEGER PRIMARY KEY, First TEXT, Last TEXT);" +

@@ -192,8 +192,8 @@ public class ContactExtractor : ComponentBase, IContactExtractor
         List<Contact> contacts,
         List<ContactIdentifier> contactIdentifiers)
     {
-        // Generate unique contact ID for this person
-        var contactId = Guid.NewGuid().ToString();
+        // The person's deterministic contact ID, the same on every extraction of this address book
+        var contactId = WeltaVio.Core.Utilities.EntityKeyGenerator.GenerateContactId(abPersonRowId: personRowId);
         
         // Create one contact per person
         var contact = new Contact

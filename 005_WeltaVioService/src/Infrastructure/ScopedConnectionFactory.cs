@@ -58,7 +58,8 @@ public sealed class ScopedConnectionFactory : ComponentBase, IScopedConnectionFa
         }
 
         // Lock-free fast path; a cached connection is returned without touching the open lock.
-        if (_connections.TryGetValue(databasePath, out var existing))
+        // One that a caller has closed (disposed) is replaced below.
+        if (_connections.TryGetValue(databasePath, out var existing) && existing.State == System.Data.ConnectionState.Open)
         {
             return existing;
         }
@@ -68,7 +69,7 @@ public sealed class ScopedConnectionFactory : ComponentBase, IScopedConnectionFa
         {
             // Checked again under the lock because another caller may have opened the same path
             // while this one waited.
-            if (_connections.TryGetValue(databasePath, out existing))
+            if (_connections.TryGetValue(databasePath, out existing) && existing.State == System.Data.ConnectionState.Open)
             {
                 return existing;
             }

@@ -120,7 +120,8 @@ public sealed class DeviceStateManager : ComponentBase, IDeviceStateManager, IDi
                     // A failure in timing is caught so that it cannot stop
                     // CompleteBackupTaskIfNeeded from running, since a backup task that never
                     // completes would block its awaiter.
-                    context.StateTimings.OnStateEntered(transition.Destination, DateTime.UtcNow);
+                    context.StateEntryTime = DateTime.UtcNow;
+                    context.StateTimings.OnStateEntered(transition.Destination, context.StateEntryTime);
                 }
                 catch (Exception ex)
                 {

@@ -49,26 +49,30 @@ public sealed class ExtractedServiceFixture : IAsyncLifetime
         await ExtractAsync();
     }
 
+    /// <summary>Runs POST /api/extract for the fixture device again (see <see cref="ExtractAsync(ServiceHostFactory, HttpClient, string)"/>).</summary>
+    public Task<JsonElement> ExtractAsync() => ExtractAsync(Host, Client, Udid);
+
     /// <summary>
-    /// Runs POST /api/extract and waits until the device is back in Idle with a newly written extraction report;
-    /// returns the body of the POST.
+    /// Runs POST /api/extract for <paramref name="udid"/> on <paramref name="host"/> and waits until the device is back in
+    /// Idle with a newly written extraction report; returns the body of the POST.
     /// </summary>
-    public async Task<JsonElement> ExtractAsync()
+    public static async Task<JsonElement> ExtractAsync(ServiceHostFactory host, HttpClient client, string udid)
     {
+        var reports = host.Services.GetRequiredService<IDevicePathResolver>().GetReportsPath(udid);
         var started = DateTime.UtcNow.AddSeconds(-1);
-        var response = await Client.PostAsJsonAsync("/api/extract", new { DeviceUdid = Udid });
+        var response = await client.PostAsJsonAsync("/api/extract", new { DeviceUdid = udid });
         var body = JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
         if (!body.GetProperty("success").GetBoolean())
             throw new InvalidOperationException("POST /api/extract refused: " + body);
 
-        var states = Host.Services.GetRequiredService<IDeviceStateManager>();
+        var states = host.Services.GetRequiredService<IDeviceStateManager>();
         for (var deadline = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < deadline; await Task.Delay(100))
         {
-            var state = (await states.GetDeviceStatus(Device.FromUdid(Udid))).State;
+            var state = (await states.GetDeviceStatus(Device.FromUdid(udid))).State;
             if (state == DeviceState.Error)
                 throw new InvalidOperationException("The extraction ended in Error (see the host's log).");
-            var reported = Directory.Exists(ReportsPath)
-                && Directory.GetFiles(ReportsPath, "extraction-*.json").Any(f => File.GetLastWriteTimeUtc(f) >= started);
+            var reported = Directory.Exists(reports)
+                && Directory.GetFiles(reports, "extraction-*.json").Any(f => File.GetLastWriteTimeUtc(f) >= started);
             if (reported && state == DeviceState.Idle)
                 return body;
         }
