@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using WeltaVio.Core.Attributes;
 using WeltaVio.Core.Interfaces.Redaction;
@@ -33,6 +35,7 @@ internal sealed class RedactionResolutionService : IRedactionResolutionService
     private readonly IDeviceContextAccessor _contextAccessor;
     private readonly ILogger<RedactionResolutionService> _logger;
     private readonly BroadcastMutationDelegate? _broadcastMutation;
+    private readonly IServiceScopeFactory? _scopeFactory;
 
     /// <summary>
     /// Falls back to an empty string when no device context is available, so the broadcast still
@@ -46,7 +49,8 @@ internal sealed class RedactionResolutionService : IRedactionResolutionService
         IRedactionEventBroadcaster broadcaster,
         IDeviceContextAccessor contextAccessor,
         ILogger<RedactionResolutionService> logger,
-        BroadcastMutationDelegate? broadcastMutation)
+        BroadcastMutationDelegate? broadcastMutation,
+        IServiceScopeFactory? scopeFactory = null)
     {
         // Repository and logger are required; the broadcaster, context accessor and mutation
         // callback may be null and every use of them is guarded.
@@ -55,6 +59,7 @@ internal sealed class RedactionResolutionService : IRedactionResolutionService
         _contextAccessor = contextAccessor;
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         _broadcastMutation = broadcastMutation;
+        _scopeFactory = scopeFactory;
     }
 
     [LogException(new[] { "viewId", "messageId" })]
@@ -161,6 +166,7 @@ internal sealed class RedactionResolutionService : IRedactionResolutionService
         // grouped in memory.
         var spansByMessage = GroupSpansByMessage(manualSpans);
         var wholesByMessage = CollectWholeMessageIds(wholes);
+        await AddRuleSpansAsync(view, messageIds, spansByMessage, cancellationToken).ConfigureAwait(false);
 
         foreach (var messageId in messageIds)
         {
@@ -254,6 +260,66 @@ internal sealed class RedactionResolutionService : IRedactionResolutionService
             list.Add(new RedactionSpan(span.SpanStart, span.SpanEnd, RedactionSource.Manual, span.SpanId));
         }
         return grouped;
+    }
+
+    /// <summary>
+    /// Adds the matches of the view's enabled rules in the stored bodies of the view's chat (read
+    /// through their own scope, as rule hit counting does), less each occurrence that an exception
+    /// of that rule names at exactly its range. Without a device or a scope factory, no rule spans.
+    /// </summary>
+    private async Task AddRuleSpansAsync(RedactionViewRow view, IReadOnlyCollection<string> messageIds,
+        Dictionary<string, List<RedactionSpan>> spansByMessage, CancellationToken cancellationToken)
+    {
+        var rules = new List<(RedactionRuleRow Rule, Regex Regex)>();
+        foreach (var rule in await _repository.ListRulesAsync(view.ViewId, cancellationToken).ConfigureAwait(false))
+        {
+            var regex = rule.Enabled && !string.IsNullOrEmpty(rule.Pattern)
+                ? RedactionRuleRegexFactory.Build(rule.Pattern, rule.WholeWord, rule.CaseInsensitive, _logger)
+                : null;
+            if (regex is not null)
+                rules.Add((rule, regex));
+        }
+
+        var udid = CurrentDeviceUdid;
+        if (rules.Count == 0 || _scopeFactory is null || string.IsNullOrEmpty(udid))
+            return;
+
+        IReadOnlyList<(string MessageId, string BodyText)> bodies;
+        var scope = _scopeFactory.CreateAsyncScope();
+        await using (scope.ConfigureAwait(false))
+        {
+            bodies = await scope.ServiceProvider.GetRequiredService<IMessageQueryRepository>()
+                .GetMessageContentForChatAsync(udid, view.ChatId, cancellationToken).ConfigureAwait(false);
+        }
+
+        var wanted = new HashSet<string>(messageIds, StringComparer.Ordinal);
+        foreach (var (rule, regex) in rules)
+        {
+            var exceptions = (await _repository.ListRuleExceptionsAsync(rule.RuleId, cancellationToken).ConfigureAwait(false))
+                .Select(e => (e.MessageId, e.SpanStart, e.SpanEnd))
+                .ToHashSet();
+            foreach (var (messageId, body) in bodies)
+            {
+                if (!wanted.Contains(messageId) || string.IsNullOrEmpty(body))
+                    continue;
+                try
+                {
+                    foreach (Match match in regex.Matches(body))
+                    {
+                        var end = match.Index + match.Length;
+                        if (match.Length == 0 || exceptions.Contains((messageId, match.Index, end)))
+                            continue;
+                        if (!spansByMessage.TryGetValue(messageId, out var list))
+                            spansByMessage[messageId] = list = new List<RedactionSpan>();
+                        list.Add(new RedactionSpan(match.Index, end, RedactionSource.Rule, null));
+                    }
+                }
+                catch (RegexMatchTimeoutException)
+                {
+                    // As in hit counting, a match that times out leaves this message unmasked by the rule.
+                }
+            }
+        }
     }
 
     private static Dictionary<string, string> CollectWholeMessageIds(IEnumerable<RedactionWholeMessageRow> wholes)
