@@ -5,6 +5,8 @@
 #   WeltaVio_PORT   port to bind (else "Port" of service.config.json, else a port derived for this user)
 #   WELTAVIO_HOME   folder for the configuration and all storage (default: the user's local data folder,
 #                   i.e. ~/.local/share); the service uses <WELTAVIO_HOME>/WeltaVio
+# The licence server is a stand-in on loopback that always refuses (stubs/LicenseServer); the LicenseRefresh
+# settings point the service at it.
 # The client (003) is built into webapp/ beside the service when it builds; otherwise the service starts
 # without it. The bearer token for the API is in <data folder>/.service-token (the log names the path).
 set -euo pipefail
@@ -43,6 +45,18 @@ if dotnet publish "$here/003_WeltaVioAppClient/WeltaVio.App.Client.csproj" -c Re
 else
   echo "The client (003) does not build yet: the service starts without webapp/"
 fi
+
+# The licence server cannot be had here: a stand-in on loopback that refuses every activation
+# (stubs/LicenseServer). Its standard input is a pipe the service holds, so it stops with the service.
+lic_out="$here/.run/license-server"
+dotnet build "$here/stubs/LicenseServer/LicenseServer.csproj" -c Release -o "$lic_out" -nologo -v quiet -clp:ErrorsOnly
+lic_url_file=$(mktemp)
+exec 3> >(exec dotnet "$lic_out/LicenseServer.dll" "$lic_url_file" >/dev/null)
+for _ in $(seq 300); do [ -s "$lic_url_file" ] && break; sleep 0.1; done
+lic_url=$(cat "$lic_url_file"); rm -f "$lic_url_file"
+[ -n "$lic_url" ] || { echo "The licence server stand-in did not start" >&2; exit 1; }
+export LicenseRefresh__RedeemEndpointUrl="$lic_url/v1/license/redeem" LicenseRefresh__LicenseEndpointUrl="$lic_url/license/latest"
+echo "Licence server stand-in (refuses every activation) on $lic_url"
 
 command -v ffmpeg >/dev/null 2>&1 || echo "ffmpeg not found: video thumbnails need it (Debian: apt-get install ffmpeg)"
 
