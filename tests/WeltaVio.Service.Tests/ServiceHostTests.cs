@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Hosting;
@@ -19,15 +20,22 @@ public sealed class ServiceHostFactory : WebApplicationFactory<Program>
 
     public string Root { get; } = Directory.CreateTempSubdirectory("weltavio-host-").FullName;
 
+    /// <summary>The licence-server stand-in (stubs/LicenseServer, always refusing) the host's LicenseRefresh settings name.</summary>
+    public WebApplication LicenseServer { get; } = WeltaVio.StandIns.LicenseServer.Create();
+
     public ServiceHostFactory()
     {
         Environment.SetEnvironmentVariable("LOCALAPPDATA", Path.Combine(Root, "local"));
         Environment.SetEnvironmentVariable("WeltaVio_STORAGE_ROOT", Path.Combine(Root, "storage"));
+        LicenseServer.StartAsync().GetAwaiter().GetResult();
     }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseEnvironment("Test");
+        var licenseServer = LicenseServer.Urls.First();
+        builder.UseSetting("LicenseRefresh:RedeemEndpointUrl", licenseServer + WeltaVio.StandIns.LicenseServer.RedeemPath);
+        builder.UseSetting("LicenseRefresh:LicenseEndpointUrl", licenseServer + WeltaVio.StandIns.LicenseServer.LatestPath);
         builder.UseDefaultServiceProvider(options =>
         {
             options.ValidateOnBuild = true;
@@ -46,6 +54,7 @@ public sealed class ServiceHostFactory : WebApplicationFactory<Program>
     public override async ValueTask DisposeAsync()
     {
         await base.DisposeAsync();
+        await LicenseServer.DisposeAsync();
         try { Directory.Delete(Root, recursive: true); } catch (IOException) { }
     }
 }

@@ -89,6 +89,28 @@ public sealed class HubEvents : IAsyncDisposable
         return events;
     }
 
+    /// <summary>A client on any host with that token, keeping the events of those names; it joins no group.</summary>
+    public static async Task<HubEvents> ConnectAsync(ServiceHostFactory host, string token, params string[] names)
+    {
+        var hub = new HubConnectionBuilder()
+            .WithUrl(new Uri(host.Server.BaseAddress, "/hubs/events"), o =>
+            {
+                o.Transports = HttpTransportType.LongPolling;
+                o.HttpMessageHandlerFactory = _ => host.Server.CreateHandler();
+                o.AccessTokenProvider = () => Task.FromResult<string?>(token);
+            })
+            .Build();
+        var events = new HubEvents(hub);
+        foreach (var name in names)
+            hub.On<JsonElement>(name, e => events._received.Enqueue((name, e)));
+        await hub.StartAsync();
+        return events;
+    }
+
+    public Task JoinDeviceGroupAsync(string udid) => _hub.InvokeAsync("JoinDeviceGroupAsync", udid);
+
+    public IEnumerable<(string Name, JsonElement Event)> Received => _received;
+
     /// <summary>Waits (up to 10 s) for an event of that name for which <paramref name="match"/> holds.</summary>
     public async Task<JsonElement> WaitAsync(string name, Func<JsonElement, bool> match)
     {
