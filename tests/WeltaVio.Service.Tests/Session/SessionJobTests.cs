@@ -73,6 +73,9 @@ public sealed class SessionJobTests(ServiceHostFactory host)
             Assert.False(entitlement.GetProperty("lepUnlocked").GetBoolean());
             Assert.Equal(90, entitlement.GetProperty("messageWindowDays").GetInt32());
             Assert.Equal(30, entitlement.GetProperty("exportWindowDays").GetInt32());
+            // The export engine stamps the free watermark by the tier this aggregator reports.
+            var tier = host.Services.GetRequiredService<ILicenseAggregator>().GetEffectiveEntitlement().Tier;
+            Assert.True(WeltaVio.Export.Watermark.WatermarkOverlay.ShouldApply(tier));
         }
 
         await AssertFreeTier();
