@@ -14,8 +14,8 @@ public sealed record BackupFile(string Domain, string RelativePath, byte[] Conte
 
 /// <summary>
 /// A small hand-made iOS backup: sms.db (three chats, one of them a group; plain, attributedBody-only,
-/// reply, reaction and edited messages; a JPEG and a PNG attachment), AddressBook.sqlitedb and Manifest.db,
-/// laid out the way a device leaves a backup folder. Nothing in it comes from a real phone.
+/// reply, reaction and edited messages; a JPEG and a PNG attachment), AddressBook.sqlitedb, AddressBookImages.sqlitedb
+/// (Alice's photo) and Manifest.db, laid out the way a device leaves a backup folder. Nothing in it comes from a real phone.
 /// </summary>
 public static class BackupFixture
 {
@@ -53,6 +53,7 @@ public static class BackupFixture
     {
         new BackupFile("HomeDomain", "Library/SMS/sms.db", SmsDb()),
         new BackupFile("HomeDomain", "Library/AddressBook/AddressBook.sqlitedb", AddressBookDb()),
+        new BackupFile("HomeDomain", "Library/AddressBook/AddressBookImages.sqlitedb", AddressBookImagesDb()),
         new BackupFile("MediaDomain", JpegRelativePath, Image(SKEncodedImageFormat.Jpeg, SKColors.SteelBlue)),
         new BackupFile("MediaDomain", PngRelativePath, Image(SKEncodedImageFormat.Png, SKColors.OrangeRed)),
     };
@@ -147,9 +148,14 @@ public static class BackupFixture
             ("INSERT INTO ABMultiValue VALUES (1, 1, 3, '+1 (555) 010-0001'), (2, 2, 4, 'bob@example.com')", Array.Empty<object?>()),
         });
 
-    private static byte[] Image(SKEncodedImageFormat format, SKColor color)
+    /// <summary>Alice's (ABPerson 1) contact photo, a 60x80 JPEG; Bob has none.</summary>
+    private static byte[] AddressBookImagesDb() => BuildDb(
+        "CREATE TABLE ABThumbnailImage (ROWID INTEGER PRIMARY KEY, record_id INTEGER, format INTEGER, data BLOB);",
+        new[] { ("INSERT INTO ABThumbnailImage VALUES (1, 1, 0, $a)", new object?[] { Image(SKEncodedImageFormat.Jpeg, SKColors.SeaGreen, 60, 80) }) });
+
+    private static byte[] Image(SKEncodedImageFormat format, SKColor color, int width = 64, int height = 48)
     {
-        using var bitmap = new SKBitmap(64, 48);
+        using var bitmap = new SKBitmap(width, height);
         bitmap.Erase(color);
         using var data = bitmap.Encode(format, 90);
         return data.ToArray();

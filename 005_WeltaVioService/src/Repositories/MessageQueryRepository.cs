@@ -1461,9 +1461,9 @@ public class MessageQueryRepository : Repository, IMessageQueryRepository
             {
                 command.Parameters.AddWithValue("@ChatId", request.ChatId);
             }
-            // The cursor date is bound as text in this fixed layout with seven fractional digits,
+            // The cursor date is bound as text in the round-trip layout m.MessageDate is written in,
             // and m.MessageDate is compared against that text.
-            command.Parameters.AddWithValue("@AfterDate", (object?)request.AfterDate?.ToString("yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture) ?? DBNull.Value);
+            command.Parameters.AddWithValue("@AfterDate", (object?)request.AfterDate?.ToString("O", CultureInfo.InvariantCulture) ?? DBNull.Value);
             command.Parameters.AddWithValue("@AfterId", (object?)request.AfterId ?? DBNull.Value);
             // One extra row tells the caller whether another page exists
             command.Parameters.AddWithValue("@PageSize", request.PageSize + 1);

@@ -56,7 +56,7 @@ public class GetChatCountQuery : CountQuery
     public override SqliteCommand GetCommand(SqliteConnection conn)
     {
         // Normal path: fall back to base when search is not active
-        if (_searchScope == SearchScope.Normal || string.IsNullOrWhiteSpace(_searchFilter))
+        if (string.IsNullOrWhiteSpace(_searchFilter))
         {
             // The window clause is appended after the base command text, so it assumes that text
             // ends inside a WHERE.
@@ -84,9 +84,12 @@ public class GetChatCountQuery : CountQuery
         sql.Append("\n            AND (");
         sql.Append(_searchCol);
         sql.Append(" LIKE @SearchFilter OR ");
+        // As in the paged list: a participant identifier matches in either scope.
+        sql.Append(MessageQueryRepository.ChatIdentifierMatchExistsClause);
         // A chat also matches when any non-deleted message in it matches the full-text query, not
         // only when its name matches.
-        sql.Append("v.ChatId IN (SELECT m2.ChatId FROM Messages_fts fts2 JOIN Messages m2 ON m2.MessageId = fts2.MessageId WHERE m2.IsDeleted = 0 AND fts2.Messages_fts MATCH @FtsQuery)");
+        if (_searchScope == SearchScope.Content)
+            sql.Append(" OR v.ChatId IN (SELECT m2.ChatId FROM Messages_fts fts2 JOIN Messages m2 ON m2.MessageId = fts2.MessageId WHERE m2.IsDeleted = 0 AND fts2.Messages_fts MATCH @FtsQuery)");
         sql.Append(")");
         sql.Append(WindowClause);
 
@@ -94,7 +97,8 @@ public class GetChatCountQuery : CountQuery
         // The name match uses LIKE with % wrapping, while the message match uses the FTS query
         // built from the same text.
         command.Parameters.AddWithValue("@SearchFilter", $"%{_searchFilter}%");
-        command.Parameters.AddWithValue("@FtsQuery", MessageQueryRepository.BuildFtsQueryPublic(_searchFilter!));
+        if (_searchScope == SearchScope.Content)
+            command.Parameters.AddWithValue("@FtsQuery", MessageQueryRepository.BuildFtsQueryPublic(_searchFilter!));
         BindWindow(command);
         return command;
     }
