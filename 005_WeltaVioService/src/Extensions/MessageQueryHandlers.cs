@@ -63,8 +63,9 @@ internal static class MessageQueryHandlers
                 ? request.PageSize
                 : MaxPageSize;
 
-            // Over-fetch by 1 so we can detect whether another page exists without a second COUNT query.
-            var pageRequest = ClonePageRequest(request, Math.Min(pageSize + 1, MaxPageSize));
+            // The repository over-fetches by 1 so we can detect whether another page exists without a
+            // second COUNT query; the page size stays the one PageIndex counts in.
+            var pageRequest = ClonePageRequest(request, pageSize);
 
             var chatsTask = repository.GetChats(pageRequest, cancellationToken);
             Task<int>? countTask = null;

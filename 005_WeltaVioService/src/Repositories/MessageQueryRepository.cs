@@ -200,7 +200,8 @@ public class MessageQueryRepository : Repository, IMessageQueryRepository
             if (applyWindow)
                 command.Parameters.AddWithValue("@WindowStart", FormatChatDateBound(request.WindowStart));
 
-            command.Parameters.AddWithValue("@PageSize", request.PageSize);
+            // One extra row tells the caller whether another page exists; the offset stays PageIndex * PageSize.
+            command.Parameters.AddWithValue("@PageSize", request.PageSize + 1);
 
             // Bind LIKE parameter when search filter is provided
             if (!string.IsNullOrWhiteSpace(request.SearchFilter))
