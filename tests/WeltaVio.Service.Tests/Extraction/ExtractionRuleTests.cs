@@ -192,7 +192,7 @@ public sealed class ExtractionRuleTests(ServiceHostFactory host)
     [Fact]
     public async Task Validation_FailsWhenTheSourceHasChatsAndMessagesButNoneWereExtracted_OrARowLacksItsParent()
     {
-        var path = Path.Combine(Directory.CreateTempSubdirectory("weltavio-validate-").FullName, "weltavio.db");
+        var path = Path.Combine(host.Root, "validate.db");
         await using var db = new SqliteConnection($"Data Source={path};Pooling=False");
         await db.OpenAsync();
         await using (var setup = db.CreateCommand())
