@@ -264,16 +264,17 @@ public static class ExportEndpoints
             // TryRegister is not checked here.
             registry.TryRegister(job);
 
-            var exportRequest = await hydrator.HydrateAsync(
-                request.DeviceUdid, request.ChatId, template, request.ViewId,
-                request.FilterFrom, request.FilterTo, outputPath, exportId,
-                gates, request.OutputMode == WeltaVio.Core.Models.Enums.ExportOutputMode.ChatBundle,
-                job.CancellationSource.Token,
-                entitlementCutoff: WeltaVio.Service.Entitlements.MessageWindowPolicy.ResolveExportCutoff(entitlements, DateTime.UtcNow)).ConfigureAwait(false);
-
             WeltaVio.Core.Diagnostics.ExportResult result;
             try
             {
+                // Hydration is inside the try as well: an unknown chat or a cancel during hydration
+                // also ends the job as Failed (or Cancelled) and removes its directory.
+                var exportRequest = await hydrator.HydrateAsync(
+                    request.DeviceUdid, request.ChatId, template, request.ViewId,
+                    request.FilterFrom, request.FilterTo, outputPath, exportId,
+                    gates, request.OutputMode == WeltaVio.Core.Models.Enums.ExportOutputMode.ChatBundle,
+                    job.CancellationSource.Token,
+                    entitlementCutoff: WeltaVio.Service.Entitlements.MessageWindowPolicy.ResolveExportCutoff(entitlements, DateTime.UtcNow)).ConfigureAwait(false);
                 // The engine runs on the job's own token, not the request's token. Cancelling
                 // through /api/export/cancel stops the export, and the start call's own token is
                 // not passed to the engine.

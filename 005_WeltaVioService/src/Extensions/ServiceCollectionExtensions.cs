@@ -672,12 +672,13 @@ public static class ServiceCollectionExtensions
         // service SQLite store; artifact packaging is owned by the singleton
         // IArchivePackager.
         services.AddSingleton<IArchivePackager, ArchivePackager>();
-        services.AddSingleton<PdfExportEngine>(provider =>
+        // Scoped: its redaction snapshots go to the redaction store of the request's device.
+        services.AddScoped<PdfExportEngine>(provider =>
             new PdfExportEngine(
                 provider.GetRequiredService<ILogger<PdfExportEngine>>(),
                 provider.GetRequiredService<IArchivePackager>(),
                 null,
-                new ScopedRedactionSnapshotWriter(provider.GetRequiredService<IServiceScopeFactory>()),
+                new ScopedRedactionSnapshotWriter(provider),
                 provider.GetRequiredService<ILicenseAggregator>(),
                 null));
 
