@@ -25,6 +25,20 @@ public sealed class ServiceHostFactory : WebApplicationFactory<Program>
         Environment.SetEnvironmentVariable("WeltaVio_STORAGE_ROOT", Path.Combine(Root, "storage"));
     }
 
+    private readonly bool _restart;
+
+    /// <summary>The service started again over this host's storage (a restart); the storage stays when that host is disposed.</summary>
+    public ServiceHostFactory Restarted() => new(this);
+
+    private ServiceHostFactory(ServiceHostFactory earlier) : this()
+    {
+        Directory.Delete(Root);
+        Root = earlier.Root;
+        _restart = true;
+        Environment.SetEnvironmentVariable("LOCALAPPDATA", Path.Combine(Root, "local"));
+        Environment.SetEnvironmentVariable("WeltaVio_STORAGE_ROOT", Path.Combine(Root, "storage"));
+    }
+
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseEnvironment("Test");
@@ -46,7 +60,8 @@ public sealed class ServiceHostFactory : WebApplicationFactory<Program>
     public override async ValueTask DisposeAsync()
     {
         await base.DisposeAsync();
-        try { Directory.Delete(Root, recursive: true); } catch (IOException) { }
+        if (!_restart)
+            try { Directory.Delete(Root, recursive: true); } catch (IOException) { }
     }
 }
 
