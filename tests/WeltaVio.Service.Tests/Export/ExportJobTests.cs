@@ -103,23 +103,31 @@ public sealed class ExportJobTests(ExtractedServiceFixture service)
     public async Task Cancel_StopsARunningExport_WhichThenReportsCancelled_LeavesNoFilesAndServesNothing()
     {
         var exports = ExportsFolder();
-        var before = Directory.Exists(exports) ? Directory.GetDirectories(exports).ToHashSet() : [];
-        var start = service.Client.PostAsJsonAsync("/api/export/start", Body(await ChatIdAsync("Alice Anders")));
+        var body = Body(await ChatIdAsync("Alice Anders"));
+        // An export of the fixture takes tens of milliseconds: a cancel that lands once it has finished is tried again.
+        for (var attempt = 1; ; attempt++)
+        {
+            var before = Directory.Exists(exports) ? Directory.GetDirectories(exports).ToHashSet() : [];
+            var start = service.Client.PostAsJsonAsync("/api/export/start", body);
+            // The id is the name of the job's folder, made as the job is registered, before the conversation is read.
+            string? made = null;
+            for (var deadline = DateTime.UtcNow.AddSeconds(10); made is null && DateTime.UtcNow < deadline; await Task.Yield())
+                made = Directory.Exists(exports) ? Directory.GetDirectories(exports).FirstOrDefault(d => !before.Contains(d)) : null;
+            Assert.NotNull(made);
+            var exportId = Path.GetFileName(made);
+            await PostAsync("/api/export/cancel", new { ExportId = exportId });
+            var stopped = !(await start).IsSuccessStatusCode;
 
-        // The id is the name of the job's folder, made as the job is registered, before the conversation is read.
-        string? made = null;
-        for (var deadline = DateTime.UtcNow.AddSeconds(10); made is null && DateTime.UtcNow < deadline; await Task.Yield())
-            made = Directory.Exists(exports) ? Directory.GetDirectories(exports).FirstOrDefault(d => !before.Contains(d)) : null;
-        var exportId = Path.GetFileName(made)!;
-        Assert.NotNull(made);
-        await PostAsync("/api/export/cancel", new { ExportId = exportId });
-
-        Assert.False((await start).IsSuccessStatusCode);
-        var result = await service.Client.PostAsJsonAsync("/api/export/result", new { ExportId = exportId });
-        var json = JsonDocument.Parse(await result.Content.ReadAsStringAsync()).RootElement;
-        Assert.Equal("Cancelled", json.GetProperty("status").GetString());
-        Assert.False(Directory.Exists(made));
-        Assert.Equal(HttpStatusCode.NotFound, (await service.Client.GetAsync($"/api/export/artifact/{exportId}")).StatusCode);
+            var result = await service.Client.PostAsJsonAsync("/api/export/result", new { ExportId = exportId });
+            Assert.Equal("Cancelled", JsonDocument.Parse(await result.Content.ReadAsStringAsync()).RootElement.GetProperty("status").GetString());
+            Assert.Equal(HttpStatusCode.NotFound, (await service.Client.GetAsync($"/api/export/artifact/{exportId}")).StatusCode);
+            if (stopped)
+            {
+                Assert.False(Directory.Exists(made));
+                return;
+            }
+            Assert.True(attempt < 5, "No cancel landed while the export ran.");
+        }
     }
 
     [Fact]
