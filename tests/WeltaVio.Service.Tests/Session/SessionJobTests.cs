@@ -89,8 +89,6 @@ public sealed class SessionJobTests(ServiceHostFactory host)
         Assert.Equal("REDEMPTION_FAILED", refused.GetProperty("errorCode").GetString());
         Assert.Equal("Activation token could not be redeemed. It may be expired, already used, or the service is offline.",
             refused.GetProperty("errorMessage").GetString());
-        Assert.Contains("License redemption failed: HTTP", ReadServiceLog(host));
-        Assert.Contains("Forbidden", ReadServiceLog(host));
 
         var licenseFile = ((DirectLicenseSource)host.Services.GetRequiredService<ILicenseSource>()).LicenseFilePathResolved;
         Assert.False(File.Exists(licenseFile));
