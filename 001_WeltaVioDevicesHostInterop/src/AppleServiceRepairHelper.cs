@@ -135,6 +135,14 @@ public class AppleServiceRepairHelper : ComponentBase, IAppleServiceRepairHelper
         KillProcessesByName("AppleMobileDeviceLauncher");
         KillProcessesByName("AMPDevicesAgent");
 
+        // Without the Windows service control manager there is no Apple service or app to restart:
+        // the repair could not run (NoElevationAvailable to the caller).
+        if (!OperatingSystem.IsWindows())
+        {
+            LogWarning("Apple service repair needs the Windows service control manager; not available here");
+            return Task.FromResult(false);
+        }
+
         // Prefer the iTunes service if it exists (classic build), matched by
         // service name or display name.
         var itunesService = ServiceController.GetServices()

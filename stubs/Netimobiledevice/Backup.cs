@@ -137,8 +137,12 @@ public sealed class Mobilebackup2Service : IDisposable
         {
             if (device.PasscodeRequired)
             {
-                // The device asks for its passcode before it starts; the stand-in user enters it.
+                // The device asks for its passcode before it starts; the stand-in user enters it,
+                // or declines, and the device refuses the backup as locked (error 208).
                 PasscodeRequiredForBackup?.Invoke(this, EventArgs.Empty);
+                if (device.DeclinesPasscode)
+                    throw new DeviceLink.DeviceLinkException(
+                        "Device refused the backup: <dict><key>ErrorCode</key><integer>208</integer></dict>");
             }
             Started?.Invoke(this, new BackupStartedEventArgs());
             WritePlist(Path.Combine(target, "Info.plist"), InfoPlist(device));
@@ -146,9 +150,20 @@ public sealed class Mobilebackup2Service : IDisposable
 
             var rows = new List<(string FileId, string Domain, string RelativePath, long Size)>();
             long written = 0;
+            var (delayMs, diskFullAfter, dropAfter) =
+                (device.Setting("TransferDelayMs") ?? 0, device.Setting("DiskFullAfterFiles"), device.Setting("DropAfterFiles"));
             for (var i = 0; i < files.Length; i++)
             {
                 cancellationToken.ThrowIfCancellationRequested();
+                if (i == dropAfter)
+                {
+                    device.RemoveSetting("DropAfterFiles");
+                    throw new IOException("Unable to read data from the transport connection: Connection reset by peer.",
+                        new System.Net.Sockets.SocketException((int)System.Net.Sockets.SocketError.ConnectionReset));
+                }
+                if (i == diskFullAfter)
+                    throw new IOException("There is not enough space on the disk.", unchecked((int)0x80070070));
+                await Task.Delay(delayMs, cancellationToken);
                 var relative = Path.GetRelativePath(device.FilesDirectory, files[i]).Replace('\\', '/');
                 var slash = relative.IndexOf('/');
                 if (slash <= 0)

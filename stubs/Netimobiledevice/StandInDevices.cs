@@ -11,6 +11,10 @@
 //                   "com.apple.mobile.wireless_lockdown": { "EnableWifiConnections": false } },
 //     "Apps": [ { "CFBundleIdentifier": "com.apple.MobileSMS", "Container": "..." } ] }
 // and <UDID>/files/<Domain>/<relative path> are the files a backup of it holds.
+// What happens during a backup can be described too: "TransferDelayMs" (time each file takes),
+// "DeclinePasscode": true (the user declines the passcode prompt), "DiskFullAfterFiles": n (the
+// backup drive fills after n files) and "DropAfterFiles": n (the cable drops after n files, once:
+// the key is removed as the device comes back).
 // Pairing, unpairing and lockdown writes are saved back into device.json.
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -66,6 +70,13 @@ internal sealed class StandInDevice
     public bool PasscodeRequired => Read(d => d["PasscodeRequired"]?.GetValue<bool>() ?? false);
 
     public void SetPaired(bool paired) => Update(d => d["Paired"] = paired);
+
+    /// <summary>A number the description gives for <paramref name="key"/>, or null.</summary>
+    public int? Setting(string key) => Read(d => d[key] is JsonValue v && v.TryGetValue<int>(out var n) ? n : (int?)null);
+
+    public bool DeclinesPasscode => Read(d => d["DeclinePasscode"]?.GetValue<bool>() ?? false);
+
+    public void RemoveSetting(string key) => Update(d => d.Remove(key));
 
     /// <summary>A lockdown value: a global key when <paramref name="domain"/> is null, the whole
     /// domain when <paramref name="key"/> is null.</summary>

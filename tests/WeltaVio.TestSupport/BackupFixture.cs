@@ -80,6 +80,25 @@ public static class BackupFixture
                       new object?[] { udid, owner, backupFolder, DeviceName, now }) });
     }
 
+    /// <summary>
+    /// Describes an iPhone to the device stand-in (the folder its setting WeltaVio_STANDIN_DEVICES names):
+    /// <c>standInRoot/udid/files/&lt;Domain&gt;/&lt;path&gt;</c> holds this backup's files, and device.json,
+    /// written last, the given description. Returns the device's folder.
+    /// </summary>
+    public static string WriteStandInDevice(string standInRoot, string udid, System.Text.Json.Nodes.JsonObject description)
+    {
+        var folder = Path.Combine(standInRoot, udid);
+        foreach (var file in Files())
+        {
+            var path = Path.Combine(folder, "files", file.Domain, file.RelativePath);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllBytes(path, file.Content);
+        }
+        File.WriteAllText(Path.Combine(folder, "device.json.tmp"), description.ToJsonString());
+        File.Move(Path.Combine(folder, "device.json.tmp"), Path.Combine(folder, "device.json"));
+        return folder;
+    }
+
     public static long AppleNanoseconds(DateTime utc) => (utc - new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc)).Ticks * 100;
 
     private static byte[] SmsDb()

@@ -103,8 +103,10 @@ internal sealed class LiveDeviceStateView : IDeviceStateView, IDeviceStateHost, 
       }
       foreach (var (udid, snapshot) in fresh)
       {
-        // Records compare by value, so an unchanged rebuild raises no event for that device.
-        if (!_snapshots.TryGetValue(udid, out var previous) || previous != snapshot)
+        // Records compare by value (Transports, a fresh array each build, by its items), so an
+        // unchanged rebuild raises no event for that device.
+        if (!_snapshots.TryGetValue(udid, out var previous) || !previous.Transports.SequenceEqual(snapshot.Transports)
+            || previous != snapshot with { Transports = previous.Transports })
           (changes ??= []).Add(new DeviceStateChange(udid, snapshot, false));
       }
       // The map is replaced rather than mutated, so arrays already returned by GetDevices are

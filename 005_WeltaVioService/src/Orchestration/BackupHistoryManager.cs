@@ -295,6 +295,7 @@ public sealed class BackupHistoryManager : ComponentBase, IBackupHistoryManager
 
     private IReadOnlyList<BackupHistoryEntry> GetHistoryUnlocked(string udid)
     {
-        return _repository.GetByUdidAsync(udid, MaxHistoryEntriesPerDevice).GetAwaiter().GetResult();
+        // The repository answers newest first; this manager's callers read oldest first.
+        return _repository.GetByUdidAsync(udid, MaxHistoryEntriesPerDevice).GetAwaiter().GetResult().Reverse().ToArray();
     }
 }

@@ -374,7 +374,12 @@ public sealed class BackupOrchestrator : ComponentBase, IBackupOrchestrator
             }
             else if (newState == DeviceState.Canceled)
             {
-                context.BackupCompletionSource.TrySetCanceled();
+                // A run the device ended (passcode declined) hands its typed result to the waiting
+                // caller; a user's cancel, which leaves no result, cancels the wait.
+                if (context.BackupResult is { Success: false } ended)
+                    context.BackupCompletionSource.TrySetResult(ended);
+                else
+                    context.BackupCompletionSource.TrySetCanceled();
                 context.BackupCompletionSource = null;
                 LogDebug(device, "Backup TaskCompletionSource completed with cancellation");
             }

@@ -543,7 +543,8 @@ public sealed class DeviceEventCoordinator : ComponentBase, IDeviceEventCoordina
                 return;
             }
 
-            // Trigger auto-backup via event
+            // Trigger auto-backup via event, once the configured delay has passed
+            await Task.Delay(config.AutoBackupDelay).ConfigureAwait(false);
             LogInfo(device, "Raising auto-backup request event");
             AutoBackupRequested?.Invoke(this, new DeviceEventArgs { Device = device });
         }

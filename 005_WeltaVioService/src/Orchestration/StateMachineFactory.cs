@@ -102,6 +102,7 @@ public class StateMachineFactory : ComponentBase
                 // Entering Idle ends the session: run data is reset and the sleep block taken at
                 // backup start is released, so a device left idle never keeps the host awake.
                 deviceContext.Run.Reset();
+                deviceContext.ExtractionResult = null;
                 deviceContext.SessionSleepBlock?.Dispose();
                 deviceContext.SessionSleepBlock = null;
             })
