@@ -514,6 +514,10 @@ public sealed class DeviceEventCoordinator : ComponentBase, IDeviceEventCoordina
                 return;
             }
 
+            // The automatic backup starts once the configured delay has passed; what follows
+            // decides on the history as it stands then.
+            await Task.Delay(config.AutoBackupDelay).ConfigureAwait(false);
+
             // Check if device should be backed up based on history
             TimeSpan defaultInterval = config.Backup.DefaultBackupInterval;
             bool shouldBackup = _historyManager.ShouldBackup(device, defaultInterval, config.Backup.BackupFailureRetryInterval);
@@ -543,8 +547,7 @@ public sealed class DeviceEventCoordinator : ComponentBase, IDeviceEventCoordina
                 return;
             }
 
-            // Trigger auto-backup via event, once the configured delay has passed
-            await Task.Delay(config.AutoBackupDelay).ConfigureAwait(false);
+            // Trigger auto-backup via event
             LogInfo(device, "Raising auto-backup request event");
             AutoBackupRequested?.Invoke(this, new DeviceEventArgs { Device = device });
         }

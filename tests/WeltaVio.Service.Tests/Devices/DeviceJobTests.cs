@@ -284,8 +284,9 @@ public sealed class DeviceJobTests(ServiceHostFactory host) : IAsyncLifetime
         Assert.DoesNotContain(Complete, States(udid).Skip(before));
         var error = Events("Error", udid).Single().GetProperty("message").GetString();
         Assert.Contains("backup drive", error);
-        await WaitUntilAsync(() => HistoryAsync(udid).Result.Length == 2);
-        var latest = (await HistoryAsync(udid))[0];
+        var history = await HistoryAsync(udid);
+        Assert.Equal(2, history.Length);
+        var latest = history[0];
         Assert.False(latest.GetProperty("success").GetBoolean());
         Assert.Equal(error, latest.GetProperty("errorMessage").GetString());
     }
