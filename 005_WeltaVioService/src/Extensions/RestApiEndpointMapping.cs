@@ -875,28 +875,26 @@ public static class RestApiEndpointMapping
             .Produces<WeltaVio.Core.IPC.Messages.Requests.Redaction.ListAutoRedactsResponse>()
             .ProducesProblem(StatusCodes.Status401Unauthorized).ProducesProblem(StatusCodes.Status500InternalServerError);
 
-        // The auto-redact routes use IAutoRedactService, not IRedactionService. Add, find-matches,
-        // get-unsettled-matches, dismiss and apply go through DeviceContextEndpointFilter. List,
-        // update and remove are registered without it, so those three handlers run without that
-        // filter's device setup.
+        // The auto-redact routes use IAutoRedactService, not IRedactionService. Add, update, remove,
+        // find-matches, get-unsettled-matches, dismiss and apply go through DeviceContextEndpointFilter.
+        // List is registered without it, so that handler runs without that filter's device setup.
         app.MapPost("/api/redaction/auto-redacts/add",
             (WeltaVio.Core.IPC.Messages.Requests.Redaction.AddAutoRedactRequest r, WeltaVio.Core.Interfaces.Redaction.IAutoRedactService s, Microsoft.Extensions.Logging.ILogger<Program> l, CancellationToken c) => WeltaVio.Service.IPC.Handlers.RedactionHandlers.AddAutoRedact(r, s, l, c))
             .WithName("RedactionAddAutoRedact").RequireAuthorization().AddEndpointFilter<DeviceContextEndpointFilter>()
             .Produces<WeltaVio.Core.IPC.Messages.Requests.Redaction.AutoRedactStringResponse>()
             .ProducesProblem(StatusCodes.Status400BadRequest).ProducesProblem(StatusCodes.Status401Unauthorized).ProducesProblem(StatusCodes.Status500InternalServerError);
 
-        // Registered without DeviceContextEndpointFilter. A change that makes update depend on
-        // per-device context must add the filter here as well.
+        // Under DeviceContextEndpointFilter: the AutoRedactListChanged broadcast goes to the device's group.
         app.MapPost("/api/redaction/auto-redacts/update",
             (WeltaVio.Core.IPC.Messages.Requests.Redaction.UpdateAutoRedactRequest r, WeltaVio.Core.Interfaces.Redaction.IAutoRedactService s, Microsoft.Extensions.Logging.ILogger<Program> l, CancellationToken c) => WeltaVio.Service.IPC.Handlers.RedactionHandlers.UpdateAutoRedact(r, s, l, c))
-            .WithName("RedactionUpdateAutoRedact").RequireAuthorization()
+            .WithName("RedactionUpdateAutoRedact").RequireAuthorization().AddEndpointFilter<DeviceContextEndpointFilter>()
             .Produces<WeltaVio.Core.IPC.Messages.Requests.Redaction.EmptyRedactionResponse>()
             .ProducesProblem(StatusCodes.Status400BadRequest).ProducesProblem(StatusCodes.Status401Unauthorized).ProducesProblem(StatusCodes.Status500InternalServerError);
 
-        // Registered without DeviceContextEndpointFilter, like update and list.
+        // Under DeviceContextEndpointFilter, like update.
         app.MapPost("/api/redaction/auto-redacts/remove",
             (WeltaVio.Core.IPC.Messages.Requests.Redaction.RemoveAutoRedactRequest r, WeltaVio.Core.Interfaces.Redaction.IAutoRedactService s, Microsoft.Extensions.Logging.ILogger<Program> l, CancellationToken c) => WeltaVio.Service.IPC.Handlers.RedactionHandlers.RemoveAutoRedact(r, s, l, c))
-            .WithName("RedactionRemoveAutoRedact").RequireAuthorization()
+            .WithName("RedactionRemoveAutoRedact").RequireAuthorization().AddEndpointFilter<DeviceContextEndpointFilter>()
             .Produces<WeltaVio.Core.IPC.Messages.Requests.Redaction.EmptyRedactionResponse>()
             .ProducesProblem(StatusCodes.Status400BadRequest).ProducesProblem(StatusCodes.Status401Unauthorized).ProducesProblem(StatusCodes.Status500InternalServerError);
 

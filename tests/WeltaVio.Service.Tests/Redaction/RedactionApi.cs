@@ -73,19 +73,8 @@ public sealed class HubEvents : IAsyncDisposable
 
     public static async Task<HubEvents> JoinAsync(ExtractedServiceFixture service)
     {
-        var hub = new HubConnectionBuilder()
-            .WithUrl(new Uri(service.Host.Server.BaseAddress, "/hubs/events"), o =>
-            {
-                o.Transports = HttpTransportType.LongPolling;
-                o.HttpMessageHandlerFactory = _ => service.Host.Server.CreateHandler();
-                o.AccessTokenProvider = () => Task.FromResult<string?>(ServiceHostFactory.TestToken);
-            })
-            .Build();
-        var events = new HubEvents(hub);
-        foreach (var name in Names)
-            hub.On<JsonElement>(name, e => events._received.Enqueue((name, e)));
-        await hub.StartAsync();
-        await hub.InvokeAsync("JoinDeviceGroupAsync", service.Udid);
+        var events = await ConnectAsync(service.Host, ServiceHostFactory.TestToken, Names);
+        await events.JoinDeviceGroupAsync(service.Udid);
         return events;
     }
 

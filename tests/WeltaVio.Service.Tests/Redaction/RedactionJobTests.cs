@@ -152,6 +152,7 @@ public sealed class RedactionJobTests(ExtractedServiceFixture service)
         await _api.PostAsync("auto-redacts/update", new { StringId = id, PlaintextPattern = "photo", WholeWord = false, CaseInsensitive = false });
         Assert.DoesNotContain(await UnsettledAsync(bobChat), u => u.GetProperty("stringId").GetString() == id);
         await _api.PostAsync("auto-redacts/remove", new { StringId = id });
+        await events.WaitAsync("AutoRedactListChanged", _ => events.Received.Count(r => r.Name == "AutoRedactListChanged") > 2);  // add, update, remove
         Assert.DoesNotContain((await _api.PostAsync("auto-redacts/list", new { })).GetProperty("autoRedacts").EnumerateArray(),
             a => a.GetProperty("stringId").GetString() == id);
     }
