@@ -119,7 +119,7 @@ internal static class MessageQueryHandlers
 
             if (request.IncludeMessageTexts && chats.Count > 0)
             {
-                chats = await PopulateMessageTextsAsync(chats, repository, deviceContext, cancellationToken);
+                chats = await PopulateMessageTextsAsync(chats, repository, deviceContext, windowStart, cancellationToken);
             }
 
             return new GetChatsResponse
@@ -138,13 +138,14 @@ internal static class MessageQueryHandlers
 
     /// <summary>
     /// Fills <c>MessageTexts</c> for every chat in the page from
-    /// <c>IMessageQueryRepository.GetMessageContentForChatAsync</c>, skipping blank texts.
+    /// <c>IMessageQueryRepository.GetMessageContentForChatAsync</c> within the window, skipping blank texts.
     /// Returns the list unchanged when no device is selected.
     /// </summary>
     private static async Task<List<ChatDto>> PopulateMessageTextsAsync(
         List<ChatDto> chats,
         IMessageQueryRepository repository,
         IDeviceContextAccessor deviceContext,
+        DateTime? windowStart,
         CancellationToken cancellationToken)
     {
         var deviceUdid = deviceContext.Current?.Device.Udid;
@@ -152,7 +153,7 @@ internal static class MessageQueryHandlers
         foreach (var chat in chats)
         {
             var pairs = await repository.GetMessageContentForChatAsync(
-                deviceUdid, chat.ChatId, cancellationToken).ConfigureAwait(false);
+                deviceUdid, chat.ChatId, cancellationToken, windowStart).ConfigureAwait(false);
             chat.MessageTexts = pairs.Select(p => p.Item2).Where(t => !string.IsNullOrWhiteSpace(t)).ToList();
         }
         return chats;

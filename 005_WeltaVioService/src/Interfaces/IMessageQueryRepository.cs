@@ -74,10 +74,11 @@ public interface IMessageQueryRepository
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Message content (MessageID, MessageContent) for one chat.
+    /// Message content (MessageID, MessageContent) for one chat; with a window start, only messages from then on.
     /// </summary>
     Task<IReadOnlyList<(string MessageId, string BodyText)>> GetMessageContentForChatAsync(
         string deviceUdid,
         string chatId,
-        CancellationToken cancellationToken = default);
+        CancellationToken cancellationToken = default,
+        DateTime? windowStart = null);
 }

@@ -70,7 +70,8 @@ public class MessageQueryRepository : Repository, IMessageQueryRepository
     public async Task<IReadOnlyList<(string MessageId, string BodyText)>> GetMessageContentForChatAsync(
         string deviceUdid,
         string chatId,
-        CancellationToken cancellationToken = default)
+        CancellationToken cancellationToken = default,
+        DateTime? windowStart = null)
     {
         if (string.IsNullOrWhiteSpace(deviceUdid))
             throw new ArgumentException("DeviceUdid cannot be null or empty.", nameof(deviceUdid));
@@ -104,8 +105,9 @@ public class MessageQueryRepository : Repository, IMessageQueryRepository
             SELECT MessageId, Content
             FROM Messages
             WHERE ChatId = @chatId AND IsDeleted = 0
-            """;
+            """ + (windowStart.HasValue ? " AND MessageDate >= @WindowStart" : string.Empty);
         cmd.Parameters.AddWithValue("@chatId", chatId);
+        BindWindowStart(cmd, windowStart);
         var results = new List<(string MessageId, string BodyText)>();
 
         await using var reader = await cmd.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);

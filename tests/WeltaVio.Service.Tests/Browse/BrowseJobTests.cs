@@ -56,13 +56,14 @@ public sealed class BrowseJobTests(ExtractedServiceFixture service)
     [Fact]
     public async Task ChatList_ListsTheExtractedChatsNewestFirst_AndByIdAnswersOne()
     {
-        var list = await Browse.OkAsync(Client, "/api/chats", new { });
+        var list = await Browse.OkAsync(Client, "/api/chats", new { IncludeMessageTexts = true });
 
         Assert.Equal(["Weekend plans", "Bob Brown", "Alice Anders"], Browse.Ids(list.GetProperty("chats"), "displayName"));
         Assert.Equal(3, list.GetProperty("totalCount").GetInt32());
         var alice = list.GetProperty("chats")[2];
         Assert.True(alice.GetProperty("hasPhoto").GetBoolean());
         Assert.Equal("Replying to your typedstream", alice.GetProperty("lastMessage").GetString());
+        Assert.Equal(5, alice.GetProperty("messageTexts").GetArrayLength());  // M1–M5: M10 is outside the free window
 
         var byId = await Browse.OkAsync(Client, "/api/chats/by-id", new { ChatId = alice.GetProperty("chatId").GetString() });
         Assert.Equal("Alice Anders", byId.GetProperty("chat").GetProperty("displayName").GetString());
@@ -198,7 +199,6 @@ public sealed class BrowseJobTests(ExtractedServiceFixture service)
 
         await Browse.OkAsync(Client, "/api/thumbnails/wipe", new { });
         Assert.False(File.Exists(thumb));
-        var after = await Browse.OkAsync(Client, "/api/thumbnails/diagnostics", new { });
-        Assert.True(after.GetProperty("totalDiskBytes").GetInt64() < before.GetProperty("totalDiskBytes").GetInt64());
+        Assert.Equal(0, (await Browse.OkAsync(Client, "/api/thumbnails/diagnostics", new { })).GetProperty("totalDiskBytes").GetInt64());
     }
 }
