@@ -91,6 +91,8 @@ internal sealed class ThumbnailDiagnosticsService(string cacheRoot) : IThumbnail
 
         return Directory.EnumerateFiles(_cacheRoot, "*", SearchOption.AllDirectories)
             .Where(f => !f.EndsWith("_index.sqlite", StringComparison.OrdinalIgnoreCase))
+            // Failure sentinels are not thumbnails; the service's own accounting skips them too.
+            .Where(f => !ThumbnailService.IsFailSentinel(f))
             .Sum(f =>
             {
                 // A file deleted or locked between enumeration and the size read counts as zero

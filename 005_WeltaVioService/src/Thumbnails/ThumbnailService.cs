@@ -122,7 +122,7 @@ public sealed class ThumbnailService : IThumbnailService
         }
 
         if (cleared > 0)
-            _logger.LogInformation("ThumbnailService: cleared {Count} stale failure sentinels at startup", cleared);
+            _logger.LogInformation("ThumbnailService: cleared {Count} stale failure sentinels", cleared);
     }
 
     // MARK: - Negative cache (failure sentinels)
@@ -148,7 +148,7 @@ public sealed class ThumbnailService : IThumbnailService
     }
 
     /// <summary>True if the path is a fail sentinel (or would be enumerated as one).</summary>
-    private static bool IsFailSentinel(string path) =>
+    internal static bool IsFailSentinel(string path) =>
         Path.GetFileName(path).StartsWith(FailSentinelPrefix, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
@@ -305,6 +305,10 @@ public sealed class ThumbnailService : IThumbnailService
     {
         if (!Directory.Exists(_cacheRoot))
             return;
+
+        // A zero cap (the wipe) also clears every failure sentinel, so a failed thumbnail decodes again.
+        if (maxBytes == 0L)
+            SweepFailSentinels();
 
         var fileInfos = EnumerateBytesFiles(_cacheRoot).ToList();
         // Files whose size can't be read count as zero and are still candidates for deletion.
@@ -696,7 +700,7 @@ public sealed class ThumbnailService : IThumbnailService
         foreach (var path in Directory.EnumerateFiles(cacheRoot, "*", SearchOption.AllDirectories))
         {
             // Failure sentinels share the cache directory but are not real thumbnails;
-            // exclude them from accounting and eviction. They're cleared on startup.
+            // exclude them from accounting and eviction. They're cleared on startup and by a wipe.
             if (IsFailSentinel(path))
                 continue;
 

@@ -199,20 +199,26 @@ public sealed class BrowseRuleTests(ExtractedServiceFixture service)
         Assert.Equal(paths[0], (await BatchAsync(Browse.Item(jpegId, size: 40)))[0].GetProperty("filePath").GetString());
         Assert.Equal(hits + 1, (await AttachmentMetricsAsync()).GetProperty("hits").GetInt64());
 
-        // A failed key is answered from its sentinel: no second miss, no second decode.
-        await BatchAsync(Browse.Item("never-there", size: 40));
+        // A key that failed while its file was missing is answered from its sentinel (no second miss) until the wipe.
+        var png = (await Browse.OkAsync(Client, "/api/messages/attachments", new { MessageId = "M9" })).GetProperty("attachments")[0];
+        var (file, failing) = (png.GetProperty("filePath").GetString()!, Browse.Item(png.GetProperty("attachmentId").GetString()!, size: 40));
+        File.Move(file, file + ".away");
+        await BatchAsync(failing);
+        File.Move(file + ".away", file);
         var misses = (await AttachmentMetricsAsync()).GetProperty("misses").GetInt64();
-        Assert.Equal("DecodeFailed", (await BatchAsync(Browse.Item("never-there", size: 40)))[0].GetProperty("status").GetString());
+        Assert.Equal("DecodeFailed", (await BatchAsync(failing))[0].GetProperty("status").GetString());
         Assert.Equal(misses, (await AttachmentMetricsAsync()).GetProperty("misses").GetInt64());
 
         // The cap sweep deletes the least recently touched files until 90 % of the cap is left.
         var thumbnails = service.Host.Services.GetRequiredService<IThumbnailService>();
         await thumbnails.EvictAsync(new EvictionPolicy.EnforceDiskCap(0));
+        Assert.Equal(0, (await Browse.OkAsync(Client, "/api/thumbnails/diagnostics", new { })).GetProperty("totalDiskBytes").GetInt64());
         first = await BatchAsync(Browse.Item(jpegId, size: 40), Browse.Item(jpegId, size: 24));
         paths = Browse.Ids(first, "filePath").ToArray();
         File.SetLastWriteTimeUtc(paths[0], DateTime.UtcNow.AddMinutes(-10));
         await thumbnails.EvictAsync(new EvictionPolicy.EnforceDiskCap((long)(new FileInfo(paths[1]).Length / 0.9) + 1));
         Assert.Equal([false, true], paths.Select(File.Exists));
+        Assert.Equal("Ready", (await BatchAsync(failing))[0].GetProperty("status").GetString());
     }
 
     private static bool MakeVideo(string path)
