@@ -6,7 +6,8 @@ namespace WeltaVio.Service.Infrastructure;
 
 /// <summary>
 /// The local bearer token: a fresh random value per service start, written to <c>.service-token</c> in the
-/// data folder, where the shell and local tools read it. Off Windows the file is readable by its owner only.
+/// data folder, where local tools read it (the shell takes a web token from <c>/api/session</c> instead). Off Windows
+/// the file is readable by its owner only.
 /// </summary>
 public static class AuthTokenManager
 {

@@ -86,16 +86,16 @@ public class GetChatCountQuery : CountQuery
         sql.Append(" LIKE @SearchFilter OR ");
         // As in the paged list: a participant identifier matches in either scope.
         sql.Append(MessageQueryRepository.ChatIdentifierMatchExistsClause);
-        // A chat also matches when any non-deleted message in it matches the full-text query, not
-        // only when its name matches.
+        // In content scope only, a chat also matches when any non-deleted message in it matches the
+        // full-text query.
         if (_searchScope == SearchScope.Content)
             sql.Append(" OR v.ChatId IN (SELECT m2.ChatId FROM Messages_fts fts2 JOIN Messages m2 ON m2.MessageId = fts2.MessageId WHERE m2.IsDeleted = 0 AND fts2.Messages_fts MATCH @FtsQuery)");
         sql.Append(")");
         sql.Append(WindowClause);
 
         var command = new SqliteCommand(sql.ToString(), conn);
-        // The name match uses LIKE with % wrapping, while the message match uses the FTS query
-        // built from the same text.
+        // The name match uses LIKE with % wrapping, while the content-scope message match uses the
+        // FTS query built from the same text.
         command.Parameters.AddWithValue("@SearchFilter", $"%{_searchFilter}%");
         if (_searchScope == SearchScope.Content)
             command.Parameters.AddWithValue("@FtsQuery", MessageQueryRepository.BuildFtsQueryPublic(_searchFilter!));
