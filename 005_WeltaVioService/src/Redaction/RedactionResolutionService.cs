@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using WeltaVio.Core.Attributes;
 using WeltaVio.Core.Interfaces.Redaction;
@@ -35,7 +34,7 @@ internal sealed class RedactionResolutionService : IRedactionResolutionService
     private readonly IDeviceContextAccessor _contextAccessor;
     private readonly ILogger<RedactionResolutionService> _logger;
     private readonly BroadcastMutationDelegate? _broadcastMutation;
-    private readonly IServiceScopeFactory? _scopeFactory;
+    private readonly RedactionRuleService? _ruleService;
 
     /// <summary>
     /// Falls back to an empty string when no device context is available, so the broadcast still
@@ -50,7 +49,7 @@ internal sealed class RedactionResolutionService : IRedactionResolutionService
         IDeviceContextAccessor contextAccessor,
         ILogger<RedactionResolutionService> logger,
         BroadcastMutationDelegate? broadcastMutation,
-        IServiceScopeFactory? scopeFactory = null)
+        RedactionRuleService? ruleService = null)
     {
         // Repository and logger are required; the broadcaster, context accessor and mutation
         // callback may be null and every use of them is guarded.
@@ -59,7 +58,7 @@ internal sealed class RedactionResolutionService : IRedactionResolutionService
         _contextAccessor = contextAccessor;
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         _broadcastMutation = broadcastMutation;
-        _scopeFactory = scopeFactory;
+        _ruleService = ruleService;
     }
 
     [LogException(new[] { "viewId", "messageId" })]
@@ -263,34 +262,18 @@ internal sealed class RedactionResolutionService : IRedactionResolutionService
     }
 
     /// <summary>
-    /// Adds the matches of the view's enabled rules in the stored bodies of the view's chat (read
-    /// through their own scope, as rule hit counting does), less each occurrence that an exception
-    /// of that rule names at exactly its range. Without a device or a scope factory, no rule spans.
+    /// Adds the matches of the view's enabled rules in the stored bodies of the view's chat (the
+    /// rules and bodies that rule hit counting matches), less each occurrence that an exception
+    /// of that rule names at exactly its range. Without a device or a rule service, no rule spans.
     /// </summary>
     private async Task AddRuleSpansAsync(RedactionViewRow view, IReadOnlyCollection<string> messageIds,
         Dictionary<string, List<RedactionSpan>> spansByMessage, CancellationToken cancellationToken)
     {
-        var rules = new List<(RedactionRuleRow Rule, Regex Regex)>();
-        foreach (var rule in await _repository.ListRulesAsync(view.ViewId, cancellationToken).ConfigureAwait(false))
-        {
-            var regex = rule.Enabled && !string.IsNullOrEmpty(rule.Pattern)
-                ? RedactionRuleRegexFactory.Build(rule.Pattern, rule.WholeWord, rule.CaseInsensitive, _logger)
-                : null;
-            if (regex is not null)
-                rules.Add((rule, regex));
-        }
-
         var udid = CurrentDeviceUdid;
-        if (rules.Count == 0 || _scopeFactory is null || string.IsNullOrEmpty(udid))
+        if (_ruleService is null || string.IsNullOrEmpty(udid))
             return;
 
-        IReadOnlyList<(string MessageId, string BodyText)> bodies;
-        var scope = _scopeFactory.CreateAsyncScope();
-        await using (scope.ConfigureAwait(false))
-        {
-            bodies = await scope.ServiceProvider.GetRequiredService<IMessageQueryRepository>()
-                .GetMessageContentForChatAsync(udid, view.ChatId, cancellationToken).ConfigureAwait(false);
-        }
+        var (_, rules, bodies) = await _ruleService.ReadRuleMatchingAsync(view.ViewId, udid, view.ChatId, cancellationToken).ConfigureAwait(false);
 
         var wanted = new HashSet<string>(messageIds, StringComparer.Ordinal);
         foreach (var (rule, regex) in rules)

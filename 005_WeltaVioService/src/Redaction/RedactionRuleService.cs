@@ -276,44 +276,14 @@ internal sealed class RedactionRuleService : IRedactionRuleService
         ValidateId(deviceUdid, nameof(deviceUdid));
         ValidateId(chatId, nameof(chatId));
 
-        var rules = await _repository.ListRulesAsync(viewId, cancellationToken).ConfigureAwait(false);
-
+        var (rules, enabledRules, messages) = await ReadRuleMatchingAsync(viewId, deviceUdid, chatId, cancellationToken).ConfigureAwait(false);
         var result = new Dictionary<string, int>(StringComparer.Ordinal);
-        var enabledRules = new List<(RedactionRuleRow Rule, Regex Regex)>();
+        // Every rule of the view gets an entry, including disabled ones, ones with an empty
+        // pattern and ones whose regex failed to build, so callers can index the result by any
+        // rule id of the view.
         foreach (var rule in rules)
         {
-            // Every rule of the view gets an entry, including disabled ones, ones with an empty
-            // pattern and ones whose regex failed to build, so callers can index the result by any
-            // rule id of the view.
             result[rule.RuleId] = 0;
-            if (!rule.Enabled || string.IsNullOrEmpty(rule.Pattern))
-            {
-                continue;
-            }
-
-            var regex = RedactionRuleRegexFactory.Build(rule.Pattern, rule.WholeWord, rule.CaseInsensitive, _logger);
-            if (regex is not null)
-            {
-                enabledRules.Add((rule, regex));
-            }
-        }
-
-        // Returning here skips creating a scope and reading the chat; every rule of the view is
-        // still present with a count of zero. A null scope factory always gives all-zero counts.
-        if (enabledRules.Count == 0 || _scopeFactory is null)
-        {
-            return result;
-        }
-
-        IReadOnlyList<(string, string)> messages;
-        // Whatever the scope resolves is disposed as soon as the content is read; matching runs
-        // after disposal on the list already returned.
-        var scope = _scopeFactory.CreateAsyncScope();
-        await using (scope.ConfigureAwait(false))
-        {
-            var messageQuery = scope.ServiceProvider.GetRequiredService<IMessageQueryRepository>();
-            messages = await messageQuery.GetMessageContentForChatAsync(deviceUdid, chatId, cancellationToken)
-                .ConfigureAwait(false);
         }
 
         foreach (var (_, declaredText) in messages)
@@ -344,6 +314,54 @@ internal sealed class RedactionRuleService : IRedactionRuleService
         }
 
         return result;
+    }
+
+    /// <summary>
+    /// The view's rules, its enabled rules with their patterns built, and the stored content of the
+    /// chat: what hit counting and resolve both match, so they cannot disagree.
+    /// </summary>
+    internal async Task<(IReadOnlyList<RedactionRuleRow> Rules, List<(RedactionRuleRow Rule, Regex Regex)> EnabledRules, IReadOnlyList<(string MessageId, string BodyText)> Messages)> ReadRuleMatchingAsync(
+        string viewId,
+        string deviceUdid,
+        string chatId,
+        CancellationToken cancellationToken)
+    {
+        var rules = await _repository.ListRulesAsync(viewId, cancellationToken).ConfigureAwait(false);
+
+        var enabledRules = new List<(RedactionRuleRow Rule, Regex Regex)>();
+        foreach (var rule in rules)
+        {
+            if (!rule.Enabled || string.IsNullOrEmpty(rule.Pattern))
+            {
+                continue;
+            }
+
+            var regex = RedactionRuleRegexFactory.Build(rule.Pattern, rule.WholeWord, rule.CaseInsensitive, _logger);
+            if (regex is not null)
+            {
+                enabledRules.Add((rule, regex));
+            }
+        }
+
+        // Returning here skips creating a scope and reading the chat. A null scope factory always
+        // gives no content, so all-zero counts.
+        if (enabledRules.Count == 0 || _scopeFactory is null)
+        {
+            return (rules, enabledRules, Array.Empty<(string, string)>());
+        }
+
+        IReadOnlyList<(string MessageId, string BodyText)> messages;
+        // Whatever the scope resolves is disposed as soon as the content is read; matching runs
+        // after disposal on the list already returned.
+        var scope = _scopeFactory.CreateAsyncScope();
+        await using (scope.ConfigureAwait(false))
+        {
+            var messageQuery = scope.ServiceProvider.GetRequiredService<IMessageQueryRepository>();
+            messages = await messageQuery.GetMessageContentForChatAsync(deviceUdid, chatId, cancellationToken)
+                .ConfigureAwait(false);
+        }
+
+        return (rules, enabledRules, messages);
     }
 
     [LogException(nameof(viewId), nameof(ruleId))]

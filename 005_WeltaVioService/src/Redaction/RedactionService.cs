@@ -103,7 +103,7 @@ public sealed class RedactionService :
 		_ruleService = new RedactionRuleService(repository, scopeFactory, CreateLogger<RedactionRuleService>(logger), BroadcastViewMutationAsync);
 		// The resolution sub-service receives both the raw broadcaster and the shared callback, so
 		// either route can publish from there.
-		_resolutionService = new RedactionResolutionService(repository, broadcaster, contextAccessor, CreateLogger<RedactionResolutionService>(logger), BroadcastViewMutationAsync, scopeFactory);
+		_resolutionService = new RedactionResolutionService(repository, broadcaster, contextAccessor, CreateLogger<RedactionResolutionService>(logger), BroadcastViewMutationAsync, (RedactionRuleService)_ruleService);
 	}
 
 	/// <inheritdoc />
