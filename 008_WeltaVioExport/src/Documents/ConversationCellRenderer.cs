@@ -83,6 +83,9 @@ internal sealed class ConversationCellRenderer
             text = text.Replace(ExhibitToken, exhibit.Format(), StringComparison.Ordinal);
         }
 
+        // With no Bates stamp the token renders as nothing.
+        if (bates == null) text = text.Replace("{BatesNumber}", string.Empty, StringComparison.Ordinal);
+
         // When a Bates token is present, this branch wins, and any page tokens in the same text
         // stay literal.
         if (bates != null && text.Contains("{BatesNumber}", StringComparison.Ordinal))

@@ -79,6 +79,7 @@ public sealed class ExportJobTests(ExtractedServiceFixture service)
         Assert.DoesNotContain(zip.Entries, e => e.FullName.StartsWith("media/"));
         using var pdf = PdfDocument.Open(Read(zip.GetEntry("Authentic.pdf")!));
         Assert.DoesNotContain("SMG-000001", pdf.GetPage(1).Text);
+        Assert.DoesNotContain("{BatesNumber}", pdf.GetPage(1).Text); // no stamp: the token renders as nothing
     }
 
     [Fact]
