@@ -11,6 +11,5 @@ public enum StorageSurface
     Reports = 2,
     Logs = 3,
     Attachments = 4,
-    Thumbnails = 5,
-    Support = Reports
+    Thumbnails = 5
 }

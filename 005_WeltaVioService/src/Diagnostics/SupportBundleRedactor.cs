@@ -126,13 +126,13 @@ public sealed class SupportBundleRedactor
         // same stable token.
         if (_knownUdids != null)
         {
-            line = Replace(_knownUdids, line, SupportBundleRedaction.DeviceUdid, UdidToken);
+            line = Replace(_knownUdids, line, SupportBundleRedaction.DeviceId, UdidToken);
         }
 
-        line = Replace(ModernUdid, line, SupportBundleRedaction.DeviceUdid, UdidToken);
+        line = Replace(ModernUdid, line, SupportBundleRedaction.DeviceId, UdidToken);
         // Profile paths and emails are replaced before the name passes, so a user or device name
         // inside a path or address is removed along with it and not counted twice.
-        line = Replace(UserProfilePath, line, SupportBundleRedaction.UserProfilePath, _ => @"%USERPROFILE%");
+        line = Replace(UserProfilePath, line, SupportBundleRedaction.UserFolder, _ => @"%USERPROFILE%");
         line = Replace(Email, line, SupportBundleRedaction.Email, _ => "[email]");
         if (_deviceNames != null)
         {

@@ -63,6 +63,9 @@ public sealed class DiagnosticsJobTests(ExtractedServiceFixture service)
         Assert.Contains("service.log", included);
         using var zip = ZipFile.OpenRead(bundle.GetProperty("bundlePath").GetString()!);
         var text = string.Concat(zip.Entries.Select(e => new StreamReader(e.Open()).ReadToEnd()));
+        var replaced = new StreamReader(zip.GetEntry(SupportBundleBuilder.ManifestEntryName)!.Open()).ReadToEnd()
+            .Split("Replaced:")[1].Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        Assert.Equal(replaced.Distinct(), replaced); // each redaction kind once
         Assert.Contains("WebApp[support-test] device udid-", text);
         Assert.Contains("named [device], chat with [contact] <[email]>", text);
         foreach (var secret in new[] { service.Udid, BackupFixture.DeviceName, "Alice Anders", "alice@example.com" })

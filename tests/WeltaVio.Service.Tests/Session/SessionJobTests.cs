@@ -120,6 +120,8 @@ public sealed class SessionJobTests(ServiceHostFactory host)
         var (_, settings) = await PostAsync(client, "/api/settings/get", new { });
         Assert.True(settings.GetProperty("enableLinkPreviews").GetBoolean());
         Assert.False(settings.GetProperty("showNotifications").GetBoolean());
+        var labels = settings.GetProperty("storagePaths").EnumerateArray().Select(p => p.GetProperty("label").GetString()).ToList();
+        Assert.Equal(labels.Distinct(), labels);
         await hub.WaitAsync("ServiceSettingsChanged", e => e.GetProperty("enableLinkPreviews").GetBoolean());
 
         var newRoot = Directory.CreateTempSubdirectory("weltavio-newroot-").FullName;

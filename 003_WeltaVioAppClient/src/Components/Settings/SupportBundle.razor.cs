@@ -65,10 +65,10 @@ public partial class SupportBundle
     /// </summary>
     private static string Label(SupportBundleRedaction category) => category switch
     {
-        SupportBundleRedaction.PhoneNumber => "phone numbers",
-        SupportBundleRedaction.EmailAddress => "email addresses",
-        SupportBundleRedaction.UserPath => "user folder paths",
-        SupportBundleRedaction.WindowsAccount => "account names",
+        SupportBundleRedaction.Phone => "phone numbers",
+        SupportBundleRedaction.Email => "email addresses",
+        SupportBundleRedaction.UserFolder => "user folder paths",
+        SupportBundleRedaction.UserName => "account names",
         SupportBundleRedaction.DeviceName => "device names",
         SupportBundleRedaction.DeviceId => "device IDs",
         SupportBundleRedaction.ContactName => "contact names",

@@ -73,7 +73,7 @@ internal static class SupportBundleHandler
                     () => SupportBundleBuilder.Build(
                         sources,
                         redactor,
-                        StorageSurfaceScope.Resolve(storage, StorageSurface.Support),
+                        StorageSurfaceScope.Resolve(storage, StorageSurface.Reports),
                         DateTime.UtcNow,
                         20L * 1024 * 1024),
                     cancellationToken);

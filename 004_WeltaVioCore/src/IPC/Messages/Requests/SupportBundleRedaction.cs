@@ -13,7 +13,5 @@ public enum SupportBundleRedaction
     DeviceName = 4,
     DeviceId = 5,
     IpAddress = 6,
-    ContactName = 7,
-    PhoneNumber = Phone, EmailAddress = Email, UserPath = UserFolder, UserProfilePath = UserFolder,
-    WindowsAccount = UserName, DeviceUdid = DeviceId
+    ContactName = 7
 }
