@@ -217,8 +217,9 @@ public class Program
 
             Log.Information("FFMpegCore configured: ffmpeg={FFmpegPath}, ffprobe={FFprobePath}", ffmpegPath, ffprobePath);
 
-            // QuestPDF refuses to render until a licence type is chosen; WeltaVio is a commercial product.
-            QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Professional;
+            // QuestPDF refuses to render until a licence type is chosen. Community is its free licence; a user
+            // who does not qualify for it sets their own here.
+            QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
 
             var builder = WebApplication.CreateBuilder(args);
 

@@ -18,7 +18,7 @@ internal static class Exports
     static Exports()
     {
         // The same line the service runs at its start.
-        QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Professional;
+        QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
     }
 
     internal static string TempDir()
