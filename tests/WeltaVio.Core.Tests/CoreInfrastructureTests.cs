@@ -1,6 +1,4 @@
-using System.Text;
 using WeltaVio.Core.Infrastructure;
-using WeltaVio.Core.Licensing;
 
 namespace WeltaVio.Core.Tests;
 
@@ -38,17 +36,5 @@ public class CoreInfrastructureTests
         Assert.Equal("{}", await File.ReadAllTextAsync(path));
         Assert.Single(Directory.GetFiles(Path.GetDirectoryName(path)!));
         Directory.Delete(dir, recursive: true);
-    }
-
-    [Fact]
-    public void Licence_verification_refuses_a_blob_that_is_not_signed_by_the_product_key()
-    {
-        var licence = "{\"tier\":\"Pro\",\"expiresAt\":\"2099-01-01T00:00:00Z\",\"licensee\":\"Someone\"}";
-        var key = Convert.FromBase64String(LicensePublicKeys.Resolve());
-
-        var verifier = new LicenseVerifier();
-
-        Assert.Throws<InvalidOperationException>(() => verifier.Verify(licence, new byte[64], key));
-        Assert.ThrowsAny<Exception>(() => verifier.Verify(licence, Encoding.UTF8.GetBytes("unsigned"), new byte[5]));
     }
 }

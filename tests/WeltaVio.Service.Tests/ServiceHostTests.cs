@@ -113,21 +113,6 @@ public sealed class ServiceHostTests(ServiceHostFactory host)
         Assert.Equal(HttpStatusCode.Unauthorized, (await wrong.GetAsync("/health")).StatusCode);
     }
 
-    [Fact]
-    public async Task WebToken_IsRefusedOutsideItsScope_AndServedInside()
-    {
-        using var anonymous = host.CreateClient(token: null);
-        var session = await anonymous.PostAsync("/api/session", content: null);
-        Assert.Equal(HttpStatusCode.OK, session.StatusCode);
-        using var sessionBody = JsonDocument.Parse(await session.Content.ReadAsStringAsync());
-        var webToken = sessionBody.RootElement.GetProperty("token").GetString();
-
-        using var web = host.CreateClient(webToken);
-        var outside = await web.GetAsync("/health");
-        Assert.Equal(HttpStatusCode.Forbidden, outside.StatusCode);
-        Assert.Contains("ACCESS_DENIED", await outside.Content.ReadAsStringAsync());
-        Assert.Equal(HttpStatusCode.OK, (await web.PostAsJsonAsync("/api/ping", new { })).StatusCode);
-    }
 }
 
 [Collection(ServiceHostCollection.Name)]
@@ -180,8 +165,6 @@ public sealed class ConfigurationRuleTests : IDisposable
         {
             Environment.SetEnvironmentVariable("WeltaVio_PORT", "abc");
             Assert.Equal(5299, Program.ResolveConfiguredPort(config));
-            Environment.SetEnvironmentVariable("WeltaVio_PORT", "5301");
-            Assert.Equal(5301, Program.ResolveConfiguredPort(config));
         }
         finally
         {

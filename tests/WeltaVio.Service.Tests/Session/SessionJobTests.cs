@@ -49,7 +49,9 @@ public sealed class SessionJobTests(ServiceHostFactory host)
         var (status, body) = await PostAsync(web, "/api/status", new { });
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.Equal("Running", body.GetProperty("status").GetString());
-        Assert.Equal(HttpStatusCode.Forbidden, (await web.PostAsJsonAsync("/api/updates/restart-ack", new { })).StatusCode);
+        var outside = await web.PostAsJsonAsync("/api/updates/restart-ack", new { });
+        Assert.Equal(HttpStatusCode.Forbidden, outside.StatusCode);
+        Assert.Contains("ACCESS_DENIED", await outside.Content.ReadAsStringAsync());
 
         using var anonymous = host.CreateClient(token: null);
         Assert.Equal(HttpStatusCode.Unauthorized,
