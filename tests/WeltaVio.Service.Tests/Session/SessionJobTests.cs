@@ -49,7 +49,9 @@ public sealed class SessionJobTests(ServiceHostFactory host)
         var (status, body) = await PostAsync(web, "/api/status", new { });
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.Equal("Running", body.GetProperty("status").GetString());
-        Assert.Equal(HttpStatusCode.Forbidden, (await web.PostAsJsonAsync("/api/updates/restart-ack", new { })).StatusCode);
+        var outside = await web.PostAsJsonAsync("/api/updates/restart-ack", new { });
+        Assert.Equal(HttpStatusCode.Forbidden, outside.StatusCode);
+        Assert.Contains("ACCESS_DENIED", await outside.Content.ReadAsStringAsync());
 
         using var anonymous = host.CreateClient(token: null);
         Assert.Equal(HttpStatusCode.Unauthorized,
@@ -120,6 +122,8 @@ public sealed class SessionJobTests(ServiceHostFactory host)
         var (_, settings) = await PostAsync(client, "/api/settings/get", new { });
         Assert.True(settings.GetProperty("enableLinkPreviews").GetBoolean());
         Assert.False(settings.GetProperty("showNotifications").GetBoolean());
+        var labels = settings.GetProperty("storagePaths").EnumerateArray().Select(p => p.GetProperty("label").GetString()).ToList();
+        Assert.Equal(labels.Distinct(), labels);
         await hub.WaitAsync("ServiceSettingsChanged", e => e.GetProperty("enableLinkPreviews").GetBoolean());
 
         var newRoot = Directory.CreateTempSubdirectory("weltavio-newroot-").FullName;
