@@ -381,7 +381,7 @@ public sealed class BackupOrchestrator : ComponentBase, IBackupOrchestrator
                 else
                     context.BackupCompletionSource.TrySetCanceled();
                 context.BackupCompletionSource = null;
-                LogDebug(device, "Backup TaskCompletionSource completed with cancellation");
+                LogDebug(device, "Backup TaskCompletionSource completed on cancellation (with its result where the device ended the run)");
             }
         }
         catch (Exception ex)

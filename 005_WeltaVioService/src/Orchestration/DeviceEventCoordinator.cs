@@ -57,7 +57,7 @@ public sealed class DeviceEventCoordinator : ComponentBase, IDeviceEventCoordina
     private readonly ConcurrentDictionary<string, Device> _lastKnownDevice = new();
 
     // Last-known readiness per device, compared against the incoming snapshot to detect the
-    // not-Ready → Ready (wifi) transition a passive Wi-Fi sync-state push flip completes.
+    // non-Wifi → Wifi readiness transition a passive Wi-Fi sync-state push flip completes.
     private readonly ConcurrentDictionary<string, BackupReadiness> _lastReadiness = new(StringComparer.OrdinalIgnoreCase);
 
     // Single-flight guard for settled-Wi-Fi auto-dispatch: a device may momentarily settle more
@@ -655,31 +655,31 @@ public sealed class DeviceEventCoordinator : ComponentBase, IDeviceEventCoordina
     }
 
     /// <summary>
-    /// Detects the not-Ready → Ready (wifi) transition a Service-observed sync-state push flip
+    /// Detects the non-Wifi → Wifi readiness transition a Service-observed sync-state push flip
     /// completes (#2125 AC#1), updates the per-device readiness cache, and — when the transition
     /// edge lands — dispatches one BackupOrchestrator backup through the same path a USB/wired
     /// device detection already uses (#2068 AC#3), so an over-Wi-Fi active sync the user turns on
     /// triggers a backup.
     /// </summary>
     /// <remarks>
-    /// <para>The transition edge fires on every <c>Not-Ready → Ready</c> crossing, not on first
-    /// ever Ready observation: a missing <see cref="_lastReadiness"/> entry is treated as
-    /// <see cref="BackupReadiness.Transient"/>, so a device first observed already at Ready still
-    /// counts as a Not-Ready → Ready crossing.</para>
+    /// <para>The transition edge fires on every <c>non-Wifi → Wifi</c> crossing, not on first
+    /// ever Wifi observation: a missing <see cref="_lastReadiness"/> entry is treated as
+    /// <see cref="BackupReadiness.Transient"/>, so a device first observed already at Wifi still
+    /// counts as a non-Wifi → Wifi crossing.</para>
     /// </remarks>
     private async Task MaybeDispatchSettledWifiBackupAsync(DeviceStateSnapshot snapshot)
     {
         BackupReadiness currentReadiness = snapshot.Readiness.Readiness;
-        // A missing entry counts as Transient, so the first Ready snapshot seen for a device still
+        // A missing entry counts as Transient, so the first Wifi snapshot seen for a device still
         // triggers a dispatch.
         BackupReadiness previousReadiness = _lastReadiness.TryGetValue(snapshot.Udid, out BackupReadiness prev)
             ? prev
             : BackupReadiness.Transient;
         // The cache is updated before any gate below, so a transition that is skipped here
-        // (pinned, disabled, not due) is not retried until readiness leaves Ready and comes back.
+        // (pinned, disabled, not due) is not retried until readiness leaves Wifi and comes back.
         _lastReadiness[snapshot.Udid] = currentReadiness;
 
-        // Only the edge from any non-Ready value to Ready continues; a repeated Ready snapshot
+        // Only the edge from any non-Wifi value to Wifi continues; a repeated Wifi snapshot
         // returns here.
         if (currentReadiness != BackupReadiness.Wifi || previousReadiness == BackupReadiness.Wifi)
         {
@@ -860,7 +860,7 @@ public sealed class DeviceEventCoordinator : ComponentBase, IDeviceEventCoordina
         }
         finally
         {
-            // This always releases the single-flight slot, so the next Ready edge can dispatch
+            // This always releases the single-flight slot, so the next Wifi edge can dispatch
             // again whatever the result of this run.
             _wifiDispatchInFlight.TryRemove(snapshot.Udid, out _);
         }
