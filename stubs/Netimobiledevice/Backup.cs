@@ -113,16 +113,15 @@ public sealed class Mobilebackup2Service : IDisposable
     /// <summary>Bytes of file data, total time, bytes transferred, time spent on file data.</summary>
     public (long, TimeSpan, long, TimeSpan)? LastBackupThroughputStats { get; private set; }
 
-    public async Task Backup(bool crashReportCopy, bool fullBackup, bool force, string backupDirectory,
-        bool createBackupDirectory, CancellationToken cancellationToken)
+    /// <summary>
+    /// Backs the device up into <paramref name="backupDirectory"/>; a resume keeps the files the
+    /// folder already holds and sends the rest.
+    /// </summary>
+    public async Task Backup(bool fullBackup, bool ignoreTransferErrors, bool performBackupSizeCheck, string backupDirectory,
+        bool isResume, CancellationToken cancellationToken)
     {
         await Task.Yield();
         var device = _lockdown.Device;
-        if (createBackupDirectory)
-            Directory.CreateDirectory(backupDirectory);
-        else if (!Directory.Exists(backupDirectory))
-            throw new DirectoryNotFoundException($"Backup directory {backupDirectory} does not exist");
-
         var target = Directory.CreateDirectory(Path.Combine(backupDirectory, device.Udid)).FullName;
         var files = Directory.Exists(device.FilesDirectory)
             ? Directory.GetFiles(device.FilesDirectory, "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal).ToArray()
@@ -145,7 +144,18 @@ public sealed class Mobilebackup2Service : IDisposable
                         "Device refused the backup: <dict><key>ErrorCode</key><integer>208</integer></dict>");
             }
             Started?.Invoke(this, new BackupStartedEventArgs());
+            // Info.plist and Manifest.plist are written as the backup starts, as a device does.
             WritePlist(Path.Combine(target, "Info.plist"), InfoPlist(device));
+            WritePlist(Path.Combine(target, "Manifest.plist"), new DictionaryNode
+            {
+                { "IsEncrypted", new BooleanNode(false) },
+                { "Version", new StringNode("10.0") },
+                { "Date", new DateNode(DateTime.UtcNow) },
+                { "Lockdown", new DictionaryNode { { "UniqueDeviceID", new StringNode(device.Udid) } } },
+            });
+            // The snapshot holds a Manifest.db from the start too: the last backup's, else an empty one.
+            if (!File.Exists(Path.Combine(target, "Manifest.db")))
+                WriteManifestDb(target, []);
             WriteStatus(target, status, statusPlist, SnapshotState.Uploading, "Uploading files");
 
             var rows = new List<(string FileId, string Domain, string RelativePath, long Size)>();
@@ -173,6 +183,11 @@ public sealed class Mobilebackup2Service : IDisposable
                 var local = Path.Combine(target, fileId[..2], fileId);
                 var devicePath = "/var/mobile/" + path;
                 var size = new FileInfo(files[i]).Length;
+                if (isResume && File.Exists(local))
+                {
+                    rows.Add((fileId, domain, path, size));
+                    continue;
+                }
                 var file = new BackupFile(devicePath, local, size);
                 FileReceiving?.Invoke(this, new BackupFileEventArgs(file));
                 cancellationToken.ThrowIfCancellationRequested();
@@ -191,13 +206,6 @@ public sealed class Mobilebackup2Service : IDisposable
 
             WriteStatus(target, status, statusPlist, SnapshotState.Moving, "Moving snapshot");
             WriteManifestDb(target, rows);
-            WritePlist(Path.Combine(target, "Manifest.plist"), new DictionaryNode
-            {
-                { "IsEncrypted", new BooleanNode(false) },
-                { "Version", new StringNode("10.0") },
-                { "Date", new DateNode(DateTime.UtcNow) },
-                { "Lockdown", new DictionaryNode { { "UniqueDeviceID", new StringNode(device.Udid) } } },
-            });
             status.BackupState = BackupState.Finished;
             WriteStatus(target, status, statusPlist, SnapshotState.Finished, "Backup finished");
             LastBackupThroughputStats = (written, clock.Elapsed, written, clock.Elapsed);
@@ -291,5 +299,22 @@ public sealed class Mobilebackup2Service : IDisposable
 
     public void Dispose()
     {
+    }
+}
+
+/// <summary>
+/// The argument names 001's backup probe calls <see cref="Mobilebackup2Service.Backup"/> with; the
+/// folder must exist unless <paramref name="createBackupDirectory"/> is set.
+/// </summary>
+public static class Mobilebackup2ServiceProbeExtensions
+{
+    public static async Task Backup(this Mobilebackup2Service service, bool crashReportCopy, bool fullBackup, bool force,
+        string backupDirectory, bool createBackupDirectory, CancellationToken cancellationToken)
+    {
+        if (createBackupDirectory)
+            Directory.CreateDirectory(backupDirectory);
+        else if (!Directory.Exists(backupDirectory))
+            throw new DirectoryNotFoundException($"Backup directory {backupDirectory} does not exist");
+        await service.Backup(fullBackup, true, false, backupDirectory, false, cancellationToken);
     }
 }

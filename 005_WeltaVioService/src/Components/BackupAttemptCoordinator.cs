@@ -459,7 +459,7 @@ internal sealed class BackupAttemptCoordinator
                 ctx.OnBackupFinalizing, _logger, _rulesEngine,
                 ctx.OnSnapshotMovingTailStarted);
             _watchdogCoordinator.StartStallHeartbeat(ctx.Device, ctx.BackupPath, state, heartbeatCts);
-            await backup.Backup(crashReportCopy: false, fullBackup: ctx.Options.FullBackup, force: false, ctx.BackupPath, createBackupDirectory: true, runToken).ConfigureAwait(false);
+            await backup.Backup(ctx.Options.FullBackup, true, false, ctx.BackupPath, isResume, runToken).ConfigureAwait(false);
             // Accumulate the library's throughput tuple across attempts.
             state.ThroughputStats = Accumulate(state.ThroughputStats, backup.LastBackupThroughputStats);
             if (backup.LastBackupThroughputStats is { } retired) state.Run?.AddBytesWritten(retired.Item3);

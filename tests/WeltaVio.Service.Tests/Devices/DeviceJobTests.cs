@@ -294,9 +294,7 @@ public sealed class DeviceJobTests(ServiceHostFactory host) : IAsyncLifetime
     [Fact]
     public async Task ADisconnectMidBackup_IsResumedOnTheDevicesReturn_AndTheBackupCompletes()
     {
-        var udid = await AttachAsync();
-        await BackupAsync(udid);
-        SetDescription(udid, d => d["DropAfterFiles"] = 2);
+        var udid = await AttachAsync(settings: ("DropAfterFiles", 2));
 
         var states = await BackupAsync(udid, timeoutSeconds: 60);
 
@@ -304,6 +302,10 @@ public sealed class DeviceJobTests(ServiceHostFactory host) : IAsyncLifetime
         Assert.Equal(BackupStates, states.Take(BackupStates.Length));
         Assert.DoesNotContain(DeviceState.Error.ToString(), states);
         Assert.All(await HistoryAsync(udid), e => Assert.True(e.GetProperty("success").GetBoolean()));
+        // The resume keeps the files received before the drop: each file arrives once.
+        var (_, log) = await PostAsync("/api/diagnostics/device-log", new { Udid = udid, MaxLines = 2000 });
+        Assert.Equal(BackupFixture.Files().Count, log.GetProperty("entries").EnumerateArray()
+            .Count(l => l.GetProperty("message").GetString()!.Contains("[DIAG-CLASSIFY]")));
     }
 
     // ---- helpers ----
