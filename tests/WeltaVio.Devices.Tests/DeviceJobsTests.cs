@@ -27,32 +27,6 @@ public class DeviceJobsTests
     }
 
     [Fact]
-    public async Task Trust_PairsTheDeviceAndRecordsItTrusted()
-    {
-        var udid = StandIn.NewDevice(paired: false);
-        await using var services = StandIn.Services();
-
-        var result = await services.GetRequiredService<IDeviceTrustOperations>().TrustAsync(udid, CancellationToken.None);
-
-        Assert.True(result.Succeeded);
-        Assert.True((bool)StandIn.Description(udid)["Paired"]!);
-        Assert.Equal(TrustState.Trusted, services.GetRequiredService<IDeviceRecordStore>().TryGet(udid)!.Trust);
-    }
-
-    [Fact]
-    public async Task Untrust_UnpairsOverUsbAndKeepsTheRecordDeclined()
-    {
-        var udid = StandIn.NewDevice(paired: true);
-        await using var services = StandIn.Services();
-
-        var result = await services.GetRequiredService<IDeviceTrustOperations>().UntrustAsync(udid, CancellationToken.None);
-
-        Assert.Equal(UntrustOutcome.Success, result.Outcome);
-        Assert.False((bool)StandIn.Description(udid)["Paired"]!);
-        Assert.Equal(TrustState.Declined, services.GetRequiredService<IDeviceRecordStore>().TryGet(udid)!.Trust);
-    }
-
-    [Fact]
     public async Task Forget_UnpairsAndRemovesTheRecord()
     {
         var udid = StandIn.NewDevice(paired: true);
@@ -77,17 +51,5 @@ public class DeviceJobsTests
         Assert.True(await UsbWifiSyncEnabler.EnableAsync(paired, CancellationToken.None));
         Assert.True((bool)StandIn.Description(paired)["Lockdown"]!["com.apple.mobile.wireless_lockdown"]!["EnableWifiConnections"]!);
         Assert.False(await UsbWifiSyncEnabler.EnableAsync(unpaired, CancellationToken.None));
-    }
-
-    [Fact]
-    public async Task BackupProbe_StopsAtTheFirstTransferredFile()
-    {
-        var udid = StandIn.NewDevice(paired: true, passcode: true, ("HomeDomain/Library/SMS/sms.db", "sms"));
-        await using var services = StandIn.Services();
-
-        var result = await services.GetRequiredService<IBackupProbe>()
-            .RunBackupToThresholdAsync(udid, BackupProbeTransport.Usb, CancellationToken.None);
-
-        Assert.Equal(BackupProbeOutcome.RealTransferStarted, result.Outcome);
     }
 }

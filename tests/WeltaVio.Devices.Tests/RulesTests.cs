@@ -162,6 +162,7 @@ public class DeviceJobErrorPathTests
         var unpaired = StandIn.NewDevice(paired: false, passcode: true, ("HomeDomain/a", "a"));
         var empty = StandIn.NewDevice(paired: true);
         var locked = StandIn.NewDevice(paired: true, passcode: true);
+        var sending = StandIn.NewDevice(paired: true, passcode: true, ("HomeDomain/Library/SMS/sms.db", "sms"));
         await using var services = StandIn.Services();
         var probe = services.GetRequiredService<IBackupProbe>();
 
@@ -173,5 +174,7 @@ public class DeviceJobErrorPathTests
         Assert.Equal(BackupProbeOutcome.Faulted, (await Run(unpaired)).Outcome);
         Assert.Equal(BackupProbeOutcome.UnexpectedResult, (await Run(empty)).Outcome);
         Assert.Equal(BackupProbeOutcome.ReachedPasscodePrompt, (await Run(locked)).Outcome);
+        // The probe stops at the first transferred file.
+        Assert.Equal(BackupProbeOutcome.RealTransferStarted, (await Run(sending)).Outcome);
     }
 }
