@@ -140,7 +140,8 @@ public sealed class BackupOrchestrator : ComponentBase, IBackupOrchestrator
                     // always the transition destination.
                     try
                     {
-                        context.StateTimings.OnStateEntered(transition.Destination, DateTime.UtcNow);
+                        context.StateEntryTime = DateTime.UtcNow;
+                        context.StateTimings.OnStateEntered(transition.Destination, context.StateEntryTime);
                     }
                     catch (Exception ex)
                     {

@@ -122,6 +122,12 @@ public sealed class DeviceJobTests(ServiceHostFactory host) : IAsyncLifetime
         var (status, found) = await PostAsync("/api/messages/search", new { Query = "lunch" }, udid);
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.Equal("Hi Alice, lunch tomorrow?", found.GetProperty("results").EnumerateArray().Single().GetProperty("content").GetString());
+
+        // A manual extraction afterwards writes its own report, from its own start.
+        var extractStart = DateTime.UtcNow;
+        await Extraction.ExtractedServiceFixture.ExtractAsync(host, _client, udid);
+        var (_, report) = await PostAsync("/api/extraction-report", new { }, udid);
+        Assert.True(report.GetProperty("report").GetProperty("startedAt").GetDateTime() >= extractStart);
     }
 
     [Fact]
