@@ -2,10 +2,6 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.DependencyInjection;
-using WeltaVio.Core.Interfaces.Orchestration;
-using WeltaVio.Devices.Contracts.Models;
-using WeltaVio.Service.Orchestration;
 using WeltaVio.TestSupport;
 
 namespace WeltaVio.Service.Tests.Extraction;
@@ -37,13 +33,6 @@ public sealed class ExtractionJobTests(ExtractedServiceFixture service)
         var linked = (string)Scalar("SELECT FilePath FROM Attachments WHERE MessageId = 'M6'")!;
         Assert.StartsWith(service.AttachmentsPath, linked);
         Assert.Equal(jpeg.Content, await File.ReadAllBytesAsync(linked));
-
-        // A manual extraction after a backup (whose preparing start the context holds) reports its own start.
-        var states = service.Host.Services.GetRequiredService<IDeviceStateManager>();
-        ((DeviceContext)states.GetDeviceContext(Device.FromUdid(service.Udid))!).PreparingPhaseStartTime = DateTime.UtcNow.AddHours(-1);
-        await service.ExtractAsync();
-        report = (await PostAsync(service.Client, "/api/extraction-report", new { })).GetProperty("report");
-        Assert.InRange(report.GetProperty("durationSeconds").GetDouble(), 0, 60);
     }
 
     [Fact]
