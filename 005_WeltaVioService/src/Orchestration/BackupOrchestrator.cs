@@ -140,7 +140,8 @@ public sealed class BackupOrchestrator : ComponentBase, IBackupOrchestrator
                     // always the transition destination.
                     try
                     {
-                        context.StateTimings.OnStateEntered(transition.Destination, DateTime.UtcNow);
+                        context.StateEntryTime = DateTime.UtcNow;
+                        context.StateTimings.OnStateEntered(transition.Destination, context.StateEntryTime);
                     }
                     catch (Exception ex)
                     {
@@ -381,7 +382,7 @@ public sealed class BackupOrchestrator : ComponentBase, IBackupOrchestrator
                 else
                     context.BackupCompletionSource.TrySetCanceled();
                 context.BackupCompletionSource = null;
-                LogDebug(device, "Backup TaskCompletionSource completed with cancellation");
+                LogDebug(device, "Backup TaskCompletionSource completed on cancellation (with its result where the device ended the run)");
             }
         }
         catch (Exception ex)
