@@ -109,12 +109,6 @@ internal sealed class HttpSettingsClient : ISettingsClient
             : UpdateApplyResult.Unreachable();
     }
 
-    public async Task AcknowledgeRestartAsync(string applyId, CancellationToken cancellationToken = default)
-    {
-        await _settings.SendAsync<AcknowledgeRestartRequest, AcknowledgeRestartResponse>(
-            ApiEndpoints.Updates.AcknowledgeRestart, new AcknowledgeRestartRequest { ApplyId = applyId }, cancellationToken).ConfigureAwait(false);
-    }
-
     /// <summary>
     /// The service changes the root through its settings update, which also rewrites the other
     /// settings: they are read first and sent back unchanged.
