@@ -1,6 +1,7 @@
 using Bunit;
 using Microsoft.Extensions.DependencyInjection;
 using WeltaVio.App.Client.Pages;
+using WeltaVio.App.Client.Services.Redaction;
 using WeltaVio.Core.IPC.Messages.Requests;
 using WeltaVio.Core.Models.Dtos;
 using WeltaVio.Devices.Contracts.IPC.Messages.Requests;
@@ -12,11 +13,15 @@ namespace WeltaVio.App.Client.Tests;
 public sealed class SectionTests : BunitContext, IAsyncLifetime
 {
     private readonly ServiceStub _service = new ServiceStub()
-        .Answer("/api/chats", new GetChatsResponse
-        {
-            Success = true,
-            Chats = [new ChatDto { ChatId = "chat-1", DisplayName = "Ada Lovelace", LastMessageDate = DateTime.UtcNow, HasContact = true }],
-        })
+        // As the service: chats only for a device named in the request.
+        .Answer("/api/chats", request => request.Headers.TryGetValues("X-Device-Udid", out var udid) && udid.Single() == "00008030-0011223344556677"
+            ? ServiceStub.Json(new GetChatsResponse
+            {
+                Success = true,
+                Chats = [new ChatDto { ChatId = "chat-1", DisplayName = "Ada Lovelace", LastMessageDate = DateTime.UtcNow, HasContact = true }],
+            })
+            : ServiceStub.Json(new { error = "Device UDID is required" }, System.Net.HttpStatusCode.BadRequest))
+        .Answer("/api/messages", new GetMessagesResponse { Success = true, Messages = [new MessageDto { MessageId = "m-1", DecodedText = "See you at noon", MessageDate = DateTime.UtcNow }] })
         .Answer("/api/devices", new GetDevicesResponse
         {
             Success = true,
@@ -45,7 +50,19 @@ public sealed class SectionTests : BunitContext, IAsyncLifetime
 
         page.WaitForAssertion(() => Assert.Contains("Ada Lovelace", page.Find("[data-testid='browse']").TextContent));
         Assert.NotNull(page.Find("[data-testid='nav-rail-messages'][aria-current='page']"));
-        Assert.Contains("/api/chats", _service.Requests);
+        // A fresh page makes the first device active and asks for chats once, for it.
+        Assert.Single(_service.Requests, path => path == "/api/chats");
+
+        // An open chat resets the free tier's redaction counts on each render, and the page re-renders on each
+        // change: a reset that changes nothing raises none, so opening a chat settles with its messages shown.
+        var changes = 0;
+        var redaction = Services.GetRequiredService<IChatRedactionState>();
+        redaction.Changed += () => changes++;
+        redaction.ResetCounts();
+        Assert.Equal(0, changes);
+        page.Find("[data-testid='chat-row']").Click();
+        page.WaitForAssertion(() => Assert.Contains("See you at noon", page.Find("[data-testid='browse']").TextContent));
+        Assert.Equal(0, changes);
 
         page.Find("[data-testid='nav-rail-devices']").Click();
         page.WaitForAssertion(() => Assert.Contains("Ada's iPhone", page.Find("[data-testid='section-devices']").TextContent));

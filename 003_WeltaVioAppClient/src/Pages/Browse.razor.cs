@@ -158,6 +158,10 @@ public partial class Browse : ComponentBase, IDisposable
   [Inject]
   private IActiveDeviceProvider ActiveDeviceProvider { get; set; } = default!;
 
+  /// <summary>The service's settings: the saved device selection, read at start.</summary>
+  [Inject]
+  private ISettingsClient Settings { get; set; } = default!;
+
   /// <summary>Resolved owner-label lookup over the devices the Host knows:
   /// keyed by Udid to its human <c>DeviceName</c>, so the chat list can name the active device.</summary>
   private IReadOnlyDictionary<string, string> _deviceNamesByUdid
@@ -319,12 +323,14 @@ public partial class Browse : ComponentBase, IDisposable
   /// </summary>
   protected override async Task OnInitializedAsync()
   {
-    ActiveDeviceProvider.ActiveDeviceChanged += OnActiveDeviceChanged;
     _paneToggles = new PaneToggleVisibility(ServiceProvider, () => InvokeAsync(StateHasChanged));
     await _paneToggles.StartAsync();
     await WithCaptureSettleAsync(() => Entitlements.RefreshAsync());
-    await WithCaptureSettleAsync(LoadChatsAsync);
+    // The device names load first, as they make a device active when none is; the change handler
+    // is hooked after, so the first chat page below is loaded once.
     await LoadDeviceNamesAsync();
+    ActiveDeviceProvider.ActiveDeviceChanged += OnActiveDeviceChanged;
+    await WithCaptureSettleAsync(LoadChatsAsync);
     // Not awaited: starting the device event source must not hold the first render, and a failure
     // is swallowed inside the method.
     _ = ConnectExtractionRefreshAsync();
@@ -408,7 +414,9 @@ public partial class Browse : ComponentBase, IDisposable
     _ = InvokeAsync(StateHasChanged);
   }
 
-  /// <summary>Loads the Udid→name lookup of the devices the Host knows; failure leaves it as it was.</summary>
+  /// <summary>Loads the Udid→name lookup of the devices the Host knows; failure leaves it as it was. With no
+  /// device active, the one the settings saved becomes active, else the first in roster order (as the device
+  /// grid does).</summary>
   private async Task LoadDeviceNamesAsync()
   {
     try
@@ -420,6 +428,12 @@ public partial class Browse : ComponentBase, IDisposable
         .Where(d => !string.IsNullOrEmpty(d.Udid) && !string.IsNullOrWhiteSpace(d.DeviceName))
         .GroupBy(d => d.Udid, StringComparer.Ordinal)
         .ToDictionary(g => g.Key, g => g.First().DeviceName, StringComparer.Ordinal);
+      if (ActiveDeviceProvider.CurrentUdid is null)
+      {
+        string? saved = (await Settings.GetSettingsAsync())?.WebSessionSelectedDeviceUdid;
+        string? udid = string.IsNullOrEmpty(saved) ? devices.FirstOrDefault()?.Udid : saved;
+        if (!string.IsNullOrEmpty(udid)) ActiveDeviceProvider.SetActiveDevice(udid);
+      }
       // Called outside InvokeAsync; this runs on the component's own lifecycle path, so it is on
       // the dispatcher already.
       StateHasChanged();
@@ -445,9 +459,12 @@ public partial class Browse : ComponentBase, IDisposable
     // The list is cleared and marked loading before the request, so the old device's or old
     // query's rows never show under the new query.
     _chats = [];
-    _chatsLoading = true;
+    _chatsLoading = loadedUdid is not null;
     _chatPaging.Reset();
     StateHasChanged();
+    // Chats are asked for only once a device is active: the service has no default device.
+    if (loadedUdid is null)
+      return;
 
     GetChatsResponse response;
     try

@@ -6,7 +6,7 @@ namespace WeltaVio.App.Client.Services;
 /// </summary>
 public interface IActiveDeviceProvider
 {
-    /// <summary>The active device, or null while none is chosen (the service then uses its default).</summary>
+    /// <summary>The active device, or null while none is chosen (the service has no default device).</summary>
     string? CurrentUdid { get; }
 
     /// <summary>True once the user (or the shell) chose a device, as opposed to a restored one.</summary>

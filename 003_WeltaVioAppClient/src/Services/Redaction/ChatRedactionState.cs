@@ -39,7 +39,7 @@ public sealed class ChatRedactionState : IChatRedactionState
     {
         _chatId = null;
         TotalHiddenCount = 0;
-    }, true);
+    }, _chatId is not null || TotalHiddenCount != 0);
 
     /// <summary>A failed count for <paramref name="chatId"/>: the chat stays, nothing is counted as hidden.</summary>
     public void Reset(string chatId) => Update(() =>
