@@ -106,9 +106,13 @@ public class StateMachineFactory : ComponentBase
                 deviceContext.SessionSleepBlock?.Dispose();
                 deviceContext.SessionSleepBlock = null;
             })
-            // Every run starts here; only a backup sets the preparing start again, so a run without
-            // one reports its own start rather than the previous backup's.
-            .OnExit(() => deviceContext.PreparingPhaseStartTime = null)
+            // Every run starts here: its start is stamped, and only a backup sets the preparing start
+            // again, so a run without one reports its own start rather than the previous backup's.
+            .OnExit(() =>
+            {
+                deviceContext.PreparingPhaseStartTime = null;
+                deviceContext.Run.EnsureStarted(DateTime.UtcNow);
+            })
             .Permit(DeviceTrigger.AttemptBackup, DeviceState.BackupInitializing)
             .Permit(DeviceTrigger.LocalBackupDetected, DeviceState.ExtractingContacts);
 

@@ -127,7 +127,9 @@ public sealed class DeviceJobTests(ServiceHostFactory host) : IAsyncLifetime
         var extractStart = DateTime.UtcNow;
         await Extraction.ExtractedServiceFixture.ExtractAsync(host, _client, udid);
         var (_, report) = await PostAsync("/api/extraction-report", new { }, udid);
-        Assert.True(report.GetProperty("report").GetProperty("startedAt").GetDateTime() >= extractStart);
+        var started = report.GetProperty("report").GetProperty("startedAt").GetDateTime();
+        var contacts = Events("StateChange", udid).Last(e => e.GetProperty("newState").GetString() == DeviceState.ExtractingContacts.ToString());
+        Assert.InRange(started, extractStart, contacts.GetProperty("stateEntryTime").GetDateTime());
     }
 
     [Fact]

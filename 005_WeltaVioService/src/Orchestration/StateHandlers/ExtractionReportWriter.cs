@@ -159,9 +159,9 @@ public sealed class ExtractionReportWriter : ComponentBase, IExtractionReportWri
             DeviceName = _deviceNameResolver.ResolveDisplayName(device) ?? device.DeviceName,
 
             // Timing
-            StartedAt = context.PreparingPhaseStartTime ?? context.StateEntryTime,
+            StartedAt = context.PreparingPhaseStartTime ?? context.Run.StartedUtc,
             CompletedAt = nowUtc,
-            DurationSeconds = (nowUtc - (context.PreparingPhaseStartTime ?? context.StateEntryTime)).TotalSeconds,
+            DurationSeconds = (nowUtc - (context.PreparingPhaseStartTime ?? context.Run.StartedUtc)).TotalSeconds,
 
             // Overall result
             Result = extractionResult.WasCancelled
