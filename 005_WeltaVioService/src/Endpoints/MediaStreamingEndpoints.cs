@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using WeltaVio.Service.Extensions;
-using WeltaVio.Service.Infrastructure;
 using WeltaVio.Service.Interfaces;
 using WeltaVio.Service.Models;
 using WeltaVio.Service.Thumbnails;

@@ -3,7 +3,6 @@ using WeltaVio.Core.IPC.Messages.Requests;
 using WeltaVio.Core.Models;
 using WeltaVio.Service.Infrastructure;
 using WeltaVio.Service.Licensing;
-using WeltaVio.Service.Extensions;
 
 namespace WeltaVio.Service.IPC.Handlers;
 
