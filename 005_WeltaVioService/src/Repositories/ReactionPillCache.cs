@@ -20,11 +20,6 @@ internal static class ReactionPillCache
     private const string GenmojiPrefix = "🌟 ";
     private const int GenmojiReactionType = 2007;
 
-    private static readonly HashSet<string> ClassicKeys = new(StringComparer.Ordinal)
-    {
-        "love", "like", "dislike", "laugh", "emphasize", "question",
-    };
-
     private static readonly ConcurrentDictionary<string, byte[]?> GenmojiByFile = new(StringComparer.Ordinal);
 
     public static async Task<IReadOnlyDictionary<string, IReadOnlyDictionary<string, byte[]>>> BuildPillsForMessagesAsync(
@@ -43,7 +38,7 @@ internal static class ReactionPillCache
             {
                 byte[]? png = key.StartsWith(GenmojiPrefix, StringComparison.Ordinal)
                     ? await GenmojiPngAsync(connection, message.IosGuid, key[GenmojiPrefix.Length..], cancellationToken)
-                    : ClassicKeys.Contains(key) ? null : EmojiPngRasterizer.Rasterize(key, PillHeightPx);
+                    : TapbackLabelRasterizer.IsStandardTapback(key) ? null : EmojiPngRasterizer.Rasterize(key, PillHeightPx);
                 if (png is { Length: > 0 })
                 {
                     pills[key] = png;
