@@ -2,6 +2,7 @@ using Microsoft.Extensions.Logging;
 using Netimobiledevice.Lockdown.Pairing;
 using Netimobiledevice.Plist;
 using WeltaVio.Core.Infrastructure;
+using WeltaVio.Devices.HostInterop.AppleMux;
 
 namespace WeltaVio.Service.Devices;
 
@@ -12,17 +13,11 @@ namespace WeltaVio.Service.Devices;
 public sealed class WindowsPairRecordStore : ComponentBase, IPairRecordStore
 {
     private const string WifiMacKey = "WiFiMACAddress";
-    private readonly string _directory;
+    private readonly string _directory = PairRecordDirectory.DefaultDirectory;
 
     public WindowsPairRecordStore(ILogger<WindowsPairRecordStore> logger)
-        : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Apple", "Lockdown"), logger)
-    {
-    }
-
-    internal WindowsPairRecordStore(string directory, ILogger logger)
         : base(logger, "PairRecords")
     {
-        _directory = directory;
     }
 
     public IReadOnlyList<PairedDeviceMac> GetPairedDeviceMacs()
