@@ -15,7 +15,7 @@ namespace WeltaVio.Devices.HostInterop.DeviceState;
 /// </summary>
 internal sealed class MdnsResolver : IMdnsDiscovery
 {
-    private const string ServiceType = "_apple-mobdev2._tcp";
+    internal const string ServiceType = "_apple-mobdev2._tcp";
     private const int BrowseWindowMs = 1500;
     private const int ResolveWindowMs = 2000;
 

@@ -9,8 +9,6 @@ namespace WeltaVio.Devices.HostInterop.DeviceState.Probing;
 /// </summary>
 internal sealed class DnsSdOrphanSweeper : IDnsSdOrphanSweeper
 {
-    private const string ServiceType = "_apple-mobdev2._tcp";
-
     private readonly ILogger<DnsSdOrphanSweeper> _log;
 
     public DnsSdOrphanSweeper(ILogger<DnsSdOrphanSweeper> log)
@@ -62,7 +60,7 @@ internal sealed class DnsSdOrphanSweeper : IDnsSdOrphanSweeper
         }
         // A process whose command line cannot be read is never taken for ours. On Windows the job
         // object already kills our children with the service, so none is left to sweep there.
-        if (!commandLine.Contains(ServiceType, StringComparison.OrdinalIgnoreCase))
+        if (!commandLine.Contains(MdnsResolver.ServiceType, StringComparison.OrdinalIgnoreCase))
             return DnsSdOrphanVerdict.NotOurServiceType;
         return parent is { } pid && IsAlive(pid) ? DnsSdOrphanVerdict.ParentAlive : DnsSdOrphanVerdict.OrphanedAndOurs;
     }
