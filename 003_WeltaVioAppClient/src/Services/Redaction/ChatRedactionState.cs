@@ -42,11 +42,7 @@ public sealed class ChatRedactionState : IChatRedactionState
     }, _chatId is not null || TotalHiddenCount != 0);
 
     /// <summary>A failed count for <paramref name="chatId"/>: the chat stays, nothing is counted as hidden.</summary>
-    public void Reset(string chatId) => Update(() =>
-    {
-        _chatId = chatId;
-        TotalHiddenCount = 0;
-    }, true);
+    public void Reset(string chatId) => ApplyCounts(chatId, 0);
 
     private void Update(Action apply, bool changed)
     {
