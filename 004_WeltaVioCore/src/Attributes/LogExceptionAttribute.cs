@@ -48,11 +48,7 @@ public sealed class LogExceptionAttribute<T> : Attribute
 {
     public string[] ParameterNames { get; }
 
-    public string? CustomOperationName { get; set; }
-
     public string? SuccessMessage { get; set; }
-
-    public LogLevel SuccessLogLevel { get; set; } = LogLevel.Debug;
 
     public LogExceptionAttribute(params string[] parameterNames)
     {
