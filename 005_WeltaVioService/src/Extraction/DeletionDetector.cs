@@ -1,4 +1,5 @@
 using Microsoft.Data.Sqlite;
+using WeltaVio.Core.Constants;
 using WeltaVio.Core.Infrastructure;
 using WeltaVio.Core.Interfaces;
 using WeltaVio.Core.Models;
@@ -17,14 +18,11 @@ public sealed class DeletionDetector(
     IDeletionAuditRepository auditRepository,
     ILogger<DeletionDetector> logger) : ComponentBase(logger, "Deletions"), IDeletionDetector
 {
-    /// <summary>SHA-1 of "HomeDomain-Library/SMS/sms.db", the name a backup stores sms.db under.</summary>
-    internal const string SmsDbFileId = "3d0d7e5fb2ce288813306e4d4636395e047a3d28";
-
     public async Task<DeletionReport> DetectDeletionsAsync(string backupPath, CancellationToken cancellationToken)
     {
         var device = contextAccessor.Current?.Device
             ?? throw new InvalidOperationException("No device context: deletion detection needs the device database.");
-        var smsDbPath = Path.Combine(backupPath, SmsDbFileId[..2], SmsDbFileId);
+        var smsDbPath = Path.Combine(backupPath, IOSBackupFileIds.ChatStorage[..2], IOSBackupFileIds.ChatStorage);
         if (!File.Exists(smsDbPath))
         {
             throw new FileNotFoundException("The backup holds no sms.db.", smsDbPath);

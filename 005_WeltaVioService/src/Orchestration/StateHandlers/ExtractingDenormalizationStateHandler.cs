@@ -24,19 +24,22 @@ public sealed class ExtractingDenormalizationStateHandler : StateHandlerBase
     private readonly IExtractionProgressReporter _progressReporter;
     private readonly IMessageRepository _messageRepository;
     private readonly IChatDenormalizer _chatDenormalizer;
+    private readonly IFtsIndexer _ftsIndexer;
 
     public ExtractingDenormalizationStateHandler(
         ILogger<ExtractingDenormalizationStateHandler> logger,
         IDevicePathResolver pathResolver,
         IExtractionProgressReporter progressReporter,
         IMessageRepository messageRepository,
-        IChatDenormalizer chatDenormalizer)
+        IChatDenormalizer chatDenormalizer,
+        IFtsIndexer ftsIndexer)
         : base(logger, "Denormalization")
     {
         _pathResolver = pathResolver ?? throw new ArgumentNullException(nameof(pathResolver));
         _progressReporter = progressReporter ?? throw new ArgumentNullException(nameof(progressReporter));
         _messageRepository = messageRepository ?? throw new ArgumentNullException(nameof(messageRepository));
         _chatDenormalizer = chatDenormalizer ?? throw new ArgumentNullException(nameof(chatDenormalizer));
+        _ftsIndexer = ftsIndexer ?? throw new ArgumentNullException(nameof(ftsIndexer));
     }
 
     /// <inheritdoc />
@@ -115,9 +118,7 @@ public sealed class ExtractingDenormalizationStateHandler : StateHandlerBase
         await using var connection = new Microsoft.Data.Sqlite.SqliteConnection(
             $"Data Source={_pathResolver.GetDatabasePath(udid)};Mode=ReadWrite;Pooling=False");
         await connection.OpenAsync(cancellationToken);
-        await using var command = connection.CreateCommand();
-        command.CommandText = "INSERT INTO Messages_fts(Messages_fts) VALUES('optimize')";
-        await command.ExecuteNonQueryAsync(cancellationToken);
+        await _ftsIndexer.OptimizeIndexAsync(connection, cancellationToken);
         return 0;
     }
 
