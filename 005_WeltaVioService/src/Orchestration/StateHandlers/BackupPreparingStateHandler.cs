@@ -10,12 +10,9 @@ namespace WeltaVio.Service.Orchestration.StateHandlers;
 /// </summary>
 public sealed class BackupPreparingStateHandler : StateHandlerBase
 {
-    private readonly IBackupHistoryManager _historyManager;
-
-    public BackupPreparingStateHandler(ILogger<BackupPreparingStateHandler> logger, IBackupHistoryManager historyManager)
+    public BackupPreparingStateHandler(ILogger<BackupPreparingStateHandler> logger)
         : base(logger, "Preparing")
     {
-        _historyManager = historyManager ?? throw new ArgumentNullException(nameof(historyManager));
     }
 
     /// <inheritdoc />
@@ -23,9 +20,8 @@ public sealed class BackupPreparingStateHandler : StateHandlerBase
     {
         ArgumentNullException.ThrowIfNull(context);
         context.PreparingPhaseStartTime = DateTime.UtcNow;
-        var lastPreparing = _historyManager.GetLastSuccessfulPreparingDuration(context.Device);
-        LogInfo(context.Device, "Device is preparing the backup (last successful backup prepared in {Seconds}s)",
-            lastPreparing is { } seconds ? $"{seconds:F0}" : "?");
+        // The last successful backup's preparing time is logged as the attempt starts (BackupAttemptCoordinator).
+        LogInfo(context.Device, "Device is preparing the backup");
         return Task.CompletedTask;
     }
 }
