@@ -9,7 +9,7 @@ using WeltaVio.TestSupport;
 
 namespace WeltaVio.Service.Tests.Browse;
 
-/// <summary>Calls on the extracted service host (full token, X-Device-Udid of the fixture device).</summary>
+/// <summary>JSON calls on a service host (the extracted one: full token, X-Device-Udid of the fixture device).</summary>
 internal static class Browse
 {
     public static async Task<(HttpStatusCode Status, JsonElement Body)> PostAsync(HttpClient client, string path, object body)

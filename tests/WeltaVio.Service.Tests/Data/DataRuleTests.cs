@@ -12,6 +12,7 @@ using WeltaVio.Service.Models;
 using WeltaVio.Service.Orchestration;
 using WeltaVio.Service.Repositories;
 using WeltaVio.TestSupport;
+using static WeltaVio.Service.Tests.Extraction.ExtractionRuleTests;
 
 namespace WeltaVio.Service.Tests.Data;
 
@@ -62,8 +63,8 @@ public sealed class DataRuleTests : IDisposable
         Assert.Equal(["NOT-IN-BACKUP"], report.DeletedGuids);
         Assert.Equal(["M2"], report.RestoredGuids);
         Assert.Equal(["deleted gone", "restored back"], audit.Calls);
-        Assert.Equal(1L, await ScalarAsync(db, "SELECT IsDeleted FROM Messages WHERE MessageId = 'gone'"));
-        Assert.Equal(0L, await ScalarAsync(db, "SELECT IsDeleted FROM Messages WHERE MessageId = 'm1'"));
+        Assert.Equal(1L, Query(db, "SELECT IsDeleted FROM Messages WHERE MessageId = 'gone'"));
+        Assert.Equal(0L, Query(db, "SELECT IsDeleted FROM Messages WHERE MessageId = 'm1'"));
     }
 
     [Fact]
@@ -165,14 +166,6 @@ public sealed class DataRuleTests : IDisposable
         await using var command = connection.CreateCommand();
         command.CommandText = sql;
         await command.ExecuteNonQueryAsync();
-    }
-
-    private static async Task<object?> ScalarAsync(string path, string sql)
-    {
-        await using var connection = Open(path);
-        await using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        return await command.ExecuteScalarAsync();
     }
 
     private static async Task<List<string>> MatchAsync(SqliteConnection connection, string term)

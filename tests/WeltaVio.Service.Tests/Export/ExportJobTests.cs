@@ -246,12 +246,7 @@ public sealed class ExportJobTests(ExtractedServiceFixture service)
         Assert.Contains(message, await response.Content.ReadAsStringAsync());
     }
 
-    private async Task<string> ChatIdAsync(string displayName)
-    {
-        var chats = await PostAsync("/api/chats", new { DeviceUdid = service.Udid });
-        return chats.GetProperty("chats").EnumerateArray()
-            .Single(c => c.GetProperty("displayName").GetString() == displayName).GetProperty("chatId").GetString()!;
-    }
+    private Task<string> ChatIdAsync(string displayName) => Browse.Browse.ChatIdAsync(service.Client, displayName);
 
     private async Task<Dictionary<string, object?>> TemplateAsync(string id)
     {
@@ -267,13 +262,7 @@ public sealed class ExportJobTests(ExtractedServiceFixture service)
         return new ZipArchive(new MemoryStream(await response.Content.ReadAsByteArrayAsync()));
     }
 
-    private async Task<JsonElement> PostAsync(string path, object body)
-    {
-        var response = await service.Client.PostAsJsonAsync(path, body);
-        var json = JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
-        Assert.True(json.GetProperty("success").GetBoolean(), $"{path}: {json}");
-        return json;
-    }
+    private Task<JsonElement> PostAsync(string path, object body) => ExtractionJobTests.PostAsync(service.Client, path, body);
 
     private static MemoryStream Read(ZipArchiveEntry entry)
     {

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using static WeltaVio.Service.Tests.Extraction.ExtractionJobTests;
 
 namespace WeltaVio.Service.Tests.Export;
 
@@ -50,12 +51,4 @@ public sealed class ExportTemplateTests(ServiceHostFactory host)
 
     private static async Task AssertStatusAsync(HttpClient client, HttpStatusCode status, string path, object body)
         => Assert.Equal(status, (await client.PostAsJsonAsync(path, body)).StatusCode);
-
-    private static async Task<JsonElement> PostAsync(HttpClient client, string path, object body)
-    {
-        var response = await client.PostAsJsonAsync(path, body);
-        var json = JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
-        Assert.True(json.GetProperty("success").GetBoolean(), $"{path}: {json}");
-        return json;
-    }
 }

@@ -1,10 +1,6 @@
-using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Json;
-using System.Text.Json;
 using Claunia.PropertyList;
-using Microsoft.AspNetCore.Http.Connections;
-using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -14,7 +10,9 @@ using WeltaVio.Core.Interfaces.Orchestration;
 using WeltaVio.Core.Models;
 using WeltaVio.Devices.Contracts.Models;
 using WeltaVio.Service.Extraction;
+using WeltaVio.Service.Tests.Redaction;
 using WeltaVio.TestSupport;
+using static WeltaVio.Service.Tests.Redaction.HubEvents;
 using static WeltaVio.Service.Tests.Extraction.ExtractionJobTests;
 
 namespace WeltaVio.Service.Tests.Extraction;
@@ -125,29 +123,17 @@ public sealed class ExtractionRuleTests(ServiceHostFactory host)
         var before = Scalar(udid, counts);
         var firstStart = (await PostAsync(client, "/api/extraction-report", new { })).GetProperty("report").GetProperty("startedAt").GetDateTime();
 
-        var events = new ConcurrentQueue<(string Name, JsonElement Event)>();
-        await using var hub = new HubConnectionBuilder()
-            .WithUrl(new Uri(host.Server.BaseAddress, "/hubs/events"), o =>
-            {
-                o.Transports = HttpTransportType.LongPolling;
-                o.HttpMessageHandlerFactory = _ => host.Server.CreateHandler();
-                o.AccessTokenProvider = () => Task.FromResult<string?>(ServiceHostFactory.TestToken);
-            })
-            .Build();
-        foreach (var name in new[] { "ExtractionProgress", "StateChange" })
-            hub.On<JsonElement>(name, e => events.Enqueue((name, e)));
-        await hub.StartAsync();
+        await using var hub = await HubEvents.ConnectAsync(host, ServiceHostFactory.TestToken, "ExtractionProgress", "StateChange");
 
         await ExtractedServiceFixture.ExtractAsync(host, client, udid);
 
         Assert.Equal(before, Scalar(udid, counts));
         Assert.True((await PostAsync(client, "/api/extraction-report", new { })).GetProperty("report").GetProperty("startedAt").GetDateTime() > firstStart);
-        for (var deadline = DateTime.UtcNow.AddSeconds(10); !events.Any(e => e.Name == "StateChange" && Is(e.Event, "newState", "Idle")) && DateTime.UtcNow < deadline;)
-            await Task.Delay(50);
-        var mine = events.Where(e => Is(e.Event, "deviceUdid", udid)).ToList();
+        await hub.WaitAsync("StateChange", e => Has(e, "newState", "Idle"));
+        var mine = hub.Received.Where(e => Has(e.Event, "deviceUdid", udid)).ToList();
         Assert.Contains(mine, e => e.Name == "ExtractionProgress");
-        Assert.Contains(mine, e => e.Name == "StateChange" && Is(e.Event, "oldState", "Idle"));
-        Assert.Contains(mine, e => e.Name == "StateChange" && Is(e.Event, "newState", "Idle"));
+        Assert.Contains(mine, e => e.Name == "StateChange" && Has(e.Event, "oldState", "Idle"));
+        Assert.Contains(mine, e => e.Name == "StateChange" && Has(e.Event, "newState", "Idle"));
 
         var sms = BackupFixture.Files([("DELETE FROM message WHERE guid = 'M8'", [])]).First();
         await File.WriteAllBytesAsync(Path.Combine(folder, sms.FileId[..2], sms.FileId), sms.Content);
@@ -244,7 +230,4 @@ public sealed class ExtractionRuleTests(ServiceHostFactory host)
         var value = command.ExecuteScalar();
         return value is DBNull ? null : value;
     }
-
-    private static bool Is(JsonElement e, string property, string value)
-        => e.TryGetProperty(property, out var p) && p.ValueKind == JsonValueKind.String && p.GetString() == value;
 }

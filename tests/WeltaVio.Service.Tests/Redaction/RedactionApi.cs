@@ -1,10 +1,8 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
-using Microsoft.Data.Sqlite;
 using WeltaVio.Service.Tests.Extraction;
 
 namespace WeltaVio.Service.Tests.Redaction;
@@ -15,27 +13,12 @@ public sealed class RedactionApi(ExtractedServiceFixture service)
     /// <summary>The chat of the fixture messages M1–M5 and M10 (Alice).</summary>
     public string AliceChat => Scalar("SELECT ChatId FROM Messages WHERE IosGuid = 'M1'");
 
-    public string Scalar(string sql)
-    {
-        using var connection = new SqliteConnection($"Data Source={service.DatabasePath};Mode=ReadOnly;Pooling=False");
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        return (string)command.ExecuteScalar()!;
-    }
+    public string Scalar(string sql) => (string)ExtractionRuleTests.Query(service.DatabasePath, sql)!;
 
-    public async Task<JsonElement> PostAsync(string path, object body)
-    {
-        var (status, json) = await SendAsync(path, body);
-        Assert.True(status == HttpStatusCode.OK && json.GetProperty("success").GetBoolean(), $"{path}: {status} {json}");
-        return json;
-    }
+    public Task<JsonElement> PostAsync(string path, object body) => Browse.Browse.OkAsync(service.Client, "/api/redaction/" + path, body);
 
-    public async Task<(HttpStatusCode Status, JsonElement Json)> SendAsync(string path, object body)
-    {
-        var response = await service.Client.PostAsJsonAsync("/api/redaction/" + path, body);
-        return (response.StatusCode, JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement);
-    }
+    public Task<(HttpStatusCode Status, JsonElement Body)> SendAsync(string path, object body)
+        => Browse.Browse.PostAsync(service.Client, "/api/redaction/" + path, body);
 
     public async Task<string> NewViewAsync(string name)
         => (await PostAsync("views/create-blank", new { ChatId = AliceChat, Name = name })).GetProperty("view").GetProperty("viewId").GetString()!;

@@ -8,7 +8,7 @@ using WeltaVio.Service.Diagnostics;
 using WeltaVio.Service.Tests.Extraction;
 using WeltaVio.Service.Tests.Redaction;
 using WeltaVio.TestSupport;
-using static WeltaVio.Service.Tests.Session.SessionJobTests;
+using static WeltaVio.Service.Tests.Browse.Browse;
 
 namespace WeltaVio.Service.Tests.Session;
 
@@ -54,7 +54,7 @@ public sealed class DiagnosticsJobTests(ExtractedServiceFixture service)
         var appLog = Read(Path.Combine(logs, "app.log"));
         Assert.Contains($"WebApp[support-test] {personal} DeviceUdid(client)=forged (device=n/a)", appLog);
         Assert.DoesNotContain("x is undefined", appLog);
-        Assert.Contains("WebApp unhandled exception | Source=window.onerror Type=TypeError", ReadServiceLog(service.Host));
+        Assert.Contains("WebApp unhandled exception | Source=window.onerror Type=TypeError", Read(Path.Combine(logs, "service.log")));
 
         var (status, bundle) = await PostAsync(client, "/api/diagnostics/support-bundle", new { });
         Assert.Equal(HttpStatusCode.OK, status);

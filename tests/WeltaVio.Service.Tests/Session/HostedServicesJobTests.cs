@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using Microsoft.Data.Sqlite;
 using WeltaVio.Core.Data;
 using WeltaVio.TestSupport;
+using static WeltaVio.Service.Tests.Extraction.ExtractionRuleTests;
 
 namespace WeltaVio.Service.Tests.Session;
 
@@ -70,7 +71,7 @@ public sealed class HostedServicesJobTests : IDisposable
         try
         {
             await listening.Task.WaitAsync(TimeSpan.FromSeconds(90));
-            for (var deadline = DateTime.UtcNow.AddSeconds(30); Scalar(database, "SELECT LastMessageDate FROM Chats") is DBNull; await Task.Delay(200))
+            for (var deadline = DateTime.UtcNow.AddSeconds(30); Query(database, "SELECT LastMessageDate FROM Chats") is null; await Task.Delay(200))
                 Assert.True(DateTime.UtcNow < deadline, "the last-message repair did not run");
 
             Process.Start("kill", ["-INT", service.Id.ToString()])!.WaitForExit();
@@ -92,7 +93,7 @@ public sealed class HostedServicesJobTests : IDisposable
         Assert.Contains("#2548 chat last-message repair: restored LastMessageDate for 1 chat(s)", log);
         Assert.Contains("[DiskSpaceMonitor] Starting always-on disk-space monitor", log);
         Assert.Contains("WeltaVio Service stopped cleanly", log);
-        Assert.Equal("Ann's iPhone", Scalar(Path.Combine(storage, "Databases", "device-registry.db"), "SELECT DeviceName FROM DeviceRegistrations"));
+        Assert.Equal("Ann's iPhone", Query(Path.Combine(storage, "Databases", "device-registry.db"), "SELECT DeviceName FROM DeviceRegistrations"));
     }
 
     private static int FreePort()
@@ -109,14 +110,5 @@ public sealed class HostedServicesJobTests : IDisposable
         using var command = connection.CreateCommand();
         command.CommandText = sql;
         command.ExecuteNonQuery();
-    }
-
-    private static object? Scalar(string path, string sql)
-    {
-        using var connection = new SqliteConnection($"Data Source={path};Pooling=False");
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        return command.ExecuteScalar();
     }
 }

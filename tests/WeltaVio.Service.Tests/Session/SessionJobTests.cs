@@ -8,10 +8,10 @@ using WeltaVio.Core.Interfaces.Orchestration;
 using WeltaVio.Core.Licensing;
 using WeltaVio.Core.Models;
 using WeltaVio.Devices.Contracts.Models;
-using WeltaVio.Service.Diagnostics;
 using WeltaVio.Service.Interfaces.Orchestration;
 using WeltaVio.Service.Orchestration;
 using WeltaVio.Service.Tests.Redaction;
+using static WeltaVio.Service.Tests.Browse.Browse;
 
 namespace WeltaVio.Service.Tests.Session;
 
@@ -19,13 +19,6 @@ namespace WeltaVio.Service.Tests.Session;
 [Collection(ServiceHostCollection.Name)]
 public sealed class SessionJobTests(ServiceHostFactory host)
 {
-    internal static async Task<(HttpStatusCode Status, JsonElement Body)> PostAsync(HttpClient client, string path, object body)
-    {
-        var response = await client.PostAsJsonAsync(path, body);
-        var text = await response.Content.ReadAsStringAsync();
-        return (response.StatusCode, text.Length == 0 ? default : JsonDocument.Parse(text).RootElement);
-    }
-
     private async Task<string> NewWebTokenAsync()
     {
         using var anonymous = host.CreateClient(token: null);
@@ -215,13 +208,6 @@ public sealed class SessionJobTests(ServiceHostFactory host)
         var (ackStatus, ack) = await PostAsync(client, "/api/updates/restart-ack", new { ApplyId = "no-such-apply" });
         Assert.Equal(HttpStatusCode.OK, ackStatus);
         Assert.True(ack.GetProperty("success").GetBoolean());
-    }
-
-    internal static string ReadServiceLog(ServiceHostFactory host)
-    {
-        var path = Path.Combine(LogDirectoryResolver.Resolve(host.Services.GetRequiredService<StorageConfiguration>()), "service.log");
-        using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
-        return reader.ReadToEnd();
     }
 
     /// <summary>The host runs with WeltaVio_STORAGE_ROOT set, which fixes the storage root; the gate's other rules need it unset.</summary>
