@@ -21,7 +21,7 @@ public abstract class PropertyNode
 public abstract class PropertyNode<T> : PropertyNode
 {
     protected PropertyNode(T value) => Value = value;
-    public T Value { get; set; }
+    public T Value { get; }
 }
 
 public sealed class StringNode(string value) : PropertyNode<string>(value);
@@ -42,7 +42,6 @@ public sealed class DictionaryNode : PropertyNode, IEnumerable<KeyValuePair<stri
     }
 
     public void Add(string key, PropertyNode value) => _items.Add(key, value);
-    public bool ContainsKey(string key) => _items.ContainsKey(key);
 
     public bool TryGetValue(string key, [MaybeNullWhen(false)] out PropertyNode value) =>
         _items.TryGetValue(key, out value);

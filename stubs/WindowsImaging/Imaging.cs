@@ -11,15 +11,11 @@ public enum BitmapCreateOptions
 {
     None = 0,
     PreservePixelFormat = 1,
-    DelayCreation = 2,
     IgnoreColorProfile = 4,
-    IgnoreImageCache = 8,
 }
 
 public enum BitmapCacheOption
 {
-    Default = 0,
-    OnDemand = 0,
     OnLoad = 1,
     None = 2,
 }
