@@ -43,7 +43,7 @@ if dotnet publish "$here/003_WeltaVioAppClient/WeltaVio.App.Client.csproj" -c Re
   cp -r "$client_out/wwwroot" "$out/webapp"
   echo "Client published into $out/webapp"
 else
-  echo "The client (003) does not build yet: the service starts without webapp/"
+  echo "The client (003) did not publish: the service starts without webapp/"
 fi
 
 # The licence server cannot be had here: a stand-in on loopback that refuses every activation
