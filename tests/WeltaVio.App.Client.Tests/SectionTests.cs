@@ -1,8 +1,10 @@
 using Bunit;
 using Microsoft.Extensions.DependencyInjection;
 using WeltaVio.App.Client.Pages;
+using WeltaVio.App.Client.Services;
 using WeltaVio.App.Client.Services.Redaction;
 using WeltaVio.Core.IPC.Messages.Requests;
+using WeltaVio.Core.Models;
 using WeltaVio.Core.Models.Dtos;
 using WeltaVio.Devices.Contracts.IPC.Messages.Requests;
 using WeltaVio.Devices.Contracts.Models.Dtos;
@@ -77,5 +79,46 @@ public sealed class SectionTests : BunitContext, IAsyncLifetime
         page.WaitForAssertion(() => Assert.Contains("/api/status", _service.Requests));
         Assert.NotNull(page.Find("[data-testid='section-support']"));
         Assert.Empty(page.FindAll("[data-testid='section-devices']"));
+    }
+
+    [Fact]
+    public async Task The_shells_help_integrity_report_shows_the_active_devices_report_over_any_section()
+    {
+        const string udid = "00008030-0011223344556677";
+        _service
+            .Answer("/api/devices", new GetDevicesResponse { Success = true, Devices = [] })
+            .Answer("/api/integrity-report", request => request.Headers.TryGetValues("X-Device-Udid", out var header) && header.Single() == udid
+                ? ServiceStub.Json(new GetIntegrityReportResponse
+                {
+                    Success = true,
+                    Report = new IntegrityReport
+                    {
+                        Chats = [new ChatIntegrity
+                        {
+                            ChatId = "chat-1", DisplayName = "Ada Lovelace", IntegrityStatus = IntegrityStatus.Warn, IosSourceCount = 12, ExtractedCount = 11,
+                            ResolvedCount = 11, UnresolvedCount = 1, PlaceholderOnlyCount = 0, BundleContentCount = 0, FilteredReactionCount = 0,
+                            FilteredReplyCount = 0, LastAuditedAt = DateTime.UtcNow,
+                        }],
+                    },
+                })
+                : ServiceStub.Json(new { error = "Device UDID is required" }, System.Net.HttpStatusCode.BadRequest));
+        var page = Render<Browse>();
+        var shell = Services.GetRequiredService<ShellCommandReceiver>();
+
+        // With no active device nothing opens.
+        await shell.Receive(ShellCommandReceiver.IntegrityReportToken);
+        Assert.Empty(page.FindAll("[data-testid='integrity-report-dialog']"));
+        Assert.DoesNotContain("/api/integrity-report", _service.Requests);
+
+        Services.GetRequiredService<IActiveDeviceProvider>().SetActiveDevice(udid);
+        page.Find("[data-testid='nav-rail-settings']").Click();
+        await shell.Receive("shell.help.integrityReport");
+        var row = page.Find("[data-testid='integrity-report-row']").TextContent;
+        Assert.Contains("Ada Lovelace", row);
+        Assert.Contains("Warning", row);
+        Assert.NotNull(page.Find("[data-testid='section-settings']"));
+
+        page.Find("[data-testid='integrity-report-dialog-backdrop']").Click();
+        Assert.Empty(page.FindAll("[data-testid='integrity-report-dialog']"));
     }
 }

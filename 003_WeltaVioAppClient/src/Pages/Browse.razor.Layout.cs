@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Components.Web;
 using WeltaVio.App.Client.Components;
 using WeltaVio.App.Client.Components.Chrome;
 using WeltaVio.App.Client.Components.Diagnostics;
+using WeltaVio.App.Client.Components.Dialogs;
 using WeltaVio.App.Client.Components.Export;
 using WeltaVio.App.Client.Components.Messages;
 using WeltaVio.App.Client.Components.Redaction;
@@ -56,6 +57,12 @@ public partial class Browse
         break;
     }
     builder.CloseElement();
+    // Hosted once beside the section host, so the shell's Help → Integrity report shows over any section.
+    builder.OpenComponent<IntegrityReportDialog>(147);
+    builder.AddComponentParameter(148, "IsOpen", _integrityReportOpen);
+    builder.AddComponentParameter(149, "Report", _integrityReport);
+    builder.AddComponentParameter(150, "OnClosed", EventCallback.Factory.Create(this, () => _integrityReportOpen = false));
+    builder.CloseComponent();
     builder.CloseElement();
   }
 

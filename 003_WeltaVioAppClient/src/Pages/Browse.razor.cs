@@ -14,6 +14,7 @@ using WeltaVio.App.Client.Services;
 using WeltaVio.App.Client.Services.Redaction;
 using WeltaVio.App.Client.Shell;
 using WeltaVio.Core.IPC.Messages.Requests;
+using WeltaVio.Core.Models;
 using WeltaVio.Core.Models.Dtos;
 using WeltaVio.Core.Models.Dtos.Redaction;
 using WeltaVio.Core.Models.Export;
@@ -154,6 +155,10 @@ public partial class Browse : ComponentBase, IDisposable
   [Inject]
   private WebServiceClient ServiceClient { get; set; } = default!;
 
+  /// <summary>The shell's inbound commands: its Help → Integrity report opens the report over any section.</summary>
+  [Inject]
+  private ShellCommandReceiver ShellCommands { get; set; } = default!;
+
   /// <summary>The active device selection.</summary>
   [Inject]
   private IActiveDeviceProvider ActiveDeviceProvider { get; set; } = default!;
@@ -268,6 +273,10 @@ public partial class Browse : ComponentBase, IDisposable
   /// <summary>The selected export template ID.</summary>
   private string? _selectedExportTemplateId;
 
+  /// <summary>Whether the shell's Help → Integrity report dialog shows, and the active device's report it shows.</summary>
+  private bool _integrityReportOpen;
+  private IntegrityReport? _integrityReport;
+
   /// <summary>The active per-device extraction-completed bridge subscription; disposed with the component.</summary>
   private IDisposable? _extractionSubscription;
 
@@ -308,6 +317,7 @@ public partial class Browse : ComponentBase, IDisposable
   protected override void OnInitialized()
   {
     Navigator.SectionChanged += OnSectionChanged;
+    ShellCommands.IntegrityReportRequested += OpenIntegrityReportAsync;
     CaptureReadiness.Settled += OnCaptureLoadsSettled;
     RedactionState.Changed += OnRedactionStateChanged;
     // The header state is optional: when no IChatHeaderState is registered, TimestampsVisible
@@ -607,6 +617,7 @@ public partial class Browse : ComponentBase, IDisposable
     _paneToggles?.Dispose();
     _licenseRefresh?.Dispose();
     Navigator.SectionChanged -= OnSectionChanged;
+    ShellCommands.IntegrityReportRequested -= OpenIntegrityReportAsync;
     CaptureReadiness.Settled -= OnCaptureLoadsSettled;
     ActiveDeviceProvider.ActiveDeviceChanged -= OnActiveDeviceChanged;
     RedactionState.Changed -= OnRedactionStateChanged;
@@ -628,6 +639,19 @@ public partial class Browse : ComponentBase, IDisposable
   /// state resets rather than carrying the old chat's selection flags.
   /// </summary>
   private object? SelectionRedactionHostKey => _selectedChatId is null ? null : $"selection-redaction:{_selectedChatId}";
+
+  /// <summary>
+  /// The shell's Help → Integrity report: shows the active device's report, the one the Devices section reads.
+  /// With no active device nothing opens.
+  /// </summary>
+  private Task OpenIntegrityReportAsync() => InvokeAsync(async () =>
+  {
+    if (ActiveDeviceProvider.CurrentUdid is not { Length: > 0 } udid)
+      return;
+    _integrityReport = await DeviceClient.GetIntegrityReportAsync(udid, CancellationToken.None);
+    _integrityReportOpen = true;
+    StateHasChanged();
+  });
 
   /// <summary>
   /// A range redaction landed: the panel host re-resolves the open chat's redactions.

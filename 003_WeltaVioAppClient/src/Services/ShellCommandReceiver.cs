@@ -36,6 +36,9 @@ internal sealed class ShellCommandReceiver
     /// <summary>Shell pushes <c>shell.nav.section:&lt;section&gt;</c> when the user selects an item in the shell menu.</summary>
     public const string NavigateToSectionToken = "shell.nav.section";
 
+    /// <summary>Shell pushes this command when the user picks Help → Integrity report in its menu.</summary>
+    public const string IntegrityReportToken = "shell.help.integrityReport";
+
     private readonly IActiveDeviceProvider _activeDeviceProvider;
     private readonly Func<string, Task>? _confirmToShell;
     private readonly INotificationService? _notifications;
@@ -64,6 +67,9 @@ internal sealed class ShellCommandReceiver
         _onRestartRegistered = onRestartRegistered;
         _navigator = navigator;
     }
+
+    /// <summary>Raised on <see cref="IntegrityReportToken"/>; the page's layout opens the active device's integrity report.</summary>
+    public event Func<Task>? IntegrityReportRequested;
 
     [JSInvokable]
     public async Task Receive(string command)
@@ -128,6 +134,14 @@ internal sealed class ShellCommandReceiver
                 if (_navigator is not null && Enum.TryParse<AppSection>(parameter, ignoreCase: true, out var target))
                 {
                     _navigator.Navigate(target);
+                }
+
+                break;
+
+            case IntegrityReportToken:
+                if (IntegrityReportRequested is not null)
+                {
+                    await IntegrityReportRequested();
                 }
 
                 break;
