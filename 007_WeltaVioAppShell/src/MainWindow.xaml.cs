@@ -32,6 +32,7 @@ public partial class MainWindow : Window, IShellStartupSurface, IShellNavigation
     private readonly ServicePollingDeviceStatusSource _statusSource;
     private readonly ShellTitleBarViewModel _titleBar;
     private readonly ShellSelectionAnnouncer _announcer;
+    private readonly ShellSectionLinkHolder _sectionLink;
     private readonly ShellHelpMenuActions _help;
     private readonly ShellAppEventReceiver _receiver;
     private WebView2ShellHost? _guard;
@@ -52,6 +53,7 @@ public partial class MainWindow : Window, IShellStartupSurface, IShellNavigation
         _statusSource = new ServicePollingDeviceStatusSource(new LoopbackReadApiTransport());
         _titleBar = new ShellTitleBarViewModel(_statusSource, uiContext: SynchronizationContext.Current);
         _announcer = ShellSelectionAnnouncer.WireTo(_statusSource, udid => _poster.Post($"{ShellAppCommands.SelectDevice}:{udid}"));
+        _sectionLink = new ShellSectionLinkHolder(_poster.Post);
         _help = new ShellHelpMenuActions(() => _titleBar.Version, _poster.Post);
         _receiver = new ShellAppEventReceiver(
             onDeviceSelected: udid =>
@@ -59,7 +61,11 @@ public partial class MainWindow : Window, IShellStartupSurface, IShellNavigation
                 _statusSource.SelectDevice(udid);
                 _announcer.AdoptSpaSelection(udid);
             },
-            onAppReady: _announcer.AppReady,
+            onAppReady: () =>
+            {
+                _announcer.AppReady();
+                _sectionLink.AppReady();
+            },
             onExitRequested: Close,
             onInstallLaunchRequested: uri =>
             {
@@ -119,7 +125,7 @@ public partial class MainWindow : Window, IShellStartupSurface, IShellNavigation
     internal void HandleActivation(string uri)
     {
         if (ToastActivationUri.TryResolveSection(uri, out var section))
-            _poster.Post($"{ShellAppCommands.NavigateToSection}:{section}");
+            _sectionLink.Navigate(section);
         else
             _ = _activation.DispatchAsync(uri);
 
@@ -142,6 +148,7 @@ public partial class MainWindow : Window, IShellStartupSurface, IShellNavigation
         core.NavigationCompleted += (_, e) =>
         {
             _announcer.NavigationCompleted(e.IsSuccess);
+            _sectionLink.NavigationCompleted();
             _navigator.ReportNavigationCompleted(e.IsSuccess, e.WebErrorStatus.ToString());
         };
         core.WebMessageReceived += (_, e) => _receiver.Receive(e.TryGetWebMessageAsString());

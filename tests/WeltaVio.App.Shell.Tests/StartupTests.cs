@@ -62,6 +62,25 @@ public class StartupTests
     }
 
     [Fact]
+    public void A_cold_start_toast_link_is_posted_once_the_page_is_ready_and_not_before()
+    {
+        var posted = new List<string>();
+        var holder = new ShellSectionLinkHolder(posted.Add);
+        var receiver = new ShellAppEventReceiver(_ => { }, onAppReady: holder.AppReady);
+
+        Assert.True(ToastActivationUri.TryResolveSection($"{Scheme}://open/Devices", out var section));
+        holder.Navigate(section);
+        Assert.Empty(posted);
+
+        receiver.Receive(ShellAppEvents.Ready);
+        receiver.Receive(ShellAppEvents.Ready);
+        Assert.Equal(["shell.nav.section:Devices"], posted);
+
+        holder.Navigate(AppSection.Support);
+        Assert.Equal(["shell.nav.section:Devices", "shell.nav.section:Support"], posted);
+    }
+
+    [Fact]
     public async Task An_activation_link_is_held_until_the_service_is_ready_and_redeemed_once()
     {
         var client = new RecordingRedeemClient(new RedeemOutcome(true, null, null));
