@@ -59,9 +59,9 @@ public partial class Browse
     builder.CloseElement();
     // Hosted once beside the section host, so the shell's Help → Integrity report shows over any section.
     builder.OpenComponent<IntegrityReportDialog>(147);
-    builder.AddComponentParameter(148, "IsOpen", _integrityReportOpen);
+    builder.AddComponentParameter(148, "IsOpen", _integrityReport is not null);
     builder.AddComponentParameter(149, "Report", _integrityReport);
-    builder.AddComponentParameter(150, "OnClosed", EventCallback.Factory.Create(this, () => _integrityReportOpen = false));
+    builder.AddComponentParameter(150, "OnClosed", EventCallback.Factory.Create(this, () => _integrityReport = null));
     builder.CloseComponent();
     builder.CloseElement();
   }

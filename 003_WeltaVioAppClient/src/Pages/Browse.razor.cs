@@ -273,8 +273,7 @@ public partial class Browse : ComponentBase, IDisposable
   /// <summary>The selected export template ID.</summary>
   private string? _selectedExportTemplateId;
 
-  /// <summary>Whether the shell's Help → Integrity report dialog shows, and the active device's report it shows.</summary>
-  private bool _integrityReportOpen;
+  /// <summary>The active device's report that the shell's Help → Integrity report dialog shows; null while it is closed.</summary>
   private IntegrityReport? _integrityReport;
 
   /// <summary>The active per-device extraction-completed bridge subscription; disposed with the component.</summary>
@@ -649,7 +648,6 @@ public partial class Browse : ComponentBase, IDisposable
     if (ActiveDeviceProvider.CurrentUdid is not { Length: > 0 } udid)
       return;
     _integrityReport = await DeviceClient.GetIntegrityReportAsync(udid, CancellationToken.None);
-    _integrityReportOpen = true;
     StateHasChanged();
   });
 
