@@ -21,6 +21,9 @@ internal static class NetworkAddressDecoder
     /// <summary>IPv6 address family value used on BSD-derived systems (AF_INET6 = 30).</summary>
     private const int AfInet6Bsd = 30;
 
+    /// <summary>IPv6 address family value used on Windows (AF_INET6 = 23).</summary>
+    private const int AfInet6Windows = 23;
+
     /// <summary>Byte offset of the four-byte IPv4 address in an AF_INET sockaddr buffer.</summary>
     private const int Ipv4Offset = sizeof(short) * 2;
 
@@ -53,9 +56,9 @@ internal static class NetworkAddressDecoder
 
         try
         {
-            // Only the first byte is read as the family, which matches a BSD-style sockaddr whose
-            // first byte is a length; a little-endian 16-bit family still has its value in byte 0.
-            var family = address[0];
+            // A BSD-style sockaddr stores its length (16 or 28) in byte 0 and the family in byte 1;
+            // a little-endian 16-bit family has its value in byte 0 and zero in byte 1.
+            var family = address.Length >= 2 && address[0] is 16 or 28 && address[1] != 0 ? address[1] : address[0];
 
             // Here AfInet is 2, so the address sits at bytes 4 to 7, after the family and port
             // fields.
@@ -64,7 +67,7 @@ internal static class NetworkAddressDecoder
                 return new IPAddress(address[Ipv4Offset..(Ipv4Offset + Ipv4Length)]).ToString();
             }
 
-            if ((family == AfInet6Linux || family == AfInet6Bsd)
+            if ((family == AfInet6Linux || family == AfInet6Bsd || family == AfInet6Windows)
                 && address.Length >= Ipv6Offset + Ipv6Length)
             {
                 // Here the address sits at bytes 8 to 23, after the family, port and flow-info
