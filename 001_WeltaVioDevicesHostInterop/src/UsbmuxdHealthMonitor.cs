@@ -686,6 +686,14 @@ public class UsbmuxdHealthMonitor : ComponentBase, IUsbmuxdHealthMonitor, IDispo
 
         ServiceControllerStatus? classicStatus = _serviceController.GetServiceStatus("Apple Mobile Device Service");
 
+        if (classicStatus.HasValue && classicStatus.Value != ServiceControllerStatus.Running)
+        {
+            // A non-Running classic status can be stale while usbmuxd is still serving, so an
+            // answering socket hands the decision to the socket probe below.
+            var (nonRunningSocketOpen, _, _) = await _socketProbe.ProbeAsync().ConfigureAwait(false);
+            if (nonRunningSocketOpen) classicStatus = null;
+        }
+
         if (classicStatus.HasValue)
         {
             int? classicMuxCount = null;
@@ -700,15 +708,16 @@ public class UsbmuxdHealthMonitor : ComponentBase, IUsbmuxdHealthMonitor, IDispo
             // Throttled to one line per content change so the poll cadence
             // stays quiet when nothing is happening.
             LogDetectionSummary(EnumerateAppleUsbDevices().Count, $"classic service {classicStatus.Value}", classicMuxCount);
-            // Whenever the classic status is present it decides the state. Any status other than
-            // Running, Paused included, is reported as ServiceUnavailable, and the socket probe
-            // cannot override it.
+            // When the classic status is used it decides the state. Any status other than
+            // Running, Paused included, is reported as ServiceUnavailable; such a status reaches
+            // this point only when the usbmuxd socket is not answering.
             return classicStatus.Value == ServiceControllerStatus.Running
                 ? (UsbmuxdHealthState.Healthy, null, Array.Empty<string>(), null)
                 : (UsbmuxdHealthState.ServiceUnavailable, $"Apple Mobile Device Service status is {classicStatus.Value}", Array.Empty<string>(), null);
         }
 
-        // No classic service status: the usbmuxd socket probe decides.
+        // No classic service status, or a non-Running one with an answering socket: the usbmuxd
+        // socket probe decides.
         var (socketOpen, socketDeviceCount, socketErrorMessage) = await _socketProbe.ProbeAsync().ConfigureAwait(false);
         if (!socketOpen)
         {
