@@ -308,7 +308,9 @@ internal static class TypedstreamStringReader
     {
         // The byte count comes from the EOM scan, not from charCount. charCount only bounds the
         // UTF-16 check below.
-        var actualRawCount = ScanToTypedstreamEom(data, stringStart) - stringStart;
+        var actualRawCount = (stringStart < data.Length && data[stringStart] == 0x00
+            ? ScanToUtf16Eom(data, stringStart)
+            : ScanToTypedstreamEom(data, stringStart)) - stringStart;
 
         if (actualRawCount <= 0)
         {
@@ -333,6 +335,28 @@ internal static class TypedstreamStringReader
         }
 
         return ReadResult.Success(string_);
+    }
+
+    /// <summary>
+    /// Scan forward in two-byte units for an EOM terminator (<c>0x86</c>) in a high-byte
+    /// position. Falls back to the UTF-8 scan when a high byte is neither zero nor EOM.
+    /// </summary>
+    private static int ScanToUtf16Eom(byte[] data, int start)
+    {
+        for (var pos = start; pos < data.Length; pos += 2)
+        {
+            if (data[pos] == 0x86)
+            {
+                return pos;
+            }
+
+            if (data[pos] != 0x00)
+            {
+                return ScanToTypedstreamEom(data, start);
+            }
+        }
+
+        return data.Length;
     }
 
     /// <summary>Whether every even-indexed byte in <paramref name="span"/> is zero (confirms UTF-16 BE).</summary>
