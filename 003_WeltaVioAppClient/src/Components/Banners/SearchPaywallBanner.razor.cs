@@ -165,10 +165,17 @@ public class SearchPaywallBanner : ComponentBase, IDisposable
         // Unlike the sentinel, this cutoff is not clamped; a window large enough to pass
         // DateTime.MinValue makes AddDays throw.
         var cutoff = DateTime.UtcNow.AddDays(-Entitlement.MessageWindowDays);
-        // Every parameter set fetches again, with no cache by chat or term, and a slower earlier
-        // response can overwrite a later one.
+        // Every parameter set fetches again, with no cache by chat or term; a response whose
+        // chat or term no longer matches the current parameters is dropped.
+        var requestedChatId = ChatId;
+        var requestedTerm = SearchTerm;
         var fetched = await Entitlement.SearchOlderMessagesPreviewAsync(
-            ChatId, SearchTerm, cutoff, MaxPreview);
+            requestedChatId, requestedTerm, cutoff, MaxPreview);
+
+        if (requestedChatId != ChatId || requestedTerm != SearchTerm)
+        {
+            return;
+        }
 
         _preview = fetched;
     }
