@@ -72,11 +72,11 @@ internal sealed class PreviewPageLoader : IDisposable
                     var hotspots = await LoadHotspotsAsync(previewId, slot, cts).ConfigureAwait(false);
                     slot.SetHotspots(hotspots);
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (cts.IsCancellationRequested)
                 {
                     return;
                 }
-                catch (Exception ex) when (ex is not OperationCanceledException)
+                catch (Exception)
                 {
                     if (cts.IsCancellationRequested) return;
                     slot.Fail();
@@ -99,7 +99,7 @@ internal sealed class PreviewPageLoader : IDisposable
         {
             return await _client.GetPreviewPageLinksAsync(previewId, slot.PageIndex, cts.Token).ConfigureAwait(false);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cts.IsCancellationRequested)
         {
             // Cancellation is rethrown so the drain loop's handler ends the loop.
             throw;
