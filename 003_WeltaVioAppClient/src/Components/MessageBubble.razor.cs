@@ -306,7 +306,14 @@ public class MessageBubble : ComponentBase
                     // The tooltip follows the bubble-wide masked flag, not anything on the run
                     // itself.
                     builder.AddAttribute(3, "title", IsMasked ? "Redacted" : "Redacted (showing original)");
-                    EmitBody(builder, 4, block.Text);
+                    if (IsMasked)
+                    {
+                        builder.AddContent(6, new string('█', block.Text.Length));
+                    }
+                    else
+                    {
+                        EmitBody(builder, 4, block.Text);
+                    }
                     builder.CloseElement();
                 }
                 else
