@@ -47,6 +47,7 @@ public class MediaViewerOverlay : ComponentBase, IAsyncDisposable
     private bool _fullscreen;
     private bool _preventKey;
     private bool _autoFocused;
+    private string? _openedId;
     private VideoErrorKind? _videoError;
 
     private const string HevcStoreUrl = "ms-windows-store://pdp/?ProductId=9n4wgh0z6vhq";
@@ -360,8 +361,13 @@ public class MediaViewerOverlay : ComponentBase, IAsyncDisposable
     protected override void OnParametersSet()
     {
         _count = Attachments.Count;
-        var i = IndexOf(OpenAttachmentId);
-        _index = i >= 0 ? i : 0;
+        if (!string.Equals(_openedId, OpenAttachmentId, System.StringComparison.Ordinal))
+        {
+            _openedId = OpenAttachmentId;
+            var i = IndexOf(OpenAttachmentId);
+            _index = i >= 0 ? i : 0;
+            ResetVideoState();
+        }
     }
 
     /// <summary>
