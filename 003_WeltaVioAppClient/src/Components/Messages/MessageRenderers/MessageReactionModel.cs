@@ -78,7 +78,7 @@ internal static class MessageReactionModel
             // Owner share is clamped into 0..count; e.g. count 3 and owner 5 gives 3, so
             // OtherSentCount is 0.
             var ownerSent = ownerCounts.TryGetValue(key, out var owned)
-                ? Math.Clamp(owned, 0, count)
+                ? Math.Clamp(owned, 0, Math.Max(count, 0))
                 : 0;
             pills.Add(new ReactionPill(key, count, ownerSent));
         }
