@@ -128,10 +128,10 @@ public partial class UpdateNotice : ComponentBase, IDisposable
 
         // Presenting again calls StartCountdown, which cancels whatever countdown is running; this
         // guard keeps a repeat offer from resetting it.
-        if (_visible && _pending?.Version == received.Version)
+        if ((_visible || _countdown is not null) && _pending?.Version == received.Version)
         {
-            // An offer for the version the notice is already presenting
-            // changes nothing; re-announcing it would collapse an open
+            // An offer for the version the notice is already presenting or
+            // holding deferred changes nothing; re-announcing it would collapse an open
             // "Remind me later" window back into the full auto-apply
             // countdown. A genuinely different version still refreshes the
             // offer and re-presents the notice below.
