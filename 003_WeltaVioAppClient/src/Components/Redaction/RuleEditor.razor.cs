@@ -46,17 +46,23 @@ public partial class RuleEditor
     private RedactionRuleDto? _pendingDelete;
 
     private string? _loadedViewId;
+    private IReadOnlyList<RedactionMessageBody>? _countedMessages;
 
     private bool CanAdd => !string.IsNullOrWhiteSpace(_pattern);
 
     protected override async Task OnParametersSetAsync()
     {
-        // Reloads only when the view changes, so a new Messages list alone does not recount the
-        // hits.
+        // Reloads when the view changes; a new Messages list alone only recounts the hits.
         if (_loadedViewId != ViewId)
         {
             _loadedViewId = ViewId;
+            _countedMessages = Messages;
             await ReloadAsync();
+        }
+        else if (!ReferenceEquals(_countedMessages, Messages))
+        {
+            _countedMessages = Messages;
+            await RecountAsync();
         }
     }
 
