@@ -142,12 +142,18 @@ internal sealed class CoalescedSettingsWriter : IDisposable
                 // Cancellation still propagates.
                 current = await _settings.GetSettingsAsync(cancellationToken).ConfigureAwait(false);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex)
             {
                 lock (_pendingLock)
                 {
                     _pending = true;
                 }
+
+                if (ex is OperationCanceledException)
+                {
+                    throw;
+                }
+
                 return;
             }
 
