@@ -441,8 +441,6 @@ public static class ApiEndpoints
     public static readonly IReadOnlySet<string> GlobalAutoRedactEndpoints = new HashSet<string>(StringComparer.Ordinal)
     {
         ApiEndpoints.Redaction.ListAutoRedacts,
-        ApiEndpoints.Redaction.UpdateAutoRedact,
-        ApiEndpoints.Redaction.RemoveAutoRedact,
         ApiEndpoints.Redaction.ResetDemoAutoRedacts,
     };
 
