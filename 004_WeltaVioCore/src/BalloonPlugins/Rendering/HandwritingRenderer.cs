@@ -87,7 +87,7 @@ internal sealed class HandwritingRenderer
         // centred filled dot instead.
         if (geometry.AllPointsCoincident)
         {
-            float radius = ScaleDotRadius(decoded.Strokes[0].Points[0].Width, canvasW, canvasH, padding);
+            float radius = ScaleDotRadius(decoded.Strokes.First(s => s.Points.Count > 0).Points[0].Width, canvasW, canvasH, padding);
             paint.Style = SKPaintStyle.Fill;
             canvas.DrawCircle(canvasW / 2f, canvasH / 2f, radius, paint);
             canvas.Flush();
@@ -190,6 +190,6 @@ internal sealed class HandwritingRenderer
 
         float radius = shortAxis * widthToRadiusFraction * clampedNormalised;
         // E.g. raw width 32 on a 126 short axis: 126 * 0.12 * 1.0 = 15.12 px, within 3..63.
-        return Math.Clamp(radius, 3f, shortAxis / 2f);
+        return Math.Min(Math.Max(radius, 3f), shortAxis / 2f);
     }
 }
