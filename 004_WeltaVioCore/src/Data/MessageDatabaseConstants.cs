@@ -327,6 +327,7 @@ public static class MessageDatabaseConstants
         SELECT ContactId, Identifier, DisplayName, IsDeleted, DeletedAt, CreatedAt, UpdatedAt
         FROM Contacts
         WHERE (ContactId = @ContactId OR (Identifier = @Identifier AND IsDeleted = 0))
+        ORDER BY (ContactId = @ContactId) DESC
         LIMIT 1;
     ";
 
