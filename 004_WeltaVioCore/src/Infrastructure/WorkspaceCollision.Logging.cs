@@ -207,9 +207,11 @@ public static class WorkspaceCollision
 			{
 				// Resolve the path each attempt so a transient configuration miss can recover.
 				var path = LogPath;
-				// GetDirectoryName is null for a root path; the override variable is assumed to
-				// name a file inside a directory.
-				Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+				// GetDirectoryName is null for a root path and empty for a bare file name; in
+				// either case there is no directory to create.
+				var directory = Path.GetDirectoryName(path);
+				if (!string.IsNullOrEmpty(directory))
+					Directory.CreateDirectory(directory);
 				using var stream = new FileStream(
 					path,
 					FileMode.Append,
