@@ -224,7 +224,10 @@ namespace WeltaVio.Core.Logging
             }
             catch (Exception ex)
             {
-                LogException(ex, method, args, attr);
+                if (attr != null)
+                {
+                    LogException(ex, method, args, attr);
+                }
                 // throw preserves the original stack; await already unwrapped any
                 // AggregateException.
                 throw;
@@ -248,7 +251,10 @@ namespace WeltaVio.Core.Logging
             }
             catch (Exception ex)
             {
-                LogException(ex, method, args, attr);
+                if (attr != null)
+                {
+                    LogException(ex, method, args, attr);
+                }
                 throw;
             }
         }
@@ -305,9 +311,9 @@ namespace WeltaVio.Core.Logging
             }
 
             // Add result if message contains {result}
-            if (message.Contains("{result}") && result != null)
+            if (message.Contains("{result}"))
             {
-                // A null result is skipped, which shifts any later argument one position earlier.
+                // A null result is still added, so later arguments keep their positions.
                 successArgs.Add(result);
             }
 
