@@ -321,7 +321,7 @@ internal static class BubbleBuilder
 
             var redactedText = content[clampedStart..clampedEnd];
             spans.Add(new StyledSpan(redactedText, bodyFont, IsRedacted: true));
-            lastEnd = clampedEnd;
+            lastEnd = Math.Max(lastEnd, clampedEnd);
         }
 
         // Covers the tail after the last redaction; when no span survives clamping, lastEnd is 0
