@@ -50,12 +50,12 @@ internal static class DateHeaderBuilder
     public static string FormatScheduledLabel(DateTime scheduledSendTime, TimeZoneInfo? timeZone = null)
     {
         var zone = timeZone ?? TimeZoneInfo.Local;
-        // Unspecified kind is treated as UTC; Local values are used unchanged and not converted
+        // Unspecified kind is treated as UTC; Local values are converted from the machine zone
         // into the given zone.
         var instant = scheduledSendTime.Kind switch
         {
             DateTimeKind.Utc => TimeZoneInfo.ConvertTimeFromUtc(scheduledSendTime, zone),
-            DateTimeKind.Local => scheduledSendTime,
+            DateTimeKind.Local => TimeZoneInfo.ConvertTime(scheduledSendTime, zone),
             _ => TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(scheduledSendTime, DateTimeKind.Utc), zone),
         };
 
