@@ -123,12 +123,12 @@ public static class UnicodeCodepointLookup
         while (index < text.Length)
         {
             // ConvertToUtf32 joins a high and low surrogate into one codepoint; a lone surrogate
-            // makes it throw, so this method assumes well-formed UTF-16 input.
-            var codepoint = char.ConvertToUtf32(text, index);
+            // is kept as its own code unit value.
+            var codepoint = char.IsSurrogatePair(text, index) ? char.ConvertToUtf32(text, index) : text[index];
             codepoints.Add(codepoint);
             // A surrogate pair takes two chars, so the index moves by two to reach the next
             // codepoint.
-            index += char.IsHighSurrogate(text[index]) ? 2 : 1;
+            index += char.IsSurrogatePair(text, index) ? 2 : 1;
         }
 
         return codepoints;
