@@ -20,7 +20,7 @@ public static class PhoneNumberFormatter
     /// A leading '+' is required; digits without it never reach the country-code branch.
     /// </summary>
     private static readonly Regex InternationalPattern = new(
-        @"^\+(\d{1,3})(\d+)$",
+        @"^\+(44|49|33|\d{1,3})(\d+)$",
         RegexOptions.Compiled);
 
   /// <summary>
