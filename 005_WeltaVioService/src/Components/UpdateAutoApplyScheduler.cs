@@ -118,6 +118,11 @@ public sealed class UpdateAutoApplyScheduler
         // The delay only starts once the old clock has ended, so the new wait is the full
         // AutoApplyDelay.
         await ApplyAfterDeferralAsync(version, cancellation.Token).ConfigureAwait(false);
+        lock (_armLock)
+        {
+            if (ReferenceEquals(_armedCancellation, cancellation))
+                _armedVersion = null;
+        }
     }
 
     /// <summary>
