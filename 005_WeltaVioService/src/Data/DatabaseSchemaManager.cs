@@ -258,9 +258,9 @@ namespace WeltaVio.Service.Data
             }
             catch (SqliteException)
             {
-                // Any SQLite error in these steps is swallowed and reported as false, which the
-                // caller logs as "already exists" rather than as a failure.
-                return false;
+                // Any SQLite error in these steps is passed on to the caller, which logs it as
+                // a failure and stops.
+                throw;
             }
         }
     }
