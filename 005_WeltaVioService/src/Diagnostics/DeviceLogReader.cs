@@ -200,19 +200,31 @@ namespace WeltaVio.Service.Diagnostics
         private IEnumerable<string> ReadLinesSafely(string file, Box bytesRead)
         {
             // The open is in its own try because C# forbids yield inside a try that has a catch.
-            StreamReader reader;
+            StreamReader reader = null;
+            bool skippedHead = false;
 
             try
             {
                 reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+
+                // A file larger than the remaining budget is read from its tail, so the newest lines are kept.
+                long remaining = _options.DeviceLogMaxBytes - bytesRead.Value;
+                if (reader.BaseStream.Length > remaining)
+                {
+                    reader.BaseStream.Seek(-remaining, SeekOrigin.End);
+                    reader.ReadLine();
+                    skippedHead = true;
+                }
             }
             catch (IOException ex)
             {
+                reader?.Dispose();
                 _logger.LogDebug(ex, "Skipping unreadable device-log file {File}", Path.GetFileName(file));
                 yield break;
             }
             catch (UnauthorizedAccessException ex)
             {
+                reader?.Dispose();
                 _logger.LogDebug(ex, "Skipping inaccessible device-log file {File}", Path.GetFileName(file));
                 yield break;
             }
@@ -237,6 +249,11 @@ namespace WeltaVio.Service.Diagnostics
 
                     if (line == null)
                     {
+                        if (skippedHead)
+                        {
+                            bytesRead.Value = Math.Max(bytesRead.Value, _options.DeviceLogMaxBytes);
+                        }
+
                         yield break;
                     }
 
