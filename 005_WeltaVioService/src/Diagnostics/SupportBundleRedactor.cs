@@ -45,7 +45,7 @@ public sealed class SupportBundleRedactor
     // Word-bounded so a longer identifier containing an IPv4 substring (GUID segment, hex string,
     // "v1.2.3.4"-style version) is not mangled. Exact 4-octet dotted quad.
     private static readonly Regex IPv4 = new(
-        @"(?<![\w.])(?<![Vv]ersion[ :=]{1,2})\d{1,3}(?:\.\d{1,3}){3}(?![\w.+-])",
+        @"(?<![\w.])(?<![Vv]ersion[ :=]{1,2})\d{1,3}(?:\.\d{1,3}){3}(?![\w+-]|\.\w)",
         RegexOptions.Compiled);
 
     // Contains '::' (compressed form) or eight full hex groups.
