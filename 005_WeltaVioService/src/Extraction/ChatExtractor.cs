@@ -217,6 +217,7 @@ public class ChatExtractor : ComponentBase, IChatExtractor
                 // For example, handles 4 and 9 that both map to "c1" give ["c1"], which counts as
                 // one participant and so is not a group.
                 HashSet<string> seenContactIds = new HashSet<string>(StringComparer.Ordinal);
+                int unresolvedHandleCount = 0;
                 foreach (long handleId in participantRowIds)
                 {
                     if (handleContacts.TryGetValue(handleId, out Contact? contact))
@@ -229,6 +230,7 @@ public class ChatExtractor : ComponentBase, IChatExtractor
                     }
                     else
                     {
+                        unresolvedHandleCount++;
                         LogWarning("Failed to resolve handle ROWID {HandleId} to ContactId for chat {ChatRowId}", handleId, chatRowId);
                     }
                 }
@@ -245,7 +247,7 @@ public class ChatExtractor : ComponentBase, IChatExtractor
                 }
 
                 // Determine if group chat based on participant count
-                bool isGroup = IsGroupChat(participantContactIds.Count, style, groupId, chatIdentifier);
+                bool isGroup = IsGroupChat(participantContactIds.Count + unresolvedHandleCount, style, groupId, chatIdentifier);
 
                 // Generate stable ChatId using ChatIdGenerator
                 string chatId;
@@ -358,7 +360,7 @@ public class ChatExtractor : ComponentBase, IChatExtractor
         if (participantCount > 1)
             return true;
 
-        // Only more than one resolved participant makes a group. Zero or one participant is always
+        // Only more than one participant makes a group. Zero or one participant is always
         // treated as one-to-one, whatever style, groupId or chatIdentifier hold.
         return false;
     }
