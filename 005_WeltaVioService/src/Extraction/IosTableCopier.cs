@@ -673,9 +673,9 @@ namespace WeltaVio.Service.Extraction
             var columnDefs = sourceColumns.Select(col =>
                 col.Equals("ROWID", StringComparison.OrdinalIgnoreCase) ? "ROWID INTEGER PRIMARY KEY" : QuoteSqliteIdentifier(col) + " TEXT").ToList();
 
-            // CREATE IF NOT EXISTS keeps an existing ios_ABStore and its column set. ios_ABStore
-            // does not appear in the drop list in DropExistingIosTablesAsync.
-            var createSql = $"CREATE TABLE IF NOT EXISTS ios_{tableName} ({string.Join(", ", columnDefs)});";
+            // An existing ios_ABStore is dropped here so its column set follows the current source.
+            // ios_ABStore does not appear in the drop list in DropExistingIosTablesAsync.
+            var createSql = $"DROP TABLE IF EXISTS ios_{tableName}; CREATE TABLE IF NOT EXISTS ios_{tableName} ({string.Join(", ", columnDefs)});";
 
             using var createCmd = new SqliteCommand(createSql, WeltaVioDb, transaction);
             await createCmd.ExecuteNonQueryAsync(cancellationToken);
