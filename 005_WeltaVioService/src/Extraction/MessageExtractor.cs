@@ -773,7 +773,7 @@ public class MessageExtractor : ComponentBase, IMessageExtractor
 
         // Backstop: reaction text patterns with no associated_message_type. Rare but real;
         // catches imported iOS data from older builds and some system-generated rows.
-        if (!string.IsNullOrWhiteSpace(text) && IsTapbackTextPattern(text))
+        if (associatedMessageType is null && !string.IsNullOrWhiteSpace(text) && IsTapbackTextPattern(text))
             return WeltaVio.Core.Enums.MessageType.Reaction;
 
         // associated_message_type 1000 = typing indicator.
