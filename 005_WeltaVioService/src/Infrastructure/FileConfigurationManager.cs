@@ -177,10 +177,11 @@ public class FileConfigurationManager : ComponentBase, IConfigurationManager, ID
             // in-memory configuration.
             await RefreshExternallyOwnedSectionsAsync(configuration, cancellationToken).ConfigureAwait(false);
 
-            // The cache is assigned only after the write returns. If the write throws, the cache
-            // keeps the previous configuration.
+            // The cache is updated only after the write returns. If the write throws, the cache
+            // keeps the previous configuration. An existing instance is updated in place.
             await WriteExcludingStorageOverrideAsync(configuration, cancellationToken);
-            _currentConfiguration = configuration;
+            if (_currentConfiguration != null) CopyConfigurationInPlace(configuration, _currentConfiguration);
+            else _currentConfiguration = configuration;
             LogInfo("Configuration updated successfully");
         }
         finally
@@ -286,7 +287,7 @@ public class FileConfigurationManager : ComponentBase, IConfigurationManager, ID
             LogException(jsonEx, "Malformed JSON in configuration file, using defaults");
             return CreateDefaultConfiguration();
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!(ex is OperationCanceledException && cancellationToken.IsCancellationRequested))
         {
             LogException(ex, "Error loading configuration, using defaults");
             return CreateDefaultConfiguration();
