@@ -212,7 +212,7 @@ public class WindowsNotificationService : ComponentBase, INotificationService
 			}
 
 			// Hide() hides the notification, but it still appears in History.GetHistory() - use Remove() to clean it up
-			ToastNotificationManager.History.Remove(tag, _aumid);
+			ToastNotificationManager.History.Remove(tag, string.Empty, _aumid);
 		}
 		catch (Exception ex)
 		{
