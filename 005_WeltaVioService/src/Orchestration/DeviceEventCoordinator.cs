@@ -564,7 +564,14 @@ public sealed class DeviceEventCoordinator : ComponentBase, IDeviceEventCoordina
     {
         // Because this is async void, an exception rethrown by HandleDeviceConnectedAsync is not
         // returned to the detector that raised the event.
-        await HandleDeviceConnectedAsync(e);
+        try
+        {
+            await HandleDeviceConnectedAsync(e);
+        }
+        catch (Exception ex)
+        {
+            LogException(ex, "Unhandled error in device connected handler");
+        }
     }
 
     /// <summary>
@@ -572,7 +579,14 @@ public sealed class DeviceEventCoordinator : ComponentBase, IDeviceEventCoordina
     /// </summary>
     private async void OnDeviceDisconnected(object? sender, DeviceEventArgs e)
     {
-        await HandleDeviceDisconnectedAsync(e);
+        try
+        {
+            await HandleDeviceDisconnectedAsync(e);
+        }
+        catch (Exception ex)
+        {
+            LogException(ex, "Unhandled error in device disconnected handler");
+        }
     }
 
     /// <summary>
