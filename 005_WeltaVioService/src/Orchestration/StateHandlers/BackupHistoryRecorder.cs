@@ -136,10 +136,10 @@ public sealed class BackupHistoryRecorder
             return (0L, null);
 
         // The Snapshot copy is tried first, then the backup root.
-        var manifestPath = Path.Combine(backupPath, "Snapshot", "Manifest.db");
+        var manifestPath = Path.Combine(backupPath, device.Udid, "Snapshot", "Manifest.db");
         if (!File.Exists(manifestPath))
         {
-            manifestPath = Path.Combine(backupPath, "Manifest.db");
+            manifestPath = Path.Combine(backupPath, device.Udid, "Manifest.db");
             if (!File.Exists(manifestPath))
             {
                 _log.LogDebug(device, "Manifest.db not found — size/domain data unavailable");
