@@ -46,16 +46,23 @@ public sealed class CancelledStateHandler : StateHandlerBase
             LogInfo(device, "Entering Cancelled state");
 
             // Record the cancelled attempt and commit its state timings.
-            _failedAttemptRecorder.RecordCancelledAttempt(context);
-            // CancellationToken.None here and below lets the flush, the display delay and the
-            // return to Idle finish even after the device's work was cancelled.
-            await _stateTimingsFlusher.FlushAsync(context, CancellationToken.None);
+            try
+            {
+                _failedAttemptRecorder.RecordCancelledAttempt(context);
+                // CancellationToken.None here and below lets the flush, the display delay and the
+                // return to Idle finish even after the device's work was cancelled.
+                await _stateTimingsFlusher.FlushAsync(context, CancellationToken.None);
+            }
+            catch (Exception ex)
+            {
+                LogException(ex, device, "Error recording cancelled attempt");
+            }
 
             // Hold the cancelled result before returning to Idle.
             await _timeProvider.DelayAsync(FailedAttemptHistoryRecorder.CancelledDisplayDelay, CancellationToken.None);
 
-            // If any earlier step throws, this trigger is skipped and the exception is only
-            // logged, so the device stays in Cancelled.
+            // A failure while recording or flushing is only logged, so the device still
+            // returns to Idle.
             await stateManager.FireTriggerAsync(device, DeviceTrigger.TransitionToIdle, CancellationToken.None);
         }
         catch (Exception ex)
