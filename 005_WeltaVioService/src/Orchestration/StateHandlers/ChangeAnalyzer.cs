@@ -192,7 +192,7 @@ public sealed class ChangeAnalyzer
 
         // Pick the most recent matching checkpoint and clean up the rest
         var mostRecentState = loadedCheckpoints.OrderByDescending(cp => cp.CreatedAt).First();
-        foreach (var extraCheckpoint in loadedCheckpoints.Skip(1))
+        foreach (var extraCheckpoint in loadedCheckpoints.Where(cp => !ReferenceEquals(cp, mostRecentState)))
         {
             try
             {
@@ -288,7 +288,10 @@ public sealed class ChangeAnalyzer
             _log.LogInfo(device, "No extraction needed - backup unchanged since last extraction");
             // The notification is sent before the Idle transition and never throws, so its failure
             // cannot keep the device out of Idle.
-            await SendBackupCompleteNotificationAsync(device, cancellationToken);
+            if (context.BackupResult?.Success == true)
+            {
+                await SendBackupCompleteNotificationAsync(device, cancellationToken);
+            }
             await stateManager.FireTriggerAsync(device, DeviceTrigger.TransitionToIdle, cancellationToken);
             return;
         }
