@@ -78,6 +78,7 @@ public sealed class ErrorStateHandler : StateHandlerBase
         }
 
         var device = context.Device;
+        var idleTriggerAttempted = false;
 
         try
         {
@@ -120,13 +121,26 @@ public sealed class ErrorStateHandler : StateHandlerBase
                 FailedAttemptHistoryRecorder.ErrorDisplayDelay,
                 CancellationToken.None);
 
-            // If an earlier step throws, the exception is only logged and this trigger never
-            // fires, leaving the device in Error.
+            // If an earlier step throws, the exception is logged and the catch block fires this
+            // trigger, so the device does not stay in Error.
+            idleTriggerAttempted = true;
             await stateManager.FireTriggerAsync(device, DeviceTrigger.TransitionToIdle, CancellationToken.None);
         }
         catch (Exception ex)
         {
             LogException(ex, device, "Error in Error state handler");
+
+            if (!idleTriggerAttempted)
+            {
+                try
+                {
+                    await stateManager.FireTriggerAsync(device, DeviceTrigger.TransitionToIdle, CancellationToken.None);
+                }
+                catch (Exception triggerEx)
+                {
+                    LogException(triggerEx, device, "Failed to return to Idle from Error state");
+                }
+            }
         }
     }
 
