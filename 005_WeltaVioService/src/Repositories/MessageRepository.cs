@@ -756,6 +756,7 @@ public class MessageRepository : Repository, IMessageRepository
         {
             int classicCount = 0;
             int ios18Count = 0;
+            var classicParents = new HashSet<string>();
 
             // Step 1: Classic reactions (AssociatedMessageType between 2000-2005) — SQL aggregation (no JOIN needed)
             using (var cmd = connection.CreateCommand())
@@ -823,10 +824,12 @@ public class MessageRepository : Repository, IMessageRepository
                 ), '{}')
                 WHERE EXISTS (
                     SELECT 1 FROM ReactionCounts WHERE ReactionCounts.ParentGuid = Messages.IosGuid
-                )";
+                )
+                RETURNING MessageId";
 
                 // The returned count is parent messages touched, not reactions counted.
-                classicCount = await ExecuteNonQueryAsync(cmd, nameof(AggregateReactionsAsync), cancellationToken);
+                classicParents = (await ExecuteReaderAsync(cmd, nameof(AggregateReactionsAsync), reader => reader.GetRequired<string>("MessageId"), cancellationToken)).ToHashSet();
+                classicCount = classicParents.Count;
             }
 
             // Step 2: Emoji reactions — collect in memory, aggregate by parent + emoji type
@@ -917,11 +920,12 @@ public class MessageRepository : Repository, IMessageRepository
             // Update Messages table with iOS 18 JSON summaries — merge with existing classic counts
             foreach (var (messageId, emojiCounts) in emojiReactionsByMessage)
             {
-                // Read existing ReactionSummary (may contain classic tapback counts)
+                // Read existing ReactionSummary only when step 1 just rewrote it with classic tapback counts
                 string? existingSummary = null;
                 string? existingSenderSummary = null;
                 // The read and the write that follow are two separate statements with no
                 // transaction around them.
+                if (classicParents.Contains(messageId))
                 using (var selectCmd = connection.CreateCommand())
                 {
                     selectCmd.CommandTimeout = 120;
@@ -1039,11 +1043,18 @@ public class MessageRepository : Repository, IMessageRepository
             {
                 try
                 {
+                    bool existed;
+                    await using (var existsCommand = new SqliteCommand("SELECT 1 FROM Messages WHERE MessageId = @MessageId", connection, transaction))
+                    {
+                        existsCommand.Parameters.AddWithValue("@MessageId", message.MessageId);
+                        existed = await existsCommand.ExecuteScalarAsync() != null;
+                    }
+
                     // EM-256: Use RETURNING to detect INSERT vs UPDATE and populate FK violation attribution
                     await using var command = new SqliteCommand(InsertMessageSql, connection, transaction);
                     AddMessageParameters(command, message);
 
-                    // RETURNING clause returns (CreatedAt, UpdatedAt) - if DateTimes match, this is an INSERT; if they differ, it's an UPDATE
+                    // RETURNING clause returns (CreatedAt, UpdatedAt) when a row was written; the existence check above tells INSERT from UPDATE
                     await using var reader = await command.ExecuteReaderAsync();
                     // No row comes back when the upsert's WHERE clause finds none of the tracked
                     // columns changed. The existing row is then left as it was, and it is counted
@@ -1053,19 +1064,17 @@ public class MessageRepository : Repository, IMessageRepository
                         var createdAt = reader.GetRequired<string>("CreatedAt");
                         var updatedAt = reader.GetRequired<string>("UpdatedAt");
 
-                        // CreatedAt equals UpdatedAt only on a fresh insert, because the upsert's
-                        // UPDATE branch never rewrites UpdatedAt. An updated row keeps the old
-                        // pair from its first insert, and that pair can also be equal, so this
-                        // split holds only while the caller passes the same value for both on
-                        // insert and a later one on re-extraction.
-                        if (createdAt == updatedAt)
+                        // The upsert's UPDATE branch never rewrites CreatedAt or UpdatedAt, so an
+                        // updated row keeps the old pair from its first insert. The returned pair
+                        // therefore cannot split inserts from updates; the existence check does.
+                        if (!existed)
                         {
-                            // CreatedAt == UpdatedAt means new INSERT
+                            // No row before the upsert means new INSERT
                             insertedCount++;
                         }
                         else
                         {
-                            // UpdatedAt != CreatedAt means existing row was UPDATEd
+                            // A row before the upsert means existing row was UPDATEd
                             updatedCount++;
                         }
                     }
