@@ -260,15 +260,18 @@ internal sealed class LinkPreviewDecoder : IThumbnailDecoder
         try
         {
             // Headers are read first so a non-image response is dropped before its body is read.
-            using var response = await ActiveHttp.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
+            // The client timeout ends once headers arrive, so the body read is bounded by the same limit here.
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            timeout.CancelAfter(TimeSpan.FromSeconds(DownloadTimeoutSeconds));
+            using var response = await ActiveHttp.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, timeout.Token).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode) return null;
 
             var mediaType = response.Content.Headers.ContentType?.MediaType ?? string.Empty;
             if (!mediaType.StartsWith("image/", StringComparison.OrdinalIgnoreCase)) return null;
 
-            return await response.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false);
+            return await response.Content.ReadAsByteArrayAsync(timeout.Token).ConfigureAwait(false);
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch { return null; }
     }
 
@@ -277,7 +280,10 @@ internal sealed class LinkPreviewDecoder : IThumbnailDecoder
         try
         {
             using var req = new HttpRequestMessage(HttpMethod.Get, pageUrl);
-            using var resp = await ActiveHttp.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
+            // As for the image, the client timeout ends at the headers, so the page read gets the same limit.
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            timeout.CancelAfter(TimeSpan.FromSeconds(DownloadTimeoutSeconds));
+            using var resp = await ActiveHttp.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, timeout.Token).ConfigureAwait(false);
             if (!resp.IsSuccessStatusCode) return null;
 
             var mediaType = resp.Content.Headers.ContentType?.MediaType ?? string.Empty;
@@ -285,14 +291,14 @@ internal sealed class LinkPreviewDecoder : IThumbnailDecoder
             // application/xhtml+xml.
             if (!mediaType.Contains("html", StringComparison.OrdinalIgnoreCase)) return null;
 
-            using var stream = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+            using var stream = await resp.Content.ReadAsStreamAsync(timeout.Token).ConfigureAwait(false);
             using var limited = new MemoryStream(MaxHtmlReadBytes);
             var buf = new byte[8192];
             int read;
 
             // The limit is checked before each read, so up to 8191 bytes past 98304 may be kept.
             while (limited.Length < MaxHtmlReadBytes &&
-                   (read = await stream.ReadAsync(buf, ct).ConfigureAwait(false)) > 0)
+                   (read = await stream.ReadAsync(buf, timeout.Token).ConfigureAwait(false)) > 0)
             {
                 limited.Write(buf, 0, read);
             }
@@ -300,9 +306,11 @@ internal sealed class LinkPreviewDecoder : IThumbnailDecoder
             // Decoded as UTF-8 whatever charset the page declares; the regexes need only ASCII
             // markup.
             var html = Encoding.UTF8.GetString(limited.ToArray());
-            return ExtractOgImage(html);
+            var ogImage = ExtractOgImage(html);
+            var baseUri = resp.RequestMessage?.RequestUri ?? new Uri(pageUrl);
+            return ogImage != null && Uri.TryCreate(baseUri, ogImage, out var resolved) ? resolved.AbsoluteUri : ogImage;
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch { return null; }
     }
 
@@ -322,7 +330,7 @@ internal sealed class LinkPreviewDecoder : IThumbnailDecoder
             // image.
             return doc.RootElement.TryGetProperty("thumbnail_url", out var thumb) ? thumb.GetString() : null;
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch { return null; }
     }
 
@@ -330,11 +338,11 @@ internal sealed class LinkPreviewDecoder : IThumbnailDecoder
     {
         var m = OgImageRegex.Match(html);
         if (m.Success)
-            return m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value;
+            return WebUtility.HtmlDecode(m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value);
 
         m = OgImageAltRegex.Match(html);
         if (m.Success)
-            return m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value;
+            return WebUtility.HtmlDecode(m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value);
 
         return null;
     }
