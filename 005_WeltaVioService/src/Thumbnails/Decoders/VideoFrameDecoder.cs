@@ -80,6 +80,7 @@ internal sealed class VideoFrameDecoder : IThumbnailDecoder
                 // The synchronous ffmpeg call runs on a worker thread; the token only stops the
                 // wait, not ffmpeg itself.
                 await Task.Run(() => SnapshotToFile(filePath, tempPath, captureOffset), cts.Token)
+                    .WaitAsync(cts.Token)
                     .ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
@@ -138,7 +139,8 @@ internal sealed class VideoFrameDecoder : IThumbnailDecoder
     {
         try
         {
-            return await Task.Run(() => FFProbe.Analyse(filePath)).ConfigureAwait(false);
+            // Bounded like the snapshot, so a stalled ffprobe gives no probe instead of hanging the decode.
+            return await Task.Run(() => FFProbe.Analyse(filePath)).WaitAsync(TimeSpan.FromSeconds(FFmpegTimeoutSeconds)).ConfigureAwait(false);
         }
         catch
         {
