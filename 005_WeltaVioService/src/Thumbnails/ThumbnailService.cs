@@ -165,10 +165,9 @@ public sealed class ThumbnailService : IThumbnailService
     {
         var cacheKey = BuildCacheKey(request);
 
-        // Concurrent requests for the same udid, key, format and size share one decode. The first
-        // caller's token is the one that governs the shared task, so its cancellation cancels it
-        // for every waiter.
-        var task = _inflight.GetOrAdd(cacheKey, _ => ExecuteGetAsync(request, cacheKey, cancellationToken));
+        // Concurrent requests for the same udid, key, format and size share one decode. The shared
+        // task runs without any caller's token; each caller waits on it with its own token.
+        var task = _inflight.GetOrAdd(cacheKey, _ => ExecuteGetAsync(request, cacheKey, CancellationToken.None));
         // If the factory ran synchronously and already finished, its finally-block removal ran
         // before GetOrAdd stored the task, so the completed task would otherwise stay cached and
         // be returned forever. The pair overload only removes this exact task, never a newer one
@@ -176,7 +175,7 @@ public sealed class ThumbnailService : IThumbnailService
         if (task.IsCompleted)
             _inflight.TryRemove(KeyValuePair.Create(cacheKey, task));
 
-        return task;
+        return task.WaitAsync(cancellationToken);
     }
 
     public async Task PrewarmAsync(PrewarmRequest request, CancellationToken cancellationToken = default)
