@@ -16,9 +16,12 @@ internal sealed class ConversationFooterRenderer
 {
     internal static void RenderHeader(PageDescriptor page, HeaderFooterPlan hf)
     {
-        // Here any Bates stamp counts, unlike the footer, which needs a {BatesNumber} token in a
+        // As in the footer, a Bates stamp counts only when a {BatesNumber} token is in a
         // cell.
-        bool hasBates = hf.BatesStamp is not null;
+        bool hasBates = hf.BatesStamp is not null &&
+            (hf.HeaderRow.Left.Contains("{BatesNumber}", StringComparison.Ordinal) ||
+             hf.HeaderRow.Center.Contains("{BatesNumber}", StringComparison.Ordinal) ||
+             hf.HeaderRow.Right.Contains("{BatesNumber}", StringComparison.Ordinal));
 
         // Only emit the header band when there's something to show. An absent header
         // must not reserve vertical space — otherwise the body would shift down.
