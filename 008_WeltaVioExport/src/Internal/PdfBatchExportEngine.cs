@@ -177,14 +177,18 @@ internal sealed class PdfBatchExportEngine
 
         var total = request.Conversations.Count;
         var results = new List<ExportResult>(total);
+        var usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         for (var i = 0; i < total; i++)
         {
             cancellationToken.ThrowIfCancellationRequested();
             var conv = request.Conversations[i];
-            // Conversations whose names sanitize to the same text get the same output path.
+            // Conversations whose names sanitize to the same text get a numbered suffix so each path is distinct.
             var sanitizedName = SanitizeFileName(conv.Chat.DisplayName);
-            var outputPath = Path.Combine(subfolder, $"{sanitizedName}.pdf");
+            var uniqueName = sanitizedName;
+            for (var n = 2; !usedNames.Add(uniqueName); n++)
+                uniqueName = $"{sanitizedName} ({n})";
+            var outputPath = Path.Combine(subfolder, $"{uniqueName}.pdf");
 
             var singleRequest = BuildSingleRequestForBatchConversation(request, conv, outputPath);
 
