@@ -160,13 +160,14 @@ public sealed class ArchivePackager : IArchivePackager
         List<(string FilePath, string ZipEntryName, string? DerivativeZipEntryName)> mediaFiles =
             MediaFileNamer.ComputeWithDerivatives(attachments);
 
-        // ToDictionary throws on two attachments sharing a path under a case-insensitive
-        // comparison.
+        // Attachments sharing a path under a case-insensitive comparison map to the first of
+        // them.
         Dictionary<string, ExportAttachmentInfo> attByPath = attachments
             .Where(a => !string.IsNullOrEmpty(a.LocalFilePath))
+            .GroupBy(a => a.LocalFilePath!, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(
-                a => a.LocalFilePath!,
-                a => a,
+                g => g.Key,
+                g => g.First(),
                 StringComparer.OrdinalIgnoreCase);
 
         foreach ((string filePath, string entryName, string? _) in mediaFiles)
