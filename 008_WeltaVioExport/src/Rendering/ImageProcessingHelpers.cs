@@ -56,11 +56,15 @@ internal static class ImageProcessingHelpers
                 }
 
                 // The circle is inscribed in the shorter side, so a 400x300 image gives a 300x300
-                // square; Resize(size, size) squashes rather than crops, so non-square sources are
-                // distorted.
+                // square; the longer side is trimmed evenly from both ends.
                 var size = Math.Min(image.Width, image.Height);
                 using var cropped = image.CloneAs<Rgba32>();
-                cropped.Mutate(ctx => ctx.Resize(size, size));
+                cropped.Mutate(ctx => ctx.Resize(new ResizeOptions
+                {
+                    Size = new Size(size, size),
+                    Mode = ResizeMode.Crop,
+                    Position = AnchorPositionMode.Center,
+                }));
 
                 var cx = size / 2f;
                 var radiusSq = (size / 2f) * (size / 2f);
