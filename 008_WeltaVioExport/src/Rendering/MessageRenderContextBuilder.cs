@@ -780,9 +780,9 @@ public static class MessageRenderContextBuilder
             }
         }
 
-        // The preview's Url is the message's trimmed display text, not a stored link.
+        // The preview's Url is the first http(s) link found in the message's trimmed display text.
         // IsUrlOnlyBody relies on this when it compares the two.
-        var bodyForPreview = GetDisplayText(message, decoder).Trim();
+        var bodyForPreview = ExtractPreviewUrl(GetDisplayText(message, decoder).Trim());
 
         return new[]
         {
@@ -795,6 +795,20 @@ public static class MessageRenderContextBuilder
                 ThumbnailStatus: status,
                 Description: message.LinkPreviewDescription)
         };
+    }
+
+    private static string ExtractPreviewUrl(string body)
+    {
+        foreach (var token in body.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries))
+        {
+            if (Uri.TryCreate(token, UriKind.Absolute, out var uri)
+                && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+            {
+                return token;
+            }
+        }
+
+        return string.Empty;
     }
 
     private static IReadOnlyList<ReactionContext> BuildReactions(ExportTemplate template, Message message)
