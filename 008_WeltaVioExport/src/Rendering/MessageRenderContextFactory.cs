@@ -76,7 +76,7 @@ public static class MessageRenderContextFactory
             AvatarBackgroundColorOverride = avatarBackgroundColorOverride,
             AvatarTextColorOverride = avatarTextColorOverride,
             ShowAvatar = showAvatar && (template.ShowProfilePhotos || template.ShowAvatarInitials),
-            ShowReactions = template.IncludeReactions,
+            ShowReactions = showReactions && template.IncludeReactions,
             ShowDateTime = showDateTime,
             BubbleStyle = template.BubbleStyle,
             FontSizeScale = FontSizeScaleMapper.FromPointSize(template.FontSizeBody),
