@@ -93,7 +93,7 @@ public sealed partial class PdfTemplateRenderer
         }
         else if (hasBorder)
         {
-            drawContainer = container.Border(node.Border!.Value.Width).BorderColor(ParseColor(node.Border.Value.Color));
+            drawContainer = (hasBg ? container.Background(ParseColor(node.BackgroundColor)) : container).Border(node.Border!.Value.Width).BorderColor(ParseColor(node.Border.Value.Color));
         }
         else if (hasBg)
         {
