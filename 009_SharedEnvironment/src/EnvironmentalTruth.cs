@@ -165,7 +165,8 @@ public static class EnvironmentalTruth
 
         // The worktree folder's own name becomes the workspace. With .git in C:\src\feature-x, a
         // base path of C:\src\feature-x\bin\Debug resolves to "feature-x".
-        return root is null ? NoWorkspace : Path.GetFileName(root);
+        // A main checkout's .git is a directory; it keeps the default workspace.
+        return root is null || Directory.Exists(Path.Combine(root, ".git")) ? NoWorkspace : Path.GetFileName(root);
     }
 
     /// <summary>The worktree root above a path, or null when none contains it.</summary>
@@ -267,7 +268,7 @@ public static class EnvironmentalTruth
         return suffix.Length == 0 ? ActivationSchemeStem : $"{ActivationSchemeStem}-{suffix}";
     }
 
-    /// <summary>Lower-cases a workspace to a scheme suffix: <c>[a-z0-9_.-]</c> only,
+    /// <summary>Lower-cases a workspace to a scheme suffix: <c>[a-z0-9.-]</c> only,
     /// and it does not begin with a separator or underscore.</summary>
     /// <remarks>
     /// Then bounded to <see cref="ActivationSuffixMaxLength"/> characters.
@@ -282,7 +283,7 @@ public static class EnvironmentalTruth
         {
             // Each input character yields exactly one output character, so "Feature/Login Fix"
             // becomes "feature-login-fix".
-            builder.Append(ch is (>= 'a' and <= 'z') or (>= '0' and <= '9') or '_' or '-' or '.' ? ch : '-');
+            builder.Append(ch is (>= 'a' and <= 'z') or (>= '0' and <= '9') or '-' or '.' ? ch : '-');
         }
 
         // Only leading '.', '_' and '-' are removed and trailing ones stay, so "_tmp-" becomes
