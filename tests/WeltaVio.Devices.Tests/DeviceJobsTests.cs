@@ -1,5 +1,12 @@
+using System.Reflection;
+using System.ServiceProcess;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using WeltaVio.Core.Interfaces;
 using WeltaVio.Core.Interfaces.Devices;
+using WeltaVio.Devices.Contracts.Enums;
+using WeltaVio.Devices.HostInterop;
+using WeltaVio.Devices.HostInterop.Interfaces;
 using WeltaVio.Devices.Contracts.Transport;
 using WeltaVio.Devices.HostInterop.DeviceState;
 using WeltaVio.Devices.HostInterop.DeviceState.Probing;
@@ -51,5 +58,43 @@ public class DeviceJobsTests
         Assert.True(await UsbWifiSyncEnabler.EnableAsync(paired, CancellationToken.None));
         Assert.True((bool)StandIn.Description(paired)["Lockdown"]!["com.apple.mobile.wireless_lockdown"]!["EnableWifiConnections"]!);
         Assert.False(await UsbWifiSyncEnabler.EnableAsync(unpaired, CancellationToken.None));
+    }
+
+    [Fact]
+    public void AppleHealth_IsHealthyWhenTheClassicServiceSaysPausedButUsbmuxdAnswers()
+    {
+        using var monitor = new UsbmuxdHealthMonitor(NullLogger<UsbmuxdHealthMonitor>.Instance,
+            Inert<IStatusBroadcaster>(), Inert<INotificationService>(), Inert<IAppleServiceRepairHelper>(),
+            Inert<IDeviceDetector>(), Inert<IDeviceRegistry>(), new AnsweringMux(), new PausedService(), new NoUsbDevices(),
+            Inert<IAppleDevicesInstallProbe>());
+
+        monitor.TriggerHealthCheckForTesting();
+
+        Assert.Equal(UsbmuxdHealthState.Healthy, monitor.CurrentState);
+    }
+
+    private static T Inert<T>() where T : class => DispatchProxy.Create<T, InertProxy>();
+
+    public class InertProxy : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? method, object?[]? args) =>
+            method!.ReturnType == typeof(Task) ? Task.CompletedTask : null;
+    }
+
+    private sealed class AnsweringMux : IUsbmuxSocketProbe
+    {
+        public Task<(bool Connected, int ListDevicesCount, string FailureReason)> ProbeAsync(CancellationToken cancellationToken = default) =>
+            Task.FromResult((true, 1, ""));
+    }
+
+    private sealed class PausedService : IServiceControllerProvider
+    {
+        public ServiceControllerStatus? GetServiceStatus(string serviceName) => ServiceControllerStatus.Paused;
+    }
+
+    private sealed class NoUsbDevices : IAppleUsbDeviceProbe
+    {
+        public bool AnyAppleUsbDevicePresent() => false;
+        public IReadOnlyList<AppleUsbDeviceInfo> EnumerateAppleUsbDevices() => [];
     }
 }
