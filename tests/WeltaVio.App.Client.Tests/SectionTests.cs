@@ -1,11 +1,13 @@
 using Bunit;
 using Microsoft.Extensions.DependencyInjection;
+using WeltaVio.App.Client.Components;
 using WeltaVio.App.Client.Pages;
 using WeltaVio.App.Client.Services;
 using WeltaVio.App.Client.Services.Redaction;
 using WeltaVio.Core.IPC.Messages.Requests;
 using WeltaVio.Core.Models;
 using WeltaVio.Core.Models.Dtos;
+using WeltaVio.Core.Models.Dtos.Redaction;
 using WeltaVio.Devices.Contracts.IPC.Messages.Requests;
 using WeltaVio.Devices.Contracts.Models.Dtos;
 
@@ -79,6 +81,21 @@ public sealed class SectionTests : BunitContext, IAsyncLifetime
         page.WaitForAssertion(() => Assert.Contains("/api/status", _service.Requests));
         Assert.NotNull(page.Find("[data-testid='section-support']"));
         Assert.Empty(page.FindAll("[data-testid='section-devices']"));
+    }
+
+    [Fact]
+    public void A_masked_redaction_keeps_the_hidden_words_out_of_the_page_until_revealed()
+    {
+        var message = new MessageDto { MessageId = "m-1", DecodedText = "PIN is 4711", MessageDate = DateTime.UtcNow };
+        var bubble = Render<MessageBubble>(p => p
+            .Add(b => b.Message, message)
+            .Add(b => b.Redactions, new EffectiveRedactionSetDto("m-1", false, [new RedactionSpanDto(7, 11, "ManualSpan")])));
+
+        Assert.Contains("PIN is", bubble.Markup);
+        Assert.DoesNotContain("4711", bubble.Markup);
+
+        bubble.Render(p => p.Add(b => b.IsRedactionMasked, false));
+        Assert.Equal("4711", bubble.Find("[data-testid='message-redacted-run']").TextContent);
     }
 
     [Fact]
