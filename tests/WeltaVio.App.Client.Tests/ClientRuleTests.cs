@@ -1,6 +1,8 @@
 using Microsoft.JSInterop;
+using WeltaVio.App.Client.Components.Export;
 using WeltaVio.App.Client.Services;
 using WeltaVio.App.Client.Services.Diagnostics;
+using WeltaVio.App.Client.Services.Export;
 using WeltaVio.App.Client.Services.Redaction;
 using WeltaVio.Core.Models;
 using WeltaVio.Core.Models.Dtos;
@@ -89,6 +91,21 @@ public sealed class ClientRuleTests
         Assert.Equal((true, true), EveryOccurrencePolicy.FlagsFor("Ada"));
         Assert.Equal((false, false), EveryOccurrencePolicy.FlagsFor("+1 555"));
         Assert.Equal((true, false), EveryOccurrencePolicy.FlagsFor("555-0100"));
+    }
+
+    [Fact]
+    public async Task A_preview_page_whose_fetch_times_out_shows_as_failed_instead_of_loading_forever()
+    {
+        // A transport timeout surfaces as a cancellation that the loader itself did not ask for.
+        var client = new FakeExportClient { PreviewPageGate = Task.FromCanceled(new CancellationToken(true)) };
+        var progress = 0;
+        var slot = new PreviewPageSlot(1);
+        using var loader = new PreviewPageLoader(client, () => { progress++; return Task.CompletedTask; });
+
+        await loader.StartAsync("preview-1", [slot]);
+
+        Assert.Equal(PreviewPageState.Failed, slot.State);
+        Assert.Equal(1, progress);
     }
 
     [Fact]
