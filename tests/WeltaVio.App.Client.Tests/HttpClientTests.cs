@@ -1,7 +1,9 @@
 using System.Net;
 using System.Text.Json;
 using WeltaVio.App.Client.Services;
+using WeltaVio.App.Client.Services.Redaction;
 using WeltaVio.Core.IPC.Messages.Requests;
+using WeltaVio.Core.IPC.Messages.Requests.Redaction;
 using WeltaVio.Devices.Contracts.IPC.Messages.Requests;
 using WeltaVio.Devices.Contracts.IPC.Messages.Responses;
 using WeltaVio.Devices.Contracts.Transport;
@@ -127,5 +129,30 @@ public sealed class HttpClientTests
         // An ordinary settings save never touches the root.
         Assert.True((await client.UpdateSettingsAsync((await client.GetSettingsAsync())!)).Success);
         Assert.Null(sent.StorageRoot);
+    }
+
+    [Fact]
+    public async Task Auto_redact_add_and_remove_name_the_active_device_the_service_requires()
+    {
+        // As the service: both routes run under its device filter, which refuses a call naming no device.
+        var accepted = new List<string>();
+        HttpResponseMessage ForDevice(HttpRequestMessage request, object body)
+        {
+            if (!request.Headers.TryGetValues("X-Device-Udid", out var udid) || udid.Single() != "U1")
+                return ServiceStub.Json(new { error = "Device UDID is required (set X-Device-Udid header)" }, HttpStatusCode.BadRequest);
+            accepted.Add(request.RequestUri!.AbsolutePath);
+            return ServiceStub.Json(body);
+        }
+        var stub = new ServiceStub()
+            .Answer("/api/redaction/auto-redacts/add", request => ForDevice(request, new AutoRedactStringResponse { Success = true, AutoRedact = new("S1", "Drawing", true, true, DateTime.UtcNow) }))
+            .Answer("/api/redaction/auto-redacts/remove", request => ForDevice(request, new EmptyRedactionResponse { Success = true }));
+        var (http, tokens) = Connect(stub);
+        var active = new ActiveDeviceProvider();
+        active.SetActiveDevice("U1");
+        var client = new HttpRedactionClient(new RedactionRpcTransport(http, tokens, active));
+
+        Assert.Equal("S1", (await client.AddAutoRedactAsync("Drawing", wholeWord: true, caseInsensitive: true))?.StringId);
+        await client.RemoveAutoRedactAsync("S1");
+        Assert.Equal(["/api/redaction/auto-redacts/add", "/api/redaction/auto-redacts/remove"], accepted);
     }
 }
