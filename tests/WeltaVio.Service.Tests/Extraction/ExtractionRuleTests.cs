@@ -45,12 +45,15 @@ public sealed class ExtractionRuleTests(ServiceHostFactory host)
             (InsertMessage, [12, "T2", "\u0001", 1, Later + 1, Typedstream.AttributedString("Body behind a marker")]),
             (InsertMessage, [13, "T3", null, 2, Later + 2, keyedArchive]),
             (InsertMessage, [14, "T4", null, 2, Later + 3, truncated]),
-            ("INSERT INTO chat_message_join VALUES (11, 1), (12, 1), (13, 3), (14, 3)", []));
+            ("INSERT INTO message (ROWID, guid, text, handle_id, service, date, is_from_me, associated_message_type) VALUES ($a, $b, $c, $d, 'iMessage', $e, 0, 0)",
+                [15, "T5", "Loved the film last night", 1, Later + 4]),
+            ("INSERT INTO chat_message_join VALUES (11, 1), (12, 1), (13, 3), (14, 3), (15, 1)", []));
 
         Assert.Equal("Text column wins", Scalar(udid, "SELECT Content FROM Messages WHERE IosGuid = 'T1'"));
         Assert.Equal("Body behind a marker", Scalar(udid, "SELECT Content FROM Messages WHERE IosGuid = 'T2'"));
         Assert.Equal("Keyed archive body", Scalar(udid, "SELECT Content FROM Messages WHERE IosGuid = 'T3'"));
         Assert.Null(Scalar(udid, "SELECT Content FROM Messages WHERE IosGuid = 'T4'"));
+        Assert.Equal(0L, Scalar(udid, "SELECT MessageType FROM Messages WHERE IosGuid = 'T5'")); // Normal: tapback-like text, associated type 0
 
         // Only the undecodable body leaves an integrity row, and its chat fails the audit; the detail routes lead to it.
         var group = (string)Scalar(udid, "SELECT ChatId FROM Messages WHERE IosGuid = 'T4'")!;
