@@ -121,7 +121,7 @@ public sealed class SessionRuleTests(ServiceHostFactory host) : IDisposable
         var redactor = new SupportBundleRedactor([udid], ["Ann's iPhone"], [@"HOST\jdoe"], ["Ann", "Ann Lee"]);
         var line = redactor.Redact(
             $"/backups/{udid}/Manifest.db from Ann's iPhone; Ann Lee and Ann wrote, not Annette; jdoe at C:\\Users\\jdoe\\x " +
-            "mail ann@example.com phone +14155550123 peer 192.168.1.20 local 127.0.0.1 other 00008030-001A2B3C4D5E6F70");
+            "mail ann@example.com phone +14155550123 peer 192.168.1.20 local 127.0.0.1 other 00008030-001A2B3C4D5E6F70 via 10.0.0.1.");
 
         Assert.DoesNotContain(udid, line);
         Assert.DoesNotContain("00008030-001A2B3C4D5E6F70", line);
@@ -130,6 +130,7 @@ public sealed class SessionRuleTests(ServiceHostFactory host) : IDisposable
         Assert.Contains("[contact] and [contact] wrote, not Annette", line);
         Assert.Contains("[user] at %USERPROFILE%", line);
         Assert.Contains("mail [email] phone [phone] peer [ip] local 127.0.0.1", line);
+        Assert.EndsWith("via [ip].", line);
         Assert.Equal(2, redactor.Counts[SupportBundleRedaction.ContactName]);
         Assert.Equal(redactor.Redact(udid), redactor.Redact(udid.ToLowerInvariant())); // one token per device
 
