@@ -121,7 +121,14 @@ public sealed class ExtractionRuleTests(ServiceHostFactory host)
     [Fact]
     public async Task SecondExtraction_KeepsEveryRowOnce_ReachesTheHub_AndMarksAMessageGoneFromTheBackupDeleted()
     {
-        var (client, udid, folder) = await ExtractNewDeviceAsync("00008110-0000000000000C04");
+        (string, object?[])[] genmoji =
+        [
+            ("INSERT INTO message (ROWID, guid, text, handle_id, service, date, is_from_me, associated_message_type, associated_message_guid) VALUES (11, 'G1', 'Reacted with a Genmoji', 1, 'iMessage', $a, 0, 2007, 'p:0/M1')", [Later]),
+            ("INSERT INTO chat_message_join VALUES (11, 1)", []),
+        ];
+        var (client, udid, folder) = await ExtractNewDeviceAsync("00008110-0000000000000C04", genmoji);
+        const string emojiSummary = "SELECT ReactionSummary FROM Messages WHERE IosGuid = 'M1'";
+        var emojiBefore = Assert.IsType<string>(Scalar(udid, emojiSummary));
         const string counts = "SELECT (SELECT COUNT(*) FROM Chats) || '/' || (SELECT COUNT(*) FROM Contacts) || '/' || (SELECT COUNT(*) FROM Chat_Contact) || '/' || (SELECT COUNT(*) FROM Messages)";
         var before = Scalar(udid, counts);
         var firstStart = (await PostAsync(client, "/api/extraction-report", new { })).GetProperty("report").GetProperty("startedAt").GetDateTime();
@@ -131,6 +138,7 @@ public sealed class ExtractionRuleTests(ServiceHostFactory host)
         await ExtractedServiceFixture.ExtractAsync(host, client, udid);
 
         Assert.Equal(before, Scalar(udid, counts));
+        Assert.Equal(emojiBefore, Scalar(udid, emojiSummary));
         Assert.True((await PostAsync(client, "/api/extraction-report", new { })).GetProperty("report").GetProperty("startedAt").GetDateTime() > firstStart);
         await hub.WaitAsync("StateChange", e => Has(e, "newState", "Idle"));
         var mine = hub.Received.Where(e => Has(e.Event, "deviceUdid", udid)).ToList();
@@ -138,7 +146,7 @@ public sealed class ExtractionRuleTests(ServiceHostFactory host)
         Assert.Contains(mine, e => e.Name == "StateChange" && Has(e.Event, "oldState", "Idle"));
         Assert.Contains(mine, e => e.Name == "StateChange" && Has(e.Event, "newState", "Idle"));
 
-        var sms = BackupFixture.Files([("DELETE FROM message WHERE guid = 'M8'", [])]).First();
+        var sms = BackupFixture.Files([.. genmoji, ("DELETE FROM message WHERE guid = 'M8'", [])]).First();
         await File.WriteAllBytesAsync(Path.Combine(folder, sms.FileId[..2], sms.FileId), sms.Content);
         await ExtractedServiceFixture.ExtractAsync(host, client, udid);
 
