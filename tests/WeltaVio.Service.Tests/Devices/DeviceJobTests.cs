@@ -210,7 +210,7 @@ public sealed class DeviceJobTests(ServiceHostFactory host) : IAsyncLifetime
         var entry = (await HistoryAsync(udid)).Single();
         Assert.True(entry.GetProperty("success").GetBoolean());
         Assert.Equal(BackupFixture.Files().Count, entry.GetProperty("filesBackedUp").GetInt32());
-        Assert.True(entry.GetProperty("backupSizeBytes").GetInt64() > 0);
+        Assert.Equal(BackupFixture.Files().Sum(f => (long)f.Content.Length), entry.GetProperty("backupSizeBytes").GetInt64());
 
         var (_, timings) = await PostAsync("/api/devices/extraction-timings", new { Udid = udid });
         var t = timings.GetProperty("timings");
