@@ -97,6 +97,24 @@ public class ExportEngineTests
     }
 
     [Fact]
+    public async Task Bundle_export_packages_an_image_that_two_messages_share()
+    {
+        var dir = TempDir();
+        var request = Conversation(dir, LegalTemplate(), packageInArchive: true);
+        var image = request.Attachments[0];
+        var shared = new ExportRequest
+        {
+            Template = request.Template, Chat = request.Chat, Messages = request.Messages, ContactsById = request.ContactsById,
+            OutputPath = request.OutputPath, PackageInArchive = true,
+            Attachments = [image, new ExportAttachmentInfo { AttachmentId = "a3", MessageId = "m2", FileName = image.FileName,
+                MimeType = image.MimeType, FileSize = image.FileSize, LocalFilePath = image.LocalFilePath }],
+        };
+
+        using var zip = ZipFile.OpenRead((await Engine().ExportAsync(shared)).OutputPath);
+        Assert.Contains(zip.Entries, e => e.FullName == "media/001_IMG_0001.png");
+    }
+
+    [Fact]
     public async Task Batch_export_writes_one_combined_pdf_or_one_pdf_per_conversation()
     {
         var dir = TempDir();
