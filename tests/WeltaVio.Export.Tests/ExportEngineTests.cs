@@ -145,6 +145,25 @@ public class ExportEngineTests
     }
 
     [Fact]
+    public async Task Separate_batch_keeps_both_conversations_that_share_a_name()
+    {
+        SingleConversationExport Conv(string id, string text) => new()
+        {
+            Chat = new Chat { ChatId = id, DisplayName = "Bob" }, Messages = [Msg(id + "-1", 1, text, id)],
+            Attachments = [], ContactsById = new Dictionary<string, ExportContactInfo>(),
+        };
+
+        var results = await Engine().ExportBatchAsync(new BatchExportRequest
+        {
+            Template = new ExportTemplate(), Conversations = [Conv("b1", "First Bob"), Conv("b2", "Second Bob")],
+            OutputFolder = TempDir(), OutputMode = BatchOutputMode.SeparatePdfs,
+        });
+
+        Assert.Contains("First Bob", PageTexts(results[0].OutputPath)[0]);
+        Assert.Contains("Second Bob", PageTexts(results[1].OutputPath)[0]);
+    }
+
+    [Fact]
     public async Task Preview_stamps_every_page_unless_the_request_suppresses_it()
     {
         var dir = TempDir();
