@@ -164,6 +164,24 @@ public class ExportEngineTests
     }
 
     [Fact]
+    public async Task A_message_with_a_link_preview_keeps_its_text()
+    {
+        var dir = TempDir();
+        // A3 landscape leaves the bubble wide enough for the 220pt preview card.
+        var request = new ExportRequest
+        {
+            Template = new ExportTemplate { IncludeLinkPreviews = true, PageSize = PageSize.A3, Orientation = Orientation.Landscape },
+            Chat = new Chat { ChatId = "chat-1", DisplayName = "Alice" },
+            Messages = [new Message { MessageId = "m1", ChatId = "chat-1", Content = "Dinner spot https://example.com/menu",
+                MessageDate = new DateTime(2024, 3, 1), LinkPreviewTitle = "Menu", LinkPreviewSiteName = "Example" }],
+            Attachments = [], ContactsById = new Dictionary<string, ExportContactInfo>(), OutputPath = Path.Combine(dir, "Alice.pdf"),
+        };
+
+        var result = await Engine().ExportAsync(request);
+        Assert.Contains("Dinner spot", PageTexts(result.OutputPath)[0]);
+    }
+
+    [Fact]
     public async Task Preview_stamps_every_page_unless_the_request_suppresses_it()
     {
         var dir = TempDir();
