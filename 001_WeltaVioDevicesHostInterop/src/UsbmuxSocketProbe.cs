@@ -3,7 +3,7 @@ using WeltaVio.Devices.HostInterop.Interfaces;
 
 namespace WeltaVio.Devices.HostInterop;
 
-/// <summary>Probes the usbmuxd daemon by enumerating its attached devices over the socket it serves (#1979).</summary>
+/// <summary>Probes the usbmuxd daemon by enumerating its attached devices over the socket it serves.</summary>
 public class UsbmuxSocketProbe : IUsbmuxSocketProbe
 {
     /// <inheritdoc />

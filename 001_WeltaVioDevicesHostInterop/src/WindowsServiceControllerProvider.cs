@@ -3,7 +3,7 @@ using WeltaVio.Devices.HostInterop.Interfaces;
 
 namespace WeltaVio.Devices.HostInterop;
 
-/// <summary>Reports Windows service statuses with <see cref="ServiceController"/> (#1986).</summary>
+/// <summary>Reports Windows service statuses with <see cref="ServiceController"/>.</summary>
 public class WindowsServiceControllerProvider : IServiceControllerProvider
 {
     /// <inheritdoc />

@@ -10,7 +10,7 @@ namespace WeltaVio.Devices.HostInterop.DeviceState;
 
 /// <summary>
 /// Runs ONE classic device backup through a specific transport and records WHERE it stopped — the
-/// building block of the spec-172 transport experiment.
+/// building block of the transport experiment.
 /// </summary>
 /// <remarks>
 /// <para>
@@ -37,8 +37,8 @@ internal sealed class BackupProbe : IBackupProbe
     private readonly Func<string, BackupProbeTransport, Task<IBackupProbeConnection>> _open;
 
     /// <summary>
-    /// Retries past an intermittent <c>empty-reply FIN</c> — see <see cref="BackupProbeOutcome.VersionExchangeFin"/>
-    /// and TASK-2096. Bounded so a genuinely final condition is reported rather than hammered.
+    /// Retries past an intermittent <c>empty-reply FIN</c> — see <see cref="BackupProbeOutcome.VersionExchangeFin"/>.
+    /// Bounded so a genuinely final condition is reported rather than hammered.
     /// </summary>
     private const int EmptyReplyFinRetryCount = 4;
 
@@ -105,7 +105,7 @@ internal sealed class BackupProbe : IBackupProbe
         // backoff delays.
         var result = await RunSingleAttemptAsync(udid, transport, sw, cancellationToken).ConfigureAwait(false);
 
-        // Intermittent `empty-reply FIN` retry, per TASK-2096: only a FIN at version-exchange is
+        // Intermittent `empty-reply FIN` retry: only a FIN at version-exchange is
         // retried; any other failure is reported as it is.
         for (var retry = 1;
              retry <= EmptyReplyFinRetryCount
@@ -208,7 +208,7 @@ internal sealed class BackupProbe : IBackupProbe
         }
         catch (DeviceLinkException dlex) when (IsEmptyReplyFin(dlex))
         {
-            // empty-reply FIN at version-exchange (TASK-2096) -- see RunBackupToThresholdAsync for the retry.
+            // empty-reply FIN at version-exchange -- see RunBackupToThresholdAsync for the retry.
             _log.LogWarning("backup-probe: {Udid} version-exchange FIN over {Transport} -- {Message}",
                 udid, transport, dlex.Message);
             // VersionExchangeFin is the only outcome the caller's retry loop acts on.

@@ -3,7 +3,7 @@ using WeltaVio.Devices.Contracts.Transport;
 namespace WeltaVio.Devices.HostInterop.DeviceState;
 
 /// <summary>
-/// The backup-readiness policy (spec-172 fix 4, branch 2). Pure evaluation plus the small
+/// The backup-readiness policy. Pure evaluation plus the small
 /// per-device since-timer, mirroring <see cref="TrustStateEvaluator"/>'s shape.
 /// </summary>
 /// <remarks>

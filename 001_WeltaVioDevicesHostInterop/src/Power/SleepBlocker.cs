@@ -6,7 +6,7 @@ using WeltaVio.Core.Interfaces.Devices;
 namespace WeltaVio.Devices.HostInterop.Power;
 
 /// <summary>
-/// Windows <see cref="ISleepBlocker"/> built on <c>SetThreadExecutionState</c> (#2042).
+/// Windows <see cref="ISleepBlocker"/> built on <c>SetThreadExecutionState</c>.
 /// The flag is per-THREAD — this owns one dedicated
 /// background thread per live lease, so the state is set and cleared on the thread that holds it.
 /// </summary>
