@@ -323,18 +323,18 @@ internal static class TypedstreamStringReader
         // UTF-16 detection: a null first byte signals UTF-16 BE. The even-byte-zero
         // verification guards against payloads that happen to start with 0x00
         // but are not UTF-16.
-        var string_ = data[stringStart] == 0x00 && actualRawCount >= 2
+        var text = data[stringStart] == 0x00 && actualRawCount >= 2
                        && AllEvenBytesZero(data.AsSpan(stringStart, Math.Min(actualRawCount, charCount * 2)))
             ? Encoding.BigEndianUnicode.GetString(data, stringStart, actualRawCount)
             : Encoding.UTF8.GetString(data, stringStart, actualRawCount);
 
         // Whitespace-only payloads are refused, but successful text is returned untrimmed.
-        if (string_.Trim().Length <= 0)
+        if (text.Trim().Length <= 0)
         {
             return ReadResult.Failure("typedstream: trim collapsed to empty");
         }
 
-        return ReadResult.Success(string_);
+        return ReadResult.Success(text);
     }
 
     /// <summary>
