@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging;
 namespace WeltaVio.Decoders.Heuristic;
 
 /// <summary>
-/// v1 heuristic decoder for legacy <c>message.attributedBody</c> BLOBs (Issue #11).
+/// v1 heuristic decoder for legacy <c>message.attributedBody</c> BLOBs.
 /// </summary>
 /// <remarks>
 /// <para>
@@ -19,7 +19,7 @@ namespace WeltaVio.Decoders.Heuristic;
 /// Payload-structure failures that <see cref="Decode"/> can reason about do not
 /// throw: they return null text with e.g.
 /// <c>"typedstream: NSString marker not found"</c>. Those strings feed Doctor
-/// classification in #21 — changing them will silently change which #20 outcome
+/// classification — changing them will silently change which outcome
 /// chip is computed. An unexpected exception is caught by the format decoder,
 /// logged, and returned as null text with a <c>"... decode failed (ExceptionType)"</c>
 /// reason.
@@ -27,7 +27,7 @@ namespace WeltaVio.Decoders.Heuristic;
 /// </remarks>
 public sealed class HeuristicAttributedBodyDecoder : IAttributedBodyDecoder
 {
-    /// <summary>Default decoder version stamp (see spec #11 / Milestone 2).</summary>
+    /// <summary>Default decoder version stamp.</summary>
     public const string VersionStamp = "v1";
 
     /// <summary>
