@@ -3,9 +3,9 @@ using WeltaVio.Devices.Contracts.Inspection;
 namespace WeltaVio.Devices.Contracts.Diagnostics;
 
 /// <summary>
-/// The complete, final result of one user-invoked pairing test's identity phase (620.110 — the
+/// The complete, final result of one user-invoked pairing test's identity phase (the
 /// test's module-level record): what a fresh <see cref="IDeviceInspector.ReadAsync"/> reported,
-/// pre-rendered to display strings so the UI computes no rendering (ADR-0021 §7) and an untrusted
+/// pre-rendered to display strings so the UI computes no rendering and an untrusted
 /// client can consume this contract without referencing this library's own <see
 /// cref="DeviceConnectionSnapshot"/>.
 /// </summary>
@@ -16,7 +16,7 @@ public sealed record DeviceIdentityReport(
     string PairRecordValidated,
     string? Error = null)
 {
-    /// <summary>Whether the identity read itself succeeded (ADR-0005: a diagnostic reach failure,
+    /// <summary>Whether the identity read itself succeeded (a diagnostic reach failure,
     /// never downgraded to a usable snapshot).</summary>
     public bool Reached => Error is null;
 }

@@ -1,9 +1,9 @@
 namespace WeltaVio.Devices.Contracts.Diagnostics;
 
 /// <summary>
-/// One entry from this service's own per-device capture ring (GH-300) — the service-owned
+/// One entry from this service's own per-device capture ring — the service-owned
 /// replacement for the deleted document log's `device-{udid}.log` files (no Application event
-/// log reader worked on this machine, GH-213c field finding).
+/// log reader worked on this machine).
 /// </summary>
 public sealed class DeviceLogEntry
 {

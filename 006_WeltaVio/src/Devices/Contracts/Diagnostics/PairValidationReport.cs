@@ -1,8 +1,8 @@
 namespace WeltaVio.Devices.Contracts.Diagnostics;
 
 /// <summary>
-/// The result of one user-invoked pairing test (620.110) — a module-level record per ADR-0023
-/// §9: the identity reading plus which existing mechanism was actually exercised and how it
+/// The result of one user-invoked pairing test — a module-level record:
+/// the identity reading plus which existing mechanism was actually exercised and how it
 /// fared, per the accepted framing, that a "test" means exercising the service's actual
 /// per-connection machinery.
 /// <para>

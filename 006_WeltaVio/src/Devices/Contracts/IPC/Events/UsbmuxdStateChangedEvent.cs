@@ -5,9 +5,9 @@ namespace WeltaVio.Devices.Contracts.IPC.Events;
 
 /// <summary>
 /// Broadcast when this machine's usbmuxd availability -- as observed by the service's own
-/// monitor (ADR-0020 §4 / plugin-architecture-v4.md §9) -- changes state. This is the UI's own
+/// monitor -- changes state. This is the UI's own
 /// readiness source per the consolidated locked--repair design: the UI no longer probes on
-/// interval (GH-203), it subscribes to this single push instead. <see
+/// interval, it subscribes to this single push instead. <see
 /// cref="StuckDevices"/> is deliberately a raw list rather than counts: the design says a
 /// no-identification verdict waits out one confirming observation (two consensus failures)
 /// before committing to ANY restart, but only ever restarts non-Apple stacks (iTunes/WMF,

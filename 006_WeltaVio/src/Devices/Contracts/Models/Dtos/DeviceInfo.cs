@@ -101,7 +101,7 @@ public class DeviceInfo
     /// </summary>
     public int LastBackupFilesTransferred { get; set; }
 
-    #region Storage footprint (FR-18 / ADR-0025)
+    #region Storage footprint
 
     /// <summary>Backup directory bytes before the latest extraction pass — the high-water baseline.</summary>
     public long RestingFootprintBytes { get; set; }
@@ -123,7 +123,7 @@ public class DeviceInfo
     /// <summary>
     /// Whether this device's latest extraction (per the device's saved preferences) ran with the
     /// "reduce storage" switch on. False until a first extraction has run. The No-Previews Export
-    /// switch that ADR-0025 couples to it is deferred.
+    /// switch coupled to it is deferred.
     /// </summary>
     public bool WasStorageOptimized { get; set; }
 
@@ -162,13 +162,13 @@ public class DeviceInfo
     /// <summary>
     /// Per-(domain segment) breakdown of total on-disk vs backup-manifest bytes treated as local vs
     /// bytes stubbed, so the dialog and "Perform on next extraction" checkbox labels can attribute
-    /// the figure(s) to exactly where (GH-196).
+    /// the figure(s) to exactly where.
     /// </summary>
     public Dictionary<string, DomainSavings> DomainBreakdown { get; set; }
 
     /// <summary>
     /// Whether a completed backup exists on disk for this device — the extraction-eligibility
-    /// signal (ADR-0034): extraction reads the completed backup, not the live device. Distinct from
+    /// signal: extraction reads the completed backup, not the live device. Distinct from
     /// <c>LastBackupDate</c>, which records when a backup last ran but says nothing about its outcome.
     /// </summary>
     public bool BackupExists { get; set; }

@@ -5,7 +5,7 @@ using System.ComponentModel.DataAnnotations;
 namespace WeltaVio.Devices.Contracts.IPC.Messages.Requests;
 
 /// <summary>
-/// UI-to-service request to resolve a stranded backup (ADR-0033, ADR-0034). The response is sent only after
+/// UI-to-service request to resolve a stranded backup. The response is sent only after
 /// every lifecycle client has settled to idle, the connection has returned to its pre-backup state, and the
 /// abandoned backup directory is removed.
 /// </summary>

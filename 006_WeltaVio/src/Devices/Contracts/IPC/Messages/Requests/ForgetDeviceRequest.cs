@@ -5,8 +5,8 @@ using System.ComponentModel.DataAnnotations;
 namespace WeltaVio.Devices.Contracts.IPC.Messages.Requests;
 
 /// <summary>
-/// UI-to-service request to drop the service's own in-memory knowledge of a device (ADR-0021 §2
-/// Flow 3 — "Forget device (UI-managed)"). Does not remove host pair records or attempt
+/// UI-to-service request to drop the service's own in-memory knowledge of a device
+/// ("Forget device (UI-managed)"). Does not remove host pair records or attempt
 /// re-pairing — the host file lives under a machine boundary the service lives on beside the
 /// library, and an untrusted client must not remove them on behalf of the user. Setting
 /// <see cref="AlsoUntrust"/> additionally asks this (service) process to drop this machine's

@@ -5,10 +5,9 @@ using System.ComponentModel.DataAnnotations;
 namespace WeltaVio.Devices.Contracts.IPC.Messages.Requests;
 
 /// <summary>
-/// Harvests this service's own per-device capture ring (GH-300) for a diagnostics report — no
+/// Harvests this service's own per-device capture ring for a diagnostics report — no
 /// Application event log reader exists in this codebase, so this must be the surviving consumer
-/// (harvest consolidated into the service:
-/// docs/issues/drafts/213c-harvest-device-log-from-service.md). <see cref="Udid"/> defaults from
+/// (harvest consolidated into the service). <see cref="Udid"/> defaults from
 /// the connected device in the main-window caller and fixed in the picker window, exactly like
 /// <see cref="GetDiagnosticsHarvestRequest"/>.
 /// </summary>

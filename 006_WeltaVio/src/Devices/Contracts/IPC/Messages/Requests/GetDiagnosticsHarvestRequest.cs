@@ -5,8 +5,8 @@ using System.ComponentModel.DataAnnotations;
 namespace WeltaVio.Devices.Contracts.IPC.Messages.Requests;
 
 /// <summary>
-/// Optional-supplement diagnostics harvest (ADR-0035, GH-213c). <see cref="Udid"/> defaults to
-/// the currently-connected device per the picker's own pre-decided guideline (207 Resolution)
+/// Optional-supplement diagnostics harvest. <see cref="Udid"/> defaults to
+/// the currently-connected device per the picker's own pre-decided guideline
 /// — the main-window caller supplies it from its own already-tracking device list; the startup
 /// picker window has no connected-device notion of its own and leaves it unset. See
 /// <see cref="GetDiagnosticsHarvestResponse"/> for what is returned.

@@ -5,11 +5,11 @@ using System.ComponentModel.DataAnnotations;
 namespace WeltaVio.Devices.Contracts.IPC.Messages.Requests;
 
 /// <summary>
-/// UI-to-service request to trust a presently-connected device (ADR-0019 §9 / ADR-0017 §2
-/// Trust Compound First Step). The service must be running elevated (ADR-0030); the response
+/// UI-to-service request to trust a presently-connected device. The
+/// service must be running elevated; the response
 /// carries a <see cref="WeltaVio.Devices.Contracts.Transport.TrustOutcome"/> that is never
 /// collapsed into a softer status. Raw usbmuxd library state is deliberately NOT part of this
-/// contract — the UI maps its own job state to the user-visible states per ADR-0021.
+/// contract — the UI maps its own job state to the user-visible states.
 /// </summary>
 [MessageContract]
 public class TrustDeviceRequest : RequestBase

@@ -5,8 +5,8 @@ using System.ComponentModel.DataAnnotations;
 namespace WeltaVio.Devices.Contracts.IPC.Messages.Requests;
 
 /// <summary>
-/// UI-to-service request to remove this machine/user's pair record for a device (ADR-0019 §9 /
-/// ADR-0021 §2 Flow 3) — the compound lockdownd+service forget; local removal first, then a
+/// UI-to-service request to remove this machine/user's pair record for a device
+/// — the compound lockdownd+service forget; local removal first, then a
 /// best-effort lockdownd <c>Unpair</c> undo if the device is still reachable. A failed local
 /// removal is refused and the lockdownd counterpart is not invoked. "Should locate before
 /// removal," never "should refuse" for an undetermined location: no-file (nothing to remove) and

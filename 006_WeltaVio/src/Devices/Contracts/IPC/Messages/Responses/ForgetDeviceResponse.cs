@@ -6,7 +6,7 @@ namespace WeltaVio.Devices.Contracts.IPC.Messages.Responses;
 
 /// <summary>
 /// Result of a <see cref="Requests.ForgetDeviceRequest"/> — confirms the service's own
-/// in-memory entries for the device were dropped (ADR-0021 §2 Flow 3). An attached-but-locked
+/// in-memory entries for the device were dropped. An attached-but-locked
 /// device is carried as a live presence entry rather than silently dropped; <see
 /// cref="Message"/> then says so, telling the user how to forget it for good.
 /// </summary>

@@ -6,9 +6,9 @@ namespace WeltaVio.Devices.Contracts.IPC.Messages.Responses;
 
 /// <summary>
 /// Answers <see cref="Requests.GetDeviceLogRequest"/> with this service's own per-device capture
-/// ring (GH-300) — or, when the request's <see cref="Requests.GetDeviceLogRequest.SinceUtc"/> had
+/// ring — or, when the request's <see cref="Requests.GetDeviceLogRequest.SinceUtc"/> had
 /// already aged past this ring's retention, the Application event log's durable per-device record
-/// of the same events (GH-301). <see cref="Truncated"/> is true when either the requested count
+/// of the same events. <see cref="Truncated"/> is true when either the requested count
 /// exceeded what is still retained here/there, or the ring's capacity had already rolled past
 /// events old enough to belong in this answer — so the caller never mistakes "N newest" for "all
 /// of it".

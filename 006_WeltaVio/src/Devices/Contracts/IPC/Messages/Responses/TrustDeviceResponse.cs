@@ -6,7 +6,7 @@ namespace WeltaVio.Devices.Contracts.IPC.Messages.Responses;
 
 /// <summary>
 /// Result of a <see cref="Requests.TrustDeviceRequest"/> — surfaces <see cref="TrustOutcome"/>
-/// verbatim per ADR-0019 §9.2 / ADR-0021's no-apology-for-limits standard; never translated into
+/// verbatim, per the no-apology-for-limits standard; never translated into
 /// a softer status.
 /// </summary>
 [MessageContract]
