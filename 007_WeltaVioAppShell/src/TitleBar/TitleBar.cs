@@ -12,8 +12,8 @@ using Serilog;
 
 namespace WeltaVio.App.Shell.TitleBar;
 
-// Window-chrome and device-pill model for the unified WeltaVio window (#1057 Part 3, §3.7.1;
-// #1206 replaced the per-page chrome bands with this one unified title bar). The Shell view model
+// Window-chrome and device-pill model for the unified WeltaVio window (this one unified title bar
+// replaced the per-page chrome bands). The Shell view model
 // owns behavior; no chrome logic lives in XAML or code-behind.
 
 /// <summary>A shell device chip never proves more than the service has presented through the mirror.</summary>
@@ -27,7 +27,7 @@ public enum ShellChipStatus
 }
 
 /// <summary>
-/// One chip in the Shell title bar's device group (#1206): a paired iOS device projected with just the
+/// One chip in the Shell title bar's device group: a paired iOS device projected with just the
 /// fields the chip needs to render.
 /// </summary>
 public readonly record struct ShellDeviceChip(
@@ -55,7 +55,7 @@ public readonly record struct ShellDeviceChip(
 /// <summary>Projects service device observations into deterministic chips for the Shell title bar.</summary>
 public static class ShellDeviceChipProjector
 {
-    /// <summary>Hard cap on visible chips (#1206 task 29); overflow lives behind the chevron.</summary>
+    /// <summary>Hard cap on visible chips; overflow lives behind the chevron.</summary>
     public const int MaxVisibleChips = 8;
     public const int MinVisibleChips = 1;
 
@@ -308,7 +308,7 @@ public static class ShellDeviceChipProjector
     }
 }
 
-/// <summary>Actions invoked from the shell's in-body Help menu (#1206 Edge Drawer → Help).</summary>
+/// <summary>Actions invoked from the shell's in-body Help menu (Edge Drawer → Help).</summary>
 public sealed class ShellHelpMenuActions
 {
     private readonly Action<string> _postToApp;
@@ -381,7 +381,7 @@ internal sealed class ShellParameterCommand : ICommand
 }
 
 /// <summary>
-/// Announces the Shell's device selection to the React app once it can hear it (#2485). A post that lands on
+/// Announces the Shell's device selection to the React app once it can hear it. A post that lands on
 /// a WebView with no receiver behind it is invisible to the app, and the pill and the content can then show
 /// different devices.
 /// <para>
@@ -390,7 +390,7 @@ internal sealed class ShellParameterCommand : ICommand
 /// is not live is held and posted on the next <see cref="AppReady"/>.
 /// </para>
 /// <para>
-/// Delivery is also verified (#2533): a post returning is not evidence of landing. <see cref="Acknowledge"/>
+/// Delivery is also verified: a post returning is not evidence of landing. <see cref="Acknowledge"/>
 /// records the selection the app reports as its own, and <see cref="Reconcile"/> re-announces a selection the
 /// app has not confirmed. A ConvergenceCheckRequested from the status source drives that check.
 /// </para>
@@ -401,7 +401,7 @@ public sealed class ShellSelectionAnnouncer
     private string? _resolvedUdid;
     private bool _receiverIsLive;
 
-    /// <summary>The selection the app most recently acknowledged reporting (#2533).</summary>
+    /// <summary>The selection the app most recently acknowledged reporting.</summary>
     private string? _ackedUdid;
 
     // Bounds the log, not the recovery: every check that disagrees retries, but a repeating retry says the same
@@ -415,7 +415,7 @@ public sealed class ShellSelectionAnnouncer
         _post = post ?? throw new ArgumentNullException(nameof(post));
 
     /// <summary>
-    /// Wires announcements to <paramref name="statusSource"/>'s <c>SelectionResolved</c> seam (#2485/#2577),
+    /// Wires announcements to <paramref name="statusSource"/>'s <c>SelectionResolved</c> seam,
     /// invoking <paramref name="onResolved"/> first, and runs <see cref="Reconcile"/> on each
     /// <c>ConvergenceCheckRequested</c>. Returns the announcer so the caller can drive the rest of the lifecycle.
     /// </summary>
@@ -432,7 +432,7 @@ public sealed class ShellSelectionAnnouncer
             onResolved?.Invoke(udid);
             announcer.Resolve(udid);
         };
-        // #2577: the SPA's pill context is not protocol-sequenced with device-list polling, so each
+        // The SPA's pill context is not protocol-sequenced with device-list polling, so each
         // convergence check re-announces a selection the app has not confirmed.
         statusSource.ConvergenceCheckRequested += () => announcer.Reconcile();
         return announcer;
@@ -672,7 +672,7 @@ public sealed class ShellTitleBarViewModel : INotifyPropertyChanged, IDisposable
 
     /// <summary>
     /// Connection text by iTunes taxonomy: "Connected", "Connecting…", or "Disconnected".
-    /// Item 2.3. Rendered alongside the connection-status dot per the §3.7.1.0 row.
+    /// Rendered alongside the connection-status dot.
     /// </summary>
     public string ConnectionText => Connection switch
     {
@@ -681,7 +681,7 @@ public sealed class ShellTitleBarViewModel : INotifyPropertyChanged, IDisposable
         _ => "Disconnected",
     };
 
-    /// <summary>All paired devices as title-bar chips, in discovery order (#1206).</summary>
+    /// <summary>All paired devices as title-bar chips, in discovery order.</summary>
     public IReadOnlyList<ShellDeviceChip> Devices => _status.Devices;
 
     /// <summary>The chip for the active context, or null when nothing is paired.</summary>
@@ -716,7 +716,7 @@ public sealed class ShellTitleBarViewModel : INotifyPropertyChanged, IDisposable
 
     /// <summary>
     /// Paired-device chips to show inline: a run in discovery order that keeps the active chip in view,
-    /// hard-capped at <see cref="ShellDeviceChipProjector.MaxVisibleChips"/> (#1206 task 29) and limited by the
+    /// hard-capped at <see cref="ShellDeviceChipProjector.MaxVisibleChips"/> and limited by the
     /// available width. The rest live in <see cref="OverflowChips"/> behind the chevron.
     /// </summary>
     public IReadOnlyList<ShellDeviceChip> VisibleChips =>
