@@ -381,7 +381,7 @@ internal sealed class ShellParameterCommand : ICommand
 }
 
 /// <summary>
-/// Announces the Shell's device selection to the React app once it can hear it. A post that lands on
+/// Announces the Shell's device selection to the web app once it can hear it. A post that lands on
 /// a WebView with no receiver behind it is invisible to the app, and the pill and the content can then show
 /// different devices.
 /// <para>
