@@ -196,7 +196,7 @@ public class PageTab : ComponentBase
         builder.CloseElement();
         builder.AddMarkupContent(65, "\r\n\r\n    ");
 
-        // Avatar initials toggle, hidden while contact photos are off
+        // Avatar initials toggle, hidden while contact photos are on
         builder.OpenElement(66, "div");
         // The class string always carries a trailing space when Reserved returns an empty string.
         // Browsers ignore that space, so no extra handling is needed.
