@@ -5,7 +5,7 @@ namespace WeltaVio.App.Client.Components.Notifications;
 
 /// <summary>
 /// Sticky, non-dismissible banner showing the SignalR hub connection
-/// state (TASK-102 / ADR-030 slice 5 of 5). Display-only from this
+/// state. Display-only from this
 /// component's perspective — <c>Disconnected</c> exposes a Retry affordance
 /// (<see cref="OnRetry"/>) that the caller wires to a re-subscribe.
 /// </summary>

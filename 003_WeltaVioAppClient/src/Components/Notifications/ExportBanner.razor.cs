@@ -3,9 +3,9 @@ using Microsoft.AspNetCore.Components;
 namespace WeltaVio.App.Client.Components.Notifications;
 
 /// <summary>
-/// Sticky banner for one or more PDF exports (TASK-161 / ADR-044). Accepts
-/// either the explicit <see cref="State"/> (TASK-163's batch flow)
-/// or, for backward compat with the TASK-161 single-export host, a
+/// Sticky banner for one or more PDF exports. Accepts
+/// either the explicit <see cref="State"/> (the batch flow)
+/// or, for backward compat with the single-export host, a
 /// <see cref="IsComplete"/> boolean that maps to
 /// <see cref="ExportBannerState.Hidden"/> /
 /// <see cref="ExportBannerState.Complete"/> when <see cref="State"/> is null.
@@ -28,9 +28,9 @@ public partial class ExportBanner
         Complete,
         /// <summary>The export failed; show the error message and a retry affordance.</summary>
         Error,
-        /// <summary>TASK-163 / ADR-044 story (2): a multi-item PDF export hub call is in flight.</summary>
+        /// <summary>A multi-item PDF export hub call is in flight.</summary>
         BatchInProgress,
-        /// <summary>TASK-163 / ADR-044: a multi-item PDF export hub call has completed.</summary>
+        /// <summary>A multi-item PDF export hub call has completed.</summary>
         BatchComplete,
     }
 
@@ -42,7 +42,7 @@ public partial class ExportBanner
     public ExportBannerState? State { get; set; }
 
     /// <summary>
-    /// Boolean fallback for the existing TASK-161 single-export host. When
+    /// Boolean fallback for the existing single-export host. When
     /// <see cref="State"/> is null, the banner maps <c>IsComplete == false</c>
     /// to <see cref="ExportBannerState.Hidden"/> and <c>true</c> to
     /// <see cref="ExportBannerState.Complete"/>.

@@ -4,8 +4,8 @@ using WeltaVio.Core.Models;
 namespace WeltaVio.App.Client.Components.Notifications;
 
 /// <summary>
-/// Persistent badge linking to the Integrity Report (ADR-043 /
-/// TASK-184). Click-to-open surface for flagged integrity issues —
+/// Persistent badge linking to the Integrity Report.
+/// Click-to-open surface for flagged integrity issues —
 /// distinct from the sticky <see cref="ConnectionStatusBanner"/>.
 ///
 /// Display-only: the caller computes the aggregate

@@ -4,7 +4,7 @@ namespace WeltaVio.App.Client.Components.Notifications;
 
 /// <summary>
 /// Failure banner surfaced when the current conversation's preview status
-/// has flipped to <c>failed</c> (TASK-103 / ADR-030 slice 3 of 5).
+/// has flipped to <c>failed</c>.
 /// Renders its own surface rather than reusing a toast because the failure
 /// is conversation-scoped. The sticky-banner cluster
 /// (<see cref="ConnectionStatusBanner"/>, <see cref="ExportBanner"/>)
@@ -43,7 +43,7 @@ public partial class PreviewFailureBanner
     public EventCallback OnRetry { get; set; }
 
     /// <summary>
-    /// Fires when the user clicks "View details" (TASK-111 / ADR-033).
+    /// Fires when the user clicks "View details".
     /// The button is rendered only when this callback is bound.
     /// </summary>
     [Parameter]

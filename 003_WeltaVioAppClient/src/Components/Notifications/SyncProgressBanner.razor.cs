@@ -4,7 +4,7 @@ using Microsoft.AspNetCore.Components;
 namespace WeltaVio.App.Client.Components.Notifications;
 
 /// <summary>
-/// Sticky live progress region for the server's pipeline phase (ADR-048).
+/// Sticky live progress region for the server's pipeline phase.
 /// Shows the phase label, a clamped percentage bar, and an optional
 /// estimated-time-remaining row.
 /// </summary>
