@@ -10,7 +10,7 @@ namespace WeltaVio.App.Client.Services;
 
 /// <summary>
 /// Client-side progress projection for one device. Deliberately the client's own lightweight
-/// record (ADR-41): the backup engine library must never reach WebAssembly, so the fields
+/// record: the backup engine library must never reach WebAssembly, so the fields
 /// mirror what a backup cycle reports without transporting the engine types. Populated from
 /// the <see cref="BackupProgressEvent"/> (and <see cref="ExtractionProgressEvent"/>) SignalR
 /// notifications the server forwards.
@@ -56,15 +56,15 @@ public sealed record DeviceProgressView(
     private static readonly TimeSpan EtrFloor = TimeSpan.FromSeconds(5);
 
     /// <summary>
-    /// True when the cycle measured an interior item count worth surfacing beside the bar
-    /// (ADR-41 §2). A loop state reporting one item at a time ("1 / 1") says nothing; the
+    /// True when the cycle measured an interior item count worth surfacing beside the bar.
+    /// A loop state reporting one item at a time ("1 / 1") says nothing; the
     /// client renders the sub-label only when more than one item was seen.
     /// </summary>
     public bool HasItemCounts => TotalItems > 1;
 
     /// <summary>
-    /// True when the device is mid-read and has produced a real running byte count (ADR-53
-    /// §12): a fresh device with no messages yet reports <c>0</c>, which is not worth a
+    /// True when the device is mid-read and has produced a real running byte count:
+    /// a fresh device with no messages yet reports <c>0</c>, which is not worth a
     /// "0 B transferred" line, and a completed cycle has no live copy either.
     /// </summary>
     public bool HasTransferredBytes =>
@@ -72,13 +72,13 @@ public sealed record DeviceProgressView(
 
     /// <summary>
     /// The running SMS+MMS payload copy as the same humanized byte string the device detail's
-    /// Last Backup size uses (ADR-53 §12).
+    /// Last Backup size uses.
     /// </summary>
     public string TransferredBytesLabel => $"{ByteSizeFormatter.Format(TransferredBytes)} transferred";
 
     /// <summary>
     /// Reconciles this accumulated view against the device's live, server-authoritative state
-    /// (ADR-53 §9 defense in depth). Progress and state-change events arrive over SignalR in
+    /// (defense in depth). Progress and state-change events arrive over SignalR in
     /// order but are not error-free — across a reconnect boundary, or under load, a stale
     /// <see cref="DeviceState.ExtractingMessages"/> event can land after the engine has already
     /// moved on. A stale read stuck on the tray chip forever is worse than a slightly-delayed
@@ -122,7 +122,7 @@ public sealed record DeviceProgressView(
 
     /// <summary>
     /// The stale-tail indictment: this view is parked mid-read while the device's live state
-    /// is elsewhere — only meaningful <em>past</em> the read (ADR-53 §12). Before the read
+    /// is elsewhere — only meaningful <em>past</em> the read. Before the read
     /// there is no running byte copy to keep, so a later state-change event is authoritative
     /// and healing there would destroy a live view rather than correct a stale one.
     /// </summary>
@@ -132,8 +132,8 @@ public sealed record DeviceProgressView(
 
     /// <summary>
     /// The product wording for the current moment. Handoff and save states describe backup
-    /// completion (ADR-53 §9); extraction states describe the read; everything else keeps its
-    /// step label — a failure/cancel keeps its typed status copy (ADR-41 §3 principle 2).
+    /// completion; extraction states describe the read; everything else keeps its
+    /// step label — a failure/cancel keeps its typed status copy.
     /// </summary>
     public string StageLabel =>
         IsBackupHandoff switch
@@ -146,8 +146,8 @@ public sealed record DeviceProgressView(
         };
 
     /// <summary>
-    /// True while the backup engine is still bringing the data over (ADR-41 §3 — reclassified
-    /// in ADR-52): scanning/enumerating the device. These drive the pre-read facts ("from your
+    /// True while the backup engine is still bringing the data over:
+    /// scanning/enumerating the device. These drive the pre-read facts ("from your
     /// last backup"), distinct from <see cref="IsIndeterminate"/>, which also covers Save — a
     /// different operation that carries no transfer data.
     /// </summary>
@@ -155,16 +155,16 @@ public sealed record DeviceProgressView(
 
     /// <summary>
     /// True while the engine has produced data worth keeping but is still alive: the message
-    /// read done, parsing deltas next (ADR-52). These states carry no count and no
+    /// read done, parsing deltas next. These states carry no count and no
     /// completion; the view renders them indeterminate with an explicit "you can unplug your
-    /// device" facts row (ADR-53 §9) — not-safe-yet and safe-to-unplug must not look the same
+    /// device" facts row — not-safe-yet and safe-to-unplug must not look the same
     /// from across the room.
     /// </summary>
     public bool IsBackupHandoff => State is DeviceState.MessagesExtracted or DeviceState.ComputingDeltas;
 
     /// <summary>
-    /// True while the current moment has no trustworthy device-wide percentage (ADR-41 §3
-    /// principle 5, ADR-52): every state in the preparing set, the backup handoff states
+    /// True while the current moment has no trustworthy device-wide percentage:
+    /// every state in the preparing set, the backup handoff states
     /// (no count — the unplug message matters, not a number), Save (its relative percentage
     /// is self-declared meaningless), or an extraction stage whose reported percentage is
     /// pinned at the device-wide ceiling (≥ 99%). The client renders the step label and a
@@ -175,7 +175,7 @@ public sealed record DeviceProgressView(
 
     /// <summary>
     /// True when the extraction stage reports a device-wide percentage that is pinned at the
-    /// ADR-13 99% ceiling (≥ 99%). The view treats such values as indeterminate rather than
+    /// 99% ceiling (≥ 99%). The view treats such values as indeterminate rather than
     /// projecting them onto a bar the user could not trust.
     /// </summary>
     internal bool IsDevicePercentUntrustworthy =>
@@ -183,8 +183,8 @@ public sealed record DeviceProgressView(
 
     /// <summary>
     /// Render detail under the stage label. The preparing states carry "from your last
-    /// backup" (ADR-41 §3 principle 4); handoff states carry the affirmative safe-to-unplug
-    /// fact (ADR-53 §9). Every other state carries nothing here — its secondary line is the
+    /// backup"; handoff states carry the affirmative safe-to-unplug
+    /// fact. Every other state carries nothing here — its secondary line is the
     /// <see cref="ItemSubLabel"/>.
     /// </summary>
     public string BodyDetail
@@ -195,7 +195,7 @@ public sealed record DeviceProgressView(
             // do not overlap, the order only decides which line wins first.
             if (IsBackupHandoff)
             {
-                // ADR-53 §8: the person's contract during the handoff is "wait", and the
+                // The person's contract during the handoff is "wait", and the
                 // honest end of that wait comes as its own event.
                 return "You can unplug your device now.";
             }
@@ -208,7 +208,7 @@ public sealed record DeviceProgressView(
     }
 
     /// <summary>
-    /// Showcase secondary label (ADR-41 §2): the current operation plus the item count beside
+    /// Showcase secondary label: the current operation plus the item count beside
     /// the bar, with the thousands separated — the person watching reads "354,280 / 450,015",
     /// not an unformatted count. Without a measured count only the operation is shown;
     /// <c>null</c> when no operation is known.
@@ -238,8 +238,8 @@ public sealed record DeviceProgressView(
     }
 
     /// <summary>
-    /// The current sub-stage's item detail (ADR-53 §7): the per-item line while reading —
-    /// the conversation being parsed (§12) — falling back to the reported operation, then to
+    /// The current sub-stage's item detail: the per-item line while reading —
+    /// the conversation being parsed — falling back to the reported operation, then to
     /// the state's own operation label, once an item total was measured. <c>null</c> when
     /// neither an item nor a total is known.
     /// </summary>
@@ -269,8 +269,8 @@ public sealed record DeviceProgressView(
     }
 
     /// <summary>
-    /// Projects a backup-cycle progress event into the client record. The parse is defensive
-    /// (ADR-41 §10): an unrecognized phase collapses to the default state so a new server
+    /// Projects a backup-cycle progress event into the client record. The parse is defensive:
+    /// an unrecognized phase collapses to the default state so a new server
     /// revision's output still renders. Backup events carry no interior item counts.
     /// </summary>
     internal static DeviceProgressView From(string deviceUdid, BackupProgressEvent e)
@@ -298,7 +298,7 @@ public sealed record DeviceProgressView(
 
     /// <summary>
     /// Projects an extraction-cycle progress event into the client record. The parse is
-    /// defensive (ADR-41 §10): an unrecognized state collapses to the default state so a new
+    /// defensive: an unrecognized state collapses to the default state so a new
     /// server revision's output still renders.
     /// </summary>
     internal static DeviceProgressView From(string deviceUdid, ExtractionProgressEvent e)
@@ -324,11 +324,11 @@ public sealed record DeviceProgressView(
     }
 
     /// <summary>
-    /// The completion clock (ADR-41 §6): "Done ~{time}" computed from this view's own
+    /// The completion clock: "Done ~{time}" computed from this view's own
     /// <see cref="EstimatedTimeRemaining"/> at render-time, or <c>null</c> when there is no
     /// ETR to project. Reads "Done ~4:35 PM" for today; "Done ~Fri 4:35 PM" for any other
     /// day — the weekday prefix pre-empts the person's own arithmetic about whether the read
-    /// spans midnight. The interim floor (ADR-53 §8) applies here too — between events the
+    /// spans midnight. The interim floor applies here too — between events the
     /// shown clock advances with the viewer's own minute ticker, and the floor keeps each
     /// re-projection from sliding backwards toward a tail that has lost its data.
     /// </summary>
@@ -375,8 +375,8 @@ public sealed record DeviceProgressView(
 
 /// <summary>
 /// Client-side readiness projection for one needs-attention device stamped from a
-/// state-change event (ADR-42): which readiness the engine determined and when the hold
-/// began (the two-hour escalation, ADR-42 §6, reads this home). Shaped like
+/// state-change event: which readiness the engine determined and when the hold
+/// began (the two-hour escalation reads this home). Shaped like
 /// <see cref="DeviceProgressView"/>: the facts a state-change event transports, none of the
 /// engine.
 /// </summary>
@@ -386,23 +386,23 @@ public sealed record DeviceReadinessView(
     DateTime SinceUtc)
 {
     /// <summary>
-    /// The humanized readiness for the device card's byline (ADR-42 §3/§6) — the same
+    /// The humanized readiness for the device card's byline — the same
     /// phrasing the tray's device chip uses, centralized in the core's
-    /// <see cref="ExtractionLabels.ReadinessLabelFor"/> (ADR-53 §13: one catalog for hold
+    /// <see cref="ExtractionLabels.ReadinessLabelFor"/> (one catalog for hold
     /// wording, the callers differ only in preamble and interpolated elapsed time).
     /// </summary>
     public string Label => ExtractionLabels.ReadinessLabelFor(Readiness);
 
     /// <summary>
     /// The card byline — "Held — iTunes is syncing over Wi-Fi (for 5m)" — via the core's
-    /// <see cref="ExtractionLabels.FormatHeldFor"/> (ADR-53 §13).
+    /// <see cref="ExtractionLabels.FormatHeldFor"/>.
     /// </summary>
     public string HeldForText(DateTime nowUtc) => ExtractionLabels.FormatHeldFor(SinceUtc, nowUtc);
 
     /// <summary>
     /// Projects a state-change event's readiness snapshot into the client record. Returns
     /// <c>null</c> when no readiness snapshot accompanied the event or the udid is empty —
-    /// callers preserve the prior picture on anything they couldn't prove (ADR-42 §2).
+    /// callers preserve the prior picture on anything they couldn't prove.
     /// </summary>
     internal static DeviceReadinessView? From(DeviceStateChangedEvent e)
     {
@@ -420,9 +420,9 @@ public sealed record DeviceReadinessView(
 }
 
 /// <summary>
-/// Client-side device-state transition projection for one device (ADR-45 §1.3): the new
+/// Client-side device-state transition projection for one device: the new
 /// authoritative mode plus, for pause stamps, the moment that mode began. A missed event
-/// re-derives from the next snapshot exactly like <see cref="DeviceReadinessView"/> (ADR-42).
+/// re-derives from the next snapshot exactly like <see cref="DeviceReadinessView"/>.
 /// </summary>
 public sealed record DeviceStateChange(
     string DeviceUdid,
