@@ -13,7 +13,7 @@ namespace WeltaVio.App.Client.Components;
 /// Export button and the message template selector.
 ///
 /// When a search is applied, the bar gains a banner line below
-/// the toolbar reading <c>N of M results</c> (AID-108b) so the
+/// the toolbar reading <c>N of M results</c> so the
 /// user has a persistent indicator of the active filter and the
 /// count.  The banner is hidden when no search is active.
 /// </summary>
@@ -156,7 +156,7 @@ public class ChatToolbar : ComponentBase, IDisposable
     [Parameter] public EventCallback<string> OnTemplateSelected { get; set; }
 
     /// <summary>Gates the persistent "N of M results" banner
-    /// rendered below the toolbar (AID-108b).  Hidden when no
+    /// rendered below the toolbar.  Hidden when no
     /// search is active.</summary>
     [Parameter] public bool ShowSearchResultsBanner { get; set; }
 
@@ -164,8 +164,8 @@ public class ChatToolbar : ComponentBase, IDisposable
     /// <c>"N of M results"</c>.</summary>
     [Parameter] public string SearchResultsText { get; set; }
 
-    /// <summary>Gates the persistent "N messages redacted" banner
-    /// (AID-110b).  The banner only shows when the Redaction
+    /// <summary>Gates the persistent "N messages redacted" banner.
+    /// The banner only shows when the Redaction
     /// feature is unlocked as well.</summary>
     [Parameter] public bool ShowAutoRedactBanner { get; set; }
 

@@ -44,7 +44,7 @@ public class LinkPreview : ComponentBase
 
     /// <summary>Original URL on the host — wraps the whole card as an
     /// anchor (a11y parity with the bare URL text, which callers
-    /// suppress per AID-101) opening <c>target="_blank"
+    /// suppress) opening <c>target="_blank"
     /// rel="noopener noreferrer"</c> in a fresh tab. When null or
     /// non-http(s) no anchor renders.</summary>
     [Parameter] public string Url { get; set; }

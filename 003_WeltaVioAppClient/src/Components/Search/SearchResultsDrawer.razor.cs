@@ -13,8 +13,8 @@ namespace WeltaVio.App.Client.Components.Search;
 public partial class SearchResultsDrawer
 {
     /// <summary>
-    /// The server DTO list, verbatim — never reordered or re-groomed (TASK-112 AC 3/4/5).
-    /// The list can exceed one page (TASK-113) — the drawer does not paginate or
+    /// The server DTO list, verbatim — never reordered or re-groomed.
+    /// The list can exceed one page — the drawer does not paginate or
     /// window it, so the rail keeps its own vertical scroll.
     /// </summary>
     [Parameter, EditorRequired]

@@ -7,13 +7,13 @@ using WeltaVio.Devices.Contracts.IPC.Messages.Responses;
 
 namespace WeltaVio.App.Client.Components.Sections;
 
-/// <summary>The Support section: help for something that has already gone wrong (Settings → Support, RFC-0061).
+/// <summary>The Support section: help for something that has already gone wrong (Settings → Support).
 ///
 /// A bug report can now carry proof, so the page leads with the account-free email ask and then walks the two steps a
 /// report takes: save a support bundle, email the address.</summary>
 public partial class SupportSection : ComponentBase
 {
-    // Troubleshooting links (RFC-0062): the quick fixes the website keeps current, so an aggrieved subscriber gets to
+    // Troubleshooting links: the quick fixes the website keeps current, so an aggrieved subscriber gets to
     // them in the app before reporting. Only pages that exist today.
     private static readonly SupportTopic[] Topics =
     [
@@ -33,7 +33,7 @@ public partial class SupportSection : ComponentBase
     private bool _emailGuarded;
     private string? _emailStatus;
 
-    // Parked on the bundle heading when the reader chooses "Something else?" (RFC-0062): that reader's problem needs the
+    // Parked on the bundle heading when the reader chooses "Something else?": that reader's problem needs the
     // bundle too, so after the page's jump to Other they land where the bundle explainer is, focused and in reach of a
     // screen reader. Set on the heading in the markup.
     private ElementReference _bundleHeading;
