@@ -1,8 +1,8 @@
 namespace WeltaVio.App.Client.Shell;
 
 /// <summary>
-/// Console's responsive navigation mode for the conversation area (#68,
-/// Phase 12 Part E). Accessibility Text Size overrides (item 3) stay
+/// Console's responsive navigation mode for the conversation area.
+/// Accessibility Text Size overrides stay
 /// root-font-rem-based and do not enter this calculation except as extra derived
 /// width — see <c>docs/specs/app-redesign.md</c> "Mode contracts".
 /// </summary>

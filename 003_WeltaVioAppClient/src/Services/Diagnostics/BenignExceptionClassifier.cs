@@ -7,7 +7,7 @@ public sealed record BenignExceptionRule(string Name, Func<Exception, bool> Matc
 
 /// <summary>
 /// Decides whether a client exception is benign by design, so the error-log
-/// capture can leave it out (#225). The rules are injectable; the default set
+/// capture can leave it out. The rules are injectable; the default set
 /// covers JS interop disconnects.
 /// </summary>
 public sealed class BenignExceptionClassifier : IBenignExceptionClassifier

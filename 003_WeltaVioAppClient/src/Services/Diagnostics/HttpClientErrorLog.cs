@@ -3,7 +3,7 @@ using WeltaVio.Core.IPC.Messages.Requests;
 namespace WeltaVio.App.Client.Services.Diagnostics;
 
 /// <summary>
-/// Ships a captured client exception to the backend error log (#225) through the
+/// Ships a captured client exception to the backend error log through the
 /// <see cref="WebRpcTransport"/>.
 /// </summary>
 internal sealed class HttpClientErrorLog : IClientErrorLog

@@ -5,7 +5,7 @@ namespace WeltaVio.App.Client.Services.Redaction;
 
 
 /// <summary>
-/// Client for the App's Phase 7 REST API — redaction views, rules, exceptions, manual
+/// Client for the App's REST API — redaction views, rules, exceptions, manual
 /// redactions, and the pairing-global auto-redact queue — against WeltaVio.Server.
 /// </summary>
 public interface IRedactionClient
@@ -92,7 +92,7 @@ public interface IRedactionClient
     /// <summary>Like <see cref="CountRuleHitsAsync"/>, but against the chat's whole
     /// materialized transcript (every page, until the last one) rather than a caller-supplied
     /// window — one POST per page through to the server, which re-derives authoritative page
-    /// content from its own cache. For the editor's Rules-tab match count (#71). The server
+    /// content from its own cache. For the editor's Rules-tab match count. The server
     /// deliberately ignores caller-supplied rule exceptions on this path: it has no window
     /// coordinate space to index them by, and the editor's Occurrences tab is the place that
     /// shows and manages exceptions.</summary>
@@ -105,8 +105,8 @@ public interface IRedactionClient
     /// with the same disabled-rule/exception-skipping the occurrence count and the match sheets'
     /// highlighting use), so every message it lists is guaranteed to actually carry at least one
     /// new black box under this view's overlay once the chat is redacted (see
-    /// <c>TranscriptRedactor.BuildTranscriptHtml</c>'s <c>excludeMatchingRuleIds</c> — the
-    /// truthful-"Hits" half of #71). Empty when there is no window/cache yet, or the rule is
+    /// <c>TranscriptRedactor.BuildTranscriptHtml</c>'s <c>excludeMatchingRuleIds</c>).
+    /// Empty when there is no window/cache yet, or the rule is
     /// unknown.</summary>
     Task<IReadOnlyList<string>> ListRuleHitMessagesAsync(string viewId, string ruleId, IReadOnlyList<RedactionMessageBody> messages, CancellationToken ct = default);
 
@@ -155,7 +155,7 @@ public interface IRedactionClient
 
     /// <summary>Resolve the effective redaction set (rule hits minus exceptions, manual
     /// regions, whole-message flags) for the given messages — for callers that drive rule
-    /// redaction independently of <c>TranscriptRedactor</c> itself (#14's visible/buffer
+    /// redaction independently of <c>TranscriptRedactor</c> itself (the visible/buffer
     /// bridge ensuring markers cover rule matches). Unknown view id → empty dictionary.</summary>
     Task<IReadOnlyDictionary<string, EffectiveRedactionSetDto>> ResolveEffectiveRedactionsAsync(string viewId, IReadOnlyList<string> messageIds, CancellationToken ct = default);
 }
