@@ -51,10 +51,10 @@ public class ChatList : ComponentBase, IDisposable
     /// <summary>Debounce window for the search input (ms) (2.6).</summary>
     [Parameter] public int SearchDebounceMs { get; set; } = 300;
 
-    /// <summary>Active device's friendly name shown in the column header (Phase 2.6).</summary>
+    /// <summary>Active device's friendly name shown in the column header.</summary>
     [Parameter] public string? DeviceName { get; set; }
 
-    // --- Batch-select mode (Phase 2.8) ---
+    // --- Batch-select mode ---
 
     /// <summary>True when the user has entered batch-select mode. Renders a sticky banner above the toolbar with "Export Selected" and "Select all" controls.</summary>
     [Parameter] public bool BatchMode { get; set; }
@@ -82,7 +82,7 @@ public class ChatList : ComponentBase, IDisposable
     private const string AllDevicesKey = "__all__";
 
     /// <summary>
-    /// Segments for the Recent/A–Z segmented control (Phase 2.9) — the design's
+    /// Segments for the Recent/A–Z segmented control — the design's
     /// sort affordance.
     /// </summary>
     private static readonly IReadOnlyList<SegmentedControl<ChatSortOrder>.Segment> SortSegments =
@@ -92,7 +92,7 @@ public class ChatList : ComponentBase, IDisposable
             new(ChatSortOrder.Alphabetical, "A–Z"),
         };
 
-    /// <summary>Person + "?" glyph — the design's "include unknown contacts" control (Phase 2.9).</summary>
+    /// <summary>Person + "?" glyph — the design's "include unknown contacts" control.</summary>
     private static readonly RenderFragment UnknownFilterGlyph = builder =>
         builder.AddMarkupContent(0,
             "<svg class=\"chat-filter-glyph-svg\" viewBox=\"0 0 24 24\" fill=\"none\" stroke=\"currentColor\" " +
@@ -103,7 +103,7 @@ public class ChatList : ComponentBase, IDisposable
             "<path d=\"M18 19v.01\"></path>" +
             "</svg>");
 
-    /// <summary>Trash glyph — the design's "show deleted messages" control (Phase 2.9).</summary>
+    /// <summary>Trash glyph — the design's "show deleted messages" control.</summary>
     private static readonly RenderFragment TrashGlyph = builder =>
         builder.AddMarkupContent(0,
             "<svg class=\"chat-filter-glyph-svg\" viewBox=\"0 0 24 24\" fill=\"none\" stroke=\"currentColor\" " +
@@ -111,7 +111,7 @@ public class ChatList : ComponentBase, IDisposable
             "<path d=\"M4 7h16M10 7V4h4v3M6 7l1 13h10l1-13M10 11v6M14 11v6\"></path>" +
             "</svg>");
 
-    /// <summary>Magnifier-over-lines glyph — the design's search-scope control (names vs names+content) (Phase 2.9).</summary>
+    /// <summary>Magnifier-over-lines glyph — the design's search-scope control (names vs names+content).</summary>
     private static readonly RenderFragment SearchScopeGlyph = builder =>
         builder.AddMarkupContent(0,
             "<svg class=\"chat-filter-glyph-svg\" viewBox=\"0 0 24 24\" fill=\"none\" stroke=\"currentColor\" " +
@@ -120,7 +120,7 @@ public class ChatList : ComponentBase, IDisposable
             "<path d=\"M21 21l-4.3-4.3M8 11h6M8 8h6M8 14h4\"></path>" +
             "</svg>");
 
-    /// <summary>Phone glyph — the empty-state mark for "no data received from this device yet" (Phase 2.9).</summary>
+    /// <summary>Phone glyph — the empty-state mark for "no data received from this device yet".</summary>
     private static readonly RenderFragment MobileGlyph = builder =>
         builder.AddMarkupContent(0,
             "<svg class=\"chat-empty-glyph-svg\" viewBox=\"0 0 24 24\" fill=\"none\" stroke=\"currentColor\" " +
@@ -129,7 +129,7 @@ public class ChatList : ComponentBase, IDisposable
             "<path d=\"M10 18h4\"></path>" +
             "</svg>");
 
-    /// <summary>Magnifier glyph — the empty-state mark for a search/filter that matched nothing (Phase 2.9).</summary>
+    /// <summary>Magnifier glyph — the empty-state mark for a search/filter that matched nothing.</summary>
     private static readonly RenderFragment SearchGlyph = builder =>
         builder.AddMarkupContent(0,
             "<svg class=\"chat-empty-glyph-svg\" viewBox=\"0 0 24 24\" fill=\"none\" stroke=\"currentColor\" " +
@@ -138,7 +138,7 @@ public class ChatList : ComponentBase, IDisposable
             "<path d=\"M21 21l-4.3-4.3\"></path>" +
             "</svg>");
 
-    /// <summary>Person + "?" glyph for the "no known contacts, unknown filter off" empty state (Phase 2.9).</summary>
+    /// <summary>Person + "?" glyph for the "no known contacts, unknown filter off" empty state.</summary>
     private static readonly RenderFragment PersonQuestionGlyph = builder =>
         builder.AddMarkupContent(0,
             "<svg class=\"chat-empty-glyph-svg\" viewBox=\"0 0 24 24\" fill=\"none\" stroke=\"currentColor\" " +
@@ -166,7 +166,7 @@ public class ChatList : ComponentBase, IDisposable
     private CancellationTokenSource? _searchDebounceCts;
     private bool _searchNamesAndContent;
 
-    /// <summary>Local batch-select-all state (Phase 2.8) — drives the "Select all" checkbox in the banner's checked state.</summary>
+    /// <summary>Local batch-select-all state — drives the "Select all" checkbox in the banner's checked state.</summary>
     private bool _batchSelectAll;
 
     /// <summary>True when the Unknown Contacts toggle-control should be rendered (Panes.ShowUnknown toggle).</summary>
@@ -573,18 +573,18 @@ public class ChatList : ComponentBase, IDisposable
 
     /// <summary>
     /// How many older conversations lie beyond the list — 0 when none. Drives
-    /// the disclosure below the rows (Phase 2.7).
+    /// the disclosure below the rows.
     /// </summary>
     [Parameter] public int DormantCount { get; set; }
 
     /// <summary>
     /// When the WHOLE chat history begins. Lets the disclosure say how far back the older
     /// conversations go (e.g. “60 older conversations — going back to July 2025”).
-    /// (Phase 2.7) Null when the set carries no date.
+    /// Null when the set carries no date.
     /// </summary>
     [Parameter] public DateTime? EarliestDormantDate { get; set; }
 
-    /// <summary>True when there is at least one older conversation to disclose — drives <see cref="SubscriptionLink"/> visibility (Phase 2.7).</summary>
+    /// <summary>True when there is at least one older conversation to disclose — drives <see cref="SubscriptionLink"/> visibility.</summary>
     private bool ShowDormantDisclosure => DormantCount > 0 && !IsLoading;
 
     /// <summary>
@@ -629,7 +629,7 @@ public class ChatList : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Tracks the search input with a debounce (Phase 2.6) — each keystroke
+    /// Tracks the search input with a debounce — each keystroke
     /// cancels the in-flight timer and restarts it; only when
     /// <see cref="SearchDebounceMs"/> elapses without another keystroke does
     /// the host re-query. Smooths typing on long lists.
@@ -677,7 +677,7 @@ public class ChatList : ComponentBase, IDisposable
 
     /// <summary>
     /// Toggles the persisted show-deleted-messages setting — shared across all
-    /// chats (Phase 2.7) — and publishes the updated query state.
+    /// chats — and publishes the updated query state.
     /// </summary>
     private async Task ToggleShowDeleted()
     {
@@ -714,7 +714,7 @@ public class ChatList : ComponentBase, IDisposable
                 : SearchScope.NamesOnly);
 
     /// <summary>
-    /// Toggles whether search matches message content as well as names (Phase 2.9).
+    /// Toggles whether search matches message content as well as names.
     /// A no-op search-wise until there's text to match against.
     /// </summary>
     private Task ToggleSearchScope()
@@ -723,10 +723,10 @@ public class ChatList : ComponentBase, IDisposable
         return NotifyQueryStateChangedAsync();
     }
 
-    /// <summary>Updates the device filter off the header control (Phase 2.6).</summary>
+    /// <summary>Updates the device filter off the header control.</summary>
     private void OnDeviceFilterChanged(string key) => _deviceFilter = key;
 
-    // --- Batch-select mode (Phase 2.8) ---
+    // --- Batch-select mode ---
 
     /// <summary>Forwards the sticky banner's "Export Selected" tap to the host component.</summary>
     private Task OnBatchExport() => BatchExportRequested.InvokeAsync();
@@ -750,7 +750,7 @@ public class ChatList : ComponentBase, IDisposable
         SelectedChatId is not null &&
         string.Equals(SelectedChatId, chat.ChatId, StringComparison.Ordinal);
 
-    /// <summary>The colour class applied to a chat row — tints the row by the chat's service (Phase 2.6).</summary>
+    /// <summary>The colour class applied to a chat row — tints the row by the chat's service.</summary>
     private string ColorClass(ChatDto chat) => chat.IsIMessage == true ? "chat-imessage" : "chat-sms";
 
     /// <summary>The list's relative-time label for the chat's last message.</summary>
@@ -789,12 +789,12 @@ public class ChatList : ComponentBase, IDisposable
     /// <summary>The protocol badge's human label ("iMessage" / "SMS/MMS") — readable without colour.</summary>
     private static string ProtocolTitle(ChatDto chat) => chat.IsIMessage == true ? "iMessage" : "SMS/MMS";
 
-    // --- Tri-state integrity indicator (Phase 2.8) ---
+    // --- Tri-state integrity indicator ---
 
     /// <summary>The tri-state indicator renders only when the export pipeline flagged the chat (Info/Warn/Fail) — Unknown stays clean so the indicator is attention-grabbing.</summary>
     private static bool ShowIntegrityBadge(ChatDto chat) => chat.IntegrityStatus != IntegrityStatus.Unknown;
 
-    /// <summary>Colour class for the tri-state indicator (Phase 2.8) — drives the .integrity-info / .integrity-warn / .integrity-fail palette.</summary>
+    /// <summary>Colour class for the tri-state indicator — drives the .integrity-info / .integrity-warn / .integrity-fail palette.</summary>
     private static string IntegrityClass(ChatDto chat) => chat.IntegrityStatus switch
     {
         IntegrityStatus.Info => "integrity-info",
@@ -803,7 +803,7 @@ public class ChatList : ComponentBase, IDisposable
         _ => string.Empty
     };
 
-    /// <summary>Glyph for the tri-state indicator (Phase 2.8) — "i" for content-present-but-unrenderable, "!" for unresolved units, "×" for conservation-violated.</summary>
+    /// <summary>Glyph for the tri-state indicator — "i" for content-present-but-unrenderable, "!" for unresolved units, "×" for conservation-violated.</summary>
     private static string IntegrityGlyph(ChatDto chat) => chat.IntegrityStatus switch
     {
         IntegrityStatus.Info => "i",
