@@ -4,18 +4,18 @@ using WeltaVio.Core.Models.Enums;
 namespace WeltaVio.App.Client.Components.Export.Inspector;
 
 /// <summary>
-/// WP-U1.5 export-editor-refine-v2 per Export O1/O2 + Review R3 P0/P1 — single authority for the export inspector
+/// Single authority for the export inspector
 /// grammar contract: groups, default selection, test-id + accessible panel names, and per-group
 /// compact summaries. Pure static helpers — no Blazor reactive state (consumers take <c>ExportTemplate</c> and the
 /// wrap-up prop as parameters; the static-host constraint keeps the functions trivially testable).
 /// <para>
-/// <b>Why flat 6 groups (Review R3 P3):</b> Page setup and Look/colors all read "how this render looks", so the
+/// <b>Why flat 6 groups:</b> Page setup and Look/colors all read "how this render looks", so the
 /// Page-child + Look-sibling split (former labels "Page & Print" + "Look & Colors") was grouping the WRONG axis. The
 /// six higher-level groups express the user's mental axes — what's in it (Messages), how it looks (Look), the page
 /// (Page), what content surfaces (Details), chrome (HeaderFooter), and legal/evidence (Legal).
 /// </para>
 /// <para>
-/// <b>WP-U3 rename mapping (Part H vocabulary):</b> the export rail shows <c>Messages</c> as <c>Transcript</c>,
+/// <b>Rename mapping:</b> the export rail shows <c>Messages</c> as <c>Transcript</c>,
 /// <c>Details</c> as <c>Content</c> and <c>HeaderFooter</c> as <c>Header</c>; the enum values, labels, test-ids, and
 /// panel-element-ids here are unchanged so the underlying behavioral contract stays bit-compatible.
 /// </para>
@@ -23,7 +23,7 @@ namespace WeltaVio.App.Client.Components.Export.Inspector;
 public static class InspectorGroupSummaries
 {
     /// <summary>Default group when a template is first loaded / the selection reset fires (Look opens first because
-    /// appearance is the most common edit per Export O2 / R3 P3).</summary>
+    /// appearance is the most common edit).</summary>
     public const InspectorGroup Default = InspectorGroup.Look;
 
     /// <summary>Element id of the ARIA inspector live region.</summary>
@@ -42,17 +42,16 @@ public static class InspectorGroupSummaries
     /// <summary>Empty header/footer and legal summary copy.</summary>
     public const string OffSummary = "Off";
 
-    /// <summary>Per-group capacity for named features in the Details summary before switching to a generic count tail
-    /// (PS-1 palette tiebreak set-cover closed R3 Compromise 1).</summary>
+    /// <summary>Per-group capacity for named features in the Details summary before switching to a generic count tail.</summary>
     public const int MaxNamedDetails = 3;
 
     /// <summary>Per-group capacity for named premium features in the Legal summary before switching to a generic count
     /// tail.</summary>
     public const int MaxNamedLegal = 3;
 
-    /// <summary>WP-U2 R3-ADD H3 — tab-row honesty for per-edge margins. When
+    /// <summary>Tab-row honesty for per-edge margins. When
     /// <c>MarginLeft/Right/Bottom</c> diverge from Top the tab must
-    /// NOT claim a single value (R2 S11); it reads "Mixed margins" instead. Constant carried with the other
+    /// NOT claim a single value; it reads "Mixed margins" instead. Constant carried with the other
     /// group-summary strings here (single authority for every tab summary).</summary>
     public const string MixedMarginsLabel = "Mixed margins";
 
@@ -81,9 +80,9 @@ public static class InspectorGroupSummaries
     /// <summary>Suffix appended to the header/footer summary when custom format strings are in use.</summary>
     private const string CustomLabel = "custom";
 
-    /// <summary>Stable v1 order of the six flat inspector groups (Review R3 P3 — higher-level mental-model axes). Drives
+    /// <summary>Stable v1 order of the six flat inspector groups (higher-level mental-model axes). Drives
     /// <c>@foreach</c> in the inspector shell, plus
-    /// every test that needs the canonical tab order ("tab order = group order = default-open order" per O2).</summary>
+    /// every test that needs the canonical tab order ("tab order = group order = default-open order").</summary>
     public static readonly IReadOnlyList<GroupDescriptor> All = new[]
     {
         new GroupDescriptor(InspectorGroup.Messages, "Messages", "export-inspector-group-messages", "export-inspector-panel-messages"),
@@ -147,13 +146,13 @@ public static class InspectorGroupSummaries
             Separator,
             BubbleStyleLabel(template.BubbleStyle),
             ColorSchemeLabel(template.BubbleColorScheme),
-            // R1 polish — Look summary exposes the FontSizeBody value so the operator sees the saved export body size
+            // Look summary exposes the FontSizeBody value so the operator sees the saved export body size
             // at a glance. The summary string is plain text rendered through Blazor's interpolation (auto-escapes the
             // rendered output) — no markup.
             $"{template.FontSizeBody} pt");
 
     private static string Page(ExportTemplate template) =>
-        // WP-U2 R2 S11 — summary tab-row honesty. Margins are stored per edge
+        // Summary tab-row honesty. Margins are stored per edge
         // (`MarginTop/Bottom/Left/Right`): equal edges show a single value; divergent edges show `Mixed margins` so
         // the tab reads truthfully.
         string.Join(
@@ -188,7 +187,7 @@ public static class InspectorGroupSummaries
         // Linear check-build so the order mirrors the product's operator-visible scan path (timestamps → identity →
         // engagement
         // signals → content artifacts). Cap at MaxNamedDetails with a "+N more" tail so long feature lists stay short
-        // (PS-1 palette tiebreak codified R3 Compromise 1 — every feature still discoverable in the
+        // (every feature still discoverable in the
         // inspector
         // body even when the tab can't name them).
         var names = new List<string>();
@@ -348,7 +347,7 @@ public static class InspectorGroupSummaries
             return OffSummary;
         }
 
-        // WP-U1.5 final-review R2 P3 — clamp to MaxNamedLegal-then-"+N more" for the legal tab, the same discipline as
+        // Clamp to MaxNamedLegal-then-"+N more" for the legal tab, the same discipline as
         // the Details tab; the body still names every artifact so the operator finds them on the scroll.
         var summaryText = names.Take(MaxNamedLegal).ToList();
         // For example, with Bates, PDF/A, Metadata CSV and Attachment list on, the result is
