@@ -250,7 +250,7 @@ public static class InspectorGroupSummaries
     /// </summary>
     private static string HeaderFooter(ExportTemplate template)
     {
-        // WP-U2 F3 (LOCKED) — `custom` displays ONLY when a header/footer is actually emitted (either
+        // `custom` displays ONLY when a header/footer is actually emitted (either
         // ShowHeader
         // OR ShowFooter is true): the summary does not advertise format strings the operator can't see because
         // chrome is off.
@@ -293,7 +293,7 @@ public static class InspectorGroupSummaries
     /// </summary>
     private static string Legal(ExportTemplate template)
     {
-        // Premium / legal-process toggles only (per Service Block O1: Free may SEE them as disabled,
+        // Premium / legal-process toggles only (Free may SEE them as disabled,
         // but the summary names what's SELECTED, not what's available).
         var names = new List<string>();
         if (template.BatesNumbering)
@@ -388,7 +388,7 @@ public static class InspectorGroupSummaries
     {
         BubbleColorScheme.FullColor => "Full colour",
         BubbleColorScheme.InkSaving => "Ink-saving",
-        // Mixed (and any hypothetical future enum value WP-U2 may add) preserves the raw enum name so the operator sees
+        // Mixed (and any hypothetical future enum value) preserves the raw enum name so the operator sees
         // what's saved on the template — silent scheme data would let the export editor lock into state the user can't
         // read.
         _ => scheme.ToString()

@@ -3,23 +3,23 @@ using WeltaVio.App.Client.Components.Export.Inspector;
 namespace WeltaVio.App.Client.Components.Export.Rail;
 
 /// <summary>
-/// WP-U3 export-editor-refine-v2 per Export O8 — the eight vertical tabs of the shared-file export editor rail.
+/// The eight vertical tabs of the shared-file export editor rail.
 /// Two always-visible plain structural sections (<see cref="Template"/> and <see cref="Scope"/> — no
-/// progressive-disclosure chevron, per Part H P5) followed by six chevron sections reused from WP-U1.5's
+/// progressive-disclosure chevron) followed by six chevron sections reused from the inspector's
 /// <see cref="InspectorGroup"/>. A section is either (a) a structural section with no <see cref="InspectorGroup"/>
-/// (<see cref="Template"/>, <see cref="Scope"/>) or (b) a chevron group reused from WP-U1.5.
+/// (<see cref="Template"/>, <see cref="Scope"/>) or (b) a chevron group reused from the inspector.
 /// </summary>
 /// <remarks>
-/// The rail order (Template, Scope, Look, Page, Content, Transcript, Header, Legal) reuses the WP-U1.5 Inspector groups
+/// The rail order (Template, Scope, Look, Page, Content, Transcript, Header, Legal) reuses the Inspector groups
 /// (Messages, Look, Page, Details, HeaderFooter, Legal) with: <see cref="InspectorGroup.Messages"/> shown as
-/// <see cref="ExportRailCell.Transcript"/> (visible vocabulary — Part H), <see cref="InspectorGroup.Details"/> shown
+/// <see cref="ExportRailCell.Transcript"/> (visible vocabulary), <see cref="InspectorGroup.Details"/> shown
 /// as <see cref="ExportRailCell.Content"/> (visible vocabulary), the header and footer kept in a single
-/// <see cref="ExportRailCell.HeaderFooter"/> cell (Part H O8 — one section), and two new structural cells
+/// <see cref="ExportRailCell.HeaderFooter"/> cell (one section), and two new structural cells
 /// (<see cref="ExportRailCell.Template"/>, <see cref="ExportRailCell.Scope"/>) prepended.
 /// <para>
 /// <b>Test ids:</b> the two structural sections carry dedicated <c>export-rail-tab-{name}</c> /
 /// <c>export-rail-panel-{name}</c> ids; the six chevron cells reuse the row and panel ids of their
-/// <see cref="InspectorGroup"/> descriptor, so browser tests select them with the same selectors WP-U1.5 uses.
+/// <see cref="InspectorGroup"/> descriptor, so browser tests select them with the same selectors the inspector uses.
 /// </para>
 /// </remarks>
 public enum ExportRailCell
@@ -37,9 +37,9 @@ public enum ExportRailCell
     /// <summary>Timestamps, senders, reactions, replies, link previews, delivery status, thumbnails.</summary>
     Content,
     /// <summary>Date range, exact dates, attachment-only. Shown for <see cref="InspectorGroup.Messages"/>
-    /// (Part H visible vocabulary).</summary>
+    /// (visible vocabulary).</summary>
     Transcript,
-    /// <summary>Header and footer (merged — Part H O8 single section).</summary>
+    /// <summary>Header and footer (merged — single section).</summary>
     HeaderFooter,
     /// <summary>Bates, manifest, PDF/A, affidavit, metadata CSV, attachment list, provenance, matter binding.</summary>
     Legal
@@ -53,27 +53,27 @@ public enum ExportRailCell
 public static class ExportRailCells
 {
     /// <summary>Default rail selection on first paint — the <see cref="ExportRailCell.Template"/> structural section
-    /// (PE-3 acceptance — matches the new editor's structural-anchor reading order).</summary>
+    /// (matches the new editor's structural-anchor reading order).</summary>
     public const ExportRailCell Default = ExportRailCell.Template;
 
-    /// <summary>The full rail order (Template, Scope, Look, Page, Content, Transcript, Header, Legal — PE-4 / Part H
-    /// O8). Drives <c>@foreach</c> rendering of the rail buttons in <c>ExportRail</c>.</summary>
+    /// <summary>The full rail order (Template, Scope, Look, Page, Content, Transcript, Header, Legal).
+    /// Drives <c>@foreach</c> rendering of the rail buttons in <c>ExportRail</c>.</summary>
     public static readonly IReadOnlyList<CellDescriptor> All = new CellDescriptor[]
     {
-        // WP-U3 — Template structural section (new). R5.3 — `▤` sheet-fold glyph means "the document this export
+        // Template structural section (new). `▤` sheet-fold glyph means "the document this export
         // produces". The row test-id + panel test-id live on this descriptor so the body renders the structural
         // sections via the same shared structure as the chevron groups.
         new CellDescriptor(ExportRailCell.Template, "Template", "Template", "▤", RowTestId: "export-rail-tab-template", PanelTestId: "export-rail-panel-template", Group: null),
-        // WP-U3 — Scope structural section (new).
+        // Scope structural section (new).
         new CellDescriptor(ExportRailCell.Scope, "Scope", "Scope", "◴", RowTestId: "export-rail-tab-scope", PanelTestId: "export-rail-panel-scope", Group: null),
         Group(ExportRailCell.Look, "Look", "◐", InspectorGroup.Look),
         Group(ExportRailCell.Page, "Page", "□", InspectorGroup.Page),
-        // WP-U3 — Content (renamed from Details; same InspectorGroup.Details underlying group — visible vocabulary
+        // Content (renamed from Details; same InspectorGroup.Details underlying group — visible vocabulary
         // only).
         Group(ExportRailCell.Content, "Content", "≡", InspectorGroup.Details),
-        // WP-U3 — Transcript (renamed from Messages; same InspectorGroup.Messages underlying group).
+        // Transcript (renamed from Messages; same InspectorGroup.Messages underlying group).
         Group(ExportRailCell.Transcript, "Transcript", "≣", InspectorGroup.Messages),
-        // WP-U3 — Header (merged with Footer per Part H O8 — single section; InspectorGroup.HeaderFooter is reused).
+        // Header (merged with Footer — single section; InspectorGroup.HeaderFooter is reused).
         Group(ExportRailCell.HeaderFooter, "Header", "⌸", InspectorGroup.HeaderFooter),
         Group(ExportRailCell.Legal, "Legal", "⚖", InspectorGroup.Legal)
     };

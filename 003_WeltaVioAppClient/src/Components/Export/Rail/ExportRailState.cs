@@ -4,15 +4,15 @@ using WeltaVio.Core.Models.Enums;
 
 namespace WeltaVio.App.Client.Components.Export.Rail;
 
-/// <summary>WP-U3 export-editor-refine-v2 per Export O8 — the per-rail-button status dot. Carries one of four states
-/// (PE-7 / R11.1): <see cref="None"/> (no indicator — the rail button has nothing to flag), <see cref="Unsaved"/>
+/// <summary>The per-rail-button status dot. Carries one of four states:
+/// <see cref="None"/> (no indicator — the rail button has nothing to flag), <see cref="Unsaved"/>
 /// (Template cell with a dirty live editor), <see cref="Changed"/> (a group's fields moved off the baseline —
 /// per-group diff non-equal), <see cref="Premium"/> (Legal cell with any premium artifact wired:
 /// BatesNumbering/IncludeAffidavitCoverPage/IncludeMetadataCsv/IncludeFullResAttachments/OutputFormatPdfA/ManifestMode
 /// off-default).</summary>
 public enum ExportRailDot { None, Unsaved, Changed, Premium }
 
-/// <summary>WP-U3 export-editor-refine-v2 per Export O10/Part H P7 — pure-function status-dot helpers keyed by the
+/// <summary>Pure-function status-dot helpers keyed by the
 /// <see cref="ExportRailCell"/> rail cell + the per-group diff <see cref="TemplateGroupDiff.IsDirty"/>.
 /// <para>Algorithm per rail state-matrix: with no template loaded no cell shows a dot; the Template cell shows
 /// <see cref="ExportRailDot.Unsaved"/> while the editor is dirty; for a chevron-bearing rail cell, a true
@@ -52,8 +52,7 @@ public static class ExportRailState
         if (ExportRailCells.For(cell).Group is not { } canonicalGroup)
             return ExportRailDot.None;
 
-        // (a) Per-chevron diff — `IsDirty` returns true on a per-group diff between baseline + current
-        // (PE-7 / R11.1).
+        // (a) Per-chevron diff — `IsDirty` returns true on a per-group diff between baseline + current.
         if (TemplateGroupDiff.IsDirty(canonicalGroup, baseline, current))
             return ExportRailDot.Changed;
 
