@@ -400,7 +400,7 @@ public class ExportProgress : ComponentBase
         return $"{value.ToString("0", System.Globalization.CultureInfo.InvariantCulture)}%";
     }
 
-    /// <summary>Integer value for the bar's <c>aria-valuenow</c> (D15).</summary>
+    /// <summary>Integer value for the bar's <c>aria-valuenow</c>.</summary>
     private static int AriaValueNow(WeltaVio.Core.Models.Export.ExportProgress p)
         => (int)System.Math.Clamp(p.Percentage, 0.0, 100.0);
 
