@@ -28,7 +28,7 @@ public static class ApiEndpoints
     }
 
     /// <summary>
-    /// Diagnostic log ingestion (#3037). Authenticated routes; browser LOG tab population
+    /// Diagnostic log ingestion. Authenticated routes; browser LOG tab population
     /// and ad-hoc web troubleshooting. Payloads are size-bounded and text-filtered by the handler.
     /// </summary>
     public static class WebDiagnostics
@@ -37,9 +37,9 @@ public static class ApiEndpoints
     }
 
     /// <summary>
-    /// Infrastructure endpoints for service health and availability (#2798).
+    /// Infrastructure endpoints for service health and availability.
     /// <para/>
-    /// <see cref="Ping"/> — IPC golden-path liveness (#1996). Also invoked through
+    /// <see cref="Ping"/> — IPC golden-path liveness. Also invoked through
     /// <see cref="ApiEndpointDispatcher"/> from the dispatcher diagnostic route.
     /// <para/>
     /// <see cref="AppleAvailability"/> — live Apple Messages / DataMiner harvest readiness
@@ -61,7 +61,7 @@ public static class ApiEndpoints
         public const string SearchMessages = "/api/messages/search";
         /// <summary>
         /// Message search narrowed to rows matching a single canonical
-        /// <c>Contacts.ContactId</c> across call OR from OR to (#2134). Returns
+        /// <c>Contacts.ContactId</c> across call OR from OR to. Returns
         /// the same <see cref="SearchMessagesResponse"/> shape as
         /// <see cref="SearchMessages"/>; chat-eligibility filter still applies.
         /// </summary>
@@ -102,8 +102,8 @@ public static class ApiEndpoints
 
         /// <summary>
         /// Media URL for a 1:1 chat's peer by canonical
-        /// <c>Contacts.ContactId</c> (#1447) — the by-id sibling of
-        /// <see cref="ContactPhoto"/> (identity-graph Phase 5 §3.2).
+        /// <c>Contacts.ContactId</c> — the by-id sibling of
+        /// <see cref="ContactPhoto"/>.
         /// Authenticated route; served by <c>MediaRoutes</c>.
         /// </summary>
         public static string SenderPhoto(string contactId) => $"{PathPrefix}sender-photo/{Uri.EscapeDataString(contactId)}";
@@ -136,7 +136,7 @@ public static class ApiEndpoints
         public const string PreviewPageTemplate = "/api/export/preview-page/{previewId}/{pageIndex:int}";
 
         /// <summary>
-        /// Per-page link rectangles for the export preview (#2117). Single-page (PDF) format only;
+        /// Per-page link rectangles for the export preview. Single-page (PDF) format only;
         /// returns rects in returnedPage pixel coordinates per the route's priority cascade.
         /// </summary>
         public const string PreviewPageLinksTemplate = "/api/export/preview-links/{previewId}/{pageIndex:int}";
@@ -198,7 +198,7 @@ public static class ApiEndpoints
         public const string GetLinkPreview = "/api/thumbnails/link-preview";
 
         /// <summary>
-        /// Per-chat avatar thumbnail for the message-thread header (#1235).
+        /// Per-chat avatar thumbnail for the message-thread header.
         /// Group chats only — the 1:1 peer avatar uses the better-coverage
         /// loopback path at <see cref="Media.ContactPhotoTemplate"/>.
         /// </summary>
@@ -209,7 +209,7 @@ public static class ApiEndpoints
     {
         /// <summary>
         /// SignalR hub endpoint paired with the <c>DesktopEventsHub</c> route
-        /// declared in <c>DesktopEventsHubRouting.RouteName</c> (#2492). The
+        /// declared in <c>DesktopEventsHubRouting.RouteName</c>. The
         /// vendored <c>@microsoft/signalr</c> browser client owns the WebSocket
         /// upgrade, negotiation, and JSON protocol; the server side enforces a
         /// 3-tuple bearer authorization (cookie + PairingToken + SecurityStamp,
@@ -250,13 +250,13 @@ public static class ApiEndpoints
         public const string ResolveEffectiveRedactions = "/api/redaction/resolve";
         public const string SnapshotAtExport = "/api/redaction/snapshot";
 
-        // Auto-redacts — always-on redaction across all chats (#2627/#2628)
+        // Auto-redacts — always-on redaction across all chats
         public const string ListAutoRedacts = "/api/redaction/auto-redacts/list";
         public const string AddAutoRedact = "/api/redaction/auto-redacts/add";
         public const string UpdateAutoRedact = "/api/redaction/auto-redacts/update";
         public const string RemoveAutoRedact = "/api/redaction/auto-redacts/remove";
         /// <summary>
-        /// Demo-Mode-only (#2627): restores the built-in default list (Miranda Rights, Social
+        /// Demo-Mode-only: restores the built-in default list (Miranda Rights, Social
         /// Security, Driver License) after the operator deletes everything, without requiring a
         /// full DemoDatabase re-copy. Gated server-side exactly like the UI affordance in
         /// AutoRedactionsPopover.svelte (<c>hideDemoResetLink</c>); calling it from a non-demo
@@ -268,7 +268,7 @@ public static class ApiEndpoints
         public const string DismissAutoRedactForChat = "/api/redaction/auto-redacts/dismiss";
         public const string ApplyAutoRedactToChat = "/api/redaction/auto-redacts/apply";
 
-        // Inspector section services (#2728) — power-user surfaces beyond the always-on
+        // Inspector section services — power-user surfaces beyond the always-on
         // Auto-Redacts slice, surfaced in the AdvancedRedactionInspector disclosure.
         public const string CountRuleHits = "/api/redaction/rules/count-hits";
         public const string CountRuleHitsForChat = "/api/redaction/rules/count-for-chat";
@@ -335,7 +335,7 @@ public static class ApiEndpoints
         public const string GetDeviceLog = "/api/diagnostics/device-log";
 
         /// <summary>
-        /// Authenticated SPA error ingestion (#3016): forwards webview shell
+        /// Authenticated SPA error ingestion: forwards webview shell
         /// exceptions into the rolling desktop diagnostics log without
         /// requiring console parity from WebView2.
         /// </summary>
@@ -343,7 +343,7 @@ public static class ApiEndpoints
 
         /// <summary>
         /// Author a support/diagnostic bundle (.zip) from the Settings → DIAGNOSTICS surface —
-        /// the same collection the crash dump uses, assembled on demand (#2969).
+        /// the same collection the crash dump uses, assembled on demand.
         /// </summary>
         public const string SaveSupportBundle = "/api/diagnostics/support-bundle";
     }
@@ -433,9 +433,9 @@ public static class ApiEndpoints
     public static readonly IReadOnlySet<string> DeviceContextEndpoints = BuildDeviceContextEndpoints();
 
     /// <summary>
-    /// OWNER-SCOPE CONTRACT (#5048): <c>/api/redaction/*</c> endpoints that run on every lane
+    /// OWNER-SCOPE CONTRACT: <c>/api/redaction/*</c> endpoints that run on every lane
     /// regardless of which device owns the call — the Auto-Redacts surface is owner-agnostic
-    /// (#2627: "ALWAYS-ON"; <c>AutoRedactionRoutes</c>). These carve out
+    /// ("ALWAYS-ON"; <c>AutoRedactionRoutes</c>). These carve out
     /// <see cref="RequiresDeviceContext"/>'s redaction-prefix rule.
     /// </summary>
     public static readonly IReadOnlySet<string> GlobalAutoRedactEndpoints = new HashSet<string>(StringComparer.Ordinal)
@@ -516,7 +516,7 @@ public static class ApiEndpoints
         }
 
         // Exact-prefix families only. Broadening these (e.g. "/api/redact" or "/api/device") also admits
-        // retired adapter surfaces (#3060: dispatcher deletes still leave routes without lane admission).
+        // retired adapter surfaces (dispatcher deletes still leave routes without lane admission).
         if (endpoint.StartsWith(Redaction.PathPrefix, StringComparison.Ordinal) ||
             endpoint.StartsWith(Export.PathPrefix, StringComparison.Ordinal))
         {
@@ -554,9 +554,9 @@ public static class ApiEndpoints
     /// redaction mutations that must sit alongside the active data store, device-log /
     /// media copy exports). Redaction stays owner-scoped for every browser session (the
     /// device owner invariant is enforced independently of which UI miniapp tab is open),
-    /// EXCEPT for routes in <see cref="GlobalAutoRedactEndpoints"/> — Auto-Redacts (#2627)
+    /// EXCEPT for routes in <see cref="GlobalAutoRedactEndpoints"/> — Auto-Redacts
     /// is ALWAYS-ON across all chats, never tied to one extraction, and must work on a
-    /// fresh/never-extracted database (Cursor #2634 review).
+    /// fresh/never-extracted database.
     /// </summary>
     public static bool RequiresDeviceContext(string endpoint)
     {
@@ -569,7 +569,7 @@ public static class ApiEndpoints
 
         // Forensic media copies (attachment/thumbnail/contact-photo): resolve the VOLUME via the
         // per-owner device context and the attachment BY ID from that volume's already-open chat.db
-        // — never the global mutex (#2682, peri-extraction cut-off class). Gating them to the owner's
+        // — never the global mutex (peri-extraction cut-off class). Gating them to the owner's
         // own stage is why other-device integrity chat/message CLICKS 400 (their links carry
         // sourceUdid into otherwise device-INDEPENDENT routes).
         if (endpoint.StartsWith(Media.PathPrefix, StringComparison.Ordinal))

@@ -56,7 +56,7 @@ public sealed class ClientLogRequest
 }
 
 /// <summary>
-/// Browser-reported log levels. Untrusted client input (#3013/#3037): a value
+/// Browser-reported log levels. Untrusted client input: a value
 /// outside the declared members is a protocol error, not a fallback to
 /// <c>Information</c> — explicit mapping in
 /// <see cref="ClientLogCategories.ToNLogLevel"/> stays exhaustive so new

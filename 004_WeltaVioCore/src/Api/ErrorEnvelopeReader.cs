@@ -5,7 +5,7 @@ using WeltaVio.Core.IPC.Messages;
 namespace WeltaVio.Core.Api;
 
 /// <summary>
-/// Deserializes a M9 <see cref="ErrorEnvelope"/> from an arbitrary HTTP error body and copies
+/// Deserializes an <see cref="ErrorEnvelope"/> from an arbitrary HTTP error body and copies
 /// it onto a typed response. Used by the QUIC and TCP paths to surface structured server
 /// failures (e.g. <c>TOPOLOGY_UNAVAILABLE</c>) instead of generic transport errors.
 /// </summary>

@@ -22,14 +22,14 @@ public static class ErrorCodes
     // Device Operation Errors
     public const string BackupAlreadyInProgress = "BACKUP_ALREADY_IN_PROGRESS";
 
-    // Peri-extraction (#2550) — a second extraction for the SAME device UDID while one is
+    // Peri-extraction — a second extraction for the SAME device UDID while one is
     // already running (any single-active-operation exclusion bounce: device extract, device
     // backup, backup cancel, data restore open, DB reset). The older owner's
     // first-started-wins decision and the later request's structured rejection share this code;
     // the UI maps it to its specific in-progress copy.
     public const string DeviceExtractionInProgress = "DEVICE_EXTRACTION_IN_PROGRESS";
 
-    // Per-device recovery fault (#2601) — the device (or its user-owned store) stopped
+    // Per-device recovery fault — the device (or its user-owned store) stopped
     // responding even after pre-stage recovery. Phone-side consequence; DesktopRoutes
     // quarantines the device while the ownership heal resets
     // (CloudCircleProjectionHealthService.TryForceResetDeviceUserBinding).
@@ -71,7 +71,7 @@ public static class ErrorCodes
     public const string AccessDenied = "ACCESS_DENIED";
 
     /// <summary>
-    /// Extract on a transport whose device data cannot be opened up-front (Wi-Fi transport, #2555
+    /// Extract on a transport whose device data cannot be opened up-front (Wi-Fi transport
     /// — mobilebackup2 serves backup PULLS the extractor never uses). The device IS reachable for
     /// backup; the user must reconnect over USB for a message extraction.
     /// </summary>
@@ -80,23 +80,23 @@ public static class ErrorCodes
     /// <summary>
     /// Extract/backup start refused before any iPhone work: the device is not
     /// paired or the pairing record no longer matches this PC. Approving the
-    /// Apple Devices trust prompt resolves it (#3089).
+    /// Apple Devices trust prompt resolves it.
     /// </summary>
     public const string DeviceTrustRequired = "DEVICE_TRUST_REQUIRED";
 
     /// <summary>
-    /// Wireless (network) backup requires the Network Backup experiment (#2590). Distinct from the
+    /// Wireless (network) backup requires the Network Backup experiment. Distinct from the
     /// legacy Wi-Fi-extract <see cref="DeviceUnreachableReconnectUsb"/> / failed-Wi-Fi-backup
     /// <c>LocalizationKeys.Extraction.WifiBackupFailed</c> paths, which stay active.
     /// </summary>
     public const string NetworkBackupExperimentalDisabled = "NETWORK_BACKUP_EXPERIMENTAL_DISABLED";
 
     /// <summary>
-    /// The device backup is password-protected and no source password is saved (#2998). The UI
+    /// The device backup is password-protected and no source password is saved. The UI
     /// maps this to a locked prompt and retries the same request carrying a session password.
     /// </summary>
     public const string DeviceBackupEncrypted = "DEVICE_BACKUP_ENCRYPTED";
 
-    /// <summary>Storage-root move (#1139) refused: target exists, is non-empty, and OverwriteIfExists was not set.</summary>
+    /// <summary>Storage-root move refused: target exists, is non-empty, and OverwriteIfExists was not set.</summary>
     public const string StorageRootNotEmpty = "STORAGE_ROOT_NOT_EMPTY";
 }

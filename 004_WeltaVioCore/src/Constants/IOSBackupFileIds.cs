@@ -19,14 +19,14 @@ public static class IOSBackupFileIds
     public const string AddressBook = "31bb7ba8914766d4ba40d6dfb6113c8b614be442";
 
     /// <summary>
-    /// AddressBookImages.sqlitedb — contact photo BLOB store (#2436). Wedge 4 resolves this
+    /// AddressBookImages.sqlitedb — contact photo BLOB store. The extraction resolves this
     /// file ID, copies it, and extracts ZADDRESSBOOKIMAGE.ZDATA into ContactAddressBookImage.
     /// Absent/empty on backups that genuinely have no address-book photos.
     /// </summary>
     public const string AddressBookImages = "cd6702cea29fe89cf280a76794405adb17f9a0ee";
 
     /// <summary>
-    /// CallHistory.storedata — the modern (iOS 8+) per-call call-history database (#2469),
+    /// CallHistory.storedata — the modern (iOS 8+) per-call call-history database,
     /// canonical MobileSync cryptTemplate hash. CallHistoryExtractionService resolves this file ID
     /// (AFTC → manifest.db → structural guard), stages it into the WeltaVio temp dir, decrypts
     /// it, and folds its location + service-provider rows into ContactMetadata (data-owner-only).

@@ -89,7 +89,7 @@ public static class MessageDatabaseConstants
     /// the column existed.
     /// It was added for delegated Relay chats, where iMessage and SMS share ONE conversation
     /// and the per-message service type is the only thing telling the WebApp which network a
-    /// message was sent over (#1263).
+    /// message was sent over.
     ///
     /// Idempotent, no-op for backups that already carry service data.
     /// </summary>
@@ -647,12 +647,12 @@ public static class MessageDatabaseConstants
     /// <summary>
     /// Resolves the ContactId of the 1:1 avatar photo for a chat (Person from ABPerson).
     /// Selects the ContactId only — the client fetches the BYTES on demand from
-    /// GET /api/media/contact-photo/{chatId} (#2571, follow-on to #2530/#2531).
+    /// GET /api/media/contact-photo/{chatId}.
     ///
     /// Excludes group chats and deleted contacts. Projecting ContactId keeps the subquery's
     /// `ct.PhotoData IS NOT NULL` guard as the has-a-photo test while never pulling the blob
     /// into the result set. The vw_ChatWithDisplayName view runs this once per chat row, so
-    /// carrying the blob here multiplied the #2530 page bloat by page size.
+    /// carrying the blob here multiplied the page bloat by page size.
     /// </summary>
     public const string SelectPhotoContactIdForChatSql = @"
         SELECT ct.ContactId
@@ -1148,7 +1148,7 @@ public static class MessageDatabaseConstants
     /// fallback. The CASE form is shared so backfill can never drift from the incremental path.
     ///
     /// Run once per extraction (after dedup) as a safety net for historical/legacy chat IDs that
-    /// the per-message denormalization pass may have skipped (#1328). Idempotent.
+    /// the per-message denormalization pass may have skipped. Idempotent.
     /// </summary>
     public static readonly string BackfillDenormalizationSql = @"
         UPDATE Chats

@@ -37,7 +37,7 @@ namespace WeltaVio.Core.Logging
             where TInterface : class
             where TImplementation : class, TInterface
         {
-            // #2113: registering the concrete type as its own logged service —
+            // Registering the concrete type as its own logged service —
             // TInterface == TImplementation — would make the interface registration resolve
             // itself endlessly the moment anything injects the concrete type. The concrete
             // type's own registration therefore uses a plain AddSingleton/AddScoped call.

@@ -88,13 +88,13 @@ public class ExtractionState
     public bool DeletionDetectionComplete { get; set; }
 
     /// <summary>
-    /// Flag indicating search index update completed (US5, T086).
+    /// Flag indicating search index update completed.
     /// Must complete before Phase 3 is marked Complete.
     /// </summary>
     public bool IndexUpdateComplete { get; set; }
 
     /// <summary>
-    /// Extraction performance metrics captured during sub-phased progress reporting (FR-009-1).
+    /// Extraction performance metrics captured during sub-phased progress reporting.
     /// </summary>
     public ExtractionMetrics? Metrics { get; set; }
 }

@@ -29,7 +29,7 @@ public class Message
     public string? SenderContactId { get; init; }
 
     /// <summary>
-    /// Denormalized sender display name (Phase 4: US2).
+    /// Denormalized sender display name.
     /// For struck/synthesized messages preserved from StruckMessageRecord.
     /// For regular messages, NULL — use the Senders table instead.
     /// </summary>
@@ -194,79 +194,79 @@ public class Message
     public string? ServiceType { get; init; }
 
     /// <summary>
-    /// Denormalized replied-to message content (Phase 4: US1).
+    /// Denormalized replied-to message content.
     /// NULL if not a reply or parent message not found.
     /// </summary>
     public string? ReplyToContent { get; init; }
 
     /// <summary>
-    /// Denormalized replied-to sender name (Phase 4: US1).
+    /// Denormalized replied-to sender name.
     /// </summary>
     public string? ReplyToSenderName { get; init; }
 
     /// <summary>
-    /// Denormalized replied-to sender contact ID (Phase 4: US1).
+    /// Denormalized replied-to sender contact ID.
     /// </summary>
     public string? ReplyToSenderContactId { get; init; }
 
     /// <summary>
-    /// Denormalized replied-to message date (Phase 4: US1).
+    /// Denormalized replied-to message date.
     /// </summary>
     public DateTime? ReplyToMessageDate { get; init; }
 
     /// <summary>
-    /// Edit history as JSON array: [{original, timestamp}] (Phase 4: US3).
+    /// Edit history as JSON array: [{original, timestamp}].
     /// NULL if message was never edited.
     /// </summary>
     public string? EditHistory { get; init; }
 
     /// <summary>
-    /// Extracted link preview title (Phase 4: US6, T057).
+    /// Extracted link preview title.
     /// Parsed from payload_data or attributedBody.
     /// NULL if message doesn't contain a link preview.
     /// </summary>
     public string? LinkPreviewTitle { get; init; }
 
     /// <summary>
-    /// Extracted link preview description (Phase 4: US6, T057).
+    /// Extracted link preview description.
     /// </summary>
     public string? LinkPreviewDescription { get; init; }
 
     /// <summary>
-    /// Extracted link preview site name (Phase 4: US6, T057).
+    /// Extracted link preview site name.
     /// </summary>
     public string? LinkPreviewSiteName { get; init; }
 
     /// <summary>
-    /// Extracted link preview image URL (Phase 4: US6, T057).
+    /// Extracted link preview image URL.
     /// </summary>
     public string? LinkPreviewImageUrl { get; init; }
 
     /// <summary>
-    /// Whether this is a future scheduled message (Phase 4: US8, T059).
+    /// Whether this is a future scheduled message.
     /// iOS 18+ feature — messages with date > now.
     /// </summary>
     public bool IsScheduled { get; init; }
 
     /// <summary>
-    /// Scheduled send time for rehydration at restore (Phase 4: US8, T059).
+    /// Scheduled send time for rehydration at restore.
     /// </summary>
     public DateTime? ScheduledSendTime { get; init; }
 
     /// <summary>
-    /// Poll option text JSON (Phase 4: US8, T060).
+    /// Poll option text JSON.
     /// NULL for non-poll messages.
     /// </summary>
     public string? PollData { get; init; }
 
     /// <summary>
-    /// Structured per-reactor data for unlimited display (Phase 4: US4).
+    /// Structured per-reactor data for unlimited display.
     /// Parsed from reactionSenderSummary, NULL if no reactions.
     /// </summary>
     public IReadOnlyList<ReactionDetail>? ReactionDetails { get; init; }
 
     /// <summary>
-    /// Pre-computed reaction pill images (Phase 4: US4).
+    /// Pre-computed reaction pill images.
     /// Built in-memory during extraction, not stored in DB.
     /// Key = reaction emoji, Value = PNG bytes.
     /// </summary>

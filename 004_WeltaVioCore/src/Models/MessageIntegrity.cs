@@ -1,7 +1,7 @@
 namespace WeltaVio.Core.Models;
 
 /// <summary>
-/// Message-level integrity tracking record per data-model.md §3.
+/// Message-level integrity tracking record.
 /// Records hash-chain verification results for individual messages.
 /// Used to detect discontinuities in message history (gaps, duplicates, hash mismatches).
 /// </summary>

@@ -2,7 +2,7 @@ namespace WeltaVio.Core.BalloonPlugins.Rendering;
 
 /// <summary>
 /// Fixed rendering constants for the Digital Touch + GamePigeon derived-image
-/// functions (#1944). Strictly additive and Apple-only display substitution —
+/// functions. Strictly additive and Apple-only display substitution —
 /// no contracts, schema, ledger, or export-format change. The renderer maps the
 /// decoded vector stroke history onto this pixel grid; the SAME renderer output
 /// feeds the redacted derived-image path.
@@ -11,7 +11,7 @@ public static class BalloonRenderConstants
 {
     /// <summary>
     /// Square output side length, in pixels. The rendered 300x300 latest-state
-    /// output is exactly what the existing balloon try icon shows (#1944); there
+    /// output is exactly what the existing balloon try icon shows; there
     /// is no user-visible dimension control today, so 300 IS the final rendered
     /// surface. One canonical size simplifies masking, caching, and audit output.
     /// Internal supersampling is allowed (it is not a user-visible control).

@@ -6,7 +6,7 @@ using WeltaVio.Core.BalloonPlugins.Protobuf;
 namespace WeltaVio.Core.BalloonPlugins.Rendering;
 
 /// <summary>
-/// Single stateless entry point the rest of the redaction flow calls (#1944). One
+/// Single stateless entry point the rest of the redaction flow calls. One
 /// renderer reused by both the always-active balloon try icon and every derived export image:
 /// the same rule set and coordinate transform produce visually identical output for the latest
 /// state at every entry point, so there is no per-screen drift.
@@ -20,7 +20,7 @@ public interface IBalloonImageRenderer
 {
     /// <summary>
     /// Renders a decoded Digital Touch or GamePigeon balloon payload as a
-    /// 300x300 PNG of the supported vector variants (#1944 / #1998). Deterministic:
+    /// 300x300 PNG of the supported vector variants. Deterministic:
     /// byte-identical for a given input, with no timestamp embedded in the PNG.
     /// Never throws into a rendering-pipeline caller — every failure mode returns
     /// a structured <see cref="BalloonRenderDiagnostic"/> with stable structured evidence.

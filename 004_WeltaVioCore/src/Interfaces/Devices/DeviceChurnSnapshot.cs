@@ -3,7 +3,7 @@ using System;
 namespace WeltaVio.Core.Interfaces.Devices;
 
 /// <summary>
-/// A snapshot of recent device supersession churn, per DES-07 §6.3. Produced
+/// A snapshot of recent device supersession churn. Produced
 /// by <see cref="IDeviceChurnTracker"/>; drives the 30-second post-supersede
 /// warning and the once-per-diagnostic-report churn summary.
 /// </summary>

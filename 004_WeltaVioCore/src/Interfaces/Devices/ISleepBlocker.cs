@@ -2,7 +2,7 @@ namespace WeltaVio.Core.Interfaces.Devices;
 
 /// <summary>
 /// Prevents the OS from idle-sleeping while the app holds an active device
-/// connection (DES-08 §9.7). <see cref="Block"/> returns an IDisposable handle;
+/// connection. <see cref="Block"/> returns an IDisposable handle;
 /// disposing it releases the hold. A null/no-op default keeps headless runs
 /// working.
 /// </summary>
@@ -17,7 +17,7 @@ public interface ISleepBlocker
 /// <summary>
 /// A no-op ISleepBlocker for headless paths—nothing to block, disposing
 /// the handle is harmless. The real OS-level implementation arrived with
-/// DesktopSleepBlocker (PBI-91).
+/// DesktopSleepBlocker.
 /// </summary>
 public sealed class NullSleepBlocker : ISleepBlocker
 {

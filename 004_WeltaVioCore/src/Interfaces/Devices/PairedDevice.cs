@@ -3,7 +3,7 @@ namespace WeltaVio.Core.Interfaces.Devices;
 /// <summary>
 /// A device paired in lockdown's record. <paramref name="WifiMac"/> is lockdown's
 /// own WiFiAddress—the authoritative MAC resolution uses to mark a matched wired
-/// device's wireless twin (DES-07 §6.2).
+/// device's wireless twin.
 /// </summary>
 /// <param name="Udid">The paired device's UDID.</param>
 /// <param name="WifiMac">Lockdown's WiFiAddress in "aa:bb:cc:dd:ee:ff" form.</param>

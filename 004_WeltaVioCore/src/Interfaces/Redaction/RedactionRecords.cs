@@ -3,7 +3,7 @@ using System;
 namespace WeltaVio.Core.Interfaces.Redaction;
 
 /// <summary>
-/// One "(W) message belongs to view" relationship (DES-05 Rule 1).
+/// One "(W) message belongs to view" relationship.
 /// </summary>
 public sealed record RedactionWholeMessageRow(
     string WholeId,
@@ -13,7 +13,7 @@ public sealed record RedactionWholeMessageRow(
 
 /// <summary>
 /// Provenance record for an export event, keyed back to the view state it
-/// reflects (DES-05 Rule 4). Immutable at the repo layer. PdfSha256 is empty
+/// reflects. Immutable at the repo layer. PdfSha256 is empty
 /// at insert time and written back once PDF generation completes.
 /// </summary>
 public sealed record RedactionExportSnapshotRow(
@@ -26,7 +26,7 @@ public sealed record RedactionExportSnapshotRow(
     DateTime CreatedAt);
 
 /// <summary>
-/// A session-scoped auto-redaction string (DES-05 Rule 3, Rule 8). The plaintext
+/// A session-scoped auto-redaction string. The plaintext
 /// pattern lives only in EncryptedPattern; the in-memory view's auto_redact_strings
 /// list stores String_ID references only.
 /// </summary>

@@ -19,7 +19,7 @@ namespace WeltaVio.Core.IPC.Messages.Requests
     public class SearchMessagesRequest : DeviceQueryRequest
     {
         /// <summary>Largest accepted page size — clamps the request at the handler, mirroring the
-        /// client's <c>PAGE_SIZE</c> so an over-size value can't stall the page (single-id #207).</summary>
+        /// client's <c>PAGE_SIZE</c> so an over-size value can't stall the page.</summary>
         public const int MaxPageSize = 200;
         /// <summary>Fallback page size when the request doesn't set one (mirrors the client's
         /// <c>PAGE_SIZE</c>).</summary>

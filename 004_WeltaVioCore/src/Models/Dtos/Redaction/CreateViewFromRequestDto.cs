@@ -4,7 +4,7 @@ namespace WeltaVio.Core.Models.Dtos.Redaction;
 
 /// <summary>
 /// Request body for <c>POST /api/redaction/views</c> in the "derive from
-/// view" mode (§4.8.10, §6.8).
+/// view" mode.
 /// </summary>
 public sealed record CreateViewFromRequestDto(
     [property: Required] string ChatId,

@@ -11,7 +11,7 @@ namespace WeltaVio.Core.IPC.Messages.Requests.Redaction;
 /// afterward without this, and the view's rules key off the same eligibility surface.
 /// <see cref="Messages"/> is the authoring seed: client-observed, captured but UN-APPLIED
 /// rows. A draft view on a non-device chat has no prepared copy to match against, so the
-/// builder re-presents exactly what its eligibility came from — one surface, one count (#184).
+/// builder re-presents exactly what its eligibility came from — one surface, one count.
 /// </summary>
 [MessageContract(ResponseType = typeof(CountRuleHitsResponse))]
 public class CountRuleHitsRequest : RequestBase

@@ -6,10 +6,10 @@ namespace WeltaVio.Core.IPC.Messages.Requests.Redaction;
 /// <summary>
 /// Asserts that an auto-redact is not applicable for this specific
 /// conversation by recording a per-conversation exception (a membership
-/// rule — see §7 / §10.3 of the flow doc). This does NOT modify the global
+/// rule). This does NOT modify the global
 /// auto-redact's content, scope, or other conversations. Recorded
 /// unilaterally per conversation — there is intentionally no cross-
-/// conversation review or undo for these (§10.4).
+/// conversation review or undo for these.
 /// </summary>
 [MessageContract(ResponseType = typeof(EmptyRedactionResponse))]
 public class DismissAutoRedactForChatRequest : RequestBase

@@ -23,7 +23,7 @@ public class GetMostRecentlyUsedViewRequest : RequestBase
 public class GetMostRecentlyUsedViewResponse : ResponseBase
 {
     /// <summary>
-    /// The view to switch to when the user clears the redaction-view filter (§16.2). Null when the
+    /// The view to switch to when the user clears the redaction-view filter. Null when the
     /// chat has no redaction-capable bytes at all (not even an auto-redact) — the UI then shows the
     /// unfiltered conversation and disables the "Redacted" mode.
     /// </summary>

@@ -5,7 +5,7 @@ namespace WeltaVio.Core.IPC.Messages.Requests.Redaction;
 
 /// <summary>
 /// Promotes a chat's bootstrapped Default view to a named, independently
-/// curatable view (§6.1). ViewService performs its own input validation.
+/// curatable view. ViewService performs its own input validation.
 /// </summary>
 [MessageContract(ResponseType = typeof(EmptyRedactionResponse))]
 public class PromoteDefaultViewRequest : RequestBase

@@ -4,7 +4,7 @@ using WeltaVio.Core.IPC;
 namespace WeltaVio.Core.IPC.Messages.Requests.Redaction;
 
 /// <summary>
-/// Removes a redaction mark (§7.4). Acting on a DERIVED mark (derived from an
+/// Removes a redaction mark. Acting on a DERIVED mark (derived from an
 /// auto-redact) records an exception rather than deleting anything — behavior is
 /// entirely within RedactionService.RemoveMarkAsync; this request stays the same
 /// shape either way.

@@ -4,7 +4,7 @@ using WeltaVio.Core.IPC;
 namespace WeltaVio.Core.IPC.Messages.Requests.Redaction;
 
 /// <summary>
-/// Dev-tooling (§15.1) — wipes every auto-redact (whole-string and scoped rows,
+/// Dev-tooling — wipes every auto-redact (whole-string and scoped rows,
 /// plus their glosses) without creating any new ones, for demo/debug testing that
 /// needs a clean slate.
 /// </summary>

@@ -4,9 +4,9 @@ using WeltaVio.Core.IPC;
 namespace WeltaVio.Core.IPC.Messages.Requests.Redaction;
 
 /// <summary>
-/// Toggles a redaction rule's enabled state (§13). Enabling and disabling are
+/// Toggles a redaction rule's enabled state. Enabling and disabling are
 /// both just an edit to the same state bit; this one op covers both directions
-/// and is specific to rules (§6.1), not auto-redacts.
+/// and is specific to rules, not auto-redacts.
 /// </summary>
 [MessageContract(ResponseType = typeof(EmptyRedactionResponse))]
 public class SetRuleEnabledRequest : RequestBase
