@@ -64,8 +64,8 @@ internal sealed class HandwritingRenderer
         }
         else
         {
-            canvasW = 300;
-            canvasH = 300;
+            canvasW = BalloonRenderConstants.CanvasSize;
+            canvasH = BalloonRenderConstants.CanvasSize;
         }
 
         const int padding = 12;
