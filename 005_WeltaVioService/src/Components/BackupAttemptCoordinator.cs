@@ -363,7 +363,7 @@ internal sealed class BackupAttemptCoordinator
         {
             if (validateSnapshot)
             {
-                // #2198 P1-3: a USB reconnect on a resume must NOT silently downgrade the transfer to a full
+                // A USB reconnect on a resume must NOT silently downgrade the transfer to a full
                 // backup — gate the resume on snapshot integrity and surface a loud, actionable terminal.
                 _snapshotResumeGuard.GateResumeOnSnapshotIntegrity(
                     ctx.BackupPath, ctx.Device,

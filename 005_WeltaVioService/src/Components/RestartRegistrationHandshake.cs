@@ -6,7 +6,7 @@ namespace WeltaVio.Service.Components;
 
 /// <summary>
 /// Runs the server side of the updater's one-shot PRE-SHUTDOWN registration
-/// handshake (#2184, <see cref="UpdateOrchestrationResult.RestartRegistered"/>).
+/// handshake (<see cref="UpdateOrchestrationResult.RestartRegistered"/>).
 /// </summary>
 /// <remarks>
 /// <para>

@@ -11,7 +11,7 @@ namespace WeltaVio.Service.Components;
 /// <remarks>
 /// Lives in the service, not Core: it depends on
 /// <c>Netimobiledevice.Plist.PropertyList</c>, which Core has no reference to
-/// (#2198 P1-3b — the same reason the per-file manifest check is
+/// (the same reason the per-file manifest check is
 /// <see cref="IBackupManifestService"/> rather than a Core component).
 /// </remarks>
 internal sealed class SnapshotValidator : ComponentBase, ISnapshotValidator

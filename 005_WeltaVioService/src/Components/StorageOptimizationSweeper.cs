@@ -55,7 +55,7 @@ public class StorageOptimizationSweeper : ComponentBase, IStorageOptimizationSwe
 
         ArgumentNullException.ThrowIfNull(device);
 
-        // Interlock (#1909 Bug #2): the sweep must not walk a Manifest.db that a
+        // Interlock: the sweep must not walk a Manifest.db that a
         // running backup session is still writing. Status.plist's SnapshotState
         // reads "Finished" only once the session is done. Fail-safe: if the plist
         // exists but cannot be read, assume in-flight and skip.
@@ -136,7 +136,7 @@ public class StorageOptimizationSweeper : ComponentBase, IStorageOptimizationSwe
     /// True while a MobileBackup2 session is writing this backup: the session is
     /// finished only when <c>Status.plist</c>'s <c>SnapshotState</c> is
     /// "Finished" (<see cref="SnapshotState.Finished"/>). A plist that exists
-    /// but cannot be read is treated as in-flight (#1909 Bug #2).
+    /// but cannot be read is treated as in-flight.
     /// </summary>
     private bool IsBackupInFlight(string backupPath, Device device)
     {

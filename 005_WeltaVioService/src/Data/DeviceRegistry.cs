@@ -63,7 +63,7 @@ public class DeviceRegistry : IDeviceRegistry
             command.CommandText = DeviceRegistryConstants.CreateTableSql;
             command.ExecuteNonQuery();
 
-            // #1999: null out identity columns that hold placeholder values or fake identifiers
+            // Null out identity columns that hold placeholder values or fake identifiers
             // (containing "@", "-supportsRP-" or "_apple-mobdev2"). Idempotent; rows holding
             // valid stored names are never touched.
             using var cleanupCommand = _connection.CreateCommand();
@@ -337,7 +337,7 @@ public class DeviceRegistry : IDeviceRegistry
             OwnerUsername = Environment.UserName,
             OwnerSid = userSid,
             BackupPath = string.Empty,
-            // #1999: real identity flows through this path so the registry persists the device
+            // Real identity flows through this path so the registry persists the device
             // name/model/version; UpsertSql's COALESCE keeps the stored value when the incoming
             // one is NULL.
             DeviceName = NormalizeIdentityField(device.DeviceName),

@@ -106,7 +106,7 @@ internal static class DeviceRegistryConstants
         WHERE DeviceUdid = @DeviceUdid;
     ";
 
-    // #1999: an identity column holds placeholder data when it is empty or whitespace-only, equals
+    // An identity column holds placeholder data when it is empty or whitespace-only, equals
     // one of the known placeholder literals (case-insensitive), or contains a fake identifier
     // ("@", "-supportsRP-" or "_apple-mobdev2").
     private static string IsPlaceholderPredicate(string column)
@@ -123,7 +123,7 @@ internal static class DeviceRegistryConstants
            ")";
 
     /// <summary>
-    /// One-time cleanup SQL for rows holding placeholder identity data (#1999): any column whose
+    /// One-time cleanup SQL for rows holding placeholder identity data: any column whose
     /// value matches <see cref="IsPlaceholderPredicate"/> is set to NULL, so the UPSERT's COALESCE
     /// can store the freshly-probed value on the next device registration. Idempotent: rows already
     /// holding clean values (or NULL) are untouched.

@@ -9,7 +9,7 @@ using WeltaVio.Service.Orchestration;
 namespace WeltaVio.Service.Devices;
 
 /// <summary>
-/// Background repair service for #2548. For each known device database, runs
+/// Background repair service. For each known device database, runs
 /// <see cref="IChatLastMessageRepair"/> to restore stuck <c>chat.LastMessageDate</c> rows from the
 /// already-indexed message history.
 ///

@@ -6,7 +6,7 @@ using Shared.Environment;
 namespace WeltaVio.Service.Devices;
 
 /// <summary>
-/// Issue #2279 (B3) — composition-root <see cref="IDeviceRecordStorePathProvider"/>. Places the
+/// Composition-root <see cref="IDeviceRecordStorePathProvider"/>. Places the
 /// per-host record store at the configured storage root's <c>device-records.json</c>, resolved
 /// through the <see cref="EnvironmentalTruth"/> seam so an environment-selected override is
 /// honored, and falls back to the default data location otherwise. Resolution is lazy — it happens
@@ -28,7 +28,7 @@ public sealed class ConfiguredDeviceRecordStorePathProvider : IDeviceRecordStore
         // A blank Default falls back to the standard data location; otherwise the environment seam
         // chooses the root.
         string root = !string.IsNullOrWhiteSpace(_storage.Default)
-            ? EnvironmentalTruth.RootFor(_storage.Default) // environment-aware seam (#2016 pattern)
+            ? EnvironmentalTruth.RootFor(_storage.Default) // environment-aware seam
             : WeltaVioPaths.DataFile();
         return Path.Combine(root, FileName);
     }

@@ -12,7 +12,7 @@ namespace WeltaVio.Service.Devices;
 
 /// <summary>
 /// One-shot startup back-fill that restores the real device name for every paired device that fell
-/// through to the "Device" model fallback (Issue #2476): the registry and the durable record store could
+/// through to the "Device" model fallback: the registry and the durable record store could
 /// be stamped with the fallback on first contact, and nothing re-stamped them on later syncs.
 ///
 /// For each known device without a persisted real name in both stores, this reads the backup's
@@ -113,7 +113,7 @@ public sealed class DeviceIdentityBackfillService : IHostedService
             BackupDeviceIdentity? identity = _plistReader.TryRead(backupDir);
             if (identity is null)
             {
-                return false; // no readable Info.plist — do NOT overwrite (AC #3: read-only, no-op)
+                return false; // no readable Info.plist — do NOT overwrite (read-only, no-op)
             }
 
             // The writer may return false when every value read is a placeholder, so such a device

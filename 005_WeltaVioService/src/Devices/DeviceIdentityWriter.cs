@@ -9,7 +9,7 @@ namespace WeltaVio.Service.Devices;
 
 /// <summary>
 /// Concrete <see cref="IDeviceIdentityWriter"/>. Stamps a device's identity into both the registry and
-/// the durable record store, so the Issue #2476 backfill stamps devices like a first-contact sync, with
+/// the durable record store, so the identity backfill stamps devices like a first-contact sync, with
 /// known values winning and missing values never clobbering existing ones, and best-effort failure handling.
 /// </summary>
 public sealed class DeviceIdentityWriter : IDeviceIdentityWriter
@@ -35,7 +35,7 @@ public sealed class DeviceIdentityWriter : IDeviceIdentityWriter
             return false;
         }
 
-        // Strip the UI "Device" fallback so it can neither replace a real name nor seed the record (AC #3).
+        // Strip the UI "Device" fallback so it can neither replace a real name nor seed the record.
         string? name = DeviceDisplayName.NormalizeIdentityForPersistence(deviceName);
         string? model = DeviceDisplayName.NormalizeIdentityForPersistence(deviceModel);
         string? version = DeviceDisplayName.NormalizeIdentityForPersistence(productVersion);

@@ -8,7 +8,7 @@ using WeltaVio.Devices.Contracts.Transport;
 namespace WeltaVio.Service.Devices;
 
 /// <summary>
-/// One-shot startup back-fill of the durable Wi-Fi capability bit (#2082): a device whose backup
+/// One-shot startup back-fill of the durable Wi-Fi capability bit: a device whose backup
 /// history already holds a successful Wi-Fi backup has proven it serves the Wi-Fi version
 /// exchange, so its record is marked capable even when that backup ran before the bit was kept.
 /// Idempotent and best-effort; a failure never blocks startup.

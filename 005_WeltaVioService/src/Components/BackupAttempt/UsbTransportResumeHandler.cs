@@ -7,7 +7,7 @@ using WeltaVio.Service.Orchestration;
 namespace WeltaVio.Service.Components.BackupAttempt;
 
 /// <summary>
-/// The USB transient-drop resume loop (#2289): after a mid-backup USB drop, wait for the device to
+/// The USB transient-drop resume loop: after a mid-backup USB drop, wait for the device to
 /// come back on usbmuxd, wait out a wedged lockdown, and resume the backup incrementally on a fresh
 /// connection. Resumes continue while they make progress, up to the no-progress budget and the
 /// hard cap; an unrecovered drop ends in the actionable terminal result.

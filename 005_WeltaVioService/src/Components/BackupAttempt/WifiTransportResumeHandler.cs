@@ -12,18 +12,18 @@ using WeltaVio.Service.Trust;
 namespace WeltaVio.Service.Components.BackupAttempt;
 
 /// <summary>
-/// Owns all Wi-Fi-specific backup-resume and version-exchange PIN logic (WS4b).
-/// Extracted from <c>BackupAttemptExecutor</c>'s Wi-Fi branch (issue #2681 slice 4b).
+/// Owns all Wi-Fi-specific backup-resume and version-exchange PIN logic.
+/// Extracted from <c>BackupAttemptExecutor</c>'s Wi-Fi branch.
 /// <para>
 /// What moved here:
 /// <list type="bullet">
-/// <item><c>HandleWifiEmptyReplyFinAsync</c> — the bounded #2066 "empty-reply FIN at
+/// <item><c>HandleWifiEmptyReplyFinAsync</c> — the bounded "empty-reply FIN at
 /// version exchange" in-place retry.</item>
 /// <item><c>HandleWifiTransientTransportDropAsync</c> — the transient Wi-Fi drop
-/// resume loop (#1671 stub-typed + #1928/#1665 Wi-D retry).</item>
+/// resume loop (stub-typed + Wi-D retry).</item>
 /// <item><c>IsWifiStillReachableAsync</c> — device-state-only reachability poll.</item>
 /// <item><c>ClearWifiVersionExchangePin</c> / <c>MarkWifiVersionExchangeCapable</c> —
-/// #2066/#2082 pin management on success / capability proof.</item>
+/// pin management on success / capability proof.</item>
 /// </list>
 /// </para>
 /// <para>
@@ -81,8 +81,8 @@ internal sealed class WifiTransportResumeHandler : ComponentBase, IWifiTransport
     private bool IsUsbPresent(string udid) => _usbResumeHandler.IsUsbPresent(udid);
 
     /// <summary>
-    /// Handles the Wi-Fi empty-reply-FIN version-exchange wedge (#2066) with a bounded in-place
-    /// retry (#2066 B): rather than surfacing a failure after ONE FIN, re-attempt the backup on a
+    /// Handles the Wi-Fi empty-reply-FIN version-exchange wedge with a bounded in-place
+    /// retry: rather than surfacing a failure after ONE FIN, re-attempt the backup on a
     /// FRESH connection a few times with a short backoff, folded into this SAME attempt (no AL
     /// retry, no reentry consumed, no banner) and cancellable via the attempt token. The FIN is a
     /// transient nondeterministic wedge (CoreDeviceProxy/usbmuxd wi-fi listener: succeeds right upon
@@ -160,7 +160,7 @@ internal sealed class WifiTransportResumeHandler : ComponentBase, IWifiTransport
                     "Wi-Fi empty-reply-FIN at version exchange (transient wedge); re-attempting backup ({Retry}/{Max}) with a fresh connection",
                     retry, retryCount);
 
-                // Fresh link + lockdown on the retry (mirrors #1932 C/D): the retry establishes
+                // Fresh link + lockdown on the retry: the retry establishes
                 // its own NIL/Lockdown; run on a child attempt CTS so teardown is independent.
                 using var retryAttemptCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                 // There are two sources linked to the caller token, with separate roles.
@@ -180,8 +180,8 @@ internal sealed class WifiTransportResumeHandler : ComponentBase, IWifiTransport
                     // timestamp. The capability bit is then set separately, because clearing the
                     // pin leaves that bit untouched.
                     ClearWifiVersionExchangePin(device.Udid);
-                    // #2082: a committed Wi-Fi backup is durable proof of Wi-Fi-lockdown
-                    // capability — trust that over #2066's timing-blind FIN heuristic.
+                    // A committed Wi-Fi backup is durable proof of Wi-Fi-lockdown
+                    // capability — trust that over the timing-blind FIN heuristic.
                     MarkWifiVersionExchangeCapable(device.Udid);
                     state.RecordedOutcome = BackupOutcomeReason.Completed;
                     var retrySuccess = new BackupResult
@@ -255,7 +255,7 @@ internal sealed class WifiTransportResumeHandler : ComponentBase, IWifiTransport
                 }
             }
 
-            // Exhausted — but a FIN here doesn't prove the device lacks Wi-Fi data-sync (#2066): the
+            // Exhausted — but a FIN here doesn't prove the device lacks Wi-Fi data-sync: the
             // exact same wedge on a brand-new device showed MobileSync supported +
             // Hostname/WiFiAddress present, a timing-dependent wedge, cleared by a usbmuxd restart.
             // Only pin the device to USB when the negative is CONFIRMED (the device became
@@ -338,7 +338,7 @@ internal sealed class WifiTransportResumeHandler : ComponentBase, IWifiTransport
                 };
             }
 
-            // #2085: before honouring a pin, try a usbmuxd relay — a non-iOS-16 device might actually
+            // Before honouring a pin, try a usbmuxd relay — a non-iOS-16 device might actually
             // complete Wi-Fi over `_remoted`, which relay mode lets us prove. See IUsbmuxRelayFailover.cs.
             var relayResult = await _relayFailover
                 .TryFailoverAsync(ctx, state, fin, startTime, backupPath, reentry, cancellationToken)
@@ -393,7 +393,7 @@ internal sealed class WifiTransportResumeHandler : ComponentBase, IWifiTransport
             // Device-state-only poll (no usbmux GetDevicesAsync) — the retry loop
             // already runs inside the in-process StatefulUsbmuxdClient serialized
             // window; a second usbmux call here would deadlock against the
-            // single-connection client (#1977).
+            // single-connection client.
             await retryStrategy.WaitForWifiReachableAsync(device.Udid, windowSeconds, cancellationToken)
                 .ConfigureAwait(false);
             return true;
@@ -411,7 +411,7 @@ internal sealed class WifiTransportResumeHandler : ComponentBase, IWifiTransport
     }
 
     /// <summary>
-    /// Wi-D cross-transport resume (#1928 B1/B7, WS4a-iii-b): handles a mid-snapshot Wi-Fi transport
+    /// Wi-D cross-transport resume: handles a mid-snapshot Wi-Fi transport
     /// drop (<see cref="System.IO.IOException"/>) by waiting for the device to return over Wi-Fi and
     /// re-running the backup incrementally on a fresh connection, up to the configured retry count.
     /// <para>
@@ -576,7 +576,7 @@ internal sealed class WifiTransportResumeHandler : ComponentBase, IWifiTransport
             {
                 state.RecordedOutcome = BackupOutcomeReason.Cancelled;
                 // The retry pass threw a non-signalled cancellation (real user cancel mid-resume):
-                // clear the in-flight batch's suppression latch (#2062) before returning.
+                // clear the in-flight batch's suppression latch before returning.
                 _npsSemaphoreGuard.RecoverIfStuck(device);
                 return new BackupResult
                 {
@@ -592,7 +592,7 @@ internal sealed class WifiTransportResumeHandler : ComponentBase, IWifiTransport
                     "Wi-Fi resume {Retry}/{Max} refused — the device has Encrypt Local Backup turned on.",
                     retry, retryCount);
                 state.RecordedOutcome = BackupOutcomeReason.EncryptionEnabled;
-                // Clear the in-flight batch's suppression latch (#2062).
+                // Clear the in-flight batch's suppression latch.
                 _npsSemaphoreGuard.RecoverIfStuck(device);
                 return new BackupResult
                 {
@@ -608,7 +608,7 @@ internal sealed class WifiTransportResumeHandler : ComponentBase, IWifiTransport
                 _log.LogException(ex, device,
                     "Wi-Fi transient-drop resume {Retry}/{Max} failed with a non-transient error", retry, retryCount);
                 state.RecordedOutcome = BackupOutcomeReason.Fatal;
-                // Clear the in-flight batch's suppression latch (#2062).
+                // Clear the in-flight batch's suppression latch.
                 _npsSemaphoreGuard.RecoverIfStuck(device);
                 _log.LogInfo(device, "[RETRY] BackupAttemptEnded Attempt={Attempt} Outcome=fatal TotalBytes=0", attempt);
                 return new BackupResult
@@ -648,7 +648,7 @@ internal sealed class WifiTransportResumeHandler : ComponentBase, IWifiTransport
     }
 
     /// <summary>
-    /// Version-exchange USB pin (#2066): drop the persisted pin on confirmed backup success —
+    /// Version-exchange USB pin: drop the persisted pin on confirmed backup success —
     /// the pin was wrong for THIS device, and if it becomes right again the cheap Wi-Fi attempt
     /// should be back first.
     /// </summary>
@@ -674,8 +674,8 @@ internal sealed class WifiTransportResumeHandler : ComponentBase, IWifiTransport
     }
 
     /// <summary>
-    /// #2082: remember that this device DID complete a Wi-Fi backup — durable proof it can
-    /// serve the Wi-Fi-lockdown version-exchange a #2066 FIN-streak pin would otherwise
+    /// Remember that this device DID complete a Wi-Fi backup — durable proof it can
+    /// serve the Wi-Fi-lockdown version-exchange a FIN-streak pin would otherwise
     /// forbid. <see cref="ClearWifiVersionExchangePin"/> wipes the fail-streak counter but
     /// preserves the capability bit.
     /// <para>
@@ -699,7 +699,7 @@ internal sealed class WifiTransportResumeHandler : ComponentBase, IWifiTransport
     }
 
     /// <summary>
-    /// #2066 pin-clear hook for backup-success resolutions (including UPID-collision rescue):
+    /// Pin-clear hook for backup-success resolutions (including UPID-collision rescue):
     /// clears the version-exchange pin, then delegates to the original completion callback.
     /// </summary>
     public Func<Task>? WrapWithPinClear(string udid, Func<Task>? inner) =>
