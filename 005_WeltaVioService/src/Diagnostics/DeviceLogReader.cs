@@ -14,14 +14,14 @@ namespace WeltaVio.Service.Diagnostics
     /// <summary>
     /// Result of filtering the rotated service logs down to one device's story.
     /// <c>Truncated</c> is true when the byte/file/entry ceiling was hit before the whole window was
-    /// scanned, so a capped history is not presented as complete. PARTICLE-2427.
+    /// scanned, so a capped history is not presented as complete.
     /// </summary>
     public readonly record struct DeviceLogResult(IReadOnlyList<DeviceLogEntry> Entries, bool Truncated);
 
     /// <summary>
     /// Reads a single provisioning session's story out of the existing rotated service logs by filtering
     /// on the stable <c>DeviceUdid=</c> correlation token. No second log pipeline, no new sidecar — this
-    /// is a read over structure the app already emitted. PARTICLE-2427.
+    /// is a read over structure the app already emitted.
     /// </summary>
     public sealed class DeviceLogReader
     {

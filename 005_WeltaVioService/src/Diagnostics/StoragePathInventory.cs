@@ -11,7 +11,6 @@ namespace WeltaVio.Service.Diagnostics
 {
     /// <summary>
     /// Every location WeltaVio's own code writes to, with whether each one exists.
-    /// PARTICLE-2466 / PARTICLE-2455.
     /// </summary>
     public static class StoragePathInventory
     {
@@ -40,7 +39,7 @@ namespace WeltaVio.Service.Diagnostics
             // The bootstrap file is listed before its diagnostic entry, so the two read together.
             entries.Add(Configuration(Path.GetFileName(StorageRoot.BootstrapPath), StorageRoot.BootstrapPath, false));
 
-            // The last unresolved startup failure, listed only while it is set. PARTICLE-2477.
+            // The last unresolved startup failure, listed only while it is set.
             string bootstrapDiagnostic = BootstrapDiagnostic.Last;
 
             // A null or empty diagnostic adds no entry.
@@ -68,7 +67,7 @@ namespace WeltaVio.Service.Diagnostics
             entries.Add(Log(WebAppClientLogFileName, logDir));
 
             // The frontend shell writes its own log under the data folder, not under the service log
-            // directory. PARTICLE-2475.
+            // directory.
             entries.Add(Log(ShellLogFileName, WeltaVioPaths.DataFile(new[] { ShellLogsDirectoryName })));
 
             foreach (StoragePathEntry entry in entries)

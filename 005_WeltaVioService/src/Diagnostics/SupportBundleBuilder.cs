@@ -10,7 +10,7 @@ namespace WeltaVio.Service.Diagnostics
 {
     /// <summary>
     /// Packs the service, shell and web-app logs into one zip, each line passed through the redactor
-    /// before it is written, with a manifest of what was included, left out and replaced. PARTICLE-2441.
+    /// before it is written, with a manifest of what was included, left out and replaced.
     /// </summary>
     public static class SupportBundleBuilder
     {

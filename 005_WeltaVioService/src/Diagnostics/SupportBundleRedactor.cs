@@ -8,7 +8,7 @@ using WeltaVio.Core.IPC.Messages.Requests;
 namespace WeltaVio.Service.Diagnostics;
 
 /// <summary>
-/// Deterministically pseudonymizes personal identifiers out of a support-bundle log line (#2541, GDPR
+/// Deterministically pseudonymizes personal identifiers out of a support-bundle log line (GDPR
 /// Art. 5(1)(c) data minimization). Pure text-to-text: actual file reading and writing lives one layer
 /// up, in the support-bundle writer.
 ///

@@ -44,7 +44,7 @@ internal static class DeviceQueryHandlers
         {
             var clientContext = HandlerHelpers.ResolveClientContextOrUnauthorizedFrom(ctx);
 
-            // [PERF-2716] Time the USB roundtrip (usbMs) and the
+            // Time the USB roundtrip (usbMs) and the
             // per-device enrichment (enrichMs) separately.
             var usbTimer = Stopwatch.StartNew();
             var connectedDevices = await deviceDetector.GetConnectedDevicesAsync(cancellationToken);

@@ -83,7 +83,7 @@ internal static class MessageQueryHandlers
             }
 
             // First page only: fire window-aware complement COUNT + earliest-row scan in
-            // parallel (issue #882). Drives the client's "X chats outside this window" banner.
+            // parallel. Drives the client's "X chats outside this window" banner.
             // Skipped when windowStart is null or on follow-up pages.
             Task<int>? dormantCountTask = null;
             Task<DateTime?>? earliestDormantTask = null;
@@ -162,7 +162,7 @@ internal static class MessageQueryHandlers
     /// <summary>
     /// True when the request is at the top of the chat list — i.e. <c>PageIndex == 0</c> and
     /// no keyset cursor is set. Used to run the dormant COUNT / earliest-date queries only on
-    /// the first page (issue #882).
+    /// the first page.
     /// </summary>
     private static bool IsFirstPage(GetChatsRequest request)
     {
@@ -219,7 +219,7 @@ internal static class MessageQueryHandlers
                 return cached;
             }
 
-            // Issue #2140 — page and count queries are started together and timed as one stage.
+            // Page and count queries are started together and timed as one stage.
             var queryTimer = Stopwatch.StartNew();
             var messagesTask    = repository.GetMessagesForChatAsync(request, cancellationToken);
             var countTask       = repository.GetMessageCountForChatAsync(request, cancellationToken);
@@ -231,7 +231,7 @@ internal static class MessageQueryHandlers
             var pageCount   = totalCount == 0 ? 1 : (int)Math.Ceiling(totalCount / (double)request.PageSize);
             queryTimer.Stop();
 
-            // Tapback break-out (issue #354): when the renderer requests per-reaction
+            // Tapback break-out: when the renderer requests per-reaction
             // details, issue a single batch query for the parent rows we just fetched and
             // attach the results to each DTO.
             IReadOnlyDictionary<string, IReadOnlyList<ReactionDetail>>? detailsByParent = null;
@@ -248,14 +248,14 @@ internal static class MessageQueryHandlers
                 }
             }
 
-            // Issue #2117 — batch query for the per-kind reaction count pills, timed separately.
+            // Batch query for the per-kind reaction count pills, timed separately.
             var pillsTimer = Stopwatch.StartNew();
             var pillsByMessage = await repository.GetReactionPillsForMessagesAsync(
                 messages, cancellationToken);
             pillsTimer.Stop();
 
-            // #2597 — webapp loads get the denormalized reaction projection together with
-            // the per-target summary overrides and the #2614 per-sender overrides.
+            // Webapp loads get the denormalized reaction projection together with
+            // the per-target summary overrides and the per-sender overrides.
             var isWebAppClient = clientType.Current?.IsWebAppClient == true;
             IReadOnlyList<MessageData> pageMessages = messages;
             var summaryOverrides                  = EmptySummaryOverrides;
@@ -291,7 +291,7 @@ internal static class MessageQueryHandlers
             }).ToList();
             mapTimer.Stop();
 
-            // #2546: WebApp clients get the messages with inline sender photos stripped.
+            // WebApp clients get the messages with inline sender photos stripped.
             var dtos = messageDtos;
             if (isWebAppClient)
             {

@@ -9,8 +9,8 @@ using WeltaVio.Service.Extensions;
 namespace WeltaVio.Service.IPC.Handlers;
 
 /// <summary>
-/// Request handlers for the redaction-view + rule + resolution surface
-/// (Phase 4.5 Slice 2B wire). Mirrors the <see cref="IRedactionViewService"/>
+/// Request handlers for the redaction-view + rule + resolution surface.
+/// Mirrors the <see cref="IRedactionViewService"/>
 /// / <see cref="IRedactionRuleService"/> / <see cref="IRedactionResolutionService"/>
 /// methods 1:1. All handlers wrap their body in <see cref="HandlerInvoker.RunAsync{T}"/>
 /// so the Serilog request log follows the same SUCCESS/NOT_FOUND/ERROR contract

@@ -77,7 +77,7 @@ public static class ServiceCollectionExtensions
         // Register raw configuration
         services.AddSingleton(config);
 
-        // SEC-08b: In tests every path must resolve under the tests/ tree. Partial
+        // In tests every path must resolve under the tests/ tree. Partial
         // paths would otherwise mix test-tree paths (e.g., Backups) with production
         // paths (e.g., Databases pointing to ProgramData). Provision a private
         // subdirectory under tests/ and hand it to every storage service.
@@ -112,8 +112,8 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<WeltaVio.Service.Diagnostics.DeviceLogReader>();
         services.AddSingleton<WeltaVio.Service.Diagnostics.IClientErrorLogWriter, WeltaVio.Service.Diagnostics.ClientErrorLogWriter>();
 
-        // Stage 6 L17: the physical scavenge is exclusively weltavio-detector's
-        // (ADR-008), exposed as an injectable status dependency. The in-service
+        // The physical scavenge is exclusively weltavio-detector's,
+        // exposed as an injectable status dependency. The in-service
         // host stays registered for its HTTP diagnostics / clean stop.
         services.AddSingleton<AppleMuxDirectHost>();
         // The status interface and the hosted service both forward to the one AppleMuxDirectHost
@@ -142,7 +142,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<LicenseRefreshTimer>();
 
         // Windows channel detector + update availability evaluator + protocol-handler
-        // registrar singletons used by the auto-updater Wirecutter.
+        // registrar singletons used by the auto-updater.
         services.AddSingleton<IChannelDetector, ChannelDetector>();
         services.AddSingleton<IUpdateAvailabilityEvaluator, UpdateAvailabilityEvaluator>();
         services.AddSingleton<IProtocolSchemeRegistrar, ProtocolSchemeRegistrar>();
@@ -152,7 +152,7 @@ public static class ServiceCollectionExtensions
         // mismatch silently yields an unconfigured default client.
         services.AddHttpClient("UpdateFeedClient");
 
-        // WIDXW11-05 Wirecutter: Install-ID provisioning for the manifest fetch.
+        // Install-ID provisioning for the manifest fetch.
         services.AddSingleton<IInstallIdProvider>(sp =>
             new InstallIdProvider(sp.GetRequiredService<ILogger<InstallIdProvider>>()));
 
@@ -187,15 +187,15 @@ public static class ServiceCollectionExtensions
 
         services.AddSingleton<WeltaVio.Service.Components.UpdateNotifier>();
 
-        // WIDXW11-05 active-path pieces: single-flight + register handshake +
+        // Active-path pieces: single-flight + register handshake +
         // apply coordinator.
         services.AddSingleton<WeltaVio.Service.Components.UpdateQuiescenceGate>();
 
-        // WIDXW11-05 Wirecutter: updater supervision.
+        // Updater supervision.
         services.AddSingleton<WeltaVio.Service.Components.IUpdaterLauncher, WeltaVio.Service.Components.UpdaterLauncher>();
         services.AddSingleton<WeltaVio.Service.Components.RestartRegistrationHandshake>();
         services.AddSingleton<WeltaVio.Service.Components.UpdateApplyCoordinator>();
-        // WIDXW11-05 Wirecutter: EA-AUTOSCHED. The scheduler reaches the coordinator through a factory,
+        // The scheduler reaches the coordinator through a factory,
         // because the coordinator itself depends on the UpdateNotifier that owns the scheduler.
         services.AddSingleton<Func<WeltaVio.Service.Components.UpdateApplyCoordinator>>(sp =>
             () => sp.GetRequiredService<WeltaVio.Service.Components.UpdateApplyCoordinator>());
@@ -244,7 +244,7 @@ public static class ServiceCollectionExtensions
     /// </summary>
     private static IServiceCollection AddSingletonServices(this IServiceCollection services)
     {
-        // LVFY-08: LoggingLevelSwitches is a DI-managed singleton so
+        // LoggingLevelSwitches is a DI-managed singleton so
         // LogLevelManager (HostedService) and the loopback diagnostics endpoint
         // observe the same instance.
         services.TryAddSingleton<LoggingLevelSwitches>(provider =>
@@ -263,7 +263,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IDeviceRecordStorePathProvider>(sp =>
             new ConfiguredDeviceRecordStorePathProvider(sp.GetRequiredService<StorageConfiguration>()));
 
-        // Wirecutter Wing 1a: a single DiagnosticLoggingGate instance shared by
+        // A single DiagnosticLoggingGate instance shared by
         // all three USBDevice cohort raw-probe logging sites. Reads the switch
         // by RUNTIME reference through the factory delegate (no recapture), so
         // LogLevelManager flips reflect at the next raw probe.
@@ -278,20 +278,20 @@ public static class ServiceCollectionExtensions
                     <= (int)Serilog.Events.LogEventLevel.Debug);
         });
 
-        // SCRIBE-DEVICESTATE-2026-07-08 W1 L1.D1-WIRE-SERVICE-HOST: one
+        // One
         // IDeviceStateStore + one DeviceStateManager, host-owned. Registered
         // ahead of the remaining singletons (which compose the adapter and
         // consumers over these singletons) so the store exists before any
         // consumer resolves it.
         DeviceStateServiceCollectionExtensions.AddDeviceState(services);
 
-        // TimeProvider seam (Wing 3a) — abstraction stays uncovered integration
+        // TimeProvider seam — abstraction stays uncovered integration
         // infrastructure, same as IDevicePathResolver; no wrapper/passthrough tests.
         services.AddSingleton<ITimeProvider, SystemTimeProvider>();
         services.AddSingleton<INotificationDeviceNameResolver, NotificationDeviceNameResolver>();
         services.AddSingleton<CheckpointFileManager>();
 
-        // MC-1016.17: explicit resolver-pinned registration. Path is resolved
+        // Explicit resolver-pinned registration. Path is resolved
         // fresh on every `IDeviceRegistry` resolve instead of being captured
         // once at registration time via the parameterless
         // `AddSingleton<IDeviceRegistry>()` convention. This avoids any
@@ -315,11 +315,11 @@ public static class ServiceCollectionExtensions
         services.AddSingletonWithLogging<IChangeDetector, ChangeDetector>();
         services.AddSingletonWithLogging<IWorkingDirectoryManager, WorkingDirectoryManager>();
 
-        // ADR-007: transport-classification seam (Windows = usbmux relay).
+        // Transport-classification seam (Windows = usbmux relay).
         services.AddSingletonWithLogging<WeltaVio.Service.Devices.IDeviceTransportClassifier, WeltaVio.Service.Devices.UsbmuxDeviceTransportClassifier>();
         services.AddSingletonWithLogging<WeltaVio.Service.Devices.IWirelessSyncService, WirelessSyncService>();
         services.AddSingletonWithLogging<WeltaVio.Service.Devices.IPairRecordStore, WindowsPairRecordStore>();
-        // WIDXW11-06 Wirecutter: Detector subscribes to the DeviceStateStore consumer
+        // Detector subscribes to the DeviceStateStore consumer
         // feed instead of Legacy StateManager events — no OnDeviceConnected
         // wiring in DI.
         services.AddSingleton<IDeviceDetector>(provider =>
@@ -330,7 +330,7 @@ public static class ServiceCollectionExtensions
         // Shared pause signal: pair-source actions dispatch here when the allow-media gate denies.
         services.AddSingleton<WeltaVio.Service.Trust.ITrustRefreshSignal, WeltaVio.Service.Trust.TrustRefreshSignal>();
         services.AddSingletonWithLogging<IBackupConnectionOpener, BackupConnectionOpener>();
-        // WIDXW10-02: Trust refresh — one privileged path for Touch ID consent (CFGUI-15).
+        // Trust refresh — one privileged path for Touch ID consent.
         services.AddSingleton<UsbTrustRefreshCoordinator>();
         // The hosted service forwards to the singleton above, so the coordinator that other
         // services inject is the same instance the host runs.
@@ -355,11 +355,11 @@ public static class ServiceCollectionExtensions
         // the same notification service.
         services.AddSingleton<INotificationService>(sp => sp.GetRequiredService<WindowsNotificationService>());
 
-        // DISK-SPACE-2026-06: host-side free-space evaluation seam.
+        // Host-side free-space evaluation seam.
         services.AddSingletonWithLogging<IDiskSpaceLevelEvaluator, DiskSpaceLevelEvaluator>();
 
-        // Proactive DFR-19 interlock (device-driven-recovery-ladder Phase 2)
-        // (Wirecutter seam: IAppleServiceRepairHelper).
+        // Proactive recovery interlock
+        // (seam: IAppleServiceRepairHelper).
         services.AddSingletonWithLogging<IAppleServiceRepairHelper, AppleServiceRepairHelper>();
 
         // IPC broadcaster
@@ -411,7 +411,7 @@ public static class ServiceCollectionExtensions
         services.AddSingletonWithLogging<WeltaVio.Service.Interfaces.IBackupHistoryRepository, WeltaVio.Service.Data.BackupHistoryRepository>();
         services.AddSingletonWithLogging<WeltaVio.Service.Interfaces.IBackupStateTimingsRepository, WeltaVio.Service.Data.BackupStateTimingsRepository>();
         services.AddSingletonWithLogging<IStateTimingsFlusher, StateTimingsFlusher>();
-        // W2 split: composed once per Package, consumed by exit-check writers in .Data.
+        // Composed once per Package, consumed by exit-check writers in .Data.
         services.AddSingleton<DiagnosticsHarvestComposer>();
         services.AddSingleton<BackupHistoryBackfiller>();
         services.AddSingleton<BackupHistoryJsonImporter>();
@@ -431,7 +431,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<BackupRulesEngine>();
         services.AddSingleton<WeltaVio.Service.Orchestration.StateHandlers.BackupRetryPolicy>();
 
-        // WIDXW11-05 RESTORE-01..03: cohesive backup-attempt collaborators
+        // Cohesive backup-attempt collaborators
         // extracted from MobileDeviceBackupExecutor.
         services.AddSingleton<IBackupStatusPlistResetter>(provider =>
             new BackupStatusPlistResetter(provider.GetRequiredService<ILogger<BackupStatusPlistResetter>>()));
@@ -611,7 +611,7 @@ public static class ServiceCollectionExtensions
             .AddScoped<ExtractingValidationStateHandler>()
             .AddScoped<ExtractingDenormalizationStateHandler>();
 
-        // MC-1016.25: query logging hook. ILogger<DatabaseQueryLogger> resolves at
+        // Query logging hook. ILogger<DatabaseQueryLogger> resolves at
         // scoped DI and the constructor takes it directly.
         services.AddScoped(provider =>
         {
@@ -620,12 +620,12 @@ public static class ServiceCollectionExtensions
             return new DatabaseQueryLogger(typedLogger);
         });
 
-        // WIDXW11-06: device context accessor for cross-cutting injections.
+        // Device context accessor for cross-cutting injections.
         // Scoped — DeviceContextAccessor.CurrentPathUdid is per-request via the
         // ChannelFilterMiddleware; Scoped isolates the AsyncLocal per request.
         services.AddScoped<IDeviceContextAccessor, DeviceContextAccessor>();
-        // WIDXW10-04: Client-type context for {ClientType} token resolution in
-        // ExportFilenameBuilder (CON-20260531).
+        // Client-type context for {ClientType} token resolution in
+        // ExportFilenameBuilder.
         services.AddScoped<IClientTypeContextAccessor, ClientTypeContextAccessor>();
         services.AddScoped<IScopedConnectionFactory, ScopedConnectionFactory>();
         services.AddScoped<IContactRepository, ContactRepository>();
@@ -636,13 +636,13 @@ public static class ServiceCollectionExtensions
         services.AddScoped<IMessageRepository, MessageRepository>();
         services.AddScoped<IAttachmentRepository, AttachmentRepository>();
         services.AddScoped<IDeletionAuditRepository, DeletionAuditRepository>();
-        // MC-1016.44.A.1: copied-table extraction metadata + re-extract book-keeping.
+        // Copied-table extraction metadata + re-extract book-keeping.
         services.AddScoped<IExtractionMetadataRepository, ExtractionMetadataRepository>();
         services.AddScoped<IIntegrityRepository, IntegrityRepository>();
-        // DB-INTEGRITY Wings 2+3: IntegrityReport shared vocabulary shape +
+        // IntegrityReport shared vocabulary shape +
         // Service-side assembly formatter (quick + forensic).
         services.AddSingleton<WeltaVio.Core.Forensics.IForensicReportFormatter, WeltaVio.Core.Forensics.ForensicReportFormatter>();
-        // Wirecutter Wing 2: RenderFailureReport shared vocabulary shape +
+        // RenderFailureReport shared vocabulary shape +
         // Service-side assembly formatter.
         services.AddSingleton<WeltaVio.Core.Diagnostics.IRenderFailureReportFormatter, WeltaVio.Core.Diagnostics.RenderFailureReportFormatter>();
         // Unified message query repository — single source of truth for per-chat message pages.
@@ -650,9 +650,9 @@ public static class ServiceCollectionExtensions
         // Shared attachment file resolver — single source of truth for the
         // iPhone backup file-storage-scheme path.
         services.AddScoped<WeltaVio.Service.Services.IAttachmentFileResolver, WeltaVio.Service.Services.AttachmentFileResolver>();
-        // DFR-18a: process-restart-recovery marker registry (idempotent).
+        // Process-restart-recovery marker registry (idempotent).
         services.AddSingleton<WeltaVio.Service.Export.ExportJobRegistry>();
-        // PATH-RESOLVER-KITE: per-device export output path (DFR-18a family).
+        // Per-device export output path.
         services.AddSingleton<WeltaVio.Service.Export.ExportOutputPathResolver>();
         services.AddSingleton<WeltaVio.Service.Export.IPreviewRenderCache, WeltaVio.Service.Export.PreviewRenderCache>();
         // The preview cache and message page cache are each exposed a second time as ICache by
@@ -664,11 +664,11 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<WeltaVio.Service.Caching.ICache>(provider =>
             provider.GetRequiredService<WeltaVio.Service.Caching.IMessagePageCache>());
         services.AddHostedService<WeltaVio.Service.Caching.CacheMetricsReporter>();
-        // MC-1016.44.D rev 3 (SEVERITY-1): error-isolated per-page thumbnail plane.
+        // Error-isolated per-page thumbnail plane.
         services.AddSingleton<PreviewPageRasterizer>();
-        // MC-1016.44.E: out-of-band export template persistence + fixed-root path resolution.
+        // Out-of-band export template persistence + fixed-root path resolution.
         services.AddSingleton<IExportTemplateService, ExportTemplateService>();
-        // MC-1016.44.D.1 + MC-1016.44.D.2: live HTML + PDF export over the shared
+        // Live HTML + PDF export over the shared
         // service SQLite store; artifact packaging is owned by the singleton
         // IArchivePackager.
         services.AddSingleton<IArchivePackager, ArchivePackager>();
@@ -682,7 +682,7 @@ public static class ServiceCollectionExtensions
                 provider.GetRequiredService<ILicenseAggregator>(),
                 null));
 
-        // MC-1016.44.A.3: export-request pagination hydration (single call site in
+        // Export-request pagination hydration (single call site in
         // ExportController.ExecuteExportCoreAsync). Scoped because it injects
         // IScopedConnectionFactory (Scoped) and IServiceScopeFactory.
         services.AddScoped<Service.Export.ExportRequestHydrator>();
@@ -720,7 +720,7 @@ public static class ServiceCollectionExtensions
 
         services.AddScopedWithLogging<IDeletionDetector, DeletionDetector>();
         services.AddScopedWithLogging<ICheckpointManager, CheckpointManager>();
-        // MC-1016.15: foreign-key validator (rows_refused_fk_violation).
+        // Foreign-key validator (rows_refused_fk_violation).
         services.AddScopedWithLogging<IForeignKeyValidator, ForeignKeyValidator>();
 
         return services;
