@@ -125,12 +125,12 @@ public class AttachmentExtractor : ComponentBase, IAttachmentExtractor
             // Build O(1) fileID→relativePath lookup upfront for performance
             var fileManifest = await _manifestReader.LoadFileManifestAsync(backupPath, device).ConfigureAwait(false);
 
-            // Export DB persists attachment_dimensions across runs; fall through to ffprobe below (#22617).
+            // Export DB persists attachment_dimensions across runs; fall through to ffprobe below.
             var existingDimensions = await _attachmentRepository.GetAllExistingDimensionsAsync(device.Udid).ConfigureAwait(false);
             LogInfo(device, "Loaded {Count} existing attachment dimensions from database", existingDimensions.Count);
 
             // Classifications written by pre-MOV Live Photo versions of Export are
-            // deterministically wrong against today's binaries (#695); rescanning
+            // deterministically wrong against today's binaries; rescanning
             // them is pure waste. Cleared classifications still rescan — the case
             // where re-deriving from unchanged bytes is the desired outcome.
             var existingLivePhotoMarkers = await _attachmentRepository.GetAllExistingLivePhotoMarkersAsync(device.Udid).ConfigureAwait(false);
@@ -259,7 +259,7 @@ public class AttachmentExtractor : ComponentBase, IAttachmentExtractor
         var extension = Path.GetExtension(fileName);
 
         // Attempt linking up-front, not just on the attachment_id reuse path — without
-        // this, existing messages go unlinked forever after backup pruning, blocking attachments (#690).
+        // this, existing messages go unlinked forever after backup pruning, blocking attachments.
         var attachmentsPath = _pathResolver.GetAttachmentsPath(device.Udid);
         var expectedLocalFilePath = AttachmentPathHelper.ComputeLocalPath(attachmentsPath, fileName, rowId);
         var attachmentKey = EntityKeyGenerator.GenerateAttachmentId(rowId, guid, expectedLocalFilePath);

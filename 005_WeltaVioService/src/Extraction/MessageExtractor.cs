@@ -167,7 +167,7 @@ public class MessageExtractor : ComponentBase, IMessageExtractor
             int skippedCount = 0;
             int rowsRead = 0;
 
-            // Phase 1 (perf): microbench instrumentation captures where wall time is spent inside
+            // Microbench instrumentation captures where wall time is spent inside
             // the per-row loop. Only one branch executes per row, so the four stopwatches
             // partition the loop's wall time. Reported after the loop ends.
             var swTotal = Stopwatch.StartNew();
@@ -221,7 +221,7 @@ public class MessageExtractor : ComponentBase, IMessageExtractor
 
             rowProgress?.Report(rowsRead);
 
-            // Phase 1 (perf): emit one summary line with total elapsed + per-phase
+            // Emit one summary line with total elapsed + per-phase
             // breakdown + throughput. Use INFO so it lands in service.log without
             // requiring debug builds. Phases are sequential and non-overlapping, so
             // the four buckets sum to (approximately) totalMs; "other" captures
@@ -290,7 +290,7 @@ public class MessageExtractor : ComponentBase, IMessageExtractor
     /// </summary>
     private async Task<Message?> MapMessageWithContactsAsync(SqliteDataReader reader, SqliteConnection iosDb, Dictionary<long, string> chatIdMap, Stopwatch? swReader, Stopwatch? swPlist, Stopwatch? swDecoder, Device? device, CancellationToken cancellationToken = default)
     {
-        // Phase 1 (perf): row field readout via typed Get<T> is instrumented; column
+        // Row field readout via typed Get<T> is instrumented; column
         // extraction below is pure in-memory work and contributes to the "other" bucket.
         swReader?.Start();
         var row = MessageRowMapper.ReadRow(reader);
@@ -353,7 +353,7 @@ public class MessageExtractor : ComponentBase, IMessageExtractor
         // Compute date_edited as ISO 8601 string
         string? dateEditedIso = dateEdited.HasValue ? ConvertMacEpochToIso8601(dateEdited.Value) : null;
 
-        // Phase 1 (perf): plist parse + link preview decode bucket.
+        // Plist parse + link preview decode bucket.
         swPlist?.Start();
         // Parse message_summary_info for edit history
         var messageSummaryData = BinaryPlistHelper.ParseMessageSummaryInfo(messageSummaryInfo, _decoder, Logger);
@@ -376,7 +376,7 @@ public class MessageExtractor : ComponentBase, IMessageExtractor
         // Map serviceType string to MessageServiceType enum (for detecting iMessage/SMS/RCS/WhatsApp)
         MessageServiceType serviceType = MessageServiceTypeConverter.Parse(service);
 
-        // Phase 2.2: group-event fields.
+        // Group-event fields.
         bool isGroupEvent = itemType is not null and not 0;
         // Group action type is kept only for rows whose item_type is non-zero. On a regular
         // message, group_action_type is ignored even when the column holds a value.
@@ -499,7 +499,7 @@ public class MessageExtractor : ComponentBase, IMessageExtractor
             TrackOrphanedMessage(guid ?? $"msg_{rowId}");
         }
 
-        // Phase 1 (perf): content resolution and NSKeyedUnarchiver decode form the decoder
+        // Content resolution and NSKeyedUnarchiver decode form the decoder
         // bucket; the decode itself runs only when attributedBody is non-empty.
         // Phase D-A: capture resolver outcome BEFORE ContentNormalizer.Normalize destroys the
         // distinction between "TextTokens had content" and "TextFallback collapsed to ''".
@@ -549,7 +549,7 @@ public class MessageExtractor : ComponentBase, IMessageExtractor
             CreatedAt = DateTime.UtcNow,
             UpdatedAt = DateTime.UtcNow,
 
-            // Phase 7.5: Rich message metadata
+            // Rich message metadata
             IosGuid = guid,
             AttributedBody = attributedBody,
             DecodedText = decodedText,
@@ -563,27 +563,27 @@ public class MessageExtractor : ComponentBase, IMessageExtractor
             BalloonBundleId = balloonBundleId,
             PayloadData = payloadData,
 
-            // Phase 5.2: Edit/unsend tracking
+            // Edit/unsend tracking
             DateEdited = dateEditedIso,
             IsEdited = isEdited,
             IsUnsent = isUnsent,
             EditHistory = editHistory,
 
-            // Phase 5.3: Protocol-completeness tracking
+            // Protocol-completeness tracking
             IsSentBySiri = isSentBySiri,
             ServiceType = MessageServiceTypeConverter.ToWireString(serviceType),
 
-            // Phase 1 Task 3: Link preview metadata from URL balloons
+            // Link preview metadata from URL balloons
             LinkPreviewTitle = linkPreview?.Title,
             LinkPreviewDescription = linkPreview?.Description,
             LinkPreviewSiteName = linkPreview?.SiteName,
             LinkPreviewImageUrl = linkPreview?.ImageUrl,
 
-            // Phase 2.2: Group event tracking (gated above)
+            // Group event tracking (gated above)
             GroupEventType = serviceSafeGroupActionType,
             GroupEventData = groupEventData,
 
-            // Phase 2.3: Scheduled message tracking. schedule_state=2 paired with a non-zero
+            // Scheduled message tracking. schedule_state=2 paired with a non-zero
             // schedule_type means the message is queued for a future delivery time.
             // ScheduledSendTime uses the message date.
             IsScheduled = isScheduled,

@@ -63,27 +63,27 @@ public class Attachment
     public AttachmentType AttachmentType { get; init; }
 
     /// <summary>
-    /// Image or video width in pixels (SCAN-078).
+    /// Image or video width in pixels.
     /// </summary>
     public int? Width { get; set; }
 
     /// <summary>
-    /// Image or video height in pixels (SCAN-078).
+    /// Image or video height in pixels.
     /// </summary>
     public int? Height { get; set; }
 
     /// <summary>
-    /// Rotated width for video (from iOS message.db, SCAN-081). Null for images.
+    /// Rotated width for video (from iOS message.db). Null for images.
     /// </summary>
     public int? RotatedWidth { get; set; }
 
     /// <summary>
-    /// Rotated height for video (from iOS message.db, SCAN-081). Null for images.
+    /// Rotated height for video (from iOS message.db). Null for images.
     /// </summary>
     public int? RotatedHeight { get; set; }
 
     /// <summary>
-    /// Video rotation in degrees (0/90/180/270, from iOS message.db, SCAN-081). Null for images.
+    /// Video rotation in degrees (0/90/180/270, from iOS message.db). Null for images.
     /// </summary>
     public int? Rotation { get; set; }
 

@@ -32,7 +32,7 @@ public sealed class DeviceEventCoordinator : ComponentBase, IDeviceEventCoordina
 
     // Debounce window for device disconnection events.
     // Gives the native iTunesMobileDevice layer time to emit a compensating Attached
-    // before we confirm a genuine disconnect (ghost-event absorption, issue #2035).
+    // before we confirm a genuine disconnect (ghost-event absorption).
     private static readonly TimeSpan DisconnectDebounceWindow = TimeSpan.FromSeconds(3);
 
     private readonly IDeviceRegistry _deviceRegistry;
@@ -111,9 +111,9 @@ public sealed class DeviceEventCoordinator : ComponentBase, IDeviceEventCoordina
     /// <param name="reconnectSignal">Signaled on ghost-disconnect recovery to cancel any in-flight profile-fetch grace hold.</param>
     /// <param name="stateView">Read-only device-state snapshot surface; the coordinator subscribes to
     /// its <see cref="IDeviceStateView.DeviceStateChanged"/> event to detect a settled sync-state
-    /// transport change (issue #2125) and to translate the settled Wi-Fi use-like edge into the same
+    /// transport change and to translate the settled Wi-Fi use-like edge into the same
     /// single BackupOrchestrator dispatch path a USB device detection or mobilesync Wi-Fi notification uses.</param>
-    /// <param name="wifiPinGate">Wi-Fi auto-dispatch pin gate (issue #2066). Consulted by every
+    /// <param name="wifiPinGate">Wi-Fi auto-dispatch pin gate. Consulted by every
     /// device-type-agnostic Wi-Fi auto-trigger path — the settled-Wi-Fi transition, the
     /// device-connected path, and the periodic service scheduler — so a device pinned to USB for
     /// Wi-Fi backups never gets an auto Wi-Fi dispatch. Explicit and USB backups are never consulted.</param>
@@ -193,7 +193,7 @@ public sealed class DeviceEventCoordinator : ComponentBase, IDeviceEventCoordina
             // If a disconnect debounce is pending for this device, the native layer told us
             // about a transient disconnection. Cancel the disconnect confirmation and send
             // a DeviceConnected event so clients see a clean reconnect rather than a visible
-            // disconnect blip (issue #2035, #2041).
+            // disconnect blip.
             if (_pendingDisconnects.TryRemove(e.Device.Udid, out CancellationTokenSource? pending))
             {
                 LogInfo(e.Device, "Cancelling pending disconnect for {DeviceUdid} — ghost disconnect detected, backup continues",
@@ -209,7 +209,7 @@ public sealed class DeviceEventCoordinator : ComponentBase, IDeviceEventCoordina
                 // the mobilebackup2 profile fetch). Without this, the profile-fetch grace
                 // hold continues polling against the now-stale Wi-Fi transport and eventually
                 // surfaces a transient error even though the USB transport reconnected within
-                // the ghost window. Issue #2066: a PowerLog-visible Wi-Fi backup must survive
+                // the ghost window. A PowerLog-visible Wi-Fi backup must survive
                 // an immediate native USB attach with continuous wall-clock progress.
                 bool backupActive = await IsBackupActiveAsync(e.Device).ConfigureAwait(false);
                 if (backupActive)
@@ -462,7 +462,7 @@ public sealed class DeviceEventCoordinator : ComponentBase, IDeviceEventCoordina
 
             // Persist the rich USB identity whenever the device is USB-attached with full
             // lockdownd metadata — regardless of whether the registry entry already exists.
-            // This closes the Wi-Fi-before-USB stale-identity window (#1915): a USB record first
+            // This closes the Wi-Fi-before-USB stale-identity window: a USB record first
             // written with UDID-prefix fallback is promoted here on the next USB reconnect.
             if (IsUsbEnriched(device))
             {
@@ -528,8 +528,8 @@ public sealed class DeviceEventCoordinator : ComponentBase, IDeviceEventCoordina
                 return;
             }
 
-            // Issue #2432: a Wi-Fi-arriving device (device-connected fires for Wi-Fi daemon attaches
-            // too — #2036) must not auto-dispatch a Wi-Fi backup while the experimental network-backup
+            // A Wi-Fi-arriving device (device-connected fires for Wi-Fi daemon attaches
+            // too) must not auto-dispatch a Wi-Fi backup while the experimental network-backup
             // promise is disabled. When experimental.network_backup_enabled is false, suppress the
             // whole Wi-Fi auto-backup dispatch (pin check first, then the flag case). USB-arrival
             // auto-dispatch is unaffected — USB is the supported trunk. Mirrors the settled-Wi-Fi gate.
@@ -590,7 +590,7 @@ public sealed class DeviceEventCoordinator : ComponentBase, IDeviceEventCoordina
     }
 
     /// <summary>
-    /// Registry rescue for a late USB identity refresh (issue #2082).
+    /// Registry rescue for a late USB identity refresh.
     /// Stamps the rich identity onto both the owner-scoped registry and the global
     /// record store so Device List scans see a rich identity.
     /// </summary>
@@ -623,7 +623,7 @@ public sealed class DeviceEventCoordinator : ComponentBase, IDeviceEventCoordina
     }
 
     // ---------------------------------------------------------------------
-    // Device-state change handling (issue #2125)
+    // Device-state change handling
     // ---------------------------------------------------------------------
 
     /// <summary>
@@ -670,9 +670,9 @@ public sealed class DeviceEventCoordinator : ComponentBase, IDeviceEventCoordina
 
     /// <summary>
     /// Detects the non-Wifi → Wifi readiness transition a Service-observed sync-state push flip
-    /// completes (#2125 AC#1), updates the per-device readiness cache, and — when the transition
+    /// completes, updates the per-device readiness cache, and — when the transition
     /// edge lands — dispatches one BackupOrchestrator backup through the same path a USB/wired
-    /// device detection already uses (#2068 AC#3), so an over-Wi-Fi active sync the user turns on
+    /// device detection already uses, so an over-Wi-Fi active sync the user turns on
     /// triggers a backup.
     /// </summary>
     /// <remarks>
@@ -702,7 +702,7 @@ public sealed class DeviceEventCoordinator : ComponentBase, IDeviceEventCoordina
 
         Device device = ResolveDeviceForSettledWifi(snapshot);
 
-        // Issue #2066/#2083: a device pinned to USB for Wi-Fi backups must never be Wi-Fi
+        // A device pinned to USB for Wi-Fi backups must never be Wi-Fi
         // auto-dispatched, whatever the passive transport probe says. Explicit and USB backups
         // are unaffected — this gate wraps the Wi-Fi auto-dispatch decision only.
         if (_wifiPinGate.IsWifiAutoDispatchPinned(snapshot.Udid))
@@ -713,7 +713,7 @@ public sealed class DeviceEventCoordinator : ComponentBase, IDeviceEventCoordina
             return;
         }
 
-        // Issue #2432: the settled-Wi-Fi gate fires for ANY Wi-Fi device, including one backing up
+        // The settled-Wi-Fi gate fires for ANY Wi-Fi device, including one backing up
         // over the daemon path (mobilesync) — which never starts the in-process Wi-Fi detector and
         // never updates the cached WiFiBackupDevice. When experimental.network_backup_enabled is
         // false, suppress the silent auto-dispatch so a disabled network promise never runs in the
@@ -783,8 +783,8 @@ public sealed class DeviceEventCoordinator : ComponentBase, IDeviceEventCoordina
     }
 
     /// <summary>
-    /// Returns the experimental network-backup flag (<c>experimental.network_backup_enabled</c>,
-    /// DEC-2278 / REQ-2424). Wi-Fi / network backup is a declared experimental non-goal; the flag
+    /// Returns the experimental network-backup flag (<c>experimental.network_backup_enabled</c>).
+    /// Wi-Fi / network backup is a declared experimental non-goal; the flag
     /// defaults to <see langword="false"/> and the settled-/device-connected Wi-Fi auto-dispatch
     /// paths consult it so a disabled network promise suppresses the silent background backup.
     /// Fails closed (<see langword="false"/>) when the configuration cannot be read, matching the
@@ -809,7 +809,7 @@ public sealed class DeviceEventCoordinator : ComponentBase, IDeviceEventCoordina
     /// <summary>
     /// Broadcasts the "network backup is disabled" error event (ERROR severity →
     /// Windows toast via the browser-app ToastService) with an "Enable in Settings" reason string
-    /// naming the <c>experimental.network_backup_enabled</c> toggle (REQ-2424). The event is scoped
+    /// naming the <c>experimental.network_backup_enabled</c> toggle. The event is scoped
     /// to the <paramref name="udid"/> so the toast carries that device's identity.
     /// </summary>
     private async Task RaiseNetworkBackupDisabledToastAsync(string udid, CancellationToken cancellationToken)

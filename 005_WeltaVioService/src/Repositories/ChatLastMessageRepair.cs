@@ -7,7 +7,7 @@ using Microsoft.Data.Sqlite;
 namespace WeltaVio.Service.Repositories;
 
 /// <summary>
-/// #2548: repairs chat rows whose <c>Chats.LastMessageDate</c> is NULL while the chat still has
+/// Repairs chat rows whose <c>Chats.LastMessageDate</c> is NULL while the chat still has
 /// eligible messages (<c>IsDeleted = 0</c> and <c>MessageType NOT IN (2, 3)</c>).
 ///
 /// When such chats are found, the denormalized LastMessage* fields are recomputed from the live

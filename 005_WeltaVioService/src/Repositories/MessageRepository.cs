@@ -302,7 +302,7 @@ public class MessageRepository : Repository, IMessageRepository
     /// <summary>
     /// Initializes a new instance of the <see cref="MessageRepository"/> class.
     /// </summary>
-    /// <param name="contextAccessor">Device context accessor (EM-387)</param>
+    /// <param name="contextAccessor">Device context accessor</param>
     /// <param name="connectionFactory">The connection factory</param>
     /// <param name="logger">The logger instance</param>
     public MessageRepository(IDeviceContextAccessor contextAccessor, IScopedConnectionFactory connectionFactory, ILogger<MessageRepository> logger)
@@ -834,7 +834,7 @@ public class MessageRepository : Repository, IMessageRepository
 
             // Step 2: Emoji reactions — collect in memory, aggregate by parent + emoji type
             var emojiReactionsByMessage = new Dictionary<string, Dictionary<string, int>>();
-            // #2564: per-message sender tallies for the same emoji groups, kept in a second
+            // Per-message sender tallies for the same emoji groups, kept in a second
             // parallel structure.
             var emojiSenderByMessage = new Dictionary<string, Dictionary<string, int>>();
 
@@ -941,7 +941,7 @@ public class MessageRepository : Repository, IMessageRepository
 
                 // Merge emoji counts with existing classic counts
                 var mergedSummary = MergeReactionCounts(existingSummary, emojiCounts);
-                // #2564: same merge for the sender-owned key set.
+                // Same merge for the sender-owned key set.
                 emojiSenderByMessage.TryGetValue(messageId, out var emojiSent);
                 // When this parent has no owner-sent emoji, an empty dictionary lets the existing
                 // classic sender tallies pass through unchanged.
@@ -953,7 +953,7 @@ public class MessageRepository : Repository, IMessageRepository
                 updateCmd.CommandTimeout = 120;
                 updateCmd.CommandText = "UPDATE Messages SET ReactionSummary = @json, ReactionSenderSummary = @senderJson WHERE MessageId = @messageId";
                 updateCmd.Parameters.AddWithValue("@json", emojiJson);
-                // #2564: a merge that yields no owner-sent tallies serializes as an empty JSON
+                // A merge that yields no owner-sent tallies serializes as an empty JSON
                 // object, which is the "empty set" stand-in — the contract is row NULL, not '{}'.
                 updateCmd.Parameters.AddWithValue("@senderJson", mergedSenderSummary.Count > 0
                     ? JsonSerializer.Serialize(mergedSenderSummary)
@@ -1006,7 +1006,7 @@ public class MessageRepository : Repository, IMessageRepository
 
     /// <summary>
     /// Inserts a batch of messages within a single transaction.
-    /// EM-384 fix: Uses single transaction for all messages in the batch instead of individual transactions.
+    /// Uses single transaction for all messages in the batch instead of individual transactions.
     /// </summary>
     /// <param name="connection">The database connection</param>
     /// <param name="batch">The batch of messages to insert</param>
@@ -1019,7 +1019,7 @@ public class MessageRepository : Repository, IMessageRepository
 
     /// <summary>
     /// Inserts a batch of messages within a single transaction and captures detailed FK violation information.
-    /// EM-384 fix: Uses single transaction for all messages in the batch - dramatically faster than individual transactions.
+    /// Uses single transaction for all messages in the batch - dramatically faster than individual transactions.
     /// Returns categorized results including FK violation details that can be queried in database.
     /// </summary>
     /// <param name="connection">The database connection</param>
@@ -1050,7 +1050,7 @@ public class MessageRepository : Repository, IMessageRepository
                         existed = await existsCommand.ExecuteScalarAsync() != null;
                     }
 
-                    // EM-256: Use RETURNING to detect INSERT vs UPDATE and populate FK violation attribution
+                    // Use RETURNING to detect INSERT vs UPDATE and populate FK violation attribution
                     await using var command = new SqliteCommand(InsertMessageSql, connection, transaction);
                     AddMessageParameters(command, message);
 

@@ -69,7 +69,7 @@ public sealed class StorageOptimizingStateHandler : StateHandlerBase
                 // Preserve any queued/retry cancellation. The cancellation was consumed by
                 // OptimizingStorage -> this state's Permit(cancellation, ...) overlay, so
                 // CancelledStateHandler will never fire. Read the cancel context the same way
-                // OnExtractOrRetryTriggeredAsync does (AJR-1 OQ-1 approach A).
+                // OnExtractOrRetryTriggeredAsync does.
                 LogInfo(device, "Storage optimization cancelled while skipping sweep");
                 // Cancellation is handed to the dispatcher and not rethrown, so this handler ends
                 // normally.
@@ -129,7 +129,7 @@ public sealed class StorageOptimizingStateHandler : StateHandlerBase
 
         // Persist result-derived history fields (sizes, stub counts, per-domain breakdown) independently
         // of the UI broadcast/trigger below, so a cancelled/failed broadcast or pending-trigger fire
-        // cannot lose them. Runs on both the null and non-null summary paths. (CR-2 P2)
+        // cannot lose them. Runs on both the null and non-null summary paths.
         UpdateHistoryWithSweepResults(device, summary);
 
         try
@@ -141,7 +141,7 @@ public sealed class StorageOptimizingStateHandler : StateHandlerBase
         }
         catch (OperationCanceledException)
         {
-            // Mirrors the skip-sweep cancellation path above (AJR-1 OQ-1 approach A).
+            // Mirrors the skip-sweep cancellation path above.
             LogInfo(device, "Storage optimization cancelled before its pending trigger was fired");
             await CancellationTriggerDispatcher.FireCancelledAsync(
                 context, stateManager,
@@ -152,7 +152,7 @@ public sealed class StorageOptimizingStateHandler : StateHandlerBase
     /// <summary>
     /// Persists the history-bearing fields of <paramref name="summary"/> (sizes, stub counts,
     /// per-domain breakdown) on the most recent backup history entry — independently of the UI
-    /// broadcast — so they survive a cancelled/failed broadcast or pending-trigger fire. (CR-2 P2)
+    /// broadcast — so they survive a cancelled/failed broadcast or pending-trigger fire.
     /// </summary>
     private void UpdateHistoryWithSweepResults(Device device, StorageOptimizationSummary? summary)
     {
