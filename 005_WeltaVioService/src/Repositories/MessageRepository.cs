@@ -1050,7 +1050,7 @@ public class MessageRepository : Repository, IMessageRepository
                         existed = await existsCommand.ExecuteScalarAsync() != null;
                     }
 
-                    // Use RETURNING to detect INSERT vs UPDATE and populate FK violation attribution
+                    // Use RETURNING to tell a written row from an unchanged one
                     await using var command = new SqliteCommand(InsertMessageSql, connection, transaction);
                     AddMessageParameters(command, message);
 
