@@ -31,7 +31,7 @@ namespace WeltaVio.Export.Documents;
 /// the request suppresses it.
 /// </para>
 /// <para>
-/// <b>Fail-soft rendering (Epic Q):</b> if the QuestPDF engine throws while
+/// <b>Fail-soft rendering:</b> if the QuestPDF engine throws while
 /// composing a message, the bubble is replaced with an inline placeholder
 /// containing the failure reason (and the error type for diagnostics). The
 /// document keeps the page area reserved for that bubble so the page geometry
@@ -96,7 +96,7 @@ public sealed class ConversationDocument : IDocument
     /// <param name="isPreview">When true, adds a preview watermark.</param>
     /// <param name="logger">
     /// Optional injected logger. The renderer calls <c>LogWarning</c> once per
-    /// render failure (Epic Q AC). Passing <c>null</c> leaves failures
+    /// render failure. Passing <c>null</c> leaves failures
     /// silent — the <see cref="Failures"/> collection is still populated.
     /// </param>
     public ConversationDocument(ExportRequest request, bool isPreview, ILogger? logger)
@@ -241,11 +241,11 @@ public sealed class ConversationDocument : IDocument
         // checks.
         var logger = _spec.Logger ?? NullLogger.Instance;
 
-        // ── Surface clamp diagnostics (ADR-0002 / ADR-0005) ────────────────
+        // ── Surface clamp diagnostics ──────────────────────────────────────
         // Report when margins had to be pulled into a safe band.
         MarginClampReporter.Report(plan.MarginClamp, logger);
 
-        // ── Renderer + failure handling (ADR-0008) ─────────────────────────
+        // ── Renderer + failure handling ────────────────────────────────────
         // The concrete PdfTemplateRenderer is constructed here with the
         // plan's PageSetup unless a renderer was injected via _spec.InjectedRenderer.
         ITemplateRenderer<Action<IContainer>> renderer =
@@ -305,7 +305,7 @@ public sealed class ConversationDocument : IDocument
                     col.Item().Element(c => RenderSummaryPage(c, plan.SummaryPage));
                 }
 
-                // ── Two-column layout (Epic AL) ───────────────────────────
+                // ── Two-column layout ─────────────────────────────────────
                 if (pageSetup.ColumnLayout == ColumnLayout.TwoColumn)
                 {
                     // Rounds up so an odd count puts the extra message on the left, e.g. 7
@@ -334,7 +334,7 @@ public sealed class ConversationDocument : IDocument
                         messageContexts, plan.DateHeaderPlans, 0, messageNodes.Count);
                 }
 
-                // ── Contact Detail Index + inline cards (Epic AD) ─────────
+                // ── Contact Detail Index + inline cards ───────────────────
                 if (contactCards.Count > 0)
                 {
                     // The index starts on a fresh page, so it never shares a page with the last

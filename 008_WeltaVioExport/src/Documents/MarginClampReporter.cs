@@ -6,7 +6,7 @@ namespace WeltaVio.Export.Documents;
 /// <summary>
 /// Surfaces a <see cref="MarginClampDiagnostics"/> — the record of the fixed edge
 /// padding consuming the resolved bubble column, i.e. the produced PDF NOT using the
-/// requested margins (#2579).
+/// requested margins.
 /// </summary>
 internal static class MarginClampReporter
 {

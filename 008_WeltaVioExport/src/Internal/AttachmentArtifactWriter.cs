@@ -122,7 +122,6 @@ internal static class AttachmentArtifactWriter
         // Package into a staging .zip, then atomic-move with fsync at the
         // canonical .zip path. The renderer's PDF was already atomic-moved
         // and the staging file removed; same discipline applies here.
-        // PM/QA HIGH A — see ExportService.ExportChatAsync for context.
         string stagedZipPath = await archivePackager.PackageAsync(
             finalPdfPath, request.Chat.DisplayName, attachmentsForArchive, archiveProgress, cancellationToken, derivativeCache, pdfPath);
         // The final zip path comes from the final PDF path, not the staging path, so the archive

@@ -8,8 +8,8 @@ using WeltaVio.Export.Documents;
 namespace WeltaVio.Export.Internal;
 
 /// <summary>
-/// PM/QA W2 phase 3 walk §4 item 3 — split the per-export PDF render
-/// loop out of <see cref="WeltaVio.Export.QuestPdf.QuestPdfExportEngine"/>.
+/// The per-export PDF render loop, split out of
+/// <see cref="WeltaVio.Export.QuestPdf.QuestPdfExportEngine"/>.
 /// Each sub-<see cref="ConversationDocument"/> holds at most
 /// <see cref="ChunkSize"/> messages; we render them one at a time, which
 /// keeps peak memory bounded by a single chunk plus any prior chunks

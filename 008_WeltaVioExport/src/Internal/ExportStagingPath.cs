@@ -1,9 +1,9 @@
 namespace WeltaVio.Export.Internal;
 
 /// <summary>
-/// PM/QA W2 phase 3 walk §1 residual atomicity item — the export engine
+/// The export engine
 /// renders to a sibling staging path, fsyncs, then atomic-moves to the
-/// final caller-supplied path. Until the BUG-017-hardened publish-on-success
+/// final caller-supplied path. Until the publish-on-success
 /// path runs we must guarantee no caller observes a half-written PDF, JSON,
 /// or archive at the canonical filename.
 /// </summary>

@@ -3,7 +3,7 @@ using WeltaVio.Core.Models.Export;
 namespace WeltaVio.Export.Internal;
 
 /// <summary>
-/// PM/QA W2 phase 3 walk §3 residual rename window — applies a newly
+/// Applies a newly
 /// computed <see cref="ExportRequest.FrontMatterPageCount"/> to a source
 /// request. Internal helper so the apply-or-pass-through decision (avoid
 /// the alloc when our value matches what the caller already supplied) is
@@ -35,9 +35,7 @@ internal static class FrontMatterPageBudget
             // Our front-matter page is emitted — bump the body fixture
             // counter so '<c>Page X of Y</c>' lines on the body pages
             // read '<c>Page 1 of N</c>' instead of '<c>Page 0 of N</c>'.
-            // Default 0 keeps existing fixtures unaffected. The M7 canary
-            // test (<c>ExportAsync_InManifestModeWithFrontMatter_BodyFooterStampsPageN</c>)
-            // locks the parity.
+            // Default 0 keeps existing fixtures unaffected.
             FrontMatterPageCount = frontMatterPageCount,
             FilterFrom = source.FilterFrom,
             FilterTo = source.FilterTo,

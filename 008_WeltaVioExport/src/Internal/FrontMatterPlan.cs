@@ -4,8 +4,7 @@ using WeltaVio.Core.Models.Export;
 namespace WeltaVio.Export.Internal;
 
 /// <summary>
-/// PM/QA W2 phase 3 walk §3 residual rename window — front-matter page
-/// planning lifted out of
+/// Front-matter page planning lifted out of
 /// <see cref="WeltaVio.Export.QuestPdf.QuestPdfExportEngine.ExportAsync"/>.
 /// Computes <see cref="PageCount"/> (how many leading pages the body's
 /// '<c>Page X of Y</c>' counter needs to skip past) from
@@ -14,8 +13,8 @@ namespace WeltaVio.Export.Internal;
 ///
 /// Kept internal so unit tests can exercise the page-count semantics
 /// directly without spinning up a full
-/// <see cref="WeltaVio.Export.QuestPdf.QuestPdfExportEngine"/>. T3c
-/// added a second overlay leaf (CertificationDocument) alongside the
+/// <see cref="WeltaVio.Export.QuestPdf.QuestPdfExportEngine"/>. A second overlay leaf
+/// (CertificationDocument) sits alongside the
 /// affidavit; both fire under the same gate.
 /// </summary>
 internal readonly record struct FrontMatterPlan(bool IncludeAffidavit, bool IncludeCertification)

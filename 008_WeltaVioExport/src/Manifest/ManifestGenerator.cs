@@ -6,10 +6,10 @@ using WeltaVio.Core.Infrastructure;
 namespace WeltaVio.Export.Manifest;
 
 /// <summary>
-/// SPEC-008 §FR-8.9 — Standalone JSON manifest at <c>&lt;name&gt;_manifest.json</c>
+/// Standalone JSON manifest at <c>&lt;name&gt;_manifest.json</c>
 /// alongside the PDF. Mirrors the inline manifest content.
 ///
-/// SPEC-003 §9.1 — also provides SHA-256 / MD5 hashing helpers used by
+/// Also provides SHA-256 / MD5 hashing helpers used by
 /// both this manifest and the archive <c>INTEGRITY.md</c>.
 /// </summary>
 public sealed class ManifestGenerator
@@ -76,8 +76,8 @@ public sealed class ManifestGenerator
 
     /// <summary>
     /// Serialises <paramref name="data"/> and lands the bytes at
-    /// <paramref name="manifestPath"/> via the staging+fsync+move discipline
-    /// (PM/QA W2 phase 3 walk §3 residual rename window). Caller passes a
+    /// <paramref name="manifestPath"/> via the staging+fsync+move discipline.
+    /// Caller passes a
     /// pre-staged path; this method finalises it.
     /// </summary>
     public static async Task WriteManifestAsync(
@@ -91,7 +91,7 @@ public sealed class ManifestGenerator
     }
 
     /// <summary>
-    /// SPEC-008 §FR-8.9 — manifest path next to the PDF: same stem +
+    /// Manifest path next to the PDF: same stem +
     /// "_manifest.json".
     /// </summary>
     public static string DeriveManifestPath(string pdfPath)
@@ -116,10 +116,10 @@ public sealed class ExportManifestData
     public DeviceProvenanceSection? DeviceProvenance { get; init; }
     public ConversationManifestSection[] Conversations { get; init; } = Array.Empty<ConversationManifestSection>();
 
-    /// <summary>SPEC-011 §9 — authentic device-extracted attachment rows; these carry the integrity claim.</summary>
+    /// <summary>Authentic device-extracted attachment rows; these carry the integrity claim.</summary>
     public AttachmentManifestEntry[] Attachments { get; init; } = Array.Empty<AttachmentManifestEntry>();
 
-    /// <summary>SPEC-011 §9 — generated PNG viewing copies; not part of the authenticity claim.</summary>
+    /// <summary>Generated PNG viewing copies; not part of the authenticity claim.</summary>
     public ViewingDerivativeEntry[] ViewingDerivatives { get; init; } = Array.Empty<ViewingDerivativeEntry>();
 
     /// <summary>
@@ -133,19 +133,19 @@ public sealed class ExportManifestData
     /// <summary>
     /// Convenience identification hashes (MD5) for cross-controller
     /// production matching. Optional; null when not computed.
-    /// MD5 is NOT used for verification — see SPEC-008 §FR-8.10 and the
+    /// MD5 is NOT used for verification — see the
     /// <see cref="VerificationInstructions"/> string for the formal split.
     /// </summary>
     public string? ContentMd5 { get; set; }
     public string? PdfMd5 { get; set; }
 
-    /// <summary>SPEC-008 §FR-7.8 — number of messages whose redactions hid every span. Null when no redactions were applied.</summary>
+    /// <summary>Number of messages whose redactions hid every span. Null when no redactions were applied.</summary>
     public int? MessagesFullyRedacted { get; init; }
 
-    /// <summary>SPEC-008 §FR-7.8 — number of messages with at least one (but not all) span redacted.</summary>
+    /// <summary>Number of messages with at least one (but not all) span redacted.</summary>
     public int? MessagesPartiallyRedacted { get; init; }
 
-    /// <summary>SPEC-008 §FR-7.8 — total number of span redactions applied across the export.</summary>
+    /// <summary>Total number of span redactions applied across the export.</summary>
     public int? TotalSpansRedacted { get; init; }
 
     /// <summary>
@@ -195,7 +195,7 @@ public sealed class ConversationManifestSection
 }
 
 /// <summary>
-/// SPEC-008 §FR-7.6 + SPEC-011 §9 — per-attachment provenance row recorded in <c>manifest.json</c>.
+/// Per-attachment provenance row recorded in <c>manifest.json</c>.
 /// </summary>
 public sealed class AttachmentManifestEntry
 {
@@ -207,7 +207,7 @@ public sealed class AttachmentManifestEntry
 }
 
 /// <summary>
-/// SPEC-011 §9 — viewing derivative provenance entry. Distinct from
+/// Viewing derivative provenance entry. Distinct from
 /// <see cref="AttachmentManifestEntry"/>: the entry describes a generated PNG
 /// (a convenience copy) rather than an authentic device-extracted attachment.
 /// </summary>

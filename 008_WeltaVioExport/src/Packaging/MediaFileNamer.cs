@@ -4,7 +4,7 @@ using WeltaVio.Export.Rendering;
 namespace WeltaVio.Export.Packaging;
 
 /// <summary>
-/// SPEC-008 §FR-7.7 — internal helper to compute <see cref="MediaFileMap"/>
+/// Internal helper to compute <see cref="MediaFileMap"/>
 /// for a chat's attachment list. Matches the naming convention used
 /// by <see cref="ArchivePackager"/> so the HTML renderer's <c>media/</c>
 /// hrefs always resolve to the same archive paths the user sees on disk.

@@ -10,7 +10,7 @@ namespace WeltaVio.Export.Rendering;
 /// <summary>
 /// QuestPDF renderers for rich-content nodes -- reactions, link previews, contact cards,
 /// date separators, and placeholder-bubble diagnostic blocks.
-/// Extracted from PdfTemplateRenderer as part of task #50's m1 staging.
+/// Extracted from PdfTemplateRenderer.
 /// </summary>
 internal sealed class PdfRichContentRenderer
 {
@@ -322,7 +322,7 @@ internal sealed class PdfRichContentRenderer
     {
         var (title, isDegraded) = ResolveContactCardTitle(node);
 
-        // GH #96 Layer 2: the card links to its detail section.
+        // The card links to its detail section.
         // When the resolver had to fall back to a degraded headline
         // ("Shared contact" / "Shared contact: <filename>"), the card
         // has no detail record sibling -- skip the link in that
@@ -381,7 +381,7 @@ internal sealed class PdfRichContentRenderer
                     if (node.Emails.Count > 0)
                         col.Item().Element(c => RenderContactEntryLine(node.Emails[0], node.BodyFont, c));
 
-                    // GH #96 Layer 2: visible cue that the card is tappable.
+                    // Visible cue that the card is tappable.
                     if (!isDegraded && !string.IsNullOrEmpty(node.DetailAnchor))
                     {
                         col.Item()
@@ -487,9 +487,8 @@ internal sealed class PdfRichContentRenderer
     }
 
     // -----------------------------------------------------------------
-    // PlaceholderBubble -- LQM failure-mode diagnostic block (VA stamp 2026-04-23;
-    // ship-blocker for Wednesday 2026-04-29; extracted from PdfTemplateRenderer
-    // task #50 staging). Renders as a diagnostic card -- NOT a chat
+    // PlaceholderBubble -- LQM failure-mode diagnostic block (extracted from
+    // PdfTemplateRenderer). Renders as a diagnostic card -- NOT a chat
     // bubble. Kept in the same highly readable format as every other node type
     // (dark background, readable sans text for labels, monospace only for the
     // inner payload of any recovered ASCII field). Contains GUID / date / sender /
@@ -565,7 +564,7 @@ internal sealed class PdfRichContentRenderer
                             .FontColor(PdfTemplateRenderer.ParseColor(PlaceholderHeadlineColor));
                     });
 
-                // v1.1: iMessage app-bundle label (e.g. "Uploaded Photo" for LQM bundle 1081).
+                // iMessage app-bundle label (e.g. "Uploaded Photo" for LQM bundle 1081).
                 if (!string.IsNullOrEmpty(node.BundleLabel))
                 {
                     col.Item()
