@@ -9,7 +9,7 @@ namespace WeltaVio.Export.Internal;
 
 /// <summary>
 /// The per-export PDF render loop, split out of
-/// <see cref="WeltaVio.Export.QuestPdf.QuestPdfExportEngine"/>.
+/// <see cref="PdfExportEngine"/>.
 /// Each sub-<see cref="ConversationDocument"/> holds at most
 /// <see cref="ChunkSize"/> messages; we render them one at a time, which
 /// keeps peak memory bounded by a single chunk plus any prior chunks

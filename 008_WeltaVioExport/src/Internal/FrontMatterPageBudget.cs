@@ -8,7 +8,7 @@ namespace WeltaVio.Export.Internal;
 /// request. Internal helper so the apply-or-pass-through decision (avoid
 /// the alloc when our value matches what the caller already supplied) is
 /// testable without spinning up a full
-/// <see cref="WeltaVio.Export.QuestPdf.QuestPdfExportEngine"/>.
+/// <see cref="PdfExportEngine"/>.
 /// </summary>
 internal static class FrontMatterPageBudget
 {

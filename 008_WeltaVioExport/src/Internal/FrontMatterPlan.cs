@@ -5,7 +5,7 @@ namespace WeltaVio.Export.Internal;
 
 /// <summary>
 /// Front-matter page planning lifted out of
-/// <see cref="WeltaVio.Export.QuestPdf.QuestPdfExportEngine.ExportAsync"/>.
+/// <see cref="PdfExportEngine.ExportAsync"/>.
 /// Computes <see cref="PageCount"/> (how many leading pages the body's
 /// '<c>Page X of Y</c>' counter needs to skip past) from
 /// <see cref="ExportRequest.Template"/>'s manifest mode and affidavit
@@ -13,8 +13,8 @@ namespace WeltaVio.Export.Internal;
 ///
 /// Kept internal so unit tests can exercise the page-count semantics
 /// directly without spinning up a full
-/// <see cref="WeltaVio.Export.QuestPdf.QuestPdfExportEngine"/>. A second overlay leaf
-/// (CertificationDocument) sits alongside the
+/// <see cref="PdfExportEngine"/>. A second overlay leaf
+/// (CertificationPageDocument) sits alongside the
 /// affidavit; both fire under the same gate.
 /// </summary>
 internal readonly record struct FrontMatterPlan(bool IncludeAffidavit, bool IncludeCertification)
