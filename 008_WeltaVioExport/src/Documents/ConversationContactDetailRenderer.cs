@@ -15,7 +15,7 @@ internal readonly record struct ContactDetailEntry(string Anchor, ContactCardCon
 
 /// <summary>
 /// Pure helper extracted from
-/// <see cref="WeltaVio.Export.Rendering.ConversationRenderer"/>. Owns the
+/// <see cref="ConversationDocument"/>. Owns the
 /// "Contact Details" appendix section: the index TOC page plus the
 /// per-contact detail pages that live after the chat body. The shape mirrors
 /// the media-download appendix but is contact-specific so shared contacts

@@ -4,10 +4,10 @@ using WeltaVio.Export.Rendering;
 namespace WeltaVio.Export.Packaging;
 
 /// <summary>
-/// Internal helper to compute <see cref="MediaFileMap"/>
+/// Internal helper to compute the media file names
 /// for a chat's attachment list. Matches the naming convention used
-/// by <see cref="ArchivePackager"/> so the HTML renderer's <c>media/</c>
-/// hrefs always resolve to the same archive paths the user sees on disk.
+/// by <see cref="ArchivePackager"/> so the PDF's <c>media/</c> link
+/// targets always resolve to the same archive paths the user sees on disk.
 /// </summary>
 internal static class MediaFileNamer
 {
