@@ -57,7 +57,7 @@ public static class DateHeaderBuilder
     {
         // Format uses the current culture, so day and month names follow the thread's culture.
         var formattedDate = date.ToString("dddd, MMMM d, yyyy");
-        var headerFont = new PlanFont("default", (float)template.FontSizeSmall, DateHeaderGray);
+        var headerFont = new PlanFont("default", template.FontSizeSmall, DateHeaderGray);
 
         return new DateHeaderPlan(
             Date: formattedDate,

@@ -46,7 +46,7 @@ public static class HeaderFooterBuilder
 
         var headerFooterFont = new PlanFont(
             DefaultFontFamily,
-            (float)template.HeaderFooterFontSize,
+            template.HeaderFooterFontSize,
             DarkGrayColor);
 
         var batesStamp = BuildBatesStamp(request);

@@ -45,7 +45,7 @@ public static class SummaryPageBuilder
         // Only a lowercase image/ prefix counts; an attachment with no MIME type is not an image.
         var imageCount = attachments.Count(a => a.MimeType?.StartsWith("image/") == true);
 
-        var font = new PlanFont(DefaultFontFamily, (float)request.Template.FontSizeBody, BodyTextColor);
+        var font = new PlanFont(DefaultFontFamily, request.Template.FontSizeBody, BodyTextColor);
 
         return new SummaryPagePlan(
             ConversationName: conversationName,
