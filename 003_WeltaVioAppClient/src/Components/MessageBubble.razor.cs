@@ -308,7 +308,7 @@ public class MessageBubble : ComponentBase
                     builder.AddAttribute(3, "title", IsMasked ? "Redacted" : "Redacted (showing original)");
                     if (IsMasked)
                     {
-                        builder.AddContent(6, new string('█', block.Text.Length));
+                        builder.AddContent(6, new string(RedactedBodySlicer.RedactionMaskChar, block.Text.Length));
                     }
                     else
                     {

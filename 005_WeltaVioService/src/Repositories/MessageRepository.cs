@@ -1061,9 +1061,6 @@ public class MessageRepository : Repository, IMessageRepository
                     // as unchanged, not as an error.
                     if (await reader.ReadAsync())
                     {
-                        var createdAt = reader.GetRequired<string>("CreatedAt");
-                        var updatedAt = reader.GetRequired<string>("UpdatedAt");
-
                         // The upsert's UPDATE branch never rewrites CreatedAt or UpdatedAt, so an
                         // updated row keeps the old pair from its first insert. The returned pair
                         // therefore cannot split inserts from updates; the existence check does.

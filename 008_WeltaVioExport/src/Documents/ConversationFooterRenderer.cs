@@ -16,19 +16,13 @@ internal sealed class ConversationFooterRenderer
 {
     internal static void RenderHeader(PageDescriptor page, HeaderFooterPlan hf)
     {
-        // As in the footer, a Bates stamp counts only when a {BatesNumber} token is in a
-        // cell.
-        bool hasBates = hf.BatesStamp is not null &&
-            (hf.HeaderRow.Left.Contains("{BatesNumber}", StringComparison.Ordinal) ||
-             hf.HeaderRow.Center.Contains("{BatesNumber}", StringComparison.Ordinal) ||
-             hf.HeaderRow.Right.Contains("{BatesNumber}", StringComparison.Ordinal));
-
         // Only emit the header band when there's something to show. An absent header
-        // must not reserve vertical space — otherwise the body would shift down.
+        // must not reserve vertical space — otherwise the body would shift down. As in the
+        // footer, a Bates stamp prints only through a {BatesNumber} token in a cell, so empty
+        // cells mean no header.
         if (string.IsNullOrEmpty(hf.HeaderRow.Left)
             && string.IsNullOrEmpty(hf.HeaderRow.Center)
-            && string.IsNullOrEmpty(hf.HeaderRow.Right)
-            && !hasBates)
+            && string.IsNullOrEmpty(hf.HeaderRow.Right))
             return;
 
         // The header renders the Bates stamp and exhibit into its cells as well, so both must

@@ -28,7 +28,7 @@ internal static class RedactedBodySlicer
     /// <summary>
     /// The redaction body mask — U+2588 FULL BLOCK.
     /// </summary>
-    private const char RedactionMaskChar = '\u2588';
+    internal const char RedactionMaskChar = '\u2588';
 
     /// <summary>
     /// Splits <paramref name="body"/> at the redaction spans of <paramref name="spans"/> (ordered,
