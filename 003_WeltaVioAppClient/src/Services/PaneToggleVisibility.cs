@@ -110,7 +110,7 @@ internal sealed class PaneToggleVisibility : IDisposable
     /// Menu-local persistence — the same persist-the-one-value shape as
     /// <see cref="NotificationsPaneSection.SetShowDeletedMessagesAsync"/> (not the
     /// four default-on compact-header toggles this page exposes alongside it), since
-    /// that menu, not the compact header, is where this setting's control lives (§290
+    /// that menu, not the compact header, is where this setting's control lives (the
     /// Settings page owns its own rendering of the same key).
     /// </summary>
     internal async Task SetShowDeletedMessagesAsync(bool value)

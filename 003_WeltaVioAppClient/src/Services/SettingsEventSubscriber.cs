@@ -11,7 +11,7 @@ namespace WeltaVio.App.Client.Services;
 /// viewing the Settings page reloads and reapplies live instead of waiting for a refresh
 /// (the Settings page's own Save path already reapplies in SAME-tab context via its own
 /// reboot-required reload; this event is what closes the SECOND-tab half). Mirrors the
-/// Messages page's own §284 live-refresh subscription pattern (its own
+/// Messages page's own live-refresh subscription pattern (its own
 /// <c>AppEnvironment.Mode</c>-keyed method-name switch not copied here, since this surfaces
 /// exactly the one push its only consumer cares about).
 /// </summary>

@@ -159,9 +159,9 @@ public static class ApiEndpoints
     }
 
     /// <summary>
-    /// Demo Mode data-wipe + UI reset (#1226 part 5; #1343 entitlement tier). #423 SQL adversarial fix: reset requests the DELETE path
+    /// Demo Mode data-wipe + UI reset. The reset requests the DELETE path
     /// (<see cref="WeltaVio.Core.Services.IDatabaseHealthService.ResetDatabase"/>) by default, not file-replace —
-    /// silent destruction of the extraction DB requires OpenDemoMode reentry to consent to simulate, per #1226's contract.
+    /// silent destruction of the extraction DB requires OpenDemoMode reentry to consent to simulate.
     /// </summary>
     public static class Demo
     {

@@ -2,7 +2,7 @@ namespace WeltaVio.Core.Constants;
 
 /// <summary>
 /// Public WeltaVio Pro tier prices. Single source of truth for every price-render surface so
-/// the "$4.99/mo" / "$149/yr" literals (#2126) cannot drift across views and the restore dialog.
+/// the "$4.99/mo" / "$149/yr" literals cannot drift across views and the restore dialog.
 /// Values are the unencoded display strings; a payment-provider URL uses
 /// <c>WeltaVioUrls.EncodeProductId</c> (or a URL-safe SKU id) rather than these tokens directly.
 /// </summary>

@@ -30,10 +30,10 @@ public class ExtractionState
     /// </summary>
     public ExtractionPhase Phase { get; set; }
 
-    // Phase 3: Message integrity tracking
+    // Message integrity tracking
     /// <summary>
     /// Total number of messages to process.
-    /// Set when Phase 3 begins, used for progress reporting.
+    /// Set when message extraction begins, used for progress reporting.
     /// </summary>
     public long TotalMessages { get; set; }
 
@@ -50,7 +50,7 @@ public class ExtractionState
     /// </summary>
     public long? LastProcessedMessageRowId { get; set; }
 
-    // Phase 3: Conversation extraction tracking
+    // Conversation extraction tracking
     /// <summary>Total conversations to process (iMessage + SMS).</summary>
     public long TotalConversations { get; set; }
 
@@ -60,7 +60,7 @@ public class ExtractionState
     /// <summary>ROWID of last processed chat (for resume).</summary>
     public long? LastProcessedConversationRowId { get; set; }
 
-    // Phase 3: Attachment extraction tracking
+    // Attachment extraction tracking
     /// <summary>Total attachments to copy.</summary>
     public long TotalAttachments { get; set; }
 
@@ -70,7 +70,7 @@ public class ExtractionState
     /// <summary>ROWID of last copied attachment (for resume).</summary>
     public long? LastProcessedAttachmentRowId { get; set; }
 
-    // Phase 3: Contact extraction tracking
+    // Contact extraction tracking
     /// <summary>Total contacts to process (from Manifest.db contact domain).</summary>
     public long TotalContacts { get; set; }
 
@@ -80,16 +80,16 @@ public class ExtractionState
     /// <summary>ROWID of last processed contact (for resume).</summary>
     public long? LastProcessedContactRowId { get; set; }
 
-    // Phase 3: Deletion detection and synthesis
+    // Deletion detection and synthesis
     /// <summary>
     /// Flag indicating deletion detection completed.
-    /// Must complete before Phase 3 is marked Complete.
+    /// Must complete before extraction is marked Complete.
     /// </summary>
     public bool DeletionDetectionComplete { get; set; }
 
     /// <summary>
     /// Flag indicating search index update completed.
-    /// Must complete before Phase 3 is marked Complete.
+    /// Must complete before extraction is marked Complete.
     /// </summary>
     public bool IndexUpdateComplete { get; set; }
 

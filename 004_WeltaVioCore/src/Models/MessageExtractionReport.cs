@@ -2,7 +2,7 @@ namespace WeltaVio.Core.Models;
 
 /// <summary>
 /// Comprehensive extraction report with structured data for programmatic consumption.
-/// Generated after Phase 6 message extraction completes successfully or fails.
+/// Generated after message extraction completes successfully or fails.
 /// </summary>
 public class MessageExtractionReport
 {

@@ -17,7 +17,7 @@ namespace WeltaVio.Service.Endpoints;
 
 /// <summary>
 /// Web preview endpoints: synchronous full-fidelity PDF preview plus its adjunct reads (page PNGs
-/// and link hotspots). Split out of <see cref="ExportEndpoints"/> (§5.33) — start/status/download
+/// and link hotspots). Split out of <see cref="ExportEndpoints"/> — start/status/download
 /// stay there.
 /// </summary>
 internal static class ExportPreviewEndpoints
@@ -56,7 +56,7 @@ internal static class ExportPreviewEndpoints
             var template = ApplyTemplateOverride(stored, request.TemplateOverride);
             var gates = ExportGatePolicy.ResolveEffectiveGates(request.Gates, entitlements);
 
-            // Content-hash render-result cache (§5.23.3 / §8.1): on a hit the whole hydrate +
+            // Content-hash render-result cache: on a hit the whole hydrate +
             // render chain is skipped and the previously rendered PDF is reused — opening a
             // chat twice in a row returns instantly. A miss renders as before, then stores
             // the PDF under a fresh previewId keyed by this content hash.
@@ -134,8 +134,8 @@ internal static class ExportPreviewEndpoints
     }
 
     /// <summary>
-    /// Returns the live template merged onto a per-request <paramref name="override"/>
-    /// (§3.6): presentation-on-export preview previews the in-flight settings without
+    /// Returns the live template merged onto a per-request <paramref name="override"/>:
+    /// presentation-on-export preview previews the in-flight settings without
     /// persisting them. Identity (Id/Name/Description/IsBuiltIn/Category/timestamps) always
     /// comes from the stored row so a stray override can't change which template the export
     /// represents — only the rendering fields the caller deliberately staged.
@@ -157,7 +157,7 @@ internal static class ExportPreviewEndpoints
     }
 
     /// <summary>
-    /// Deterministic content key for the render-result cache (§5.23.3). Covers exactly what
+    /// Deterministic content key for the render-result cache. Covers exactly what
     /// feeds <see cref="ExportRequestHydrator.HydrateAsync"/>: device, chat, view, output mode,
     /// filter window, the effective gates, and the template — by id *and* a hash of its rendering
     /// settings (so an edited template, or a per-request <c>TemplateOverride</c>, invalidates

@@ -7,7 +7,7 @@ namespace WeltaVio.Service.Endpoints;
 
 /// <summary>
 /// Request-shape validation for the web export routes: required ids and the device-agreement rule
-/// against the <c>X-Device-Udid</c> header. Split out of <see cref="ExportEndpoints"/> (§5.31).
+/// against the <c>X-Device-Udid</c> header. Split out of <see cref="ExportEndpoints"/>.
 /// </summary>
 internal static class ExportRequestValidator
 {
@@ -41,7 +41,7 @@ internal static class ExportRequestValidator
     /// <summary>
     /// The body's <c>DeviceUdid</c> must agree with the <c>X-Device-Udid</c> header. This
     /// rejects a body that points at a *different* device than the header — and a request
-    /// with no header at all (§5.30 Part 2a).
+    /// with no header at all.
     /// </summary>
     private static IResult? ValidateDeviceAgreement(string bodyUdid, IDeviceContextAccessor deviceContext)
     {

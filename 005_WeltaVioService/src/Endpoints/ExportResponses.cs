@@ -41,7 +41,7 @@ public sealed class ExportPreviewResponse : ResponseBase
     /// <summary>
     /// Server-side preview-cache id; pass to <c>GET api/export/preview-page/{previewId}/{pageIndex}</c>
     /// to retrieve a specific page as PNG. Null when the export produced no pages — the UI
-    /// should disable the pager rather than poll for one. (§3.6)
+    /// should disable the pager rather than poll for one.
     /// </summary>
     public string? PreviewId { get; set; }
     /// <summary>

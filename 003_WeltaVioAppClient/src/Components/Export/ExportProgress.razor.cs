@@ -11,8 +11,7 @@ using WeltaVio.Core.Models.Export;
 namespace WeltaVio.App.Client.Components.Export;
 
 /// <summary>
-/// The shared, contract-driven production state band for an export (docs/STYLE.md §12;
-/// css/components/markdown-preview.css §9). Pass the core's live
+/// The shared, contract-driven production state band for an export. Pass the core's live
 /// <see cref="WeltaVio.Core.Models.Export.ExportProgress"/> and it shows the
 /// state band, named-stage indicator and single determinate bar;
 /// <see cref="IsComplete"/> is the finished state, and non-empty
@@ -56,7 +55,7 @@ public class ExportProgress : ComponentBase
         System.Array.Empty<RenderFailure>();
 
     /// <summary>
-    /// Show the big state band (STYLE §12.2) above the stepper. Defaults to <c>true</c>;
+    /// Show the big state band above the stepper. Defaults to <c>true</c>;
     /// pass <c>false</c> to show the stepper-only mini-progress.
     /// </summary>
     [Parameter] public bool ShowStateBand { get; set; } = true;
@@ -109,7 +108,7 @@ public class ExportProgress : ComponentBase
         _ => "idle",
     };
 
-    /// <summary>The big state-band label (STYLE §12.2).</summary>
+    /// <summary>The big state-band label.</summary>
     private string StateLabel => State switch
     {
         ExportProgressState.Idle => "Ready to export",
@@ -121,7 +120,7 @@ public class ExportProgress : ComponentBase
         _ => "Ready to export",
     };
 
-    /// <summary>The big state-band icon (STYLE §12.2).</summary>
+    /// <summary>The big state-band icon.</summary>
     private string StateIcon => State switch
     {
         ExportProgressState.Complete => "✓",
@@ -404,7 +403,7 @@ public class ExportProgress : ComponentBase
     private static int AriaValueNow(WeltaVio.Core.Models.Export.ExportProgress p)
         => (int)System.Math.Clamp(p.Percentage, 0.0, 100.0);
 
-    /// <summary>CSS state class of one stepper step relative to the current phase (STYLE §12.1).</summary>
+    /// <summary>CSS state class of one stepper step relative to the current phase.</summary>
     private static string StepClass(ExportPhase current, ExportPhase step)
     {
         // A phase outside PhaseSteps gives an index of -1. Every step then compares as later, so
@@ -418,7 +417,7 @@ public class ExportProgress : ComponentBase
         return "pending";
     }
 
-    /// <summary>Human phase label shown at the bar's left (STYLE §12.1).</summary>
+    /// <summary>Human phase label shown at the bar's left.</summary>
     private static string PhaseLabel(ExportPhase phase) => phase switch
     {
         ExportPhase.Rendering => "Rendering",

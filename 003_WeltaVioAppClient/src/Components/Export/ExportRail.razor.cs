@@ -8,7 +8,7 @@ using WeltaVio.Core.Models;
 namespace WeltaVio.App.Client.Components.Export;
 
 /// <summary>
-/// The export page's NARROW VERTICAL RAIL (docs/STYLE.md §13.2): the PDF settings dimension
+/// The export page's NARROW VERTICAL RAIL: the PDF settings dimension
 /// cells as a vertical strip at the panel's left, opening the skinny settings panel to their
 /// right, with the page action buttons pinned at the rail's bottom. Driven entirely by the
 /// parent's state — the rail does not render its own panel.
@@ -27,10 +27,10 @@ public class ExportRail : ComponentBase
     [Parameter]
     public EventCallback<ExportRailCell> CellClicked { get; set; }
 
-    /// <summary>The working export-preset graph — drives the per-cell status dots (§20.4).</summary>
+    /// <summary>The working export-preset graph — drives the per-cell status dots.</summary>
     [Parameter] public ExportTemplate? Template { get; set; }
 
-    /// <summary>The PRINTED preset graph — the baseline the per-cell status dots compare against (§20.4).</summary>
+    /// <summary>The PRINTED preset graph — the baseline the per-cell status dots compare against.</summary>
     [Parameter] public ExportTemplate? Baseline { get; set; }
 
     /// <summary>The document has updates since the last export — feeds the per-cell status dots.</summary>
