@@ -38,6 +38,7 @@ public sealed class DiskSpaceLevelEvaluator : ComponentBase, IDiskSpaceLevelEval
     private readonly ServiceConfiguration _config;
 
     private DiskSpaceLevel _currentLevel = DiskSpaceLevel.Ok;
+    private DiskSpaceLevel _lastToastedLevel = DiskSpaceLevel.Ok;
     private readonly object _stateLock = new();
 
     public DiskSpaceLevelEvaluator(
@@ -184,8 +185,9 @@ public sealed class DiskSpaceLevelEvaluator : ComponentBase, IDiskSpaceLevelEval
         var cooldownMinutes = _config.Backup.DiskSpaceThresholds.CooldownMinutes;
 
         // Worsening transition: clear cooldown so the user sees the new (worse) tier even if a
-        // milder tier fired inside the previous window.
-        var worsening = newLevel > previousLevel;
+        // milder tier fired inside the previous window. It is measured against the last toasted
+        // tier, not the previous poll, so a dip from Ok back to a tier already toasted is no reset.
+        var worsening = newLevel > _lastToastedLevel;
         // Relies on the DiskSpaceLevel enum ordering Ok < Warning < Critical < Block; an improving
         // transition, such as Block to Warning, keeps the cooldown.
         if (worsening)
@@ -201,6 +203,7 @@ public sealed class DiskSpaceLevelEvaluator : ComponentBase, IDiskSpaceLevelEval
             return;
         }
 
+        _lastToastedLevel = newLevel;
         var (title, body, mode) = BuildToastContent(newLevel, freeBytes);
 
         await _notifications.SendInfoNotificationAsync(

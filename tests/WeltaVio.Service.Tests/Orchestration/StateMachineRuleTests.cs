@@ -1,11 +1,13 @@
 using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using Stateless;
 using WeltaVio.Core.Interfaces;
 using WeltaVio.Core.Interfaces.Devices;
 using WeltaVio.Core.Interfaces.Orchestration;
 using WeltaVio.Core.Models;
 using WeltaVio.Devices.Contracts.Models;
+using WeltaVio.Service.Components;
 using WeltaVio.Service.Infrastructure;
 using WeltaVio.Service.Interfaces;
 using WeltaVio.Service.Interfaces.Orchestration;
@@ -18,6 +20,7 @@ namespace WeltaVio.Service.Tests.Orchestration;
 /// The device state machine as the service builds it (StateMachineFactory, DeviceStateManager, the
 /// backup state handler), with the services around it replaced by inert ones. A state whose
 /// handler needs services this container lacks is still entered; only its handler does not run.
+/// Also the disk-space toasts a backup raises.
 /// </summary>
 public sealed class StateMachineRuleTests : IDisposable
 {
@@ -79,6 +82,25 @@ public sealed class StateMachineRuleTests : IDisposable
 
         Assert.Equal(DeviceState.Error, machine.State);
         Assert.Equal("The device refused the backup", _repository!.GetContext(_device.Udid)!.LastError);
+    }
+
+    [Fact]
+    public async Task DiskSpaceToasts_ADipBackToAToastedLevelInsideTheCooldownStaysSilent_AWorseLevelIsShown()
+    {
+        var cooling = false;
+        var toasts = new List<string>();
+        var notifications = Inert<INotificationService>(
+            ("CheckCooldown", _ => !cooling && (cooling = true)),
+            ("ResetCooldown", _ => cooling = false),
+            ("SendInfoNotificationAsync", args => { toasts.Add((string)args![0]!); return Task.CompletedTask; }));
+        var config = new ServiceConfiguration();
+        var evaluator = new DiskSpaceLevelEvaluator(notifications, config, NullLogger<DiskSpaceLevelEvaluator>.Instance);
+
+        var thresholds = config.Backup.DiskSpaceThresholds;
+        foreach (var free in new[] { thresholds.WarningBytes - 1, thresholds.WarningBytes, thresholds.WarningBytes - 1, thresholds.CriticalBytes - 1 })
+            await evaluator.EvaluateForFreeBytesAsync(free, "drive", CancellationToken.None);
+
+        Assert.Equal(["Backup drive low on space", "Backup drive critically low"], toasts);
     }
 
     private IStateMachineRepository? _repository;
