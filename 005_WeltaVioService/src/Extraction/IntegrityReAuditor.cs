@@ -248,7 +248,7 @@ public sealed class IntegrityReAuditor : ComponentBase, IIntegrityReAuditor
             await using var selectCmd = connection.CreateCommand();
             selectCmd.Transaction = transaction;
             selectCmd.CommandText = """
-                SELECT IosSourceCount, ExtractedCount, FilteredReactionCount, FilteredReplyCount,
+                SELECT IosSourceCount, ExtractedCount, FilteredReactionCount, FilteredReplyCount, BundleContentCount,
                        (SELECT COUNT(*) FROM MessageIntegrity WHERE ChatId = @ChatId AND Resolution = @Unresolved) AS UnresolvedNow,
                        (SELECT COUNT(*) FROM MessageIntegrity WHERE ChatId = @ChatId AND Resolution = @PlaceholderOnly) AS PlaceholderOnlyNow
                 FROM ChatIntegrity
@@ -271,6 +271,7 @@ public sealed class IntegrityReAuditor : ComponentBase, IIntegrityReAuditor
             var extractedCount = reader.GetRequired<long>("ExtractedCount");
             var filteredReactionCount = reader.GetRequired<long>("FilteredReactionCount");
             var filteredReplyCount = reader.GetRequired<long>("FilteredReplyCount");
+            var bundleContentCount = reader.GetRequired<long>("BundleContentCount");
             var unresolvedNow = reader.GetRequired<long>("UnresolvedNow");
             var placeholderOnlyNow = reader.GetRequired<long>("PlaceholderOnlyNow");
 
@@ -290,14 +291,16 @@ public sealed class IntegrityReAuditor : ComponentBase, IIntegrityReAuditor
             // Reconciles when every source message is either extracted or filtered; for example
             // 120 source = 100 extracted + 15 reactions + 5 replies.
             var reconciles = iosSourceCount == extractedCount + filteredReactionCount + filteredReplyCount;
-            // Status is chosen only from reconciliation and the unresolved count; placeholder-only
-            // rows never change it. A chat with nothing unresolved left gets WarningWithIgnored,
-            // not a clean status.
+            // Status is chosen from reconciliation, the unresolved count and the bundle-content
+            // count; placeholder-only rows never change it. A chat with nothing unresolved left
+            // passes, or gets WarningWithIgnored while it still holds bundle-content messages.
             var status = !reconciles
                 ? IntegrityStatus.FailedReconciliation
                 : unresolvedNow > 0
                     ? IntegrityStatus.Warning
-                    : IntegrityStatus.WarningWithIgnored;
+                    : bundleContentCount > 0
+                        ? IntegrityStatus.WarningWithIgnored
+                        : IntegrityStatus.Passed;
 
             pResolved.Value = resolvedCount;
             pUnresolved.Value = unresolvedNow;

@@ -4,6 +4,7 @@ using WeltaVio.Core.Data;
 using WeltaVio.Core.Interfaces.Redaction;
 using WeltaVio.Core.Models;
 using WeltaVio.Core.Services;
+using WeltaVio.Decoders.Typedstream;
 using WeltaVio.Devices.Contracts.Models;
 using WeltaVio.Service.Data;
 using WeltaVio.Service.Extraction;
@@ -65,6 +66,27 @@ public sealed class DataRuleTests : IDisposable
         Assert.Equal(["deleted gone", "restored back"], audit.Calls);
         Assert.Equal(1L, Query(db, "SELECT IsDeleted FROM Messages WHERE MessageId = 'gone'"));
         Assert.Equal(0L, Query(db, "SELECT IsDeleted FROM Messages WHERE MessageId = 'm1'"));
+    }
+
+    [Fact]
+    public async Task ReAudit_AChatWhoseUnresolvedRowsAllDecodeNow_Passes()
+    {
+        var path = NewMessageDatabase();
+        await ExecuteAsync(path, $"""
+            INSERT INTO Chats (ChatId, DisplayName, IsGroup, ParticipantCount, CreatedAt, UpdatedAt) VALUES ('c', 'c', 0, 1, 'x', 'x');
+            INSERT INTO Messages (MessageId, ChatId, Content, MessageDate, IsSent, IsDeleted, CreatedAt, UpdatedAt, MessageType, AttributedBody)
+            VALUES ('m', 'c', NULL, 'x', 0, 0, 'x', 'x', 0, X'{Convert.ToHexString(Typedstream.AttributedString("healed"))}');
+            INSERT INTO MessageIntegrity (MessageId, ChatId, Resolution, DiscoveredAt) VALUES ('m', 'c', 'unresolved', 'x');
+            INSERT INTO ChatIntegrity (ChatId, IosSourceCount, ExtractedCount, UnresolvedCount, IntegrityStatus, LastAuditedAt) VALUES ('c', 1, 1, 1, 'fail', 'x');
+            """);
+        await using var connection = Open(path);
+
+        var result = await new IntegrityReAuditor(NullLogger<IntegrityReAuditor>.Instance, new ContentResolver(new TypedstreamObjectGraphDecoder()))
+            .ReAuditAsync(connection, CancellationToken.None);
+
+        Assert.Equal(1, result.HealedCount);
+        Assert.Equal("healed", Query(path, "SELECT Content FROM Messages"));
+        Assert.Equal(IntegrityStatusValues.Pass, Query(path, "SELECT IntegrityStatus FROM ChatIntegrity"));
     }
 
     [Fact]
