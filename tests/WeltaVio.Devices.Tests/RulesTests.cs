@@ -157,6 +157,22 @@ public class DeviceJobErrorPathTests
     }
 
     [Fact]
+    public async Task UntrustAndForget_CancelledBeforeTheUnpair_AreNotConfirmed()
+    {
+        var udid = StandIn.NewDevice(paired: true);
+        await using var services = StandIn.Services();
+        var trust = services.GetRequiredService<IDeviceTrustOperations>();
+        await trust.TrustAsync(udid, CancellationToken.None);
+
+        var untrusted = await trust.UntrustAsync(udid, new CancellationToken(canceled: true));
+        var forgotten = await trust.ForgetAsync(udid, new CancellationToken(canceled: true));
+
+        Assert.Equal(UntrustOutcome.NotConnected, untrusted.Outcome);
+        Assert.Contains("could not be confirmed", forgotten.Message);
+        Assert.True((bool)StandIn.Description(udid)["Paired"]!);
+    }
+
+    [Fact]
     public async Task BackupProbe_Outcomes()
     {
         var unpaired = StandIn.NewDevice(paired: false, passcode: true, ("HomeDomain/a", "a"));

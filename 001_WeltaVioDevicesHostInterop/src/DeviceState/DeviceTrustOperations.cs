@@ -303,16 +303,16 @@ internal sealed class DeviceTrustOperations : IDeviceTrustOperations
     private readonly record struct UnpairResult(bool Reached, string? Via, string? UnreachableMessage = null);
 
     /// <summary>
-    /// One open-and-Unpair attempt: logs, maps cancellation and InvalidHostID to true, swallows other
-    /// exceptions to false (callers then escalate to the next transport), and disposes the session.
+    /// One open-and-Unpair attempt: logs, maps InvalidHostID to true, maps cancellation and swallows
+    /// other exceptions to false (callers then escalate to the next transport), and disposes the session.
     /// </summary>
     private async Task<bool> TryUnpairAsync(string udid, string via,
         Func<Task<LockdownClient>> open, CancellationToken cancellationToken)
     {
         try
         {
-            // A token already cancelled before any open is reported as success through the
-            // cancellation handler below.
+            // A token already cancelled before any open is reported as an unconfirmed Unpair through
+            // the cancellation handler below.
             cancellationToken.ThrowIfCancellationRequested();
             _log.LogInformation("untrust: opening lockdown for {Udid} over {Via} and sending Unpair...", udid, via);
             var client = await open().ConfigureAwait(false);
@@ -326,10 +326,10 @@ internal sealed class DeviceTrustOperations : IDeviceTrustOperations
         catch (OperationCanceledException)
         {
             _log.LogWarning("untrust: cancelled for {Udid}", udid);
-            // Cancellation is reported as a reached Unpair, so callers stop escalating to Wi-Fi. A
-            // cancelled UntrustAsync therefore records Declined and a cancelled ForgetAsync
-            // reports the device side as confirmed.
-            return true;
+            // Cancellation is reported as an unconfirmed Unpair; the Wi-Fi leg then stops at its own
+            // cancellation check. A cancelled UntrustAsync therefore leaves the store unchanged and
+            // a cancelled ForgetAsync reports the device side as unconfirmed.
+            return false;
         }
         catch (LockdownException ex) when (ex.LockdownError == LockdownError.InvalidHostID)
         {
