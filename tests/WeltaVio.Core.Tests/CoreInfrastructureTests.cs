@@ -1,4 +1,5 @@
 using WeltaVio.Core.Infrastructure;
+using WeltaVio.Core.Utilities;
 
 namespace WeltaVio.Core.Tests;
 
@@ -36,5 +37,13 @@ public class CoreInfrastructureTests
         Assert.Equal("{}", await File.ReadAllTextAsync(path));
         Assert.Single(Directory.GetFiles(Path.GetDirectoryName(path)!));
         Directory.Delete(dir, recursive: true);
+    }
+
+    [Fact]
+    public void Phone_numbers_get_plus_one_only_without_another_country_code()
+    {
+        Assert.Equal("+1 (555) 123-4567", PhoneNumberFormatter.Format("+1 555 123 4567"));
+        Assert.Equal("+1 (555) 123-4567", PhoneNumberFormatter.Format("(555) 123-4567"));
+        Assert.Equal("+49 30123456", PhoneNumberFormatter.Format("+49 30 123456"));
     }
 }

@@ -9,11 +9,11 @@ namespace WeltaVio.Core.Utilities;
 public static class PhoneNumberFormatter
 {
     /// <summary>
-    /// An optional '+' and '1' may precede ten digits, so "+15551234567", "15551234567" and
-    /// "5551234567" all match.
+    /// An optional "+1" or "1" may precede ten digits, so "+15551234567", "15551234567" and
+    /// "5551234567" all match; a '+' followed by another country code does not.
     /// </summary>
     private static readonly Regex NorthAmericanPattern = new(
-        @"^\+?1?(\d{3})(\d{3})(\d{4})$",
+        @"^(?:\+1|1)?(\d{3})(\d{3})(\d{4})$",
         RegexOptions.Compiled);
 
     /// <summary>
