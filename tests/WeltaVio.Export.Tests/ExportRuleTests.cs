@@ -139,4 +139,15 @@ public class ExportRuleTests
             new ExportTemplate { IncludeDeletedMessages = true, IncludeUnsentMessages = true }));
         Assert.Equal(new[] { "a-early", "a-first-day", "a-last-day", "a-late", "a-deleted", "a-unsent" }, lenient.Select(a => a.AttachmentId));
     }
+
+    [Fact]
+    public void Attachment_locators_show_without_full_resolution_links()
+    {
+        var request = Conversation(TempDir(), new ExportTemplate { ShowAttachmentLocators = true });
+
+        var media = Assert.Single(MessageRenderContextBuilder.BuildAll(request)[0].AttachmentMedia);
+
+        Assert.Null(media.HyperlinkTarget);
+        Assert.Equal("[001]", media.Locator);
+    }
 }

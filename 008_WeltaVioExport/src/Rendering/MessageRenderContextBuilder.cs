@@ -662,9 +662,9 @@ public static class MessageRenderContextBuilder
             }
 
             string? locator = null;
-            // A locator is attached only when a hyperlink was found, so the non-null LocalFilePath
-            // is already known here.
-            if (hyperlinkTarget != null && template.ShowAttachmentLocators && locatorsByPath.TryGetValue(attachment.LocalFilePath!, out var loc))
+            // A locator is attached whether or not a hyperlink was found; only attachments with a
+            // LocalFilePath can have one.
+            if (!string.IsNullOrEmpty(attachment.LocalFilePath) && template.ShowAttachmentLocators && locatorsByPath.TryGetValue(attachment.LocalFilePath, out var loc))
             {
                 locator = loc;
             }
