@@ -38,6 +38,7 @@ internal static class SettingsHandlers
                 ShowNotifications = effective.ShowNotifications,
                 StorageRoot = StorageSurfaceScope.ResolveMachineRoot(effective.Storage),
                 StorageRootIsOverridden = StorageRootOverride.ConfiguredRoot() is not null,
+                DefaultExportFolder = effective.Storage.Reports,
                 NetworkBackupEnabled = effective.Experimental.NetworkBackupEnabled,
                 ShowDeviceDiagnostics = effective.Experimental.ShowDeviceDiagnostics,
                 UsbMux = effective.UsbMux,
@@ -82,6 +83,7 @@ internal static class SettingsHandlers
             config.WebSession.ShowDeletedMessages = request.ShowDeletedMessages ?? config.WebSession.ShowDeletedMessages;
             config.ShowNotifications = request.ShowNotifications ?? config.ShowNotifications;
             config.UsbMux = request.UsbMux ?? config.UsbMux;
+            config.Storage.Reports = request.DefaultExportFolder ?? config.Storage.Reports;
 
             // Resolve storage BEFORE persisting settings so an invalid new root leaves
             // the running service on its current, working storage (fail-first).

@@ -148,6 +148,24 @@ public sealed class SessionJobTests(ServiceHostFactory host)
     }
 
     [Fact]
+    public async Task Settings_TheDefaultExportFolderIsStoredAsTheReportsFolderAndReadBack()
+    {
+        using var client = host.CreateClient(ServiceHostFactory.TestToken);
+        var (_, before) = await PostAsync(client, "/api/settings/get", new { });
+        var folder = Path.Combine(Path.GetTempPath(), "weltavio-exports");
+
+        var (status, _) = await PostAsync(client, "/api/settings/update", new { DefaultExportFolder = folder });
+        Assert.Equal(HttpStatusCode.OK, status);
+        // A save that does not name the folder leaves it.
+        await PostAsync(client, "/api/settings/update", new { ShowNotifications = true });
+
+        var (_, settings) = await PostAsync(client, "/api/settings/get", new { });
+        Assert.Equal(folder, settings.GetProperty("defaultExportFolder").GetString());
+        Assert.Equal(folder, host.Services.GetRequiredService<ServiceConfiguration>().Storage.Reports);
+        await PostAsync(client, "/api/settings/update", new { DefaultExportFolder = before.GetProperty("defaultExportFolder").GetString() ?? "" });
+    }
+
+    [Fact]
     public async Task StorageRootChange_RefusesARelativePathAMissingParentAndAFolderThatHoldsFiles()
     {
         using var client = host.CreateClient(ServiceHostFactory.TestToken);

@@ -42,6 +42,11 @@ public class GetServiceSettingsResponse : ResponseBase
     public bool StorageRootIsOverridden { get; set; }
 
     /// <summary>
+    /// The stored folder for generated reports, where PDF and archive exports are written.
+    /// </summary>
+    public string? DefaultExportFolder { get; set; }
+
+    /// <summary>
     /// Unlike the toggles below, this is a plain bool on the update request too, so every write
     /// overwrites it.
     /// </summary>

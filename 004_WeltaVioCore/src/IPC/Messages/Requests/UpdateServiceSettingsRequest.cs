@@ -21,6 +21,11 @@ public class UpdateServiceSettingsRequest : RequestBase
     /// </summary>
     public bool ConfirmNonEmptyStorageRoot { get; set; }
 
+    /// <summary>
+    /// Null on write leaves the export (reports) folder as it is; empty returns it to its default.
+    /// </summary>
+    public string? DefaultExportFolder { get; set; }
+
     public bool NetworkBackupEnabled { get; set; }
 
     public bool ShowDeviceDiagnostics { get; set; }
