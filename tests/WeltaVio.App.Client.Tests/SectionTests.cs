@@ -1,6 +1,8 @@
+using System.Text.Json;
 using Bunit;
 using Microsoft.Extensions.DependencyInjection;
 using WeltaVio.App.Client.Components;
+using WeltaVio.App.Client.Components.Settings;
 using WeltaVio.App.Client.Pages;
 using WeltaVio.App.Client.Services;
 using WeltaVio.App.Client.Services.Redaction;
@@ -81,6 +83,28 @@ public sealed class SectionTests : BunitContext, IAsyncLifetime
         page.WaitForAssertion(() => Assert.Contains("/api/status", _service.Requests));
         Assert.NotNull(page.Find("[data-testid='section-support']"));
         Assert.Empty(page.FindAll("[data-testid='section-devices']"));
+    }
+
+    [Fact]
+    public async Task The_storage_tabs_export_folder_is_loaded_on_open_and_sent_on_save()
+    {
+        UpdateServiceSettingsRequest? sent = null;
+        _service
+            .Answer("/api/settings/get", new GetServiceSettingsResponse { Success = true, StorageRoot = "/data/weltavio", DefaultExportFolder = "/data/exports" })
+            .Answer("/api/settings/update", request =>
+            {
+                sent = JsonSerializer.Deserialize<UpdateServiceSettingsRequest>(request.Content!.ReadAsStream(), JsonSerializerOptions.Web);
+                return ServiceStub.Json(new UpdateServiceSettingsResponse { Success = true });
+            });
+        var shell = Render<SettingsShell>();
+
+        await shell.InvokeAsync(() => shell.Find("[data-testid='settings-tab-Storage']").Click());
+        shell.WaitForAssertion(() => Assert.Equal("/data/exports", shell.Find("[data-testid='settings-export-folder-input']").GetAttribute("value")));
+        shell.Find("[data-testid='settings-export-folder-input']").Change("/srv/exports");
+        shell.WaitForElement("[data-testid='settings-general-save']:not([disabled])").Click();
+
+        shell.WaitForAssertion(() => Assert.Contains("Settings saved.", shell.Markup));
+        Assert.Equal("/srv/exports", sent!.DefaultExportFolder);
     }
 
     [Fact]

@@ -44,7 +44,8 @@ internal sealed class HttpSettingsClient : ISettingsClient
                 r.StoragePaths,
                 r.ShowDeletedMessages,
                 r.ShowNotifications,
-                r.UsbMux)
+                r.UsbMux,
+                r.DefaultExportFolder)
             : null;
     }
 
@@ -157,6 +158,7 @@ internal sealed class HttpSettingsClient : ISettingsClient
         ShowDeletedToggle = s.ShowDeletedToggle,
         ShowUnknownToggle = s.ShowUnknownToggle,
         ShowDeletedMessages = s.ShowDeletedMessages,
+        DefaultExportFolder = s.DefaultExportFolder,
     };
 
     private static SettingsWriteResult ToWriteResult(WeltaVio.Core.IPC.Messages.ResponseBase response) =>

@@ -24,7 +24,8 @@ internal sealed record SettingsSnapshot(
     IReadOnlyList<WeltaVio.Core.IPC.Messages.Requests.StoragePathEntry>? StoragePaths = null,
     bool ShowDeletedMessages = false,
     bool ShowNotifications = true,
-    WeltaVio.Core.Models.UsbMuxMode UsbMux = WeltaVio.Core.Models.UsbMuxMode.Native);
+    WeltaVio.Core.Models.UsbMuxMode UsbMux = WeltaVio.Core.Models.UsbMuxMode.Native,
+    string? DefaultExportFolder = null);
 
 /// <summary>
 /// Parameters after DeferUntilUtc are optional and default to null.

@@ -745,6 +745,7 @@ public class SettingsShell : ComponentBase, IDisposable
         _settings = await Settings.GetSettingsAsync();
         // Both fields point at the same snapshot, so the panel starts clean.
         _savedSettings = _settings;
+        _defaultExportFolder = _savedDefaultExportFolder = _settings?.DefaultExportFolder ?? string.Empty;
 
         // Subscribe for the duration of the open panel only, so changes made
         // in another window or on a paired device show up here.
@@ -1111,12 +1112,12 @@ public class SettingsShell : ComponentBase, IDisposable
         {
             // The whole in-progress snapshot is sent. Any unsaved differences, including values
             // changed elsewhere since the notice appeared, are written over.
-            var result = await Settings.UpdateSettingsAsync(_settings);
+            var result = await Settings.UpdateSettingsAsync(_settings with { DefaultExportFolder = _defaultExportFolder });
             if (result.Success)
             {
                 // Both baselines move together only on success. A refusal leaves IsDirty true so
                 // Save stays enabled for a retry.
-                _savedSettings = _settings;
+                _savedSettings = _settings = _settings with { DefaultExportFolder = _defaultExportFolder };
                 _savedDefaultExportFolder = _defaultExportFolder;
                 _saveSucceeded = true;
                 _saveMessage = "Settings saved.";
