@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Net.Http;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.Logging;
 using WeltaVio.Core.Infrastructure;
@@ -12,7 +13,8 @@ namespace WeltaVio.Service.Infrastructure;
 /// Puts the updater in place when it is absent.
 ///
 /// The bytes come from the same archive the in-app updater downloads. The downloaded updater is only
-/// installed once its signature chains without revocation and its signer is the pinned publisher.
+/// installed once its signature matches the file, chains without revocation and its signer is the
+/// pinned publisher.
 /// </summary>
 public sealed class UpdaterInstaller : ComponentBase, IUpdaterInstaller
 {
@@ -119,13 +121,18 @@ public sealed class UpdaterInstaller : ComponentBase, IUpdaterInstaller
 	}
 
 	/// <summary>
-	/// Checks the Authenticode signer certificate: its chain is built with revocation checking,
-	/// and the signer must be the pinned publisher.
+	/// Checks the Authenticode signature of the file, then its signer certificate: its chain is
+	/// built with revocation checking, and the signer must be the pinned publisher.
 	/// </summary>
 	private static bool HasTrustedSignature(string path)
 	{
 		try
 		{
+			// The signature must match the file's contents; the certificate read below is only
+			// taken from the signature block and holds for a file altered after signing too.
+			if (!IsSignatureValid(path))
+				return false;
+
 			// The signer certificate embedded in the file.
 			using var candidate = X509Certificate.CreateFromSignedFile(path);
 			// CreateFromSignedFile gives a plain X509Certificate; the X509Certificate2 copy is
@@ -155,6 +162,59 @@ public sealed class UpdaterInstaller : ComponentBase, IUpdaterInstaller
 			// An unsigned or absent file throws. Declining is the safe result.
 			return false;
 		}
+	}
+
+	/// <summary>
+	/// WinVerifyTrust with the generic Authenticode policy: the file's hash must match its signature,
+	/// which must chain to a trusted root. Revocation is left to the chain built by the caller.
+	/// </summary>
+	private static bool IsSignatureValid(string path)
+	{
+		var fileInfo = new WinTrustFileInfo { Size = Marshal.SizeOf<WinTrustFileInfo>(), FilePath = path };
+		var pFile = Marshal.AllocHGlobal(fileInfo.Size);
+		Marshal.StructureToPtr(fileInfo, pFile, false);
+		try
+		{
+			// UI none (2), revocation none (0), a file (1), no state kept (0).
+			var data = new WinTrustData { Size = Marshal.SizeOf<WinTrustData>(), UIChoice = 2, UnionChoice = 1, File = pFile };
+			var genericVerifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+			return WinVerifyTrust(IntPtr.Zero, ref genericVerifyV2, ref data) == 0;
+		}
+		finally
+		{
+			Marshal.DestroyStructure<WinTrustFileInfo>(pFile);
+			Marshal.FreeHGlobal(pFile);
+		}
+	}
+
+	[DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+	private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid actionId, ref WinTrustData data);
+
+	[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+	private struct WinTrustFileInfo
+	{
+		public int Size;
+		public string FilePath;
+		public IntPtr FileHandle;
+		public IntPtr KnownSubject;
+	}
+
+	[StructLayout(LayoutKind.Sequential)]
+	private struct WinTrustData
+	{
+		public int Size;
+		public IntPtr PolicyCallbackData;
+		public IntPtr SipClientData;
+		public int UIChoice;
+		public int RevocationChecks;
+		public int UnionChoice;
+		public IntPtr File;
+		public int StateAction;
+		public IntPtr StateData;
+		public IntPtr UrlReference;
+		public int ProvFlags;
+		public int UIContext;
+		public IntPtr SignatureSettings;
 	}
 
 	/// <summary>
