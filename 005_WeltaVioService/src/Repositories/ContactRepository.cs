@@ -371,12 +371,14 @@ public class ContactRepository : Repository, IContactRepository
         Contact existingContact,
         SqliteTransaction transaction)
     {
-        // Verify ContactId hasn't changed
-        // ContactIds are deterministic from phone numbers and should never change
+        // ContactIds are immutable, so a contact matched by its identifier under another ContactId
+        // (e.g. from a cloned device) is stored as its own row and the identifier moves to it; the
+        // row it was found under keeps its id, which chats and messages still reference.
         if (contact.ContactId != existingContact.ContactId)
-            throw new InvalidOperationException(
-                $"ContactId mismatch: expected {existingContact.ContactId}, got {contact.ContactId}. " +
-                "ContactIds are immutable and should never change.");
+        {
+            await InsertNewContactAsync(connection, contact, transaction);
+            return;
+        }
 
         await UpdateContactDataAsync(connection, contact, existingContact, transaction);
     }

@@ -10,6 +10,9 @@ using WeltaVio.Core.Interfaces.Orchestration;
 using WeltaVio.Core.Models;
 using WeltaVio.Devices.Contracts.Models;
 using WeltaVio.Service.Extraction;
+using WeltaVio.Service.Interfaces;
+using WeltaVio.Service.Models;
+using WeltaVio.Service.Orchestration;
 using WeltaVio.Service.Tests.Redaction;
 using WeltaVio.TestSupport;
 using static WeltaVio.Service.Tests.Redaction.HubEvents;
@@ -96,6 +99,31 @@ public sealed class ExtractionRuleTests(ServiceHostFactory host)
         Assert.Equal("+15550100009", Scalar(udid, "SELECT c.DisplayName FROM Chats c JOIN Messages m ON m.ChatId = c.ChatId WHERE m.IosGuid = 'S1'"));
         Assert.Equal(Scalar(udid, "SELECT SenderContactId FROM Messages WHERE IosGuid = 'S1'"),
             Scalar(udid, "SELECT ContactId FROM ContactIdentifiers WHERE Identifier = '+15550100009'"));
+    }
+
+    [Fact]
+    public async Task Contacts_APhoneKnownUnderAnotherContactId_IsStoredAndItsIdentifierFollowsIt()
+    {
+        var path = Path.Combine(host.Root, "contacts.db");
+        await using (var db = new SqliteConnection($"Data Source={path};Pooling=False"))
+        {
+            await db.OpenAsync();
+            await using var setup = db.CreateCommand();
+            setup.CommandText = MessageDatabaseConstants.CreateSchemaSQL;
+            await setup.ExecuteNonQueryAsync();
+        }
+
+        using var scope = host.Services.CreateScope();
+        var device = Device.FromUdid("u");
+        device.DatabasePath = path;
+        scope.ServiceProvider.GetRequiredService<IDeviceContextAccessor>().Current = new DeviceContext { Device = device, Options = new BackupOptions() };
+        var contacts = scope.ServiceProvider.GetRequiredService<IContactRepository>();
+        Contact Alice(string id, string name) => new() { ContactId = id, Identifier = "+15550100001", DisplayName = name, CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow };
+
+        Assert.Equal(1, await contacts.BulkInsertAsync([Alice("old", "Alice")]));
+        // The same phone under a new ContactId, as from a cloned device.
+        Assert.Equal(1, await contacts.BulkInsertAsync([Alice("new", "Alice Anders")]));
+        Assert.Equal("new/Alice Anders", Query(path, "SELECT c.ContactId || '/' || c.DisplayName FROM ContactIdentifiers ci JOIN Contacts c ON c.ContactId = ci.ContactId WHERE ci.Identifier = '+15550100001'"));
     }
 
     [Fact]
