@@ -26,6 +26,11 @@ namespace WeltaVio.Service.Thumbnails
         // multi-GB range.
         private const int MaxSourceBytes = 50 * 1024 * 1024;
 
+        // The byte cap does not bound what a small compressed file decodes to, so the frame size
+        // its header declares is capped too: 128 M pixels (512 MB at 4 bytes a pixel), well above a
+        // 48 MP photo or a panorama.
+        private const long MaxSourcePixels = 128L * 1024 * 1024;
+
         /// <summary>
         /// Decodes the first frame of <paramref name="sourceBytes"/>, downsamples
         /// (never upsamples) to at most <paramref name="targetHeightPx"/> tall,
@@ -104,6 +109,17 @@ namespace WeltaVio.Service.Thumbnails
 
         private static BitmapSource? DecodeAndResize(byte[] sourceBytes, int targetHeightPx)
         {
+            // None reads only the header, so the declared size is checked before OnLoad below
+            // decodes every pixel.
+            BitmapFrame header = BitmapDecoder.Create(
+                new MemoryStream(sourceBytes, writable: false),
+                BitmapCreateOptions.PreservePixelFormat,
+                BitmapCacheOption.None).Frames[0];
+            if ((long)header.PixelWidth * header.PixelHeight > MaxSourcePixels)
+            {
+                return null;
+            }
+
             using MemoryStream ms = new(sourceBytes, writable: false);
             // OnLoad reads all pixels before the using block disposes the stream, so the frames
             // returned stay valid after the MemoryStream is gone.

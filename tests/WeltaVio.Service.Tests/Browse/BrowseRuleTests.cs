@@ -4,6 +4,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
+using SkiaSharp;
 using WeltaVio.Service.Tests.Extraction;
 using WeltaVio.Service.Thumbnails;
 
@@ -181,6 +182,19 @@ public sealed class BrowseRuleTests(ExtractedServiceFixture service)
         Assert.Equal("image/jpeg", MediaContentTypes.ResolveForWebApp("image/jpg", null));
         Assert.True(MediaContentTypes.IsInertReject(MediaContentTypes.Resolve(null, "x.svg")));
         Assert.False(MediaContentTypes.IsInertReject("image/png"));
+    }
+
+    [Fact]
+    public void Rasterizer_RefusesAFrameWhoseHeaderDeclaresMorePixelsThanItsCap_BeforeDecodingIt()
+    {
+        using var small = new SKBitmap(16, 16);
+        var jpeg = small.Encode(SKEncodedImageFormat.Jpeg, 90).ToArray();
+        Assert.NotNull(WicImageRasterizer.RasterizeToPng(jpeg, 8));
+
+        // The start-of-frame header now declares 16384 x 8193, past the 128 M pixel cap, in a file of a few hundred bytes.
+        var sof = Enumerable.Range(0, jpeg.Length - 1).First(i => jpeg[i] == 0xFF && jpeg[i + 1] == 0xC0);
+        new byte[] { 0x20, 0x01, 0x40, 0x00 }.CopyTo(jpeg, sof + 5);
+        Assert.Null(WicImageRasterizer.RasterizeToPng(jpeg, 40));
     }
 
     [Fact]
