@@ -24,11 +24,11 @@ public interface IChatRepository
     Task<Conversation?> GetByIdAsync(string udid, string chatId);
 
     /// <summary>
-    /// Keyset paging: cursor is the date of the last chat seen, null for the first page; hasMore
-    /// says whether another page follows.
+    /// Keyset paging: cursor is the date of the last chat seen (afterName its display name under
+    /// "Alphabetic"), null for the first page; hasMore says whether another page follows.
     /// </summary>
     Task<(IEnumerable<Conversation> chats, bool hasMore)>
-        GetPagedAsync(string udid, int pageSize = 50, DateTime? cursor = null, string sortOrder = "MostRecent", string? searchText = null);
+        GetPagedAsync(string udid, int pageSize = 50, DateTime? cursor = null, string sortOrder = "MostRecent", string? searchText = null, string? afterName = null);
 
     /// <summary>
     /// Closes the repository's held connection.

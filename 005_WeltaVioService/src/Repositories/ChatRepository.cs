@@ -245,7 +245,8 @@ public sealed class ChatRepository(
         int pageSize = 50,
         DateTime? cursor = null,
         string sortOrder = "MostRecent",
-        string? searchText = null)
+        string? searchText = null,
+        string? afterName = null)
     {
         if (string.IsNullOrWhiteSpace(udid))
         {
@@ -262,9 +263,10 @@ public sealed class ChatRepository(
         {
             SqliteConnection? connection = await GetConnectionAsync();
 
-            // Build cursor condition based on sort order
-            string cursorCondition = cursor.HasValue && sortOrder == "Alphabetic"
-                ? "AND DisplayName > @Cursor"
+            // Build cursor condition based on sort order: the alphabetic page continues after the
+            // last name seen, as the date cursor continues after the last date.
+            string cursorCondition = afterName != null && sortOrder == "Alphabetic"
+                ? "AND DisplayName > @AfterName"
                 : "";
 
             if (cursor.HasValue && sortOrder == "MostRecent")
@@ -300,8 +302,12 @@ public sealed class ChatRepository(
 
             if (cursor.HasValue)
             {
-                command.Parameters.AddWithValue("@Cursor",
-                    sortOrder == "Alphabetic" ? cursor.Value.ToString("O") : cursor.Value.ToString("O"));
+                command.Parameters.AddWithValue("@Cursor", cursor.Value.ToString("O"));
+            }
+
+            if (afterName != null)
+            {
+                command.Parameters.AddWithValue("@AfterName", afterName);
             }
 
             if (!string.IsNullOrWhiteSpace(searchText))

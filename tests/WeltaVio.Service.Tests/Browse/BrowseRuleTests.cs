@@ -5,6 +5,10 @@ using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using SkiaSharp;
+using WeltaVio.Core.Models;
+using WeltaVio.Devices.Contracts.Models;
+using WeltaVio.Service.Interfaces;
+using WeltaVio.Service.Orchestration;
 using WeltaVio.Service.Tests.Extraction;
 using WeltaVio.Service.Thumbnails;
 
@@ -57,6 +61,21 @@ public sealed class BrowseRuleTests(ExtractedServiceFixture service)
             Assert.Equal(expected, Browse.Ids(found.GetProperty("chats"), "displayName"));
             Assert.Equal(expected.Length, found.GetProperty("totalCount").GetInt32());
         }
+    }
+
+    [Fact]
+    public async Task RepositoryChatPaging_AlphabeticPageContinuesAfterTheLastName()
+    {
+        using var scope = service.Host.Services.CreateScope();
+        var device = Device.FromUdid(service.Udid);
+        device.DatabasePath = service.DatabasePath;
+        scope.ServiceProvider.GetRequiredService<IDeviceContextAccessor>().Current = new DeviceContext { Device = device, Options = new BackupOptions() };
+        var chats = scope.ServiceProvider.GetRequiredService<IChatRepository>();
+
+        var (first, _) = await chats.GetPagedAsync(service.Udid, 1, sortOrder: "Alphabetic");
+        var last = Assert.Single(first);
+        var (second, hasMore) = await chats.GetPagedAsync(service.Udid, 1, last.LastMessageDate, "Alphabetic", afterName: last.DisplayName);
+        Assert.Equal(("Alice Anders", "Bob Brown", true), (last.DisplayName, Assert.Single(second).DisplayName, hasMore));
     }
 
     [Fact]
