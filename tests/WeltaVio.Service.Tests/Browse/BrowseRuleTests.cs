@@ -4,6 +4,11 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
+using SkiaSharp;
+using WeltaVio.Core.Models;
+using WeltaVio.Devices.Contracts.Models;
+using WeltaVio.Service.Interfaces;
+using WeltaVio.Service.Orchestration;
 using WeltaVio.Service.Tests.Extraction;
 using WeltaVio.Service.Thumbnails;
 
@@ -56,6 +61,21 @@ public sealed class BrowseRuleTests(ExtractedServiceFixture service)
             Assert.Equal(expected, Browse.Ids(found.GetProperty("chats"), "displayName"));
             Assert.Equal(expected.Length, found.GetProperty("totalCount").GetInt32());
         }
+    }
+
+    [Fact]
+    public async Task RepositoryChatPaging_AlphabeticPageContinuesAfterTheLastName()
+    {
+        using var scope = service.Host.Services.CreateScope();
+        var device = Device.FromUdid(service.Udid);
+        device.DatabasePath = service.DatabasePath;
+        scope.ServiceProvider.GetRequiredService<IDeviceContextAccessor>().Current = new DeviceContext { Device = device, Options = new BackupOptions() };
+        var chats = scope.ServiceProvider.GetRequiredService<IChatRepository>();
+
+        var (first, _) = await chats.GetPagedAsync(service.Udid, 1, sortOrder: "Alphabetic");
+        var last = Assert.Single(first);
+        var (second, hasMore) = await chats.GetPagedAsync(service.Udid, 1, last.LastMessageDate, "Alphabetic", afterName: last.DisplayName);
+        Assert.Equal(("Alice Anders", "Bob Brown", true), (last.DisplayName, Assert.Single(second).DisplayName, hasMore));
     }
 
     [Fact]
@@ -181,6 +201,19 @@ public sealed class BrowseRuleTests(ExtractedServiceFixture service)
         Assert.Equal("image/jpeg", MediaContentTypes.ResolveForWebApp("image/jpg", null));
         Assert.True(MediaContentTypes.IsInertReject(MediaContentTypes.Resolve(null, "x.svg")));
         Assert.False(MediaContentTypes.IsInertReject("image/png"));
+    }
+
+    [Fact]
+    public void Rasterizer_RefusesAFrameWhoseHeaderDeclaresMorePixelsThanItsCap_BeforeDecodingIt()
+    {
+        using var small = new SKBitmap(16, 16);
+        var jpeg = small.Encode(SKEncodedImageFormat.Jpeg, 90).ToArray();
+        Assert.NotNull(WicImageRasterizer.RasterizeToPng(jpeg, 8));
+
+        // The start-of-frame header now declares 16384 x 8193, past the 128 M pixel cap, in a file of a few hundred bytes.
+        var sof = Enumerable.Range(0, jpeg.Length - 1).First(i => jpeg[i] == 0xFF && jpeg[i + 1] == 0xC0);
+        new byte[] { 0x20, 0x01, 0x40, 0x00 }.CopyTo(jpeg, sof + 5);
+        Assert.Null(WicImageRasterizer.RasterizeToPng(jpeg, 40));
     }
 
     [Fact]
