@@ -63,27 +63,39 @@ internal static class ExportBatchEndpoints
             // runs.
             registry.TryRegister(job);
 
-            // Conversations are hydrated one at a time under the job's token, so a cancelled job
-            // stops before materializing the remaining conversations.
-            var conversations = new List<SingleConversationExport>(request.ChatIds.Count);
-            // The request token is not used here; only the job's own source can stop hydration.
-            foreach (var chatId in request.ChatIds)
+            IReadOnlyList<ExportResult> results;
+            try
             {
-                conversations.Add(await hydrator.HydrateConversationAsync(
-                    request.DeviceUdid, chatId, template, request.ViewId,
-                    null, null, cancellationToken: job.CancellationSource.Token).ConfigureAwait(false));
-            }
-            var batch = new BatchExportRequest
-            {
-                Conversations = conversations,
-                Template = template,
-                OutputFolder = jobDir,
-                OutputMode = request.BatchMode,
-                ExportId = exportId,
-                RenderGates = gates
-            };
+                // Conversations are hydrated one at a time under the job's token, so a cancelled job
+                // stops before materializing the remaining conversations.
+                var conversations = new List<SingleConversationExport>(request.ChatIds.Count);
+                // The request token is not used here; only the job's own source can stop hydration.
+                foreach (var chatId in request.ChatIds)
+                {
+                    conversations.Add(await hydrator.HydrateConversationAsync(
+                        request.DeviceUdid, chatId, template, request.ViewId,
+                        null, null, cancellationToken: job.CancellationSource.Token).ConfigureAwait(false));
+                }
+                var batch = new BatchExportRequest
+                {
+                    Conversations = conversations,
+                    Template = template,
+                    OutputFolder = jobDir,
+                    OutputMode = request.BatchMode,
+                    ExportId = exportId,
+                    RenderGates = gates
+                };
 
-            var results = await engine.ExportBatchAsync(batch, progress: null, job.CancellationSource.Token).ConfigureAwait(false);
+                results = await engine.ExportBatchAsync(batch, progress: null, job.CancellationSource.Token).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                // As for a single export: a failed or cancelled job ends Failed (or stays Cancelled)
+                // instead of Running.
+                registry.SetFailed(exportId, ex is OperationCanceledException ? "The export was cancelled." : ex.Message);
+                throw;
+            }
+
             // An empty result list still completes the job, pointing it at the job directory with
             // no failures and a count of 0.
             var primary = results.Count > 0
