@@ -163,7 +163,7 @@ public sealed class DiskSpaceLevelEvaluator : ComponentBase, IDiskSpaceLevelEval
         // transition will not retry the toast.
         try
         {
-            await SendToastForLevelAsync(newLevel, freeBytes, previousLevel, cancellationToken).ConfigureAwait(false);
+            await SendToastForLevelAsync(newLevel, freeBytes, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -179,7 +179,6 @@ public sealed class DiskSpaceLevelEvaluator : ComponentBase, IDiskSpaceLevelEval
     private async Task SendToastForLevelAsync(
         DiskSpaceLevel newLevel,
         long freeBytes,
-        DiskSpaceLevel previousLevel,
         CancellationToken cancellationToken)
     {
         var cooldownMinutes = _config.Backup.DiskSpaceThresholds.CooldownMinutes;
