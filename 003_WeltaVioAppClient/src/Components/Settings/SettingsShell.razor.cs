@@ -1112,12 +1112,13 @@ public class SettingsShell : ComponentBase, IDisposable
         {
             // The whole in-progress snapshot is sent. Any unsaved differences, including values
             // changed elsewhere since the notice appeared, are written over.
-            var result = await Settings.UpdateSettingsAsync(_settings with { DefaultExportFolder = _defaultExportFolder });
+            var toSave = _settings with { DefaultExportFolder = _defaultExportFolder };
+            var result = await Settings.UpdateSettingsAsync(toSave);
             if (result.Success)
             {
                 // Both baselines move together only on success. A refusal leaves IsDirty true so
                 // Save stays enabled for a retry.
-                _savedSettings = _settings = _settings with { DefaultExportFolder = _defaultExportFolder };
+                _savedSettings = _settings = toSave;
                 _savedDefaultExportFolder = _defaultExportFolder;
                 _saveSucceeded = true;
                 _saveMessage = "Settings saved.";
